@@ -1,0 +1,20 @@
+using System;
+
+namespace Zaldalor.SECSFlow.Codegen
+{
+    public class BooleanCode : Floware.SECSFlow.Core.Object.BooleanFormat
+    {
+        /// <summary>
+        /// Unnamed items give an empty string; the outline gets nothing from this type.
+        /// </summary>
+        public override string LogFormat()
+        {
+            return base.Name.Length > 0 ? string.Format("msg[\"{0}\"].Value", base.Name) : string.Empty;
+        }
+
+        public override string TreeString()
+        {
+            return string.Empty;
+        }
+    }
+}

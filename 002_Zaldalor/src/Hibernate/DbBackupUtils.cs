@@ -1,0 +1,36 @@
+using System;
+using Zaldalor.FileSystem;
+using Zaldalor.Logging;
+using Spring.Context;
+
+namespace Zaldalor.Hibernate {
+
+    public static class DbBackupUtils {
+
+        static Logger logger = Logger.GetLogger();
+
+        public static void Export(IApplicationContext ctx, String dir) {
+            // Only export creates the folder; import expects it to exist.
+            FileUtils.CreateFolder(dir, false);
+            var types = ctx.GetObjectsOfType(typeof(IHibernateDao));
+            foreach (System.Collections.DictionaryEntry en in types) {
+                // A failing DAO is logged and skipped, so the backup or restore can be partial.
+                try {
+                    var dao = (IHibernateDao)en.Value;
+                    dao._export(dir);
+                } catch (Exception e) { logger.E(e); }
+            }
+        }
+
+        public static void Import(IApplicationContext ctx, String dir) {
+            var types = ctx.GetObjectsOfType(typeof(IHibernateDao));
+            foreach (System.Collections.DictionaryEntry en in types) {
+                try {
+                    var dao = (IHibernateDao)en.Value;
+                    dao._import(dir);
+                } catch (Exception e) { logger.E(e); }
+            }
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Zaldalor.PLC.FAKE
+{
+    [Serializable]
+    public class FakeConfig : PFConfig
+    {
+    }
+}

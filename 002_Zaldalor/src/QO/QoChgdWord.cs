@@ -1,0 +1,9 @@
+namespace Zaldalor.QO
+{
+    /// <summary>
+    /// Flag for word values change
+    /// </summary>
+    public class QoChgdWord : QueueObject
+    {
+    }
+}

@@ -1,0 +1,48 @@
+using System.Text;
+
+namespace Zaldalor.Utils
+{
+    public class CharsetUtils
+    {
+        public const int CODE_PAGE_KOREAN = 949;
+        public const int CODE_PAGE_EUC_KR = 51949;
+        public const int CODE_PAGE_ISO_8859_1 = 28591;
+        public const int CODE_PAGE_UTF8 = 65001;
+        public const int CODE_PAGE_UTF16 = 1200;
+        public const int CODE_PAGE_SHIFT_JIS = 932;
+        public const int CODE_PAGE_CHINESE_1 = 936;
+
+        ///<summary>ENCODE STRING TO BYTE[] ASCII (ONE BYTE)</summary>
+        public static byte[] Change(string s)
+        {
+            return Change(s, Encoding.ASCII);
+        }
+        ///<summary>ENCODE STRING TO BYTE[] BY USER SPECIFIC</summary>
+        public static byte[] Change(string s, Encoding e)
+        {
+            return e.GetBytes(s);
+        }
+        ///<summary>ENCODE STRING TO BYTE[] USING CODE PAGE</summary>
+        public static byte[] Change(string s, int codepage)
+        {
+            Encoding e = System.Text.Encoding.GetEncoding(codepage);
+            return Change(s, e);
+        }
+
+        public static string Change(byte[] bs)
+        {
+            return Change(bs, Encoding.ASCII);
+        }
+        public static string Change(byte[] bs, Encoding e)
+        {
+            BitUtils.ReplaceNullToSpace(bs);
+            return e.GetString(bs);
+        }
+
+        public static string Change(byte[] bs, int codepage)
+        {
+            Encoding e = System.Text.Encoding.GetEncoding(codepage);
+            return Change(bs, e);
+        }
+    }
+}
