@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Zaldalor.Logging;
+using Zaldalor.Utils;
 
 namespace Zaldalor.Concurrent
 {

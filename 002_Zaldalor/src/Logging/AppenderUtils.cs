@@ -1,6 +1,7 @@
 using log4net.Appender;
 using log4net.Core;
 using log4net.Repository.Hierarchy;
+using HLogger = log4net.Repository.Hierarchy.Logger;
 
 namespace Zaldalor.Logging {
 	static class AppenderUtils {
@@ -13,15 +14,15 @@ namespace Zaldalor.Logging {
 			return ca;
 		}
 
-		public static IAppender GetAppender(Logger logger,string name) {
+		public static IAppender GetAppender(HLogger logger,string name) {
 			IAppender ia = logger.GetAppender(name);
 			return ia;
 		}
-		private static bool HasAppender(Logger logger,string name) {
+		private static bool HasAppender(HLogger logger,string name) {
 			return (null != GetAppender(logger,name));
 		}
 
-		public static void ChangeThreshold(Logger logger, string appenderName,Level level) {
+		public static void ChangeThreshold(HLogger logger, string appenderName,Level level) {
 			IAppender ia = GetAppender(logger,appenderName);
 			// Only AppenderSkeleton appenders are changed. Missing names and other appender types
 			// are ignored.
@@ -32,7 +33,7 @@ namespace Zaldalor.Logging {
 			}
 		}
 
-		public static void ChangeLayout(Logger logger, string appenderName, string pattern) {
+		public static void ChangeLayout(HLogger logger, string appenderName, string pattern) {
 			IAppender ia = GetAppender(logger,appenderName);
 			if (ia is AppenderSkeleton) {
 				AppenderSkeleton conAppender = ia as AppenderSkeleton;
@@ -45,7 +46,7 @@ namespace Zaldalor.Logging {
 		/// An existing appender with the same name is kept. Options are activated before the
 		/// appender starts receiving events.
 		/// </summary>
-		public static void  AddAppender(Logger logger, IAppender appender) {
+		public static void  AddAppender(HLogger logger, IAppender appender) {
 			bool has = HasAppender(logger, appender.Name);
 			if (has) return; //Already has
 			//------------
@@ -55,7 +56,7 @@ namespace Zaldalor.Logging {
 			logger.AddAppender(appender);
 		}
 
-		public static void RemoveAppender(Logger logger, string name) {
+		public static void RemoveAppender(HLogger logger, string name) {
 			// Failures, including a name that isn't present, are swallowed.
 			try {
 				IAppender a = logger.RemoveAppender(name);

@@ -8,6 +8,7 @@ using Zaldalor.Utils;
 using System.Collections.Specialized;
 using System.Reflection;
 using log4net.Repository.Hierarchy;
+using HLogger = log4net.Repository.Hierarchy.Logger;
 
 namespace Zaldalor.Logging
 {
@@ -88,7 +89,7 @@ namespace Zaldalor.Logging
         /// <summary>
         /// RootLogger
         /// </summary>
-        public static Logger RootLogger {
+        public static HLogger RootLogger {
             get { return LoggerUtils.RootLogger; }
         }
 
@@ -272,7 +273,7 @@ namespace Zaldalor.Logging
         /// <param name="level">출력 수준</param>
         public static void ChangeThreshold( string loggerName, string appenderName, Level level )
         {
-            Logger logger = LoggerUtils.GetLogger( loggerName );
+            HLogger logger = LoggerUtils.GetLogger( loggerName );
 
             AppenderUtils.ChangeThreshold( logger, appenderName, level );
         }
@@ -341,7 +342,7 @@ namespace Zaldalor.Logging
             if (String.IsNullOrEmpty( appender.Name )) {
                 appender.Name = loggerName;
             }
-            Logger logger = LoggerUtils.GetLogger( loggerName );
+            HLogger logger = LoggerUtils.GetLogger( loggerName );
             // Additivity is set before the appender is attached. The two-argument overload passes
             // true, so events still reach the root appenders as well.
             logger.Additivity = additivity;
@@ -375,7 +376,7 @@ namespace Zaldalor.Logging
         /// <param name="appenderName">appender</param>
         public static void RemoveAppender( string loggerName, string appenderName )
         {
-            Logger logger = LoggerUtils.GetLogger( loggerName );
+            HLogger logger = LoggerUtils.GetLogger( loggerName );
             AppenderUtils.RemoveAppender( logger, appenderName );
         }
     }

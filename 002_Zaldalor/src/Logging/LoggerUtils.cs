@@ -2,7 +2,6 @@ using System;
 using log4net.Repository.Hierarchy;
 using log4net.Repository;
 using log4net.Core;
-using Zaldalor.Exceptions;
 using log4net;
 
 namespace Zaldalor.Logging

@@ -13,5 +13,14 @@ namespace Zaldalor.QO {
 
     public class QoRecdUnk : QueueObject {
     }
+
+    public class QoComm : QueueObject {
+    }
+
+    public class QoLog : QueueObject {
+    }
+
+    public class QoWrote : QueueObject {
+    }
   
 }

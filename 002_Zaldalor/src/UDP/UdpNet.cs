@@ -9,7 +9,7 @@ namespace Zaldalor.UDP
 {
     public class UdpNet
     {
-        private UdpClient h = null;
+        private System.Net.Sockets.UdpClient h = null;
         private IPEndPoint ep = null;
 
         public string IpAddress { get; set; }
@@ -28,7 +28,7 @@ namespace Zaldalor.UDP
         {
             // Port must be set first. ReceiveTimeout is in ms, and 0 waits forever.
             Assert.IsFalse(Port.Equals(0), "Port not set");
-            h = new UdpClient();
+            h = new System.Net.Sockets.UdpClient();
             h.DontFragment = true;
             ep = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
             h.Client.ReceiveTimeout = recd_timeout;
@@ -47,7 +47,7 @@ namespace Zaldalor.UDP
         {
             Assert.IsFalse(Port.Equals(0), "Port not set");
             ep = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
-            h = new UdpClient(ep);
+            h = new System.Net.Sockets.UdpClient(ep);
             h.Client.ReceiveTimeout = recd_timeout;
         }
 

@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Zaldalor.Logging.Log4net;
 using Zaldalor.Logging;
-using Zaldalor.Conf;
 
 namespace Zaldalor.Utils {
   public class AppUtils {

@@ -1,7 +1,4 @@
 using System;
-using Zaldalor.SECSFlow.Core.Common;
-using Zaldalor.SECSFlow.Core.Interface;
-using Zaldalor.SECSFlow.Core.Object;
 
 namespace Zaldalor.Utils
 {

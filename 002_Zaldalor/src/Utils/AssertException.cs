@@ -1,0 +1,10 @@
+using System;
+
+namespace Zaldalor.Utils
+{
+    [Serializable]
+    public class AssertException : Exception
+    {
+        public AssertException(string message) : base(message) { }
+    }
+}

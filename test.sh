@@ -1,0 +1,25 @@
+#!/bin/sh
+# Installs what is missing, builds everything and runs every test.
+# Prints xunit's result as a line "N passed, N failed"; exits non-zero on any failure.
+set -e
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+need=""
+command -v mono >/dev/null || need="$need mono-devel"
+command -v xvfb-run >/dev/null || need="$need xvfb xauth"
+command -v socat >/dev/null || need="$need socat"
+if [ -n "$need" ]; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
+fi
+dotnet build Zaldalor.sln -c Release -nologo -v q
+runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+out=tests/Zaldalor.Tests/bin/Release/net48
+set +e
+xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee /tmp/zaldalor-tests.log
+rc=$?
+set -e
+total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/zaldalor-tests.log | tail -1)
+set -- $total
+[ -n "$1" ] || { echo "0 passed, 1 failed"; exit 1; }
+echo "$(( $1 - $2 - $3 - $4 )) passed, $(( $2 + $3 )) failed"
+[ "$rc" -eq 0 ] && [ "$(( $2 + $3 ))" -eq 0 ]
