@@ -8,14 +8,16 @@ need=""
 command -v mono >/dev/null || need="$need mono-devel"
 command -v xvfb-run >/dev/null || need="$need xvfb xauth"
 command -v socat >/dev/null || need="$need socat"
+command -v gcc >/dev/null || need="$need gcc"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
+gcc -shared -fPIC -O2 -o stubs/serial/ptyshim.so stubs/serial/ptyshim.c -ldl
 dotnet build Zaldalor.sln -c Release -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/Zaldalor.Tests/bin/Release/net48
 set +e
-xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee /tmp/zaldalor-tests.log
+LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee /tmp/zaldalor-tests.log
 rc=$?
 set -e
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/zaldalor-tests.log | tail -1)

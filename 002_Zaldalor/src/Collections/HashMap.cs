@@ -126,10 +126,7 @@ namespace Zaldalor.Collections
 
         public void CopyTo(KeyValuePair<K, V>[] array, int arrayIndex)
         {
-            for (int i = arrayIndex; i < array.Length; i++)
-            {
-                Add(array[i].Key, array[i].Value);
-            }
+            ((ICollection<KeyValuePair<K, V>>)hm).CopyTo(array, arrayIndex);
         }
 
         /// <summary>

@@ -476,7 +476,7 @@ namespace Zaldalor.TCP
                     {
                         LogOrEvent("TCP {0} CONNECT ERROR ERRCODE:{1} {2}", IPClient, ex.ErrorCode, ex.Message);
                         CloseSocket();
-                        if (i > retryCount - 1) { break; }
+                        if (i >= retryCount - 1) { break; }
                         LockUtils.Wait(sleep_ms);
                     }
                 }

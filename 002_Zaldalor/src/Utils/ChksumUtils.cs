@@ -20,7 +20,7 @@ namespace Zaldalor.Utils
         public static ushort Crc16IBM(UInt16[] table, int initCrcV, byte[] bs)
         {
             UInt16 crc16V = (UInt16)initCrcV;
-            for (UInt16 i = 0; i < bs.Length; ++i)
+            for (int i = 0; i < bs.Length; ++i)
             {
                 var idx = (UInt16)(crc16V ^ bs[i]); // Extract index
                 // The low byte of the CRC XOR the data byte selects the entry, and the CRC shifts
