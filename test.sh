@@ -9,6 +9,7 @@ command -v mono >/dev/null || need="$need mono-devel"
 command -v xvfb-run >/dev/null || need="$need xvfb xauth"
 command -v socat >/dev/null || need="$need socat"
 command -v gcc >/dev/null || need="$need gcc"
+command -v 7za >/dev/null || need="$need p7zip-full"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi

@@ -21,13 +21,15 @@ namespace Zaldalor.Archive
 
         /// <summary>
         /// The file name has no path, so the existence check looks in the current working
-        /// directory.
+        /// directory and then on the PATH, where Process.Start finds it too.
         /// </summary>
-        private const string EXE_NAME = "7za.exe";
+        private const string EXE_NAME = "7za";
 
         private static void Check7z()
         {
-            bool bFile = File.Exists(EXE_NAME); Assert.IsTrue(bFile, "{0} not exist", EXE_NAME);
+            var dirs = (Environment.CurrentDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")).Split(Path.PathSeparator);
+            bool bFile = Array.Exists(dirs, d => File.Exists(Path.Combine(d, EXE_NAME)) || File.Exists(Path.Combine(d, EXE_NAME + ".exe")));
+            Assert.IsTrue(bFile, "{0} not exist", EXE_NAME);
         }
 
         /// <summary>
@@ -58,7 +60,7 @@ namespace Zaldalor.Archive
             var typeArg = GetArchiveArg(archiveType);
             // -ssw also compresses files that other programs have open for writing. The quotes
             // keep paths with spaces intact.
-            var arg = string.Format("a -ssw -t{0} \"{1}\" \"{2}\\*\"", typeArg, toAbsName, srcFolder);
+            var arg = string.Format("a -ssw -t{0} \"{1}\" \"{2}\"", typeArg, toAbsName, Path.Combine(srcFolder, "*"));
             Exec7z(arg);
         }
 
@@ -70,7 +72,8 @@ namespace Zaldalor.Archive
             Check7z();
             Assert.IsFalse(archiveType.Equals(ArchiveType.GZIP), "CompFolder not support gzip, use tar -> gzip");
             var typeArg = GetArchiveArg(archiveType);
-            var arg = string.Format("a -ssw -t{0} \"{1}\" \"{2}\\*.*\"", typeArg, toAbsName, srcFolder);
+            // -x!*/ leaves out every folder; 7-Zip's *.* would take only names with a dot.
+            var arg = string.Format("a -ssw -t{0} \"{1}\" \"{2}\" -x!*/", typeArg, toAbsName, Path.Combine(srcFolder, "*"));
             Exec7z(arg);
         }
 

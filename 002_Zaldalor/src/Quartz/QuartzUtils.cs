@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Specialized;
 using Zaldalor.Logging;
-using Zaldalor.PLC.Model;
 using Zaldalor.Utils;
 using Quartz;
 using Quartz.Impl;
+using Quartz.Impl.Triggers;
+using System.Threading.Tasks;
 
 namespace Zaldalor.Quartz
 {
@@ -30,12 +31,11 @@ namespace Zaldalor.Quartz
       
       NameValueCollection config = new NameValueCollection();
       config.Add("quartz.scheduler.makeSchedulerThreadDaemon", "true");
-      config.Add("quartz.threadPool.MakeThreadsDaemons", "true");
       config.Add("quartz.threadPool.ThreadCount", threadcount.ToString());
 
       factory.Initialize(config);
-      sched = factory.GetScheduler();      
-      sched.Start();
+      sched = factory.GetScheduler().Result;      
+      sched.Start().Wait();
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ namespace Zaldalor.Quartz
 
     public static void Invoke(String jobName, String expression, TAction method)
     {
-      CronTrigger trigger = new CronTrigger(jobName);
+      CronTriggerImpl trigger = new CronTriggerImpl(jobName);
       trigger.CronExpressionString = expression;
       Invoke(jobName, trigger, method);
     }
@@ -82,7 +82,7 @@ namespace Zaldalor.Quartz
     /// The trigger is renamed to jobName. Any job already scheduled under that name is removed
     /// first, so calling again replaces it.
     /// </summary>
-    public static void Invoke(String jobName, Trigger trigger, TAction method)
+    public static void Invoke(String jobName, AbstractTrigger trigger, TAction method)
     {
       Assert.NotNull(sched, "QuartzUtils Not Init"); 
       trigger.Name = jobName;
@@ -92,8 +92,8 @@ namespace Zaldalor.Quartz
 
       StopSchedule(jobName);
 
-      sched.ScheduleJob(jobDetail, trigger);
-      String expn = (trigger is CronTrigger) ? (( trigger as CronTrigger).CronExpressionString) : trigger.ToString();
+      sched.ScheduleJob(jobDetail, trigger).Wait();
+      String expn = (trigger is ICronTrigger) ? (( trigger as ICronTrigger).CronExpressionString) : trigger.ToString();
       logger.I("QuartzUtils Scheduled Stated [{0}] [{1}] [{2}]", jobName, method.Method, expn);
     }
 
@@ -103,7 +103,7 @@ namespace Zaldalor.Quartz
     /// </summary>
     public static bool StopSchedule(String jobName)
     {
-      Boolean b = sched.UnscheduleJob(jobName, null);
+      Boolean b = sched.UnscheduleJob(new TriggerKey(jobName)).Result;
       if (b)
       {
         logger.I("QuartzUtils Schedule Stopped [{0}]", jobName);
@@ -111,7 +111,7 @@ namespace Zaldalor.Quartz
       return b;
     }
 
-    private class QuartzJobDetail : JobDetail
+    private class QuartzJobDetail : JobDetailImpl
     {
       public QuartzJobDetail(String name, Type jobType) : base(name, jobType)
       {
@@ -125,7 +125,7 @@ namespace Zaldalor.Quartz
       /// <summary>
       /// Exceptions from the action are logged here and never reach Quartz.
       /// </summary>
-      public void Execute(JobExecutionContext context)
+      public Task Execute(IJobExecutionContext context)
       {
         try
         {
@@ -137,6 +137,7 @@ namespace Zaldalor.Quartz
         {
           logger.E(e);
         }
+        return Task.CompletedTask;
       }
     }
   }

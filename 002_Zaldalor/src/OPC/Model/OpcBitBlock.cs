@@ -1,7 +1,6 @@
 namespace Zaldalor.OPC.Model
 {
 	using System;
-	using Zaldalor.Math;
 	using Zaldalor.Utils;
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Collections.Generic;
 using Zaldalor.Utils;
-using Zaldalor.WMF.Enums;
 using Zaldalor.WMF.Model;
 using Zaldalor.WMF.Utils;
 

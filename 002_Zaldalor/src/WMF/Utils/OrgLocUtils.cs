@@ -1,7 +1,6 @@
 using System;
 using Zaldalor.Utils;
 using Zaldalor.WMF.Model;
-using Zaldalor.PLC.Model;
 
 namespace Zaldalor.WMF.Utils
 {
