@@ -15,6 +15,8 @@ namespace Zaldalor.Tests
             Assert.Throws<AssertException>(() => QuartzUtils.Init(2));
             int fired = 0;
             var twice = new ManualResetEventSlim();
+            // A second Invoke under the same name replaces the first job.
+            QuartzUtils.Invoke("tick", QuartzUtils.GetExpnHour(23), () => { });
             QuartzUtils.Invoke("tick", QuartzUtils.GetExpnSecond(1), () => { if (Interlocked.Increment(ref fired) == 2) twice.Set(); });
             Assert.True(twice.Wait(5000), "the every-second cron job did not fire twice");
             Assert.True(QuartzUtils.StopSchedule("tick"));
