@@ -1,5 +1,3 @@
-using Zaldalor.EDB;
-
 namespace Zaldalor.BIO
 {
     /// <summary>

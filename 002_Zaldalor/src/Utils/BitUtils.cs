@@ -6,7 +6,7 @@ namespace Zaldalor.Utils
     {
         private const byte BYTE_1 = 1, BYTE_0 = 0;
 
-        public static void ReplaceNullToSpace(byte[] bs)
+        public static void ReplaceNullToSpace(this byte[] bs)
         {
             for (int i = 0; i < bs.Length; i++)
             {

@@ -253,7 +253,7 @@ namespace Zaldalor.Utils
         }
         #endregion
 
-        public static int IntV(string v)
+        public static int IntV(this string v)
         {
             int i1 = default(int);
             if (String.IsNullOrEmpty(v))

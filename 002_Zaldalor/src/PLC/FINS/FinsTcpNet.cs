@@ -5,7 +5,6 @@ using Zaldalor.Utils;
 using Zaldalor.PLC.Model;
 using Zaldalor.PLC.Support;
 using Zaldalor.TCP;
-using Zaldalor.PLC.KNC;
 using System.IO;
 
 namespace Zaldalor.PLC.FINS

@@ -1,5 +1,3 @@
-using Zaldalor.Gadget;
-
 namespace Zaldalor.PLC.XLS
 {
     /// <summary>

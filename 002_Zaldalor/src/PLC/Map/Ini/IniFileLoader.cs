@@ -4,7 +4,6 @@ using System.IO;
 using Zaldalor.Logging;
 using Zaldalor.Utils;
 using Zaldalor.Utils.Win32;
-using System.Text.RegularExpressions;
 using Zaldalor.PLC.Model;
 using Zaldalor.PLC.Map;
 

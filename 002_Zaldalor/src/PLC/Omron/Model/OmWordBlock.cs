@@ -1,8 +1,6 @@
 using System;
-using Zaldalor.Encrypt;
-using Zaldalor.Utils.Converter;
 using Zaldalor.Utils;
-using Zaldalor.PLC.Omron.Converter;
+using Zaldalor.PLC.Model;
 
 namespace Zaldalor.PLC.Omron.Model
 {
