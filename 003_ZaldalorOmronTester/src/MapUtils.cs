@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Floware.LINQ;
-using Floware.PLC.Model;
-using Floware.PLC.FINS;
-using Floware.Utils;
+using Zaldalor.LINQ;
+using Zaldalor.PLC.Model;
+using Zaldalor.PLC.FINS;
+using Zaldalor.Utils;
+using Zaldalor.Utils.Win32;
 
 namespace Zaldalor.OmronTester
 {
@@ -212,7 +213,13 @@ namespace Zaldalor.OmronTester
 		}
 		public static bool IsBitDevice(int deviceCode)
 		{
-			// Codes below 0x80 are the bit forms of the codes in WhichMemory.
+			// Codes below 0x80 are the bit forms of the codes in WhichMemory, but for A, DR, TK,
+			// IR and T, whose word codes lie below 0x80 and bit codes above.
+			switch (deviceCode & 0x7F)
+			{
+				case 0x41: case 0x4C: case 0x4D: case 0x50: case 0x54:
+					return deviceCode >= 0x80;
+			}
 			return deviceCode < 0x80;
 		}
 		/// <summary>
@@ -278,7 +285,7 @@ namespace Zaldalor.OmronTester
 
 		public List<Group> ReadFile(string path)
 		{
-			var ini = new IniUtils { FileName = path };
+			var ini = new Win32IniUtils { FileName = path };
 			var gs = new List<Group>();
 			var sections = ini.GetSectionNames();
 			foreach (var sectionName in sections)

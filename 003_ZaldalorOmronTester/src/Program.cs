@@ -1,8 +1,8 @@
 using System;
-using Floware.Logging;
-using Floware.LINQ;
+using Zaldalor.Logging;
+using Zaldalor.LINQ;
 using System.Windows.Forms;
-using Floware.Utils;
+using Zaldalor.Utils;
 
 namespace Zaldalor.OmronTester
 {

@@ -97,6 +97,14 @@ namespace Zaldalor.PLC {
 			ll.ForEach(x => x.Connect());
 		}
 		
+		/// <summary>
+		/// Disconnects every added manager, then this one.
+		/// </summary>
+		public override void Disconnect() {
+			ll.ForEach(x => x.Disconnect());
+			base.Disconnect();
+		}
+		
 		void _discontd(string id) {
 			qq.Enqueue(new QoNotComm(){Arg1 = id});
 		}

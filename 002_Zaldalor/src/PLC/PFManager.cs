@@ -533,13 +533,14 @@ namespace Zaldalor.PLC {
         /// </summary>
         public bool WaitChgBit(string name, bool exp, int timeout)
         {
+            // Only one waiter per block name at a time; checked before the try, so a refused
+            // second waiter leaves the first one's entry in place.
+            Assert.IsFalse(waitChgTable.ContainsKey(name), "WaitChgBit Already Waiting:{0}", name);
             try
             {
                 BitBlock _BB = ReadBit(name);
                 if (_BB.IsBitOn == exp) return true;
 
-                // Only one waiter per block name at a time.
-                Assert.IsFalse(waitChgTable.ContainsKey(name), "WaitChgBit Already Waiting:{0}", name);
                 SyncObject o = new SyncObject();
                 waitChgTable.Add(name, o);
                 o.Lock();
@@ -566,13 +567,13 @@ namespace Zaldalor.PLC {
         /// </summary>
         public bool WaitChgWord(string name, string exp, int timeout)
         {
+            Assert.IsFalse(waitChgTable.ContainsKey(name), "WaitChgWord Already Waiting:{0}", name);
             try
             {
                 WordBlock _WB = ReadWord(name);
                 // Only watched words pass the change filter in _FireWordGroup, so an unwatched
                 // word would never signal.
                 Assert.IsTrue(_WB.IsWatch, "WaitChgWord Only Support Watch On");
-                Assert.IsFalse(waitChgTable.ContainsKey(name), "WaitChgWord Already Waiting:{0}", name);
                 if (_WB.Value.Equals(exp)) return true;
 
                 SyncObject o = new SyncObject();
@@ -631,9 +632,8 @@ namespace Zaldalor.PLC {
         /// </summary>
         public virtual void ChangeWord(string name, string value)
         {
-            Assert.IsTrue(HasWordName(name), "Word [{0}] Not Exist", name);
             // Sets OrgValue on the registered block only. Nothing is sent.
-            mapWord[name].OrgValue = value;
+            GetWordBlock(name).OrgValue = value;
         }
 
 
@@ -684,7 +684,7 @@ namespace Zaldalor.PLC {
 
             MapScan ms = new MapScan
             {
-                CollectNo = collectNo++,
+                CollectNo = ++collectNo,
                 CollectTime = (int)SwUtils.Elapsed(collectElasped)
             };
             DlgUtils.Invoke(OnCollected, ms);

@@ -74,7 +74,7 @@ namespace Zaldalor.PLC.FINS
                     Object o = qqW.Dequeue();
                     if (o is Group)
                     {
-                        var grp = o as FinsGroup;
+                        var grp = o as Group;
                         long t = SwUtils.T;
                         ReadGroup(grp);
                         CatchSlowIO(t, grp, 1000);
@@ -102,7 +102,7 @@ namespace Zaldalor.PLC.FINS
                 }
                 catch (ThreadAbortException e)
                 {
-                    logger.I("S7TcpNet {0}", e.Message);
+                    logger.I("FinsTcpNet {0}", e.Message);
                     h.CloseSocket();
                     break;
                 }
@@ -160,6 +160,8 @@ namespace Zaldalor.PLC.FINS
                 {
                     Cfg.NodeMe = 10;
                 }
+                // The next pass reconnects and asks again with the new node number.
+                h.CloseSocket();
             }
             else
             {

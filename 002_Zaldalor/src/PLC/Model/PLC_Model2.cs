@@ -552,9 +552,10 @@ namespace Zaldalor.PLC.Model
         /// </summary>
         public Group Clone ()
         {
-            // MemberwiseClone copies references, so the clone shares PekenList and Device with the
-            // original.
+            // MemberwiseClone copies references, so the clone shares Device with the original;
+            // it gets its own PekenList.
             Group clone = this.MemberwiseClone() as Group;
+            clone.PekenList = new List<Peken>(16);
 
 			clone.blockList = new List<Block>(BlockList.Count);
             clone.callbackOrderList = new List<Block>(BlockList.Count);
