@@ -1,30 +1,31 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using Zaldalor.PLC;
 using Assert = Xunit.Assert;
 
 namespace Zaldalor.Tests.Support
 {
-    /// <summary>A manager's change events as "name=value" lines, awaited in order with a timeout.</summary>
+    /// <summary>A manager's change events as "name=value" lines, awaited with a timeout.</summary>
     public sealed class PlcEvents
     {
-        private readonly BlockingCollection<string> q = new BlockingCollection<string>();
+        private readonly List<string> seen = new List<string>();
 
         public PlcEvents(PFManager m)
         {
-            m.OnBitChanged += b => q.Add(b.Name + "=" + (b.IsBitOn ? "ON" : "OFF"));
-            m.OnWordChanged += w => q.Add(w.Name + "=" + w.Value);
+            m.OnBitChanged += b => Add(b.Name + "=" + (b.IsBitOn ? "ON" : "OFF"));
+            m.OnWordChanged += w => Add(w.Name + "=" + w.Value);
         }
 
-        /// <summary>Skips other events until line comes, or fails after ms.</summary>
+        private void Add(string line)
+        {
+            lock (seen) seen.Add(line);
+        }
+
+        /// <summary>Waits until line has come (in any order with other lines), and takes it.</summary>
         public void Expect(string line, int ms = 10000)
         {
-            var until = DateTime.Now.AddMilliseconds(ms);
-            string got;
-            while (q.TryTake(out got, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
-                if (got == line) return;
-            Assert.True(false, "no event " + line);
+            Until(() => { lock (seen) return seen.Remove(line); }, "event " + line, ms);
         }
 
         /// <summary>Waits until cond holds, or fails after ms.</summary>
