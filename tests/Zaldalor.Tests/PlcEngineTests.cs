@@ -11,6 +11,7 @@ using Zaldalor.PLC.Map.Ini;
 using Zaldalor.PLC.Model;
 using Zaldalor.PLC.Omron;
 using Zaldalor.PLC.Omron.Model;
+using Zaldalor.PLC.XLS;
 using Zaldalor.Tests.Support;
 using Zaldalor.Utils;
 using Assert = Xunit.Assert;
@@ -42,10 +43,15 @@ namespace Zaldalor.Tests
             Assert.False(OmronTests.BitOf(0xB0, 320, 1));
 
             var ev = new PlcEvents(m);
+            var scans = new System.Collections.Concurrent.ConcurrentQueue<PLC.Support.MapScan>();
+            m.OnCollected += scans.Enqueue;
             m.Connect();
             try
             {
                 ev.Expect("AO=OFF");
+                // The first collection is numbered 1 and is the one flagged first.
+                PlcEvents.Until(() => scans.Count >= 2, "two collections");
+                Assert.Equal("1:True 2:False", string.Join(" ", scans.Take(2).Select(x => x.CollectNo + ":" + x.FirstCollect)));
                 // An auto-off bit seen ON is written OFF again by the manager.
                 MapUtils.WriteBitMemory(0xB0, 320, 0, true);
                 ev.Expect("AO=ON");
@@ -158,6 +164,24 @@ namespace Zaldalor.Tests
             var g = new OmGroup().ReadDefinedMessages("OLD", true, OmDevice.CIO, OmronTests.Map("[B]\nX=100.A/R\nY=101.1\n"));
             Assert.Equal(new[] { "X:100:10:True", "Y:101:1:False" },
                 g.BlockList.Cast<BitBlock>().Select(b => b.Name + ":" + b.Address + ":" + b.BitIndex + ":" + b.IsAutoOff));
+        }
+
+        private enum Kind { Door }
+
+        [Fact]
+        public void Group_TakesXlsBlockDefinitions()
+        {
+            var g = new FinsGroup { Name = "X", Device = FinsDevice.D };
+            var w = g.AddWordBlock(new XlsWordBlock { TagName = "T", Addr = 5, Point = 1, Format = "N", Watch = true, MultipleV = 10, MultipleFormat = "F1", SubNo = 2, SubText = "s", CallbackOrder = 3 }, Kind.Door);
+            w.Value = "1.5";
+            // Multiple 10: 1.5 is sent as 15 and 15 reads back as 1.5.
+            Assert.Equal(new byte[] { 0, 15 }, w.Encode);
+            w.Decode(new byte[] { 0, 25 });
+            Assert.Equal("2.5", w.Value);
+            Assert.Equal("T:5:True:2:s:3:Door", string.Join(":", w.Name, w.Address, w.IsWatch, w.SubNo, w.SubText, w.CallbackOrder, w.KindE));
+            var b = new FinsGroup { Name = "Y", Device = FinsDevice.CIO, IsBit = true }
+                .AddBitBlock(new XlsBitBlock { TagName = "B", Addr = 7, BitIndex = 4, AutoOff = true }, Kind.Door);
+            Assert.Equal("B:7:4:True:1:Door", string.Join(":", b.Name, b.Address, b.BitIndex, b.IsAutoOff, b.Point, b.KindE));
         }
 
         [Fact]
