@@ -17,11 +17,12 @@ gcc -shared -fPIC -O2 -o stubs/serial/ptyshim.so stubs/serial/ptyshim.c -ldl
 dotnet build Zaldalor.sln -c Release -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/Zaldalor.Tests/bin/Release/net48
+log=$(mktemp)
 set +e
-LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee /tmp/zaldalor-tests.log
+LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee "$log"
 rc=$?
 set -e
-total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' /tmp/zaldalor-tests.log | tail -1)
+total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1)
 set -- $total
 [ -n "$1" ] || { echo "0 passed, 1 failed"; exit 1; }
 echo "$(( $1 - $2 - $3 - $4 )) passed, $(( $2 + $3 )) failed"
