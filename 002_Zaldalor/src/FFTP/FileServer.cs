@@ -119,6 +119,11 @@ namespace Zaldalor.FFTP
                 while (fs.Length < fileSize)
                 {
                     int readCount = conn.ReadBeInt();
+                    // A chunk that is empty or runs past fileSize would never end the loop.
+                    if (readCount <= 0 || readCount > fileSize - fs.Length)
+                    {
+                        throw new IOException(string.Format("FileServer invalid chunk size [{0}]", readCount));
+                    }
                     var buf = conn.ReadBytes(readCount);
                     fs.Write(buf, 0, readCount);
                     fs.Flush();
