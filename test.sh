@@ -10,6 +10,7 @@ command -v xvfb-run >/dev/null || need="$need xvfb xauth"
 command -v socat >/dev/null || need="$need socat"
 command -v gcc >/dev/null || need="$need gcc"
 command -v 7za >/dev/null || need="$need p7zip-full"
+command -v mariadbd >/dev/null || need="$need mariadb-server"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
@@ -18,6 +19,16 @@ dotnet build Zaldalor.sln -c Release -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=tests/Zaldalor.Tests/bin/Release/net48
 log=$(mktemp)
+# MariaDB for the SQL tests: a private server on a free loopback port (handed over in
+# ZALDALOR_MYSQL_PORT), root password 'admin' as MySqlComm expects; stopped on exit.
+db=$(mktemp -d /tmp/zaldalor-db.XXXXXX)
+export ZALDALOR_MYSQL_PORT=$(python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+mariadb-install-db --user=root --datadir="$db/data" >"$db/log" 2>&1
+mariadbd --user=root --datadir="$db/data" --socket="$db/sock" --port="$ZALDALOR_MYSQL_PORT" --bind-address=127.0.0.1 >>"$db/log" 2>&1 &
+dbpid=$!
+trap 'kill $dbpid 2>/dev/null; wait $dbpid 2>/dev/null; rm -rf "$db"' EXIT
+for i in $(seq 60); do mariadb-admin --socket="$db/sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
+mariadb --socket="$db/sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password USING PASSWORD('admin')"
 set +e
 LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee "$log"
 rc=$?

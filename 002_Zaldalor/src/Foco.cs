@@ -18,6 +18,13 @@ namespace Zaldalor
         /// <summary>The attribute type that marks an NSS model class.</summary>
         public static readonly Type T_NSS_MODEL = typeof(Zaldalor.SQL.NssModel);
 
+        /// <summary>Sets every null public string property to an empty string.</summary>
+        protected void ChgNullValue()
+        {
+            foreach (var p in GetType().GetProperties())
+                if (p.PropertyType == typeof(string) && p.CanWrite && p.GetValue(this, null) == null) p.SetValue(this, string.Empty, null);
+        }
+
         public override string ToString()
         {
             return AssemblyUtils.ToString(this);

@@ -269,7 +269,7 @@ namespace Zaldalor.SQL
             NssTrx nt = this.BeginTrx();
             try
             {
-                DlgUtils.Call(dlg, args);
+                dlg.DynamicInvoke(args);
                 this.Commit(nt);
                 return true;
             }
@@ -408,7 +408,7 @@ namespace Zaldalor.SQL
         /// <param name="rowMapper">Row Mapping tool</param>
         /// <param name="args">Parameters</param>
         /// <returns>T</returns>
-        private T QueryForObject<T>(string cmd, IRowMapper<T> rowMapper, params object[] args)
+        protected T QueryForObject<T>(string cmd, IRowMapper<T> rowMapper, params object[] args)
         {
             this.ChkConnection();
             var dbParams = MakeDbParams(args);
@@ -469,7 +469,7 @@ namespace Zaldalor.SQL
         /// <param name="rowMapper">Row Mapping tool</param>
         /// <param name="args">Parameters</param>
         /// <returns>A List of T if exist or an empty list.</returns>
-        private IList<T> QueryForList<T>(string cmd, IRowMapper<T> rowMapper, params object[] args)
+        protected IList<T> QueryForList<T>(string cmd, IRowMapper<T> rowMapper, params object[] args)
         {
             // Single-column results skip ObjPropRowMapper and the AfterMapping hook.
             if (this.Is1Column<T>()) return this.QueryFor1Column<T>(cmd, args);

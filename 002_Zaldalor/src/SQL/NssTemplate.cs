@@ -83,7 +83,7 @@ namespace Zaldalor.SQL
             {
                 return Nss.GetK<T>(key);
             }
-            catch (Spring.Dao.EmptyResultDataAccessException)
+            catch (global::Spring.Dao.EmptyResultDataAccessException)
             {
                 return default(T);
             }

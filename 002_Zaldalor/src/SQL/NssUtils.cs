@@ -100,7 +100,7 @@ PARTITION BY LIST ({0})
                         select x;
             foreach (var T in types)
             {
-                var M = N.ChkNssModel(T); // 检查原数据有效性
+                var M = N.ChkNssModel(T, false); // 检查原数据有效性
                 logger.I("    {0,-20}{1}", M.Table, T.FullName);
                 // Tables that do not exist yet are only reported, not created here.
                 if (!llTable.Contains(M.Table.ToLower()))
@@ -131,7 +131,7 @@ PARTITION BY LIST ({0})
             // never changed here.
             var K = DbKind(N);
             var llTable = NamesTable(N, K).Select(x => x.ToLower());
-            var M = N.ChkNssModel(T);
+            var M = N.ChkNssModel(T, false);
             if (llTable.Contains(M.Table.ToLower())) return; // 表存在直接跳过
             var pis = Utils.AssemblyUtils.GetPropsPublic(T);
 
@@ -228,7 +228,7 @@ PARTITION BY LIST ({0})
             // Adds only columns that are missing. Existing columns are never dropped, retyped or
             // renamed.
             var K = DbKind(N);
-            var M = N.ChkNssModel(type);
+            var M = N.ChkNssModel(type, false);
             var llCol = NamesColumn(N, K, M.Table).Select(x => x.ToLower());
 
             var pis = Utils.AssemblyUtils.GetPropsPublic(type);
@@ -324,7 +324,7 @@ PARTITION BY LIST ({0})
         internal static void TableIndex(NativeSqlSupport N, Type T, string column)
         {
             var K = DbKind(N);
-            var M = N.ChkNssModel(T);
+            var M = N.ChkNssModel(T, false);
             var llIdx = NamesIndex(N, K, M).Select(x => x.ToLower());
 
             // The index is named IDX_table_column. The existence check ignores case. Errors from
@@ -402,7 +402,7 @@ PARTITION BY LIST ({0})
             switch (T)
             {
                 case DbType.SQLite:
-                    var sqlite = N.ListT<MappingObj>("SELECT Name, tbl_name FROM sqlite_master WHERE type = 'index' AND tbl_name=?", M.Table);
+                    var sqlite = N.ListT<MappingObj>("SELECT Name, tbl_name FROM sqlite_master WHERE type = 'index' AND tbl_name=" + N.Dialect + "p0", M.Table);
                     return sqlite.Select(x => x.Name).ToList();
                 case DbType.MySQL:
                     var mysql = N.ListT<MappingObj>("SHOW INDEX from " + M.Table);

@@ -1,6 +1,5 @@
 namespace Zaldalor.Spring
 {
-	using global::Spring.Core.IO;
 	using global::Spring.Context.Support;
 	using global::Spring.Context;
 	using global::Spring.Data.NHibernate;

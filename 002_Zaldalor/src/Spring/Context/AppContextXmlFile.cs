@@ -4,13 +4,10 @@ using System.Collections;
 using Zaldalor.Logging;
 using Spring.Context;
 using Spring.Context.Support;
-using Spring.Core;
-using Spring.Core.TypeResolution;
 using Spring.Objects;
 using Spring.Objects.Factory.Config;
 using Spring.Objects.Factory.Support;
 using Spring.Data.Common;
-using Spring.Data.NHibernate.Support;
 
 namespace Zaldalor.Spring.Context
 {
