@@ -43,8 +43,11 @@ namespace Zaldalor.Tests
         public string Text { get; set; }
     }
 
-    public class LotView
+    public class LotView : INssObject
     {
+        public bool Mapped;
+        public void AfterMapping() { Mapped = true; }
+
         public LotState State { get; set; }
         public int? MaybeQty { get; set; }
         public LotState? MaybeState { get; set; }
@@ -57,6 +60,7 @@ namespace Zaldalor.Tests
 
         public Lot Get(string id) { return GetN(id); }
         public void Add(IEnumerable<Lot> lots) { AddN(lots); }
+        public int Chg(IEnumerable<Lot> lots) { return ChgN(lots); }
 
         public void _export(string dir)
         {
@@ -161,6 +165,12 @@ namespace Zaldalor.Tests
             Assert.Equal(0, nss.QueryForInt("SELECT COUNT(*) FROM TB_LOT"));
             Assert.True(nss.DoTrx(lot => nss.AddT(lot), NewLot("L4", 1)));
             Assert.True(nss.HasK(typeof(Lot), "L4"));
+            // NssTemplate's list change is all-or-nothing: the failing (null) second lot undoes the first change.
+            var dao = new LotDao { Nss = nss };
+            Assert.Equal(0, dao.Chg(new[] { NewLot("L4", 8), null }));
+            Assert.Equal(1, dao.Get("L4").Qty);
+            Assert.Equal(1, dao.Chg(new[] { NewLot("L4", 8) }));
+            Assert.Equal(8, dao.Get("L4").Qty);
         }
 
         [Theory]
@@ -193,8 +203,12 @@ namespace Zaldalor.Tests
             nss.TableAdd(typeof(Hist));
             Assert.Equal(12, nss.QueryForInt("SELECT COUNT(*) FROM information_schema.partitions WHERE table_schema=DATABASE() AND table_name=@p0", "TB_HIST"));
             nss.AddT(new Hist { Month = 3, Text = "march" });
+            nss.AddT(new Hist { Month = 12, Text = "december" });
             Assert.ThrowsAny<Exception>(() => nss.AddT(new Hist { Month = 13, Text = "none" }));
             Assert.Equal(1, nss.QueryForInt("SELECT COUNT(*) FROM TB_HIST PARTITION (p3)"));
+            var months = NssUtils.InMonth(new DateTime(2025, 11, 15), new DateTime(2026, 2, 10));
+            Assert.Equal("'1','2','11','12'", months);
+            Assert.Equal(1, nss.QueryForInt("SELECT COUNT(*) FROM TB_HIST WHERE Month IN (" + months + ")"));
         }
 
         [Fact]
@@ -217,6 +231,15 @@ namespace Zaldalor.Tests
             Assert.Equal(LotState.Wait, rows[1].State);
             Assert.Null(rows[1].MaybeQty);
             Assert.Null(rows[1].MaybeState);
+            Assert.True(rows.All(x => x.Mapped));
+
+            // Duplicate column names get "_" + index; a NULL reads as default(T).
+            var kv = nss.QueryForNestedKvList<object>("SELECT LotId, Memo, LotId FROM TB_LOT");
+            Assert.Equal(new[] { "LotId", "Memo", "LotId_2" }, kv[0].Keys);
+            Assert.Null(kv[0]["Memo"]);
+            Assert.Equal(new List<int> { 5, 0 }, nss.QueryForNestedList<int>("SELECT Qty, NULL FROM TB_LOT")[0]);
+            // Null can't be bound as a value.
+            Assert.Throws<Zaldalor.Utils.AssertException>(() => nss.BulkUpdate("UPDATE TB_LOT SET Memo = @p0", new object[] { null }));
         }
 
         [Fact]
