@@ -73,13 +73,20 @@ namespace Zaldalor.Tests
         }
     }
 
-    public class SqlTests
+    public class SqlTests : IDisposable
     {
+        private static readonly string tempDir = Path.Combine(Path.GetTempPath(), "zal-sql-" + System.Diagnostics.Process.GetCurrentProcess().Id);
         private static int dbNo;
 
         private static string TempPath(string name)
         {
-            return Path.Combine(Path.GetTempPath(), string.Format("zal-{0}-{1}-{2}", System.Diagnostics.Process.GetCurrentProcess().Id, ++dbNo, name));
+            Directory.CreateDirectory(tempDir);
+            return Path.Combine(tempDir, (++dbNo) + "-" + name);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
         }
 
         private static SQLiteComm NewSQLite()
