@@ -11,6 +11,7 @@ command -v socat >/dev/null || need="$need socat"
 command -v gcc >/dev/null || need="$need gcc"
 command -v 7za >/dev/null || need="$need p7zip-full"
 command -v mariadbd >/dev/null || need="$need mariadb-server"
+ldconfig -p | grep -q libsqlite3.so.0 || need="$need libsqlite3-0"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi
