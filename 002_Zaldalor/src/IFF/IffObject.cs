@@ -1,5 +1,4 @@
 using System;
-using Zaldalor.PLC.Model;
 using Zaldalor.Utils;
 
 namespace Zaldalor.IFF

@@ -45,4 +45,18 @@ namespace Zaldalor.Utils
             return Change(bs, e);
         }
     }
+
+    /// <summary>The extension forms of CharsetUtils.Change (ASCII), as the MC ASCII driver calls them.</summary>
+    public static class CharsetExtensions
+    {
+        public static byte[] Change(this string s)
+        {
+            return CharsetUtils.Change(s);
+        }
+
+        public static string Change(this byte[] bs)
+        {
+            return CharsetUtils.Change(bs);
+        }
+    }
 }

@@ -39,6 +39,13 @@ namespace Zaldalor.Utils
             ms.Write(src, offset, src.Length - offset);
         }
 
+        /// <summary>Appends count bytes of src from offset.</summary>
+        public void Append(byte[] src, int offset, int count)
+        {
+            ms.Seek(0, SeekOrigin.End);
+            ms.Write(src, offset, count);
+        }
+
         /// <summary>Appends ONE byte, the low byte of v.</summary>
         public void Append(int v)
         {
@@ -53,6 +60,24 @@ namespace Zaldalor.Utils
         public void AppendAscii(string s)
         {
             Append(Encoding.ASCII.GetBytes(s));
+        }
+
+        /// <summary>
+        /// Appends s in exactly width bytes: cut when longer, padded with spaces when shorter, so
+        /// ReadAscii(width, encoding).Trim() gives s back.
+        /// </summary>
+        public void AppendAscii(int width, string s, Encoding encoding)
+        {
+            byte[] bs = encoding.GetBytes(s ?? string.Empty);
+            int n = Math.Min(bs.Length, width);
+            Append(bs, 0, n);
+            Fill(width - n, 0x20);
+        }
+
+        /// <summary>AppendAscii(width, s, Encoding.ASCII).</summary>
+        public void AppendAscii(int width, string s)
+        {
+            AppendAscii(width, s, Encoding.ASCII);
         }
 
         /// <summary>Appends count bytes of value v.</summary>

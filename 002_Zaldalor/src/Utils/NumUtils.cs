@@ -48,7 +48,7 @@ namespace Zaldalor.Utils
         }
 
         ///<summary>i IS A MULTIPLE OF div</summary>
-        public static bool IsMultiple(int i, int div)
+        public static bool IsMultiple(this int i, int div)
         {
             return Remainder(i, div).Equals(0);
         }

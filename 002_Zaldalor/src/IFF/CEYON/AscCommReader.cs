@@ -28,14 +28,14 @@ namespace Zaldalor.IFF.CEYON
                 Chksum(mb); 
 
                 // 송신 
-                sp.Write(mb.ToBytes); 
+                h.Write(mb.ToBytes); 
                 IffComm.logger.I("->RF Read {0} {1} {2}", 
-                    Zaldalor.Utils.SwUtils.F(T), sp.PortName, mb.ToHex); 
+                    Zaldalor.Utils.SwUtils.F(T), h.PortName, mb.ToHex); 
 
                 // 수신 
-                iff.Rsp.Append(sp.ReadBytes(6)); 
+                iff.Rsp.Append(h.ReadBytes(6)); 
                 IffComm.logger.I("<-RF Read {0} {1} {2}",
-                    Zaldalor.Utils.SwUtils.F(T), sp.PortName, iff.Rsp.ToHex); 
+                    Zaldalor.Utils.SwUtils.F(T), h.PortName, iff.Rsp.ToHex); 
 
                 // 성공 
                 iff.ErrCode = 0;
@@ -48,7 +48,7 @@ namespace Zaldalor.IFF.CEYON
             finally
             {
                 // The port is opened on every call and always closed afterwards.
-                sp.QuietClose(); 
+                h.QuietClose(); 
             }
         }
 
@@ -70,12 +70,12 @@ namespace Zaldalor.IFF.CEYON
                 Chksum(mb); 
             
                 // 송신 
-                sp.Write(mb.ToBytes);
+                h.Write(mb.ToBytes);
                 IffComm.logger.I("{0}", mb.ToHex);
 
                 // 수신 
                 var mr = new Zaldalor.Utils.MemoryBuffer();
-                mr.Append(sp.ReadUntil(0x03));
+                mr.Append(h.ReadUntil(0x03));
                 IffComm.logger.I("{0}", mr.ToHex);
 
                 // 수신 파싱 
@@ -85,7 +85,8 @@ namespace Zaldalor.IFF.CEYON
                 mr.ReadAscii(2);       // Channel 
                 // The header is consumed up to 0x03; the Size ASCII characters of data are then
                 // read from the port itself.
-                iff.ReadV = sp.ReadAscii(iff.Size);     // 8H ~ 31H              
+                iff.ReadV = h.ReadAscii(iff.Size);     // 8H ~ 31H              
+                iff.ErrCode = 0;
             }
             catch (System.Exception ex)
             {
@@ -94,7 +95,7 @@ namespace Zaldalor.IFF.CEYON
             }
             finally
             {
-                sp.QuietClose(); 
+                h.QuietClose(); 
             }
         }
 

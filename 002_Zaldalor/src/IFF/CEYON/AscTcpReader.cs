@@ -3,7 +3,6 @@ namespace Zaldalor.IFF.CEYON
 	using System;
 
 	using Zaldalor.Utils;	
-	using Zaldalor.PLC.Model;	
 
 	/// <summary>
 	/// ASCII mode: a 0x05 byte, then each field as two hex characters, with a two-character

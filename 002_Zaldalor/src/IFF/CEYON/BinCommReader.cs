@@ -26,7 +26,6 @@ namespace Zaldalor.IFF.CEYON
             try
             {
                 Open();
-                var t0 = SwUtils.T;
 
                 /**********************************************************
                  * 发送数据
@@ -38,9 +37,6 @@ namespace Zaldalor.IFF.CEYON
                 rm.Append(ChNo);
                 rm.Append(iff.Addr);
                 rm.Append(iff.Size);
-                Chksum(rm);
-                IffComm.logger.I("->RF Read {0} {1} {2}", SwUtils.F(t0), h.PortName, rm.ToHex);
-                h.Write(rm.ToBytes);
 
                 /**********************************************************
                  * 接收数据 
@@ -48,26 +44,65 @@ namespace Zaldalor.IFF.CEYON
                  * Tag> 5, ReaderID, ChNo, Size, DATA, ErrCode, Chksum
                  * RF > 6, ReaderID, ChNo, TAG_ID, Chksum
                  **********************************************************/
-                var rsp = iff.Rsp;
-                // A 3 is appended after what ReadUntil(3) returns, so the buffer and the log end
-                // with terminator 3.
-                rsp.Append(h.ReadUntil(3));
-                rsp.Append(new byte[] { 3 });
-                IffComm.logger.I("<-RF Read {0} {1} {2}", SwUtils.F(t0), h.PortName, rsp.ToHex);
-
-                rsp.ResetSeek();
+                var rsp = Exchange(iff, "Read");
                 var state = rsp.ReadByte();
                 rsp.ReadByte(); // ReaderID
                 rsp.ReadByte(); // ChNo
                 // Status 0x15 means the next byte is the tag error code. Otherwise the data
                 // follows ChNo directly.
                 if (state == 0x15) iff.ErrCode = rsp.ReadByte(); // 读取标签错误代码
+                else iff.ErrCode = 0;
 
                 // Exactly iff.Size bytes are read as ASCII.
                 iff.ReadV = rsp.ReadAscii(iff.Size);
             }
             catch (Exception ex) { IffComm.logger.E(ex); }
             finally { h.QuietClose(); }
+        }
+
+        /// <summary>
+        /// The frame of BinTcpReader.Write on the serial line: 5, ReaderID, AdjustChNo(ChNo), Addr,
+        /// Size, Size ASCII bytes, checksum. Only a 0x06 reply counts as success; any other status
+        /// takes its error code from the byte after ReaderID and ChNo.
+        /// </summary>
+        public override void Write(IffObject iff)
+        {
+            try
+            {
+                Open();
+                var rm = iff.Req;
+                rm.Append(new byte[] { 5 });
+                rm.Append(ReaderID);
+                rm.Append(AdjustChNo(ChNo));
+                rm.Append(iff.Addr);
+                rm.Append(iff.Size);
+                rm.AppendAscii(iff.Size, iff.WriteV);
+                var rsp = Exchange(iff, "Write");
+                var state = rsp.ReadByte();
+                rsp.ReadBytes(2); // ReaderID, ChNo
+                iff.ErrCode = state == 0x06 ? 0 : rsp.Read1Byte();
+            }
+            catch (Exception ex) { IffComm.logger.E(ex); iff.ErrText = ex.Message; }
+            finally { h.QuietClose(); }
+        }
+
+        /// <summary>
+        /// Sends iff.Req with its checksum and reads the reply up to 3 into iff.Rsp. A 3 is appended
+        /// after what ReadUntil(3) returns, so the buffer and the log end with terminator 3. The
+        /// cursor is left at the reply's start.
+        /// </summary>
+        private MemoryBuffer Exchange(IffObject iff, string what)
+        {
+            var t0 = SwUtils.T;
+            Chksum(iff.Req);
+            IffComm.logger.I("->RF {0} {1} {2} {3}", what, SwUtils.F(t0), h.PortName, iff.Req.ToHex);
+            h.Write(iff.Req.ToBytes);
+            var rsp = iff.Rsp;
+            rsp.Append(h.ReadUntil(3));
+            rsp.Append(new byte[] { 3 });
+            IffComm.logger.I("<-RF {0} {1} {2} {3}", what, SwUtils.F(t0), h.PortName, rsp.ToHex);
+            rsp.ResetSeek();
+            return rsp;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using Zaldalor.Utils;
 using Zaldalor.IFF;
-using Zaldalor.PLC.Model;
 namespace Zaldalor.IFF.LSIS
 {
 	public class AscCommReader : LsRF
