@@ -39,6 +39,13 @@ namespace Zaldalor.IO {
     }
 
     /// <summary>
+    /// Appends the CRC of the frame so far, low byte first.
+    /// </summary>
+    public static void AppendCrc(MemoryBuffer mb) {
+      mb.AppendLeUshort(ChksumUtils.Crc16IBM(crcTable, 0xFFFF, mb.ToBytes));
+    }
+
+    /// <summary>
     /// Reads unit, function and byte count, steps back one byte to read the count, then reads that
     /// many data bytes plus the 2-byte CRC. For example, count 4 gives 3 + 4 + 2 = 9 bytes.
     /// </summary>

@@ -1,5 +1,4 @@
 using System;
-using Zaldalor.Data;
 
 namespace Zaldalor.PLC.Modbus
 {
@@ -11,7 +10,7 @@ namespace Zaldalor.PLC.Modbus
     /// http://www.embedded.com/design/mcus-processors-and-socs/4025257/%E2%80%9CCRC-and-Checksum-Algorithms
     /// </summary>
     [Serializable]
-    public class MbDevice : Model.Device
+    public class MbDevice : Zaldalor.PLC.Model.Device
     {
         internal byte ReadCode { get; set; }
         internal byte WriteCode { get; set; }

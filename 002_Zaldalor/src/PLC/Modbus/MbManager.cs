@@ -1,6 +1,5 @@
 using System;
 
-using Zaldalor.PLC.Enums;
 using Zaldalor.PLC.Modbus;
 using Zaldalor.PLC.Model;
 using Zaldalor.Utils;

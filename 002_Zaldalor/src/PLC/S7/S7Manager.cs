@@ -1,6 +1,5 @@
 using Zaldalor.Concurrent;
 using Zaldalor.PLC.Model;
-using Zaldalor.PLC.Model.Message;
 using Zaldalor.Utils;
 
 namespace Zaldalor.PLC.S7
