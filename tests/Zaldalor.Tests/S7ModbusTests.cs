@@ -68,6 +68,14 @@ namespace Zaldalor.Tests
             }
         }
 
+        /// <summary>Set once the manager has connected and polled: the handshake is over.</summary>
+        static ManualResetEventSlim Ready(PFManager m)
+        {
+            var ready = new ManualResetEventSlim();
+            m.OnConnect += id => ready.Set();
+            return ready;
+        }
+
         static S7Manager S7(S7Plc plc)
         {
             var m = new S7Manager();
@@ -130,10 +138,10 @@ namespace Zaldalor.Tests
                 for (int i = 0; i < db.Length; i++) db[i] = (byte)(i * 7);
                 small.Db(1, 1200);
                 var m = S7(plc);
+                var ready = Ready(m);
                 Session(m, () =>
                 {
-                    Assert.True(Until(() => m.IsConnected));
-                    Thread.Sleep(300);
+                    Assert.True(ready.Wait(10000));
                     // 1000 bytes go as 400 + 400 + 200, each within the 480-byte PDU.
                     Assert.Equal(db.Skip(100).Take(1000), m.ReadArray(1, 100, 1000).ToBytes);
                     m.WriteArray(1, 2, new byte[] { 9, 8, 7 });
@@ -147,10 +155,10 @@ namespace Zaldalor.Tests
                 });
                 // A PLC that settles on a 240-byte PDU refuses a 400-byte read with error class 85.
                 var m2 = S7(small);
+                var ready2 = Ready(m2);
                 Session(m2, () =>
                 {
-                    Assert.True(Until(() => m2.IsConnected));
-                    Thread.Sleep(300);
+                    Assert.True(ready2.Wait(10000));
                     Assert.Contains("Err class not 0, code85", Assert.Throws<AssertException>(() => m2.ReadArray(1, 0, 400)).Message);
                 });
             }
