@@ -259,13 +259,12 @@ namespace Zaldalor.Tests
         public void ModbusRtu_OnPtyPair()
         {
             // Port n opens "COMn" in the working folder: a link to one end of the pair.
-            int com = 70 + new Random().Next(20);
+            int com = Enumerable.Range(60, 40).First(i => !File.Exists("COM" + i));
             string link = Path.Combine(Environment.CurrentDirectory, "COM" + com);
             using (var pty = new PtyPair())
             using (var slave = new ModbusSlave { Unit = 5 })
             {
                 slave.ListenRtu(pty.B);
-                File.Delete(link);
                 var ln = System.Diagnostics.Process.Start("ln", string.Format("-s {0} {1}", pty.A, link));
                 ln.WaitForExit();
                 slave.Holding[2] = 0x0102;
