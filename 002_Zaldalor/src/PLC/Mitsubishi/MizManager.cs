@@ -1,20 +1,11 @@
 using System.Collections;
 using Zaldalor.Concurrent;
-using Zaldalor.PLC.Mitsubishi.Base;
 using Zaldalor.Utils;
 using Zaldalor.PLC.Mitsubishi.IO;
 using Zaldalor.PLC.Mitsubishi.Enums;
-using Zaldalor.PLC.Mitsubishi.Converter;
-using Zaldalor.Utils.Converter;
-using Zaldalor.Utils.Text;
-using Zaldalor.Data.Model;
-using Zaldalor.Data;
 using Zaldalor.Logging;
 using Zaldalor.PLC.Model;
-using Zaldalor.PLC.Converter;
 using Zaldalor.Collections;
-using Zaldalor.Encrypt;
-using Zaldalor.Encrypt.CRC;
 
 namespace Zaldalor.PLC.Mitsubishi
 {
@@ -66,10 +57,15 @@ namespace Zaldalor.PLC.Mitsubishi
 		{
 			base.Connect();
 
-			// The Mnet board setting overrides the ASCII or binary choice, and the object built
-			// just before is discarded.
+			// The serial and then the Mnet board settings override the ASCII or binary choice,
+			// and the object built just before is discarded.
 			mcnet = Config.IsAsciiComn ? new McAsciiNet() : new McTcpNet();
 			mcnet.Mgr = this;
+			if (Config.IsSerialComn)
+			{
+				mcnet = McCommNet.NewInstance(this);
+				mcnet.Mgr = this;
+			}
 			if (Config.IsMnetBoard)
 			{
 				mcnet = new MnetBoard();

@@ -1,5 +1,4 @@
 using Zaldalor.Concurrent;
-using Zaldalor.PLC.Core;
 using Zaldalor.PLC.Model;
 using Zaldalor.Quartz;
 using Zaldalor.Utils;

@@ -1,17 +1,18 @@
 namespace Zaldalor.PLC.Mitsubishi.IO
 {
     using System;
+    using System.Runtime.CompilerServices;
 
     using Zaldalor.PLC.Mitsubishi.Enums;
     using Zaldalor.Utils;
     using Zaldalor.PLC.Model;
 
-    using log4net;
 
     /// <summary>
     /// MC protocol in ASCII mode over TCP. Each reply starts with a 14-byte prefix that is skipped.
     /// Next comes a 4-character hex length that includes the 4-character end code, so the data
-    /// after it is length - 4 bytes.
+    /// after it is length - 4 bytes. Each exchange holds this object's lock, because callers write
+    /// and read from their own threads while the polling thread runs.
     /// </summary>
     class McAsciiNet : McTcpNet
     {
@@ -31,6 +32,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected override void _ioPollBits(Group grp)
         {
             long _t = SwUtils.T;
@@ -107,6 +109,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             return addr.ToString("X6").Change();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override void WriteOneBit(BitBlock block)
         {
             var device = block.Device as MizDevice;
@@ -145,6 +148,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected override void _ioPollWords(Group grp)
         {
             long _t = SwUtils.T;
@@ -197,6 +201,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
         /// <param name="address"> start address </param>
         /// <param name="size"> byte size, must be even </param>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override byte[] ReadArray(MizDevice device,
             int address, int size)
         {
@@ -264,6 +269,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             return registers;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override void WriteOneWord(WordBlock block)
         {
             // Each word adds 4 hex characters to 24 fixed ones: 2 points give 32, sent as "0020".

@@ -12,12 +12,15 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 	using System.IO;
 
 
-	internal class McCommNet : PLCNet
+	/// <summary>
+	/// MC protocol binary frames (3E) over a serial port, chosen by MizConfig.IsSerialComn. Port
+	/// is the COM number: "COM7" opens the device named so (on Linux, a link in the working folder).
+	/// </summary>
+	internal class McCommNet : McTcpNet
 	{
 		private MizManager mgr;
 		private MizConfig Config { get { return mgr.Config; } }
 
-		protected TsQueue<Object> qqW = new TsQueue<Object>(128);
 		private SerialComm h = new SerialComm();
 
 		protected McCommNet(MizManager miz):base()
@@ -35,7 +38,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 			qqW.Enqueue(o);
 		}
 		//--------------------------------
-		public virtual bool IsConnected { get { return h.IsOpen; } }
+		public override bool IsConnected { get { return h.IsOpen; } }
 		//--------------------------------
 		public override void _ThPekenReq()
 		{
@@ -103,7 +106,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 			mgr._OnWrited(block);
 		}
 
-		protected virtual void WriteOneWord(WordBlock block)
+		public override void WriteOneWord(WordBlock block)
 		{
 			MemoryBuffer mb = new MemoryBuffer(128);
 			mb.Append(Config.Header); // HD
@@ -134,7 +137,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 			Assert.IsTrue(errCode.Equals(0), "{0} Write Error:{1:X4}->{2}", block, errCode, MizErrorCode.GetErrorText(errCode));
 		}
 
-		protected virtual void WriteOneBit(BitBlock block)
+		public override void WriteOneBit(BitBlock block)
 		{
 			MemoryBuffer mb = new MemoryBuffer(64);
 			mb.Append(Config.Header); // HD
@@ -313,17 +316,18 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 			}
 		}
 
-		public virtual byte[] ReadArray(MizDevice device, int address, int size)
+		public override byte[] ReadArray(MizDevice device, int address, int size)
 		{
 			return new byte[size]; // dummy
 		}
 
-		public virtual void WriteArray(MizDevice device, int address, byte[] bs)
+		public override int WriteArray(MizDevice device, int address, byte[] bs)
 		{
 			logger.W("WriteArray only support MELSEC or CCIE");
+			return -1;
 		}
 
-		public virtual short[] ReadLedState()
+		public override short[] ReadLedState()
 		{
 			return new short[2];
 		}

@@ -145,12 +145,23 @@ namespace Zaldalor.PLC.Mitsubishi.IO
         }
 
         /// <summary>
-        /// Open runs once on this thread. The loop ends only on ThreadAbortException. Every other
-        /// exception is logged and passed on, and the next queue item is served.
+        /// Open runs once on this thread. Where it fails (no board, or no mdfunc32.dll as on Linux)
+        /// the failure is logged and the board stays disconnected, with the thread left waiting.
+        /// The loop ends only on ThreadAbortException. Every other exception is logged and passed
+        /// on, and the next queue item is served.
         /// </summary>
         public override void _ThPekenReq()
         {
-			Open();
+			try
+			{
+				Open();
+			}
+			catch (Exception e)
+			{
+				logger.E(e);
+				Mgr._OnLogEnque(e.Message);
+				Mgr._OnDiscontd();
+			}
 			while (true)
 			{
 				try

@@ -1,7 +1,5 @@
 using System;
-using NHibernate.Mapping.Attributes;
 
-using Zaldalor.PLC.Enums;
 using Zaldalor.PLC.Mitsubishi.Enums;
 using Zaldalor.PLC.Model;
 using Zaldalor.Utils;

@@ -9,7 +9,6 @@ namespace Zaldalor.PLC.Mitsubishi.Model
     using Zaldalor.Utils;
     using Zaldalor.Utils.Win32;
     using Zaldalor.PLC.Model;
-    using Zaldalor.PLC.Util;
 
     /// <summary>
     /// Mitsubishi point group. Bit or word mode is taken from its MizDevice.
