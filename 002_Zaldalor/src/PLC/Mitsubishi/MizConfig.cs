@@ -28,7 +28,7 @@ namespace Zaldalor.PLC.Mitsubishi
 		public int NetworkNumber { get; set; }
 		/// <summary>The PC (station) number; 0xFF is the station the link is plugged into.</summary>
 		public int StationNo { get; set; }
-		/// <summary>Number of ports from Port tried in turn when connecting; at least 1.</summary>
+		/// <summary>Ports from Port on that a connect try picks from at random; at least 1.</summary>
 		public int RollingCount { get; set; }
 
 		/// <summary>
