@@ -67,6 +67,15 @@ namespace Zaldalor.WF.Core
 
         // 하위 프로세서..에서 사용되는 변수 => ForEach 
         subProcess.Execute(Process.ApplicationContext, args.ToArray());
+        // The shared condition context points back at this process; the result comes back from
+        // the sub-process's variable of the output's name.
+        Process.ConditionContext.Process = Process;
+        if (!String.IsNullOrEmpty(RetVariableName))
+        {
+          Assert.IsTrue(Process.Variables.ContainsKey(RetVariableName), "{0} output variable not found", RetVariableName);
+          Assert.IsTrue(subProcess.Variables.ContainsKey(RetVariableName), "{0} result variable not found in {1}", RetVariableName, WFName);
+          Process.Variables[RetVariableName].Value = subProcess.Variables[RetVariableName].Value;
+        }
         // Termination of the sub-process carries over to the parent.
         Process.IsTerminated = subProcess.IsTerminated;
       }

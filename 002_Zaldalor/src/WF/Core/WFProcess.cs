@@ -47,10 +47,12 @@ namespace Zaldalor.WF.Core
       if (this.IsOriginator && Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = GUID;
 
       // The listener's OnStart runs before ApplicationContext and ReceiveVariables are assigned.
-      ActivityListner.OnStart(this);
+      ActivityListner?.OnStart(this);
 
       ApplicationContext = appctx;
       ReceiveVariables = receiveVariables;
+      // A sub-process shares its parent's context; the originator makes its own.
+      if (ConditionContext == null) ConditionContext = new WFConditionContext();
 
       foreach (XmlNode node in Document.DocumentElement.ChildNodes)
       {
@@ -62,6 +64,8 @@ namespace Zaldalor.WF.Core
               string varName    = varNode.Attributes[TAG_NAME].Value;
               Variable var      = new Variable();
               var.Name          = varName;
+              // The received arguments fill the variables by position, in declaration order.
+              if (Variables.Count < receiveVariables.Length) var.Value = receiveVariables[Variables.Count];
               // Declarations happen in the same pass that runs sequences, so a sequence sees only
               // variables declared above it.
               Variables.Add(varName, var);
@@ -70,7 +74,7 @@ namespace Zaldalor.WF.Core
           continue;
         }
 
-        if (node.Name.Equals("sequence"))
+        if (node.Name.Equals(TAG_SEQUENCE))
         {
           Sequence swq          = new Sequence();
           swq.Parent            = this;
@@ -82,14 +86,14 @@ namespace Zaldalor.WF.Core
       }
 
       // Reached only when every sequence returns; an exception skips OnEnd.
-      ActivityListner.OnEnd(this);
+      ActivityListner?.OnEnd(this);
     }
 
-    public override void OnStart(Activity activity)           { ActivityListner.OnStart(activity); }
+    public override void OnStart(Activity activity)           { ActivityListner?.OnStart(activity); }
 
-    public override void OnEnd(Activity activity)             { ActivityListner.OnEnd(activity); }
+    public override void OnEnd(Activity activity)             { ActivityListner?.OnEnd(activity); }
 
-    public override void OnError(Activity activity, Exception e) { ActivityListner.OnError(activity, e); }
+    public override void OnError(Activity activity, Exception e) { ActivityListner?.OnError(activity, e); }
 
     /// <summary>
     /// A process is built from Document, not from a node.
