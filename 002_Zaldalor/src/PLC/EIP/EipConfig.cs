@@ -4,9 +4,6 @@ using Zaldalor.Utils;
 using Zaldalor.PLC.EIP;
 using Zaldalor.PLC.EIP.Model;
 using Zaldalor.PLC.Model;
-using Zaldalor.PLC.Allen.Brandley.Model;
-using Zaldalor.PLC.EIP.Allen.Brandley;
-using Zaldalor.PLC.Enums;
 
 namespace Zaldalor.PLC.EIP
 {

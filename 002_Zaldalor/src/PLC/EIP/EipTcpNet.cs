@@ -128,14 +128,26 @@ namespace Zaldalor.PLC.EIP
         void ReadGroup( EipGroup grp )
         {
             long sw = SwUtils.T;
+            // One request per Peken; each run's words land at its offset from FromAddress.
+            MemoryBuffer all = new MemoryBuffer( 2048 );
+            foreach (Peken pek in grp.PekenList) {
+                FillSpace1Word( all, grp, pek );
+                all.Append( ReadPeken( grp, pek ) );
+            }
+            _OnWordScanComplete( grp, all.ToBytes );
 
+            CatchSlowIO( sw, grp, 1000 );
+        }
+
+        byte[] ReadPeken( EipGroup grp, Peken pek )
+        {
             MemoryBuffer buf = new MemoryBuffer( 512 );
             buf.Append( new Byte[] {
 				0x70,			//!>  Service Code
 				0x00,			//!> Path Size
 			} );
 
-            byte[] csd = CommandSpecificDataRead( grp );
+            byte[] csd = CommandSpecificDataRead( grp, pek );
             int lenPkt = csd.Length;
             buf.AppendLeShort( lenPkt );
 
@@ -154,15 +166,10 @@ namespace Zaldalor.PLC.EIP
             h.ReadLeInt();
             h.ReadBytes( 0x08 );
             h.ReadBytes( 4 ); //0x00000000 interface handle
-            // The read size comes only from the first block in PekenList. The word data is the
-            // last point * 2 bytes of the reply.
-            int point = grp.PekenList [0].Point;
+            // The word data is the last point * 2 bytes of the reply.
+            int point = pek.Point;
             h.ReadBytes( pktSize - point * 2 );
-            byte[] batches = h.ReadBytes( point * 2 );
-
-            _OnWordScanComplete( grp, batches );
-
-            CatchSlowIO( sw, grp, 1000 );
+            return h.ReadBytes( point * 2 );
         }
 
         void WriteOneBlock( Block block )
@@ -254,7 +261,7 @@ namespace Zaldalor.PLC.EIP
             }
         }
 
-        private byte[] CommandSpecificDataRead( EipGroup grp )
+        private byte[] CommandSpecificDataRead( EipGroup grp, Peken pek )
         {
             MemoryBuffer buf = new MemoryBuffer( 256 );
             buf.Append( new Byte[] {
@@ -283,17 +290,17 @@ namespace Zaldalor.PLC.EIP
 				0x00, 0x00, 0x08, 0xa2,	//!> Timeout multiplier
 			} );
 
-            int point = grp.PekenList [0].Point;
-            buf.Append( point * 2 );
+            buf.Append( pek.Point * 2 );
             buf.Append( new Byte[] { byte.Parse( grp.Name ) } );
             buf.Append( new Byte[] { grp.Device.Code } );
-            buf.AppendLeShort( grp.FromAddress );
+            buf.AppendLeShort( pek.Address );
             return buf.ToBytes;
         }
 
         private void _Disconnect( Exception e )
         {
             logger.E( e );
+            h.CloseSocket();
             this.mgr._OnDiscontd();
         }
 

@@ -1,5 +1,4 @@
 using Zaldalor.Concurrent;
-using Zaldalor.ModBus;
 using Zaldalor.PLC.Model;
 using Zaldalor.Utils;
 
@@ -30,6 +29,15 @@ namespace Zaldalor.PLC.GP
         {
             base.Connect();
             _TIO = ThreadUtils.Invoke(udpNet._ThPekenReq);
+        }
+
+        /// <summary>
+        /// The UDP thread is stopped before the base disconnect runs.
+        /// </summary>
+        public override void Disconnect()
+        {
+            ThreadUtils.Kill(_TIO);
+            base.Disconnect();
         }
 
         public override string ToString()

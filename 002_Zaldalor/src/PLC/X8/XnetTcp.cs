@@ -132,13 +132,12 @@ namespace Zaldalor.PLC.X8
             MemoryBuffer mbRspWd = new MemoryBuffer(16);
 
             // 아래 read는 동기화되어 있는 부분임
-            mbRspWd.Append(h.ReadBytes(5)); // header
+            mbRspWd.Append(h.ReadBytes(3)); // header
             int n = h.Read1Byte();
             mbRspWd.Append(n);
-            mbRspWd.Append(h.ReadBytes(n)); // ns
+            mbRspWd.Append(h.ReadBytes(n)); // ns: CMD STS TNS(2), EXT STS after an error
 
-            mbRspWd.Append(h.ReadBytes(2));
-            mbRspWd.Append(h.ReadBytes(2));
+            mbRspWd.Append(h.ReadBytes(2)); // CRC
 
             // 응답에서 에러 처리
             mbRspWd.ResetSeek();
@@ -264,13 +263,12 @@ namespace Zaldalor.PLC.X8
 
             MemoryBuffer mbRspWd = new MemoryBuffer(16);
             // 아래 read는 동기화되어 있는 부분임
-            mbRspWd.Append(h.ReadBytes(5)); // header
+            mbRspWd.Append(h.ReadBytes(3)); // header
             int n = h.Read1Byte();
             mbRspWd.Append(n);
-            mbRspWd.Append(h.ReadBytes(n)); // ns
+            mbRspWd.Append(h.ReadBytes(n)); // ns: CMD STS TNS(2), EXT STS after an error
 
-            mbRspWd.Append(h.ReadBytes(2));
-            mbRspWd.Append(h.ReadBytes(2));
+            mbRspWd.Append(h.ReadBytes(2)); // CRC
 
             // 응답에서 에러 처리
             mbRspWd.ResetSeek();

@@ -1,7 +1,6 @@
 using System;
 using Zaldalor.PLC.Model;
 using Zaldalor.Utils;
-using Zaldalor.PLC.Common;
 
 namespace Zaldalor.PLC.EIP.Model
 {

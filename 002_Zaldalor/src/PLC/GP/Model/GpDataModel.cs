@@ -9,7 +9,7 @@ namespace Zaldalor.PLC.GP.Model
   {
     /// <summary>
     /// Numeric values need Point 1 or 2. One point gives 2 bytes (short or ushort); two points give
-    /// 4 bytes (float or int), in BitConverter's machine byte order.
+    /// 4 bytes (float or int), high word first, as Decode2Int and Decode2Float read them.
     /// </summary>
     public override byte[] Encode
     {
@@ -28,6 +28,7 @@ namespace Zaldalor.PLC.GP.Model
           else
           {
             bs = IsFloat ? BitConverter.GetBytes(FloatValue) : BitConverter.GetBytes(IntValue);
+            bs = new byte[] { bs[2], bs[3], bs[0], bs[1] };
           }          
           return bs;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Zaldalor.PLC.Model;
+using Zaldalor.PLC.X8;
 using Zaldalor.PLC.X8.Model;
 using Zaldalor.Utils;
 

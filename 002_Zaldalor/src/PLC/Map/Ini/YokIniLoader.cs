@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Zaldalor.PLC.Model;
 using Zaldalor.Utils;
-using Zaldalor.PLC.Mitsubishi.Model;
 using Zaldalor.PLC.F3LE;
 using Zaldalor.PLC.F3LE.Model;
 
