@@ -5,6 +5,7 @@ using Xunit;
 using Zaldalor.PLC;
 using Zaldalor.PLC.EIP;
 using Zaldalor.PLC.EIP.Model;
+using Zaldalor.PLC.F3LE;
 using Zaldalor.PLC.GP;
 using Zaldalor.PLC.Map.Ini;
 using Zaldalor.PLC.Model;
@@ -164,6 +165,18 @@ namespace Zaldalor.Tests
                 m.Disconnect();
                 panel.Stop();
             }
+        }
+
+        [Fact]
+        public void YokIniLoader_HexAddresses_BitOrWordByDevice()
+        {
+            var loader = new YokIniLoader();
+            loader.ReadFile(OmronTests.Map("[d/DW/x]\nYW=1A/2/SI/*\n[M/MB]\nYB=10/R\n"));
+            var w = (WordBlock)loader.GetGroup("DW").BlockList.Single();
+            Assert.Equal(new object[] { YokDevice.D, false, 0x1A, 2, true },
+                new object[] { w.Device, loader.GetGroup("DW").IsBit, w.Address, w.Point, w.IsWatch });
+            var b = (BitBlock)loader.GetGroup("MB").BlockList.Single();
+            Assert.Equal(new object[] { true, 0x10, true }, new object[] { loader.GetGroup("MB").IsBit, b.Address, b.IsAutoOff });
         }
 
         private static X8Manager X8(X8Plc plc)
