@@ -142,14 +142,14 @@ namespace Zaldalor.Tests
         }
 
         [Fact]
-        public void GpManager_TwoWordValuesHighWordFirst_RunsReadAtTheirOffsets()
+        public void GpManager_HighWordAndCharacterFirst_RunsReadAtTheirOffsets()
         {
             var panel = new GpPanel(0);
             panel[102] = 1;
             panel[103] = 2;
             panel[1000] = 11;
             // 1000 lies past the split gap: a second request, its words placed by address.
-            var m = Gp(panel, "[SIO/W/GW]\nGW2=102/2/N/*\nGW3=1000/1/N/*\n");
+            var m = Gp(panel, "[SIO/W/GW]\nGW2=102/2/N/*\nGW3=1000/1/N/*\nGW4=200/2/A/*\n");
             var ev = new PlcEvents(m);
             m.Connect();
             try
@@ -159,6 +159,10 @@ namespace Zaldalor.Tests
                 m.WriteWord("GW2", 0x00020001);
                 ev.Expect("GW2=131073");
                 Assert.Equal(new[] { 2, 1 }, new int[] { panel[102], panel[103] });
+                // Text too: the first character of each word in its high byte.
+                m.WriteWord("GW4", "WXYZ");
+                ev.Expect("GW4=WXYZ");
+                Assert.Equal('W' << 8 | 'X', panel[200]);
             }
             finally
             {

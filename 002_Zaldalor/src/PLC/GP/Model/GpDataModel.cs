@@ -35,11 +35,12 @@ namespace Zaldalor.PLC.GP.Model
 
         MemoryBuffer mb = new MemoryBuffer(Point * 2);
         // OrgValue itself is left space-padded to Point*2 characters, and only the first Point*2
-        // converted bytes are written.
+        // converted bytes are written, each pair swapped as DecodeAscii swaps it back.
         OrgValue = OrgValue.PadRight(Point * 2);
         byte[] t = CharsetUtils.Change(OrgValue);
         mb.Append(t, 0, Point * 2);
         byte[] b = mb.ToBytes;
+        AsciiSwapChar(b);
         return b;
       }
     }
