@@ -33,13 +33,7 @@ namespace Zaldalor.Tests
             string remote = Path.Combine(dir, "server", "up.bin");
             client.Upload(remote, local);
             Assert.True(done.Wait(10000));
-            // The server answers "done" before it closes the file: read beside it.
-            using (var fs = new FileStream(remote, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                var got = new byte[data.Length];
-                Assert.Equal(data.Length, fs.Read(got, 0, got.Length));
-                Assert.Equal(data, got);
-            }
+            Assert.Equal(data, File.ReadAllBytes(remote));
             Assert.Equal(5, progress.Count);
             Assert.Equal(100, progress.ToArray()[4].ProgressPercentage);
 

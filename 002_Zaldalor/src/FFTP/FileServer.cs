@@ -130,6 +130,7 @@ namespace Zaldalor.FFTP
                 }
                 logger.I("{0} ({1}kb) FileServer receive from client completely [{2}]", SwUtils.F(sw), fileSize/1024, path);
 
+                fs.Dispose(); // closed before the client hears it is done
                 conn.WriteBeInt(0); //告诉客户端上传完成
             }
             finally
