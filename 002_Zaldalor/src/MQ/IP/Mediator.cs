@@ -3,14 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using Zaldalor.Collection;
-using Zaldalor.Collection.Construct;
 using Zaldalor.Concurrent;
 using Zaldalor.LINQ;
-using Zaldalor.MQ.Interconnect;
 using Zaldalor.Utils;
-using Zaldalor.Utils.Timers;
-using Zaldalor.Logging.IP;
 using Zaldalor.Logging;
 
 namespace Zaldalor.MQ.IP

@@ -1,12 +1,15 @@
 using System.Text;
 
-using Zaldalor.MQ.KVL;
 using Zaldalor.Utils;
 
 namespace Zaldalor.MQ.IP
 {
-  class Message
+  class Message : MessageKind
   {
+    /// <summary>The same kinds, reached as Message.Kind.X.</summary>
+    public class Kind : MessageKind { }
+
+
     public byte[] BB              { get; set; }
     public string FromName        { get; set; }
     public string ToName          { get; set; }

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using Assert = Xunit.Assert;
+using Zaldalor.MQ;
+using Zaldalor.MQ.IP;
+using Zaldalor.Utils;
+
+namespace Zaldalor.Tests
+{
+    /// <summary>MQServer on a free port of this machine, with MQClients and raw sockets as its nodes.</summary>
+    public class MQTests
+    {
+        /// <summary>The setting every client here connects to: this machine.</summary>
+        static readonly string Host = "127.0.0.1";
+        readonly MQServer server = new MQServer();
+        readonly int port;
+
+        public MQTests()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server.Init(port);
+        }
+
+        MQClient Client(string name, Action<MQClient> beforeInit = null)
+        {
+            var c = new MQClient();
+            c.Config.FromName = name;
+            c.Config.IpList.Add(Host);
+            c.Config.Port = port;
+            beforeInit?.Invoke(c);
+            int nodes = server.NodeCount;
+            c.Init(5);
+            WaitUntil(() => server.NodeCount > nodes);
+            return c;
+        }
+
+        static BlockingCollection<MQMessage> Inbox(MQClient c)
+        {
+            var q = new BlockingCollection<MQMessage>();
+            c.OnMQRecd += q.Add;
+            return q;
+        }
+
+        static T Take<T>(BlockingCollection<T> q)
+        {
+            T v;
+            Assert.True(q.TryTake(out v, 5000), "nothing received");
+            return v;
+        }
+
+        static void WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 250 && !done(); i++) Thread.Sleep(20);
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void TwoClients_ExchangeObjectAndFields()
+        {
+            var a = Client("A");
+            var inbox = Inbox(Client("B"));
+            FmqUtils.SendQueue(a, "hello", "B");
+            var m = Take(inbox);
+            Assert.Equal("A", m.FromName);
+            Assert.Equal("B", m.ToName);
+            Assert.Equal("hello", m.Deserialize());
+
+            var f = new MQMessage { ToName = "B" };
+            f.Fields.Add(7);
+            f.Fields.Add("x");
+            a.SendQueue(f);
+            m = Take(inbox);
+            Assert.True(m.CanAccessField);
+            Assert.Equal(new object[] { 7, "x" }, m.Fields);
+        }
+
+        [Fact]
+        public void Request_ReplyRoutedBack_OrTimesOut()
+        {
+            var a = Client("A");
+            var b = Client("B");
+            Client("Mute");
+            b.OnMQRecd += m => FmqUtils.Reply(b, "re:" + m.Deserialize(), m.ReqName);
+            Assert.Equal("re:ping", FmqUtils.ReqReply<string>(a, "ping", "B", 5000));
+            Assert.Equal(0, server.CurrReqMsgCount);
+
+            MQMessage timedOut = null;
+            a.OnMQTimeout += m => timedOut = m;
+            Assert.Null(FmqUtils.ReqReply<string>(a, "ping", "Mute", 300));
+            // The client's notice drops the request the server still held for the reply.
+            WaitUntil(() => timedOut != null && server.CurrReqMsgCount == 0);
+            Assert.Equal("Mute", timedOut.ToName);
+        }
+
+        [Fact]
+        public void Round_TakesTheNodesOfANameInTurn()
+        {
+            var a = Client("A");
+            var r1 = Inbox(Client("R"));
+            var r2 = Inbox(Client("R"));
+            for (int i = 0; i < 4; i++) FmqUtils.SendRound(a, i, "R");
+            WaitUntil(() => r1.Count + r2.Count == 4);
+            Assert.Equal(2, r1.Count);
+            Assert.Equal(2, r2.Count);
+        }
+
+        [Fact]
+        public void Broadcast_ReachesEveryNode_QueueOnlyOne()
+        {
+            var a = Client("A");
+            var n1 = Inbox(Client("N"));
+            var n2 = Inbox(Client("N"));
+            FmqUtils.Send(a, "all", "N");
+            Assert.Equal("all", Take(n1).Deserialize());
+            Assert.Equal("all", Take(n2).Deserialize());
+
+            FmqUtils.SendQueue(a, "one", "N");
+            WaitUntil(() => n1.Count + n2.Count == 1);
+            Thread.Sleep(200);
+            Assert.Equal(1, n1.Count + n2.Count);
+        }
+
+        [Fact]
+        public void UnknownName_MessageIsLost()
+        {
+            var a = Client("A");
+            FmqUtils.Send(a, "x", "nobody");
+            WaitUntil(() => server.LostMsgCount == 1);
+        }
+
+        [Fact]
+        public void Notices_ConnectActiveDisconnect_AndHeartbeat()
+        {
+            var comm = new BlockingCollection<string>();
+            Client("W", c => c.OnMQCommChgd += (name, on) => comm.Add(name + ":" + on));
+            Assert.Equal("W:True", Take(comm));
+
+            var active = new BlockingCollection<string>();
+            Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("first:" + on));
+            Assert.Equal("N:True", Take(comm));
+            Assert.Equal("first:True", Take(active));
+            // The newest node of a name is the active one.
+            Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("second:" + on));
+            Assert.Equal("N:True", Take(comm));
+            Assert.Equal(new[] { "first:False", "second:True" }, new[] { Take(active), Take(active) }.OrderBy(x => x));
+
+            using (var raw = new TcpClient(Host, port))
+            {
+                raw.ReceiveTimeout = 5000;
+                var s = raw.GetStream();
+                RawWrite(s, "X", 20);                       // LearnMe
+                Assert.Equal("X:True", Take(comm));
+                var head = RawRead(s);
+                Assert.Equal(31, head[4]);                  // the active notice, Code 1
+                Assert.Equal(1, head[3]);
+                RawWrite(s, "X", 21);                       // heartbeat
+                Assert.Equal(22, RawRead(s)[4]);
+            }
+            Assert.Equal("X:False", Take(comm));
+        }
+
+        static void RawWrite(NetworkStream s, string name, byte kind)
+        {
+            var m = new MQMessage { FromName = name };
+            m.ChgKind(kind);
+            m.HeaderEncoding();
+            var mb = new MemoryBuffer();
+            mb.AppendBeInt(m.Length);
+            mb.Append(m.Head);
+            s.Write(mb.ToBytes, 0, mb.Length);
+        }
+
+        static byte[] RawRead(NetworkStream s)
+        {
+            var r = new System.IO.BinaryReader(s);
+            int n = new MemoryBuffer(r.ReadBytes(4)).ReadBeInt();
+            return r.ReadBytes(n);
+        }
+
+        [Fact]
+        public void Header_EncodeDecode_NamesPaddedAndCut_Kinds()
+        {
+            var m = new MQMessage { Code = 0x01020304, FromName = "from", ToName = new string('t', 130), ReqName = "요청" };
+            m.ChgKind(12);
+            m.HeaderEncoding();
+            Assert.Equal(392, m.Head.Length);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 12 }, m.Head.Take(5));
+            Assert.Equal((byte)' ', m.Head[8 + 4]);
+
+            var d = new MQMessage { Head = m.Head };
+            d.HeaderDecoding();
+            Assert.Equal(0x01020304, d.Code);
+            Assert.Equal("from", d.FromName);
+            Assert.Equal(new string('t', 128), d.ToName);
+            Assert.Equal("요청", d.ReqName);
+
+            // Replies and system kinds need no ToName; messages to a name do.
+            Assert.True(d.EqKind(12));
+            Assert.True(d.IgnoreToName());
+            d.ChgKind(11);
+            Assert.Equal(11, d.Head[4]);
+            Assert.False(d.IgnoreToName());
+            Assert.False(d.CanAccessField);
+        }
+    }
+}
