@@ -12,35 +12,56 @@ using Zaldalor.Utils;
 
 namespace Zaldalor.Tests
 {
-    /// <summary>MQServer on a free port of this machine, with MQClients and raw sockets as its nodes.</summary>
-    public class MQTests
+    /// <summary>MQServer on a free port of this machine; its nodes connect through Client or Started.</summary>
+    class MQBroker
     {
         /// <summary>The setting every client here connects to: this machine.</summary>
-        static readonly string Host = "127.0.0.1";
-        readonly MQServer server = new MQServer();
-        readonly int port;
+        internal static readonly string Host = "127.0.0.1";
+        internal readonly MQServer Server = new MQServer();
+        internal readonly int Port;
 
-        public MQTests()
+        internal MQBroker()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
+            Port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            server.Init(port);
+            Server.Init(Port);
         }
 
-        MQClient Client(string name, Action<MQClient> beforeInit = null)
+        internal MQConfig Config(string name)
         {
-            var c = new MQClient();
-            c.Config.FromName = name;
-            c.Config.IpList.Add(Host);
-            c.Config.Port = port;
-            beforeInit?.Invoke(c);
-            int nodes = server.NodeCount;
-            c.Init(5);
-            WaitUntil(() => server.NodeCount > nodes);
+            var c = new MQConfig { FromName = name, Port = Port };
+            c.IpList.Add(Host);
             return c;
         }
+
+        /// <summary>Runs init and waits until the server has learnt the new node.</summary>
+        internal void Started(Action init)
+        {
+            int nodes = Server.NodeCount;
+            init();
+            WaitUntil(() => Server.NodeCount > nodes);
+        }
+
+        internal MQClient Client(string name, Action<MQClient> beforeInit = null)
+        {
+            var c = new MQClient { Config = Config(name) };
+            beforeInit?.Invoke(c);
+            Started(() => c.Init(5));
+            return c;
+        }
+
+        internal static void WaitUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 250 && !done(); i++) Thread.Sleep(20);
+            Assert.True(done());
+        }
+    }
+
+    public class MQTests
+    {
+        readonly MQBroker mq = new MQBroker();
 
         static BlockingCollection<MQMessage> Inbox(MQClient c)
         {
@@ -56,17 +77,11 @@ namespace Zaldalor.Tests
             return v;
         }
 
-        static void WaitUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 250 && !done(); i++) Thread.Sleep(20);
-            Assert.True(done());
-        }
-
         [Fact]
         public void TwoClients_ExchangeObjectAndFields()
         {
-            var a = Client("A");
-            var inbox = Inbox(Client("B"));
+            var a = mq.Client("A");
+            var inbox = Inbox(mq.Client("B"));
             FmqUtils.SendQueue(a, "hello", "B");
             var m = Take(inbox);
             Assert.Equal("A", m.FromName);
@@ -85,29 +100,29 @@ namespace Zaldalor.Tests
         [Fact]
         public void Request_ReplyRoutedBack_OrTimesOut()
         {
-            var a = Client("A");
-            var b = Client("B");
-            Client("Mute");
+            var a = mq.Client("A");
+            var b = mq.Client("B");
+            mq.Client("Mute");
             b.OnMQRecd += m => FmqUtils.Reply(b, "re:" + m.Deserialize(), m.ReqName);
             Assert.Equal("re:ping", FmqUtils.ReqReply<string>(a, "ping", "B", 5000));
-            Assert.Equal(0, server.CurrReqMsgCount);
+            Assert.Equal(0, mq.Server.CurrReqMsgCount);
 
             MQMessage timedOut = null;
             a.OnMQTimeout += m => timedOut = m;
             Assert.Null(FmqUtils.ReqReply<string>(a, "ping", "Mute", 300));
             // The client's notice drops the request the server still held for the reply.
-            WaitUntil(() => timedOut != null && server.CurrReqMsgCount == 0);
+            MQBroker.WaitUntil(() => timedOut != null && mq.Server.CurrReqMsgCount == 0);
             Assert.Equal("Mute", timedOut.ToName);
         }
 
         [Fact]
         public void Round_TakesTheNodesOfANameInTurn()
         {
-            var a = Client("A");
-            var r1 = Inbox(Client("R"));
-            var r2 = Inbox(Client("R"));
+            var a = mq.Client("A");
+            var r1 = Inbox(mq.Client("R"));
+            var r2 = Inbox(mq.Client("R"));
             for (int i = 0; i < 4; i++) FmqUtils.SendRound(a, i, "R");
-            WaitUntil(() => r1.Count + r2.Count == 4);
+            MQBroker.WaitUntil(() => r1.Count + r2.Count == 4);
             Assert.Equal(2, r1.Count);
             Assert.Equal(2, r2.Count);
         }
@@ -115,15 +130,15 @@ namespace Zaldalor.Tests
         [Fact]
         public void Broadcast_ReachesEveryNode_QueueOnlyOne()
         {
-            var a = Client("A");
-            var n1 = Inbox(Client("N"));
-            var n2 = Inbox(Client("N"));
+            var a = mq.Client("A");
+            var n1 = Inbox(mq.Client("N"));
+            var n2 = Inbox(mq.Client("N"));
             FmqUtils.Send(a, "all", "N");
             Assert.Equal("all", Take(n1).Deserialize());
             Assert.Equal("all", Take(n2).Deserialize());
 
             FmqUtils.SendQueue(a, "one", "N");
-            WaitUntil(() => n1.Count + n2.Count == 1);
+            MQBroker.WaitUntil(() => n1.Count + n2.Count == 1);
             Thread.Sleep(200);
             Assert.Equal(1, n1.Count + n2.Count);
         }
@@ -131,28 +146,28 @@ namespace Zaldalor.Tests
         [Fact]
         public void UnknownName_MessageIsLost()
         {
-            var a = Client("A");
+            var a = mq.Client("A");
             FmqUtils.Send(a, "x", "nobody");
-            WaitUntil(() => server.LostMsgCount == 1);
+            MQBroker.WaitUntil(() => mq.Server.LostMsgCount == 1);
         }
 
         [Fact]
         public void Notices_ConnectActiveDisconnect_AndHeartbeat()
         {
             var comm = new BlockingCollection<string>();
-            Client("W", c => c.OnMQCommChgd += (name, on) => comm.Add(name + ":" + on));
+            mq.Client("W", c => c.OnMQCommChgd += (name, on) => comm.Add(name + ":" + on));
             Assert.Equal("W:True", Take(comm));
 
             var active = new BlockingCollection<string>();
-            Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("first:" + on));
+            mq.Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("first:" + on));
             Assert.Equal("N:True", Take(comm));
             Assert.Equal("first:True", Take(active));
             // The newest node of a name is the active one.
-            Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("second:" + on));
+            mq.Client("N", c => c.OnMQActiveChgd += (name, on) => active.Add("second:" + on));
             Assert.Equal("N:True", Take(comm));
             Assert.Equal(new[] { "first:False", "second:True" }, new[] { Take(active), Take(active) }.OrderBy(x => x));
 
-            using (var raw = new TcpClient(Host, port))
+            using (var raw = new TcpClient(MQBroker.Host, mq.Port))
             {
                 raw.ReceiveTimeout = 5000;
                 var s = raw.GetStream();
