@@ -1,5 +1,4 @@
 using Zaldalor.Utils;
-using Zaldalor.PLC.Modbus.Model;
 using Zaldalor.PLC.Model;
 using Zaldalor.PLC.Support;
 using Zaldalor.Concurrent;

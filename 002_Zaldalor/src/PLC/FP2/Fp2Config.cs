@@ -1,5 +1,4 @@
 using System;
-using Zaldalor.PLC.Comm;
 using Zaldalor.Utils;
 
 namespace Zaldalor.PLC.FP2

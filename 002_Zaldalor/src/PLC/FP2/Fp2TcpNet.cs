@@ -20,7 +20,15 @@ namespace Zaldalor.PLC.FP2
     /// </summary>
     class Fp2TcpNet : PLCNet
     {
-        public Fp2Manager mgr { get; set; }
+        public PFManager mgr { get; set; }
+
+        /// <summary>
+        /// The PLC's unit (station) number, sent after '%' or '&lt;' in every request.
+        /// </summary>
+        protected virtual int UnitNo
+        {
+            get { return ((Fp2Manager)mgr).Config.PlcNode; }
+        }
         public bool IsConnected
         {
             get { return this.h.Connected; }
@@ -42,8 +50,8 @@ namespace Zaldalor.PLC.FP2
                 // A half-second pause before each connect attempt keeps repeated failures from
                 // spinning the worker loop.
                 LockUtils.Wait(500);
-                h.IpAddress = mgr.Config.IpAddress;
-                h.Port = mgr.Config.Port;
+                h.IpAddress = mgr.PFConfig.IpAddress;
+                h.Port = mgr.PFConfig.Port;
 
                 // try to connect
                 qqW.Clear();
@@ -154,12 +162,12 @@ namespace Zaldalor.PLC.FP2
                 // make request
                 MemoryBuffer reqCmd = new MemoryBuffer(64);
                 reqCmd.AppendAscii("<");
-                // Frame: "<", two-digit node (1 becomes "01"), "#", command, device code, start
-                // and end address, "**", CR. Bit addresses use 4 digits and word addresses 5.
-                reqCmd.AppendAscii(this.mgr.Config.PcNode.ToString("d2"));
+                // Frame: "<", two-digit unit (1 becomes "01"), "#", command, device code, start
+                // and inclusive end address, "**", CR. Bit addresses use 4 digits and word addresses 5.
+                reqCmd.AppendAscii(UnitNo.ToString("d2"));
                 reqCmd.AppendAscii("#");
 
-                int to = pk.Address + pk.Point;
+                int to = pk.Address + pk.Point - 1;
                 if (isBit)
                 {
                     reqCmd.AppendAscii(READ_BIT);
@@ -293,7 +301,7 @@ namespace Zaldalor.PLC.FP2
 
             var reqBuf = new MemoryBuffer(128);
             reqBuf.AppendAscii("%");
-            reqBuf.AppendAscii(mgr.Config.PcNode.ToString("d2"));
+            reqBuf.AppendAscii(UnitNo.ToString("d2"));
             reqBuf.AppendAscii("#");
             reqBuf.AppendAscii(WRITE_DATA);// 쓰기 명령어
             reqBuf.AppendAscii(mvd.GetAsciiCode());
@@ -332,7 +340,7 @@ namespace Zaldalor.PLC.FP2
 
             var reqBuf = new MemoryBuffer(32);
             reqBuf.AppendAscii("%");
-            reqBuf.AppendAscii(mgr.Config.PcNode.ToString("d2"));
+            reqBuf.AppendAscii(UnitNo.ToString("d2"));
             reqBuf.AppendAscii("#");
             reqBuf.AppendAscii(WRITE_BIT);// 쓰기 명령어
             reqBuf.AppendAscii(mvd.GetAsciiCode());

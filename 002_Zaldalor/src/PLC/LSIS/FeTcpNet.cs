@@ -5,7 +5,6 @@ using System.Threading;
 using System.Net.Sockets;
 
 using Zaldalor.PLC.Model;
-using Zaldalor.PLC.Enums;
 using Zaldalor.PLC.LSIS.Enums;
 using Zaldalor.PLC.LSIS.Model;
 using Zaldalor.Utils;

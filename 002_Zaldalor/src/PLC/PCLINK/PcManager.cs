@@ -39,7 +39,7 @@ namespace Zaldalor.PLC.PCLINK
 
         public override void Disconnect()
         {
-            ThreadUtils.Interrupt(_TIO);
+            ThreadUtils.Kill(_TIO);
             base.Disconnect();
         }
 

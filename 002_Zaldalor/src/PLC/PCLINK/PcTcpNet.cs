@@ -44,6 +44,7 @@ namespace Zaldalor.PLC.PCLINK {
     /// </summary>
     private const byte STX = 0x02;
     private const byte LF = 0x0a;
+    private const string CRLF = "\r\n";
     private const string READ_CONT = "RSD";
     private const string WRITE_CONT = "WSD";
 
@@ -192,7 +193,7 @@ namespace Zaldalor.PLC.PCLINK {
       mb.Append(send_body.ToBytes);
       // The checksum covers everything appended so far except the leading STX.
       mb.AppendAscii(Chksum(mb.ToBytes));
-      mb.AppendAscii(Environment.NewLine);
+      mb.AppendAscii(CRLF);
 
       h.WriteFlush(mb.ToBytes);
       // Response header: STX, two-character station, three-character command, one separator
@@ -253,7 +254,7 @@ namespace Zaldalor.PLC.PCLINK {
         req.AppendAscii(DELIMETER);
         req.AppendAscii(peken.Address.ToString("d4"));
         req.AppendAscii(Chksum(req.ToBytes));
-        req.AppendAscii(Environment.NewLine);
+        req.AppendAscii(CRLF);
 
         h.WriteFlush(req.ToBytes);
         h.Read1Byte();
