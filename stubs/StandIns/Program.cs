@@ -6,6 +6,8 @@ using System;
 using System.IO;
 using System.Threading;
 using Zaldalor.Logging;
+using Zaldalor.PLC.Aromat;
+using Zaldalor.PLC.PCLINK;
 using Zaldalor.PLC.VPF;
 using Zaldalor.Stubs.AsciiPlc;
 
@@ -23,19 +25,20 @@ namespace Zaldalor.Stubs.StandIns
             {
                 case "vpf":
                     if (args.Length > 2) Directory.SetCurrentDirectory(args[2]);
-                    new VPFServer { PortNo = port > 0 ? port : 2004 }.Init();
+                    port = port > 0 ? port : new VpConfig().Port;
+                    new VPFServer { PortNo = port }.Init();
                     break;
                 case "mewtocol":
-                    port = new MewtocolPlc(port > 0 ? port : 4097).Port;
+                    port = new MewtocolPlc(port > 0 ? port : new MewConfig().Port).Port;
                     break;
                 case "pclink":
-                    port = new PcLinkController(port > 0 ? port : 5000).Port;
+                    port = new PcLinkController(port > 0 ? port : new PcConfig().Port).Port;
                     break;
                 default:
                     Console.Error.WriteLine("usage: StandIns.exe vpf|mewtocol|pclink [port] [folder]");
                     return 2;
             }
-            Console.WriteLine("{0} listening on port {1}", kind, port > 0 ? port : 2004);
+            Console.WriteLine("{0} listening on port {1}", kind, port);
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
