@@ -146,11 +146,11 @@ namespace Zaldalor.Tests
                 PlcEvents.Until(() => m.IsConnected, "connected");
                 m.WriteBit("GB", true);
                 Func<byte[], bool> isWrite = f => f[20] == 'X';
-                PlcEvents.Until(() => { lock (frames) return frames.Any(isWrite); }, "write frame");
+                PlcEvents.Until(() => { lock (frames) return frames.Any(isWrite) && !frames.All(isWrite); }, "read and write frames");
                 byte[] read, write;
                 lock (frames)
                 {
-                    read = frames.First();
+                    read = frames.First(f => !isWrite(f));
                     write = frames.First(isWrite);
                 }
                 Assert.Equal("LGIS-GLOFA", Encoding.ASCII.GetString(read, 0, 10));
