@@ -11,6 +11,7 @@ using Xunit;
 using Zaldalor.Logging;
 using Zaldalor.PLC.LSIS.Enums;
 using Zaldalor.PLC.LSIS;
+using Zaldalor.PLC.Map;
 using Zaldalor.PLC.Map.Ini;
 using Zaldalor.PLC.VPF;
 using Zaldalor.Tests.Support;
@@ -20,28 +21,23 @@ namespace Zaldalor.Tests
 {
     public class LsisTests
     {
-        internal static string Map(string text)
-        {
-            string p = Path.GetTempFileName();
-            File.WriteAllText(p, text);
-            return p;
-        }
-
         private static LsManager Manager(int port)
         {
             var loader = new LsisIniLoader();
-            loader.ReadFile(Map("[D/W/LW]\nLW1=100/1/N/*\nLW2=102/2/SI/*\n[M/B/LB]\nLB1=20.3\nLB2=20.A\n"));
+            loader.ReadFile(OmronTests.Map("[D/W/LW]\nLW1=100/1/N/*\nLW2=102/2/SI/*\n[M/B/LB]\nLB1=20.3\nLB2=20.A\n"));
             var m = new LsManager();
             m.Config.Port = port;
             m.Config.MonitorInterval = 100;
             m.AddGroup(loader.GetGroup("LW"));
             m.AddGroup(loader.GetGroup("LB"));
+            m.AddGroup(AlarmMapUtils.MakeLsGroup(new[] { 3005 }, LsDevice.M));
             return m;
         }
 
         /// <summary>
         /// Two managers on the virtual PLC: what one writes (words by byte address, bits by XGT
-        /// bit number) the other polls as change events; the read replies count both clients.
+        /// bit number, an alarm id 3005 as word 30 bit 5) the other polls as change events; the
+        /// read replies count both clients.
         /// </summary>
         [Fact]
         public void LsManager_AgainstVpfServer()
@@ -69,6 +65,8 @@ namespace Zaldalor.Tests
                 Assert.False(m1.ReadBit("LB1").IsBitOn);
                 m2.WriteBit("LB2", false);
                 ev.Expect("LB2=OFF");
+                m2.WriteBit("ALARM_03005", true);
+                ev.Expect("ALARM_03005=ON");
                 m1.WriteWord("LW1", 300);
                 PlcEvents.Until(() => m2.ReadWord("LW1").Value == "300", "LW1 read back");
             }
@@ -134,7 +132,7 @@ namespace Zaldalor.Tests
             l.Start();
             var frames = Capture(l, 1);
             var loader = new LsisIniLoader();
-            loader.ReadFile(Map("[M/B/G]\nGB=12.A\n"));
+            loader.ReadFile(OmronTests.Map("[M/B/G]\nGB=12.A\n"));
             var m = new LsManager();
             m.Config.CommType = CommType.GLOFA;
             m.Config.Port = ((IPEndPoint)l.LocalEndpoint).Port;

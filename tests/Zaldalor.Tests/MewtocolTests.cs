@@ -66,7 +66,7 @@ namespace Zaldalor.Tests
             {
                 plc["D", 99999] = 5;
                 var loader = new Fp2IniLoader();
-                loader.ReadFile(LsisTests.Map(MapText(100, 10)));
+                loader.ReadFile(OmronTests.Map(MapText(100, 10)));
                 var m = new Fp2Manager();
                 m.Config.Port = plc.Port;
                 m.Config.MonitorInterval = 100;
@@ -83,7 +83,7 @@ namespace Zaldalor.Tests
             using (var plc = new MewtocolPlc { Station = 7 })
             {
                 var loader = new MewIniLoader();
-                loader.ReadFile(LsisTests.Map(MapText(300, 30)));
+                loader.ReadFile(OmronTests.Map(MapText(300, 30)));
                 var m = new MewManager();
                 m.Config.Port = plc.Port;
                 m.Config.MonitorInterval = 100;
@@ -132,7 +132,7 @@ namespace Zaldalor.Tests
             using (var plc = new MewtocolPlc { Station = 2 })
             {
                 var loader = new Fp2IniLoader();
-                loader.ReadFile(LsisTests.Map("[DT/W/W]\nOK=10/1/N/*\n[DT/W/X]\nBAD=99999/2/SI/*\n"));
+                loader.ReadFile(OmronTests.Map("[DT/W/W]\nOK=10/1/N/*\n[DT/W/X]\nBAD=99999/2/SI/*\n"));
                 var m = new Fp2Manager();
                 m.Config.Port = plc.Port;
                 m.Config.MonitorInterval = 100;
