@@ -1,34 +1,25 @@
 // Stand-in: the base of the PLC stand-ins that speak a line-framed ASCII protocol over TCP
-// (MewtocolPlc, PcLinkController). It listens on 127.0.0.1, serves each client on its own
-// thread, hands every frame up to its end byte to Answer, and keeps the PLC's word memory.
+// (MewtocolPlc, PcLinkController). On the TCP server of stubs/EipGpX8 (127.0.0.1, one thread a
+// client), it hands every frame up to its end byte to Answer and keeps the PLC's word memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
+using Zaldalor.Stubs.EipGpX8;
 
 namespace Zaldalor.Stubs.AsciiPlc
 {
-    public abstract class AsciiPlc : IDisposable
+    public abstract class AsciiPlc : TcpDevice, IDisposable
     {
-        private readonly TcpListener listener;
         private readonly Dictionary<char, ushort[]> memory = new Dictionary<char, ushort[]>();
-        private readonly byte end;
 
         /// <param name="port">0 takes a free port (see Port).</param>
-        /// <param name="end">The byte that ends a request frame.</param>
-        protected AsciiPlc(int port, byte end)
+        protected AsciiPlc(int port) : base(port)
         {
-            this.end = end;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        public int Port { get; private set; }
+        /// <summary>The byte that ends a request frame.</summary>
+        protected abstract byte End { get; }
 
         /// <summary>Words per device.</summary>
         protected abstract int Size { get; }
@@ -56,46 +47,24 @@ namespace Zaldalor.Stubs.AsciiPlc
             lock (memory) return job();
         }
 
-        private void Accept()
+        /// <summary>Reads frames until one gets a reply; null (the client left) drops it.</summary>
+        protected override byte[] Serve(Stream s)
         {
-            try
+            var frame = new StringBuilder();
+            for (int b = s.ReadByte(); b >= 0; b = s.ReadByte())
             {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
+                frame.Append((char)b);
+                if (b != End) continue;
+                string reply = Answer(frame.ToString());
+                if (reply != null) return Encoding.ASCII.GetBytes(reply);
+                frame.Clear();
             }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                try
-                {
-                    NetworkStream s = client.GetStream();
-                    var frame = new StringBuilder();
-                    for (int b = s.ReadByte(); b >= 0; b = s.ReadByte())
-                    {
-                        frame.Append((char)b);
-                        if (b != end) continue;
-                        string reply = Answer(frame.ToString());
-                        frame.Clear();
-                        if (reply == null) continue;
-                        byte[] bs = Encoding.ASCII.GetBytes(reply);
-                        s.Write(bs, 0, bs.Length);
-                    }
-                }
-                catch (IOException) { }
-            }
+            return null;
         }
 
         public void Dispose()
         {
-            listener.Stop();
+            Stop();
         }
     }
 }

@@ -9,13 +9,15 @@ namespace Zaldalor.Stubs.AsciiPlc
 {
     public class MewtocolPlc : AsciiPlc
     {
-        public MewtocolPlc(int port = 0) : base(port, 13)
+        public MewtocolPlc(int port = 0) : base(port)
         {
             Station = 1;
         }
 
         /// <summary>This PLC's unit number; frames for other units get no reply.</summary>
         public int Station { get; set; }
+
+        protected override byte End { get { return 13; } }
 
         protected override int Size { get { return 100000; } }
 

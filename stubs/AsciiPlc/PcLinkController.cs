@@ -13,13 +13,15 @@ namespace Zaldalor.Stubs.AsciiPlc
     {
         private const char STX = '\x02';
 
-        public PcLinkController(int port = 0) : base(port, 10)
+        public PcLinkController(int port = 0) : base(port)
         {
             Station = 1;
         }
 
         /// <summary>This controller's unit number; frames for other units get no reply.</summary>
         public int Station { get; set; }
+
+        protected override byte End { get { return 10; } }
 
         protected override int Size { get { return 10000; } }
 
