@@ -36,7 +36,7 @@ namespace Zaldalor.Stubs
 
         public McPlc()
         {
-            ModelName = "Q03UDVCPU";
+            ModelName = "TESTCPU";
             Running = true;
             foreach (string d in new[] { "X 9C b h", "Y 9D b h", "M 90 b d", "L 92 b d", "B A0 b h", "SB A1 b h",
                 "TS C1 b d", "CS C4 b d", "D A8 w d", "W B4 w h", "SW B5 w h", "R AF w d", "ZR B0 w d" })

@@ -34,8 +34,7 @@ namespace ReaderStubs
                         new Thread(() => { using (client) Run(client.GetStream()); }) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException) { } // listener stopped
-                catch (ObjectDisposedException) { }
+                catch (Exception) { } // listener stopped
             }) { IsBackground = true }.Start();
             return this;
         }
@@ -54,7 +53,7 @@ namespace ReaderStubs
         void Run(Stream s)
         {
             try { Serve(s); }
-            catch (IOException) { } // peer gone (EndOfStreamException too)
+            catch (Exception) { } // peer gone or stand-in stopped
         }
 
         /// <summary>Answers the frames read from s until the peer closes it.</summary>

@@ -152,14 +152,14 @@ namespace Zaldalor.Tests
             var fired = new System.Collections.Concurrent.ConcurrentQueue<string>();
             tt.OnTimeout += (id, v) => fired.Enqueue(id + v);
             tt.StartOnce(100, 1, "a");
-            tt.StartOnce(100, 2, "b");
+            tt.StartOnce(10000, 2, "b");
             Assert.True(tt.HasId(2));
             Assert.Equal("b", tt.Stop(2));
             Assert.Null(tt.Stop(2));
             Thread.Sleep(600);
             Assert.Equal(new[] { "1a" }, fired.ToArray());
             Assert.False(tt.HasId(1));
-            tt.StartOnce(100, 3, "c");
+            tt.StartOnce(10000, 3, "c");
             tt.StopAll();
             Thread.Sleep(300);
             Assert.Single(fired);

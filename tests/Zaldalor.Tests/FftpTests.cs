@@ -11,6 +11,12 @@ namespace Zaldalor.Tests
 {
     public class FftpTests
     {
+        private static bool Accepts(int port)
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
         [Fact]
         public void UploadThenDownload_BytesEqualWithProgress_MissingPathFails()
         {
@@ -23,7 +29,8 @@ namespace Zaldalor.Tests
 
             var server = new FileServer { Port = FreePort.Tcp(), BufferSize = 64 * 1024 };
             server.Open();
-            Thread.Sleep(300);
+            // The server listens on its own thread: wait until it accepts.
+            for (int i = 0; i < 50 && !Accepts(server.Port); i++) Thread.Sleep(100);
             var client = new FileClient { Port = server.Port, BufferSize = 64 * 1024 };
             var progress = new ConcurrentQueue<ProgressInfo>();
             var done = new ManualResetEventSlim();

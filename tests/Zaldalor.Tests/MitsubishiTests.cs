@@ -263,13 +263,15 @@ namespace Zaldalor.Tests
                     seen.Wait("SD10=600", "SB2=ON");
                     Assert.Equal(600, plc.GetWord("D", 10));
 
-                    m.WriteArrW(SlmpDevice.ZR, 3000, new MemoryBuffer(new byte[] { 1, 0, 2, 0, 3 }));
+                    var odd = new MemoryBuffer();
+                    odd.Append(1, 0, 2, 0, 3);
+                    m.WriteArrW(SlmpDevice.ZR, 3000, odd);
                     Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0 }, m.ReadArrW(SlmpDevice.ZR, 3000, 6).ToBytes);
                     m.Timeset(SlmpDevice.D, 200);
                     Assert.Equal(DateTime.Now.Month, plc.GetWord("D", 201));
 
                     m.Control(SlmpManager.Mode.ModelName);
-                    Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("Q03UDVCPU"));
+                    Assert.Contains(log.GetEvents(), e => e.RenderedMessage.Contains("TESTCPU"));
                     m.Control(SlmpManager.Mode.STOP);
                     Assert.False(plc.Running);
                     m.Control(SlmpManager.Mode.RUN);

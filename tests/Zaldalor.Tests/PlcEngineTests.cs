@@ -58,9 +58,9 @@ namespace Zaldalor.Tests
                 ev.Expect("AO=OFF");
                 Assert.False(OmronTests.BitOf(0xB0, 320, 0));
 
-                var later = Task.Run(() => { Thread.Sleep(300); MapUtils.WriteWordMemory(0x82, 2300, new byte[] { 0, 5 }); });
-                var wait = Task.Run(() => m.WaitChgWord("EW", 5, 5000));
-                Thread.Sleep(100);
+                var later = Task.Run(() => { Thread.Sleep(2000); MapUtils.WriteWordMemory(0x82, 2300, new byte[] { 0, 5 }); });
+                var wait = Task.Run(() => m.WaitChgWord("EW", 5, 8000));
+                Thread.Sleep(800);
                 // One waiter per name: a second one is refused and the first still wakes.
                 Assert.Throws<AssertException>(() => m.WaitChgWord("EW", 6, 100));
                 Assert.True(wait.Result);

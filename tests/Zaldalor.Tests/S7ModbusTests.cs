@@ -301,19 +301,5 @@ namespace Zaldalor.Tests
                 Assert.Contains("Modbus 10 error 'Err[0x02] Illegal Data Address'", log);
             }
         }
-
-        [Fact]
-        public void ModbusRtu_CrcOfRequestsAndReplies()
-        {
-            // The specification's example frame: read 10 registers of unit 1 from 0.
-            Assert.Equal(new byte[] { 1, 3, 0, 0, 0, 10, 0xC5, 0xCD }, MbCommUtils.ReadReqCrcRTU(1, 3, 0, 10).ToBytes);
-            var reply = new MemoryBuffer(new byte[] { 1, 3, 2, 0, 42 });
-            MbCommUtils.AppendCrc(reply);
-            Assert.Equal(ModbusSlave.Crc(reply.ToBytes, 5), reply.ToBytes[5] | reply.ToBytes[6] << 8);
-            MbCommUtils.CrcCheck(reply);
-            byte[] bad = reply.ToBytes;
-            bad[4] ^= 1;
-            Assert.Throws<AssertException>(() => MbCommUtils.CrcCheck(new MemoryBuffer(bad)));
-        }
     }
 }

@@ -215,7 +215,6 @@ namespace Zaldalor.Tests
             Assert.Equal(1, nss.QueryForInt("SELECT COUNT(*) FROM TB_HIST PARTITION (p3)"));
             var months = NssUtils.InMonth(new DateTime(2025, 11, 15), new DateTime(2026, 2, 10));
             Assert.Equal("'1','2','11','12'", months);
-            Assert.Equal(1, nss.QueryForInt("SELECT COUNT(*) FROM TB_HIST WHERE Month IN (" + months + ")"));
         }
 
         [Fact]

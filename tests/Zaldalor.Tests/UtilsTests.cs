@@ -30,9 +30,12 @@ namespace Zaldalor.Tests
             Assert.Equal(-2, mb.ReadBeInt());
             Assert.Throws<System.IO.EndOfStreamException>(() => mb.ReadBytes(1));
             mb.Append(new byte[] { 9, 8, 7 }, 1);
+            // An append writes at the cursor: a step back makes the next one overwrite.
+            mb.AppendLeInt(0x030201);
+            mb.PosShift(-1);
             mb.Fill(2, 0x20);
             mb.PosChange(9);
-            Assert.Equal(new byte[] { 8, 7, 0x20, 0x20 }, mb.ReadBytesRest());
+            Assert.Equal(new byte[] { 8, 7, 1, 2, 3, 0x20, 0x20 }, mb.ReadBytesRest());
         }
 
         [Fact]

@@ -457,7 +457,7 @@ namespace Zaldalor.TCP
         {
             try
             {
-                // Waits sleep_ms after each failed attempt. Other exceptions are logged and return
+                // Waits sleep_ms after each failed attempt but the last. Other exceptions are logged and return
                 // without a connection.
                 Assert.IsTrue(retryCount > 0, "RetryCount > 0");
                 ChkTcpInfo();

@@ -5,8 +5,9 @@ using System.Text;
 namespace Zaldalor.Utils
 {
     /// <summary>
-    /// Byte buffer with one cursor. Every Append writes at the end and leaves the cursor there;
-    /// every Read starts at the cursor and moves it on. Be = big endian, Le = little endian.
+    /// Byte buffer with one cursor. Every Append writes at the cursor (over bytes already there,
+    /// growing the buffer past its end) and leaves the cursor after what it wrote; every Read
+    /// starts at the cursor and moves it on. Be = big endian, Le = little endian.
     /// </summary>
     public class MemoryBuffer
     {
@@ -35,14 +36,12 @@ namespace Zaldalor.Utils
         /// <summary>Appends src from offset to its end.</summary>
         public void Append(byte[] src, int offset)
         {
-            ms.Seek(0, SeekOrigin.End);
-            ms.Write(src, offset, src.Length - offset);
+            Append(src, offset, src.Length - offset);
         }
 
         /// <summary>Appends count bytes of src from offset.</summary>
         public void Append(byte[] src, int offset, int count)
         {
-            ms.Seek(0, SeekOrigin.End);
             ms.Write(src, offset, count);
         }
 

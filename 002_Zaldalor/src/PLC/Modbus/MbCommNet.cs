@@ -136,7 +136,8 @@ namespace Zaldalor.PLC.Modbus {
     /// </summary>
     MemoryBuffer Transact(MemoryBuffer req, bool isRead) {
       h.Write(req.ToBytes);
-      MemoryBuffer rsp = new MemoryBuffer(h.ReadBytes(2));
+      MemoryBuffer rsp = new MemoryBuffer(64);
+      rsp.Append(h.ReadBytes(2));
       int fc = rsp.ToBytes[1];
       int rest = 4;
       if(fc >= 0x80) {

@@ -203,12 +203,14 @@ namespace Zaldalor.PLC.SLMP
     }
 
     /// <summary>
-    /// Writes the low 3 bytes little-endian, e.g. 0x012345 as 45 23 01. Addresses above 0xFFFFFF
-    /// lose their top byte.
+    /// Writes the low 3 bytes little-endian, e.g. 0x012345 as 45 23 01. The position steps back
+    /// over the fourth byte so the next append overwrites it. Addresses above 0xFFFFFF lose their
+    /// top byte.
     /// </summary>
     private void Append3ByteAddr(MemoryBuffer mb, int addr)
     {
-      mb.Append(BitConverter.GetBytes(addr), 0, 3);
+      mb.AppendLeInt(addr);
+      mb.PosShift(-1);
     }
 
     /// <summary>

@@ -281,10 +281,12 @@ namespace Zaldalor.PLC.Mitsubishi.IO
         /// </summary>
         private void Append3ByteAddr(MemoryBuffer mb, int addr)
         {
-            // The low 3 bytes of the address, little-endian (MemoryBuffer appends at its end, so
-            // no step back): 0x001234 goes out as 34 12 00, then the device code. Only addresses
-            // below 0x1000000 survive intact.
-            mb.Append(BitConverter.GetBytes(addr), 0, 3);
+            // The address is written as a 4-byte little-endian int, then the position steps back
+            // one byte so the next append overwrites the high byte. This leaves a 3-byte address,
+            // e.g. 0x001234 goes out as 34 12 followed by the device code. Only addresses below
+            // 0x1000000 survive intact.
+            mb.AppendLeInt(addr);
+            mb.PosShift(-1);
         }
 
         protected virtual void _ioPollBits(Group grp)
