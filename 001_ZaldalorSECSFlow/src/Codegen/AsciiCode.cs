@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class AsciiCode : Floware.SECSFlow.Core.Object.AsciiFormat
+    public class AsciiCode : Zaldalor.SECSFlow.Core.Object.AsciiFormat
     {
 
         /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class BinaryCode : Floware.SECSFlow.Core.Object.BinaryFormat
+    public class BinaryCode : Zaldalor.SECSFlow.Core.Object.BinaryFormat
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class BooleanCode : Floware.SECSFlow.Core.Object.BooleanFormat
+    public class BooleanCode : Zaldalor.SECSFlow.Core.Object.BooleanFormat
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

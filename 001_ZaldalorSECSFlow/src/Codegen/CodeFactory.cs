@@ -8,7 +8,7 @@ namespace Zaldalor.SECSFlow.Codegen
         /// Matching is exact and case-sensitive. Any other name, XML node names like #text
         /// included, falls back to AsciiCode, so unknown types never throw; a null type does.
         /// </summary>
-        public static Floware.SECSFlow.Core.Object.IFormat NewInstance(string type)
+        public static Zaldalor.SECSFlow.Core.Object.IFormat NewInstance(string type)
         {
             if (type.Equals("A")) return new AsciiCode();
             else if (type.Equals("L")) return new ListCode();

@@ -5,7 +5,7 @@ namespace Zaldalor.SECSFlow.Codegen
 {
     public partial class CodeView : Form
     {
-        public Floware.SECSFlow.Core.Object.SFMessage Msg { get; set; }
+        public Zaldalor.SECSFlow.Core.Object.SFMessage Msg { get; set; }
 
         public CodeView()
         {
@@ -21,9 +21,9 @@ namespace Zaldalor.SECSFlow.Codegen
             System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
             // Msg must be set before the form loads. The tree is rebuilt from the XML of a clone,
             // so list expansion works on new objects, not on Msg.
-            Floware.SECSFlow.Core.Object.SFMessage clone = Msg.Clone() as Floware.SECSFlow.Core.Object.SFMessage;
+            Zaldalor.SECSFlow.Core.Object.SFMessage clone = Msg.Clone() as Zaldalor.SECSFlow.Core.Object.SFMessage;
 
-            Console.WriteLine(Floware.Utils.XmlUtils.ToIndentedString(xmlDoc));
+            Console.WriteLine(Zaldalor.Utils.XmlUtils.ToIndentedString(xmlDoc));
             
             code.ReadNode(clone.MakeXml(xmlDoc));
 

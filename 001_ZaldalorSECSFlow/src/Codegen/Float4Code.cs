@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Float4Code : Floware.SECSFlow.Core.Object.Float4Format
+    public class Float4Code : Zaldalor.SECSFlow.Core.Object.Float4Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

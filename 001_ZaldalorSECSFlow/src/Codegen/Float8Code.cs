@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Float8Code : Floware.SECSFlow.Core.Object.Float8Format
+    public class Float8Code : Zaldalor.SECSFlow.Core.Object.Float8Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

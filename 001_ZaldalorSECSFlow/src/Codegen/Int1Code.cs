@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Int1Code : Floware.SECSFlow.Core.Object.Int1Format
+    public class Int1Code : Zaldalor.SECSFlow.Core.Object.Int1Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

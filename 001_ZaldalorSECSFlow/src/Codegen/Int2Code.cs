@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Int2Code : Floware.SECSFlow.Core.Object.Int2Format
+    public class Int2Code : Zaldalor.SECSFlow.Core.Object.Int2Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

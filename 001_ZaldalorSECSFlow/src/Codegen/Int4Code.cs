@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Int4Code : Floware.SECSFlow.Core.Object.Int4Format
+    public class Int4Code : Zaldalor.SECSFlow.Core.Object.Int4Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Int8Code : Floware.SECSFlow.Core.Object.Int8Format
+    public class Int8Code : Zaldalor.SECSFlow.Core.Object.Int8Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -2,9 +2,9 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class ListCode : Floware.SECSFlow.Core.Object.ListFormat
+    public class ListCode : Zaldalor.SECSFlow.Core.Object.ListFormat
     {
-        public override Floware.SECSFlow.Core.Object.IFormat ReadNode(System.Xml.XmlNode node)
+        public override Zaldalor.SECSFlow.Core.Object.IFormat ReadNode(System.Xml.XmlNode node)
         {
             Name = node.Attributes["name"].Value;
             Value = node.InnerText == null ? "" : node.InnerText;
@@ -15,7 +15,7 @@ namespace Zaldalor.SECSFlow.Codegen
 
             foreach(System.Xml.XmlNode child in node.ChildNodes)
             {
-                Floware.SECSFlow.Core.Object.IFormat value = CodeFactory.NewInstance(child.Name);
+                Zaldalor.SECSFlow.Core.Object.IFormat value = CodeFactory.NewInstance(child.Name);
                 value.Message = Message;
                 // A child is added only after it reads without throwing.
                 value.ReadNode(child);

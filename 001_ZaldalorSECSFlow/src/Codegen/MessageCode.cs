@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class MessageCode : Floware.SECSFlow.Core.Object.SFMessage
+    public class MessageCode : Zaldalor.SECSFlow.Core.Object.SFMessage
     {
         const string USE_LONG_IDX = "longidx";
 
@@ -32,7 +32,7 @@ namespace Zaldalor.SECSFlow.Codegen
 
             foreach(System.Xml.XmlNode child in node.ChildNodes)
             {
-                Floware.SECSFlow.Core.Object.IFormat value = (Floware.SECSFlow.Core.Object.Format)CodeFactory.NewInstance(child.Name);
+                Zaldalor.SECSFlow.Core.Object.IFormat value = (Zaldalor.SECSFlow.Core.Object.Format)CodeFactory.NewInstance(child.Name);
                 value.Message = this;
                 value.ReadNode(child);
                 Add(value);

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Uint1Code : Floware.SECSFlow.Core.Object.Uint1Format
+    public class Uint1Code : Zaldalor.SECSFlow.Core.Object.Uint1Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Uint2Code : Floware.SECSFlow.Core.Object.Uint2Format
+    public class Uint2Code : Zaldalor.SECSFlow.Core.Object.Uint2Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

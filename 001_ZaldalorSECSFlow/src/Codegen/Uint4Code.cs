@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Uint4Code : Floware.SECSFlow.Core.Object.Uint4Format
+    public class Uint4Code : Zaldalor.SECSFlow.Core.Object.Uint4Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -2,7 +2,7 @@ using System;
 
 namespace Zaldalor.SECSFlow.Codegen
 {
-    public class Uint8Code : Floware.SECSFlow.Core.Object.Uint8Format
+    public class Uint8Code : Zaldalor.SECSFlow.Core.Object.Uint8Format
     {
         /// <summary>
         /// Unnamed items give an empty string; the outline gets nothing from this type.

@@ -13,7 +13,7 @@ namespace Zaldalor.SECSFlow.View
         private void Splash_Load(object sender, EventArgs e)
         {
             // Closes the splash one second after it loads, with no user input.
-            Floware.Quartz.TimerUtils.Once(1000, Close);
+            Zaldalor.Quartz.TimerUtils.Once(1000, Close);
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Text;
 using Zaldalor.Utils;
-using Zaldalor.Bizlet;
-using Zaldalor.Bizlet.Ctx;
 
 namespace Zaldalor.FOL
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Zaldalor.Collections;
-using Zaldalor.DataStructure;
 using Zaldalor.Logging;
 using Zaldalor.SECSFlow.Core.Object;
 using Zaldalor.Utils;

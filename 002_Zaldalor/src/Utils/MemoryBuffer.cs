@@ -45,6 +45,13 @@ namespace Zaldalor.Utils
             ms.Write(src, offset, count);
         }
 
+        /// <summary>Appends count bytes of src from offset.</summary>
+        public void Append(byte[] src, int offset, int count)
+        {
+            ms.Seek(0, SeekOrigin.End);
+            ms.Write(src, offset, count);
+        }
+
         /// <summary>Appends ONE byte, the low byte of v.</summary>
         public void Append(int v)
         {
@@ -91,6 +98,8 @@ namespace Zaldalor.Utils
         public void AppendBeUint(uint v) { AppendBe(BitConverter.GetBytes(v)); }
         public void AppendBeLong(long v) { AppendBe(BitConverter.GetBytes(v)); }
         public void AppendBeFloat(float v) { AppendBe(BitConverter.GetBytes(v)); }
+        public void AppendBeUlong(ulong v) { AppendBe(BitConverter.GetBytes(v)); }
+        public void AppendBeDouble(double v) { AppendBe(BitConverter.GetBytes(v)); }
         public void AppendLeShort(int v) { AppendLe(BitConverter.GetBytes((short)v)); }
         public void AppendLeUshort(int v) { AppendLe(BitConverter.GetBytes((ushort)v)); }
         public void AppendLeInt(int v) { AppendLe(BitConverter.GetBytes(v)); }
@@ -172,6 +181,8 @@ namespace Zaldalor.Utils
         public uint ReadBeUint() { return BitConverter.ToUInt32(ReadBe(4), 0); }
         public long ReadBeLong() { return BitConverter.ToInt64(ReadBe(8), 0); }
         public float ReadBeSingle() { return BitConverter.ToSingle(ReadBe(4), 0); }
+        public ulong ReadBeUlong() { return BitConverter.ToUInt64(ReadBe(8), 0); }
+        public double ReadBeDouble() { return BitConverter.ToDouble(ReadBe(8), 0); }
         public short ReadLeShort() { return BitConverter.ToInt16(ReadLe(2), 0); }
         public ushort ReadLeUshort() { return BitConverter.ToUInt16(ReadLe(2), 0); }
         public int ReadLeInt() { return BitConverter.ToInt32(ReadLe(4), 0); }

@@ -1,6 +1,4 @@
-using Zaldalor.SECSFlow.Core.Log;
 using Zaldalor.SECSFlow.Core.Object;
-using Zaldalor.SECSFlow.Core.Parser.Libs;
 using Zaldalor.Utils;
 
 namespace Zaldalor.SECSFlow.Core

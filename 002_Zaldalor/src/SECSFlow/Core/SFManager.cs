@@ -156,21 +156,14 @@ namespace Zaldalor.SECSFlow.Core
         {
             SFTimeout t = SFTimeout.T3;
 
+            if (id < 1 || attachment == null)
+            {
+                attachment = new SFMessage();
+            }
+
             S9F9( attachment );
 
-            if (id > 0)
-            {
-                if (attachment == null)
-                {
-                    attachment = new SFMessage();
-                }
-
-                qq.Enqueue( new QoTimeout() { Arg1 = SFTimeout.T3, Arg2 = attachment } );
-            }
-            else
-            {
-                qq.Enqueue( new QoTimeout() { Arg1 = t, Arg2 = new SFMessage() } );
-            }
+            qq.Enqueue( new QoTimeout() { Arg1 = t, Arg2 = attachment } );
         }
 
         /// <summary>
@@ -207,7 +200,7 @@ namespace Zaldalor.SECSFlow.Core
 
                 item = this.ReadMessages[ msgName ];
 
-                Assert.NotNull( item, "{0} value is null", item.Name );
+                Assert.NotNull( item, "{0} value is null", msgName );
                 
                 return (SFMessage)item.Clone();
             }
@@ -391,7 +384,13 @@ namespace Zaldalor.SECSFlow.Core
             Request( req );
             
             so.Await( ms );
-            
+
+            // A disconnect while waiting clears mapSo: the caller gets null.
+            if ( !mapSo.ContainsKey( id ) )
+            {
+                return null;
+            }
+
             SFMessage ret = mapSo[ id ].Expect as SFMessage;
             
             mapSo.Remove( id );

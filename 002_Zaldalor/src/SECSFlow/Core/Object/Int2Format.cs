@@ -1,4 +1,3 @@
-using Zaldalor.SECSFlow.Core.Collection;
 using System;
 using Zaldalor.Utils;
 using System.Text;

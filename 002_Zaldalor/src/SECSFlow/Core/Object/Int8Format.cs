@@ -1,5 +1,4 @@
 using System;
-using Zaldalor.SECSFlow.Core.Common;
 using Zaldalor.SECSFlow.Core.Object;
 using Zaldalor.Utils;
 using Zaldalor.Logging;

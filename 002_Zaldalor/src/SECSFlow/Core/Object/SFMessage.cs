@@ -25,6 +25,9 @@ namespace Zaldalor.SECSFlow.Core.Object {
         private const string ALIAS_NAMES = "aliasnames";
         private const string LOG_LEVEL = "loglevel";
         public const int TYPE = 0xff;
+        /// <summary>HSMS control types (SType) of the select and linktest requests.</summary>
+        public const int SELECT_REQ = 1;
+        public const int LINK_TEST_REQ = 5;
         private const string UNDER = "_";
         private const int MAX_LOG_LENGTH = 1024 * 1024;
 

@@ -1,6 +1,4 @@
-using Zaldalor.ExceptionHanding;
 using Zaldalor.SECSFlow.Core.Object;
-using Zaldalor.SECSFlow.Core.ObjectSupport;
 
 namespace Zaldalor.SECSFlow.Core.Utils
 {
