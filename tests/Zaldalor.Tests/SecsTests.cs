@@ -163,12 +163,12 @@ namespace Zaldalor.Tests
             public readonly List<SFMessage> Received = new List<SFMessage>();
             public readonly List<string> Logs = new List<string>();
 
-            public Peer(bool useSf, bool active, int port, int t3 = 45)
+            public Peer(bool useSf, bool active, int port, int t3 = 45, int link = 60)
             {
                 if (useSf)
                 {
                     Sf = new SFManager();
-                    Sf.Config = new SFConfig { IsActive = active, Port = port, Timeout3 = t3, Timeout5 = 1 };
+                    Sf.Config = new SFConfig { IsActive = active, Port = port, Timeout3 = t3, Timeout5 = 1, TimeoutLink = link };
                     Sf.ReadDefinedMessages(SamplePath);
                     Sf.OnConnect += id => Selected.Set();
                     Sf.OnReceive += m => { lock (Received) Received.Add(m); };
@@ -177,11 +177,12 @@ namespace Zaldalor.Tests
                 }
                 else
                 {
-                    Hm = new HsmsManager { Config = new HsmsConfig { Port = port, T3 = t3, T5 = 1 } };
+                    Hm = new HsmsManager { Config = new HsmsConfig { Port = port, T3 = t3, T5 = 1, TLink = link } };
                     Hm.ReadMsgLibrary(SamplePath);
                     Hm.OnHsmsContd += id => Selected.Set();
                     Hm.OnHsmsRecd += m => { lock (Received) Received.Add(m); };
                     Hm.OnHsmsRecdUnk += (m, c) => { lock (Received) Received.Add(m); };
+                    Hm.OnHsmsLog += (id, s) => { lock (Logs) Logs.Add(s); };
                     Hm.Connect(active);
                 }
             }
@@ -250,6 +251,35 @@ namespace Zaldalor.Tests
                 if (passive.Sf != null)
                     Assert.Contains(passive.Logs, s => s.Contains("CONNECT REQUEST ***Trial***"));
             });
+        }
+
+        [Fact]
+        public void Hsms_LinktestIsAnsweredAndADisconnectEndsAWaitingRequest()
+        {
+            int port = FreePort.Tcp();
+            var passive = new Peer(false, false, port, link: 1);
+            using (var active = new Peer(true, true, port, link: 1))
+            {
+                var down = new ManualResetEventSlim();
+                active.Sf.OnDisconnect += (id, e) => down.Set();
+                try
+                {
+                    Assert.True(active.Selected.Wait(WAIT_MS));
+                    foreach (Peer p in new[] { passive, active })
+                    {
+                        for (int i = 0; i < WAIT_MS / 50 && !p.Logs.ToArray().Any(s => s.StartsWith("RECD") && s.Contains("(Linktest.rsp)")); i++)
+                            Thread.Sleep(50);
+                        Assert.Contains(p.Logs.ToArray(), s => s.StartsWith("RECD") && s.Contains("(Linktest.rsp)"));
+                    }
+                    ThreadPool.QueueUserWorkItem(o => { Thread.Sleep(300); passive.Dispose(); });
+                    Assert.Null(active.Sf.ReqReply(new SFMessage(2, 17) { IsWbit = true }, 3000));
+                    Assert.True(down.Wait(WAIT_MS));
+                }
+                finally
+                {
+                    passive.Dispose();
+                }
+            }
         }
 
         [Fact]
