@@ -216,11 +216,11 @@ namespace Zaldalor.Tests
             }
         }
 
-        static void Pair(bool passiveSf, bool activeSf, Action<Peer, Peer> talk, int t3 = 45)
+        static void Pair(bool passiveSf, bool activeSf, Action<Peer, Peer> talk, int t3 = 45, int link = 60)
         {
             int port = FreePort.Tcp();
-            using (var passive = new Peer(passiveSf, false, port, t3))
-            using (var active = new Peer(activeSf, true, port, t3))
+            using (var passive = new Peer(passiveSf, false, port, t3, link))
+            using (var active = new Peer(activeSf, true, port, t3, link))
             {
                 Assert.True(passive.Selected.Wait(WAIT_MS), "passive selected");
                 Assert.True(active.Selected.Wait(WAIT_MS), "active selected");
@@ -283,7 +283,7 @@ namespace Zaldalor.Tests
         }
 
         [Fact]
-        public void Hsms_T3TimeoutWhenNoReplyComes()
+        public void Hsms_T3TimeoutWhenNoReplyComesAndNoLinktestWhenOff()
         {
             Pair(false, true, (passive, active) =>
             {
@@ -304,7 +304,10 @@ namespace Zaldalor.Tests
                 passive.Hm.OnHsmsT3Timeout += m => hsmsTimedOut.Set();
                 passive.Send(new SFMessage(2, 17) { IsWbit = true });
                 Assert.True(hsmsTimedOut.Wait(WAIT_MS));
-            }, t3: 1);
+
+                // A link interval of 0 turns link tests off.
+                Assert.DoesNotContain(passive.Logs.Concat(active.Logs).ToArray(), s => s.Contains("(Linktest.req)"));
+            }, t3: 1, link: 0);
         }
 
         [Fact]

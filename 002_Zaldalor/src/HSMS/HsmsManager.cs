@@ -81,8 +81,9 @@ namespace Zaldalor.HSMS {
             while (true) {
                 try {
                     // ReadSocket notifies lockLink on every received message, so a linktest goes
-                    // out only after TLink seconds with no traffic (TLink 30 gives 30000 ms).
-                    bool isNotify = LockUtils.Wait(Config.TLink * 1000, lockLink); if (isNotify) continue;
+                    // out only after TLink seconds with no traffic (TLink 30 gives 30000 ms). TLink
+                    // below 1 turns link tests off, as in TcpRecdTimeout.
+                    bool isNotify = LockUtils.Wait(Config.TLink < 1 ? Timeout.Infinite : Config.TLink * 1000, lockLink); if (isNotify) continue;
                     if (!Connected) continue;
                     // SType 5 is the HSMS linktest.req.
                     SendCtrlMsg(5);

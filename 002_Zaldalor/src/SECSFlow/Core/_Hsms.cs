@@ -200,8 +200,8 @@ namespace Zaldalor.SECSFlow.Core {
             while (mgr.Alive) {
               try {
                 // A true result means a frame arrived during the wait, so no link test is needed
-                // this round.
-                bool isInterupt = LockUtils.Wait(config.TimeoutLink * 1000, lockLink);
+                // this round. TimeoutLink below 1 turns link tests off, as in MaxTimeOutMillis.
+                bool isInterupt = LockUtils.Wait(config.TimeoutLink < 1 ? Timeout.Infinite : config.TimeoutLink * 1000, lockLink);
                 if (isInterupt) { continue; }
                 if (!Connected) { continue; }
                 SendControlMsg(SFMessage.LINK_TEST_REQ);
