@@ -60,9 +60,12 @@ namespace Zaldalor.Concurrent
 				{
 					logger.I("TsQueue ready to clear, count ({0})", Size);
 				}
+				// Takes the items without waiting on the semaphore: a Dequeue aborted after its
+				// wait leaves one count fewer than items, and a blocking wait here would hang.
 				while(Size > 0)
 				{
-					Dequeue();
+					sem.WaitOne(0);
+					queue.Dequeue();
 				}
 			}
 		}
