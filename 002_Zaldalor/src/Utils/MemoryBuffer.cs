@@ -45,13 +45,6 @@ namespace Zaldalor.Utils
             ms.Write(src, offset, count);
         }
 
-        /// <summary>Appends count bytes of src from offset.</summary>
-        public void Append(byte[] src, int offset, int count)
-        {
-            ms.Seek(0, SeekOrigin.End);
-            ms.Write(src, offset, count);
-        }
-
         /// <summary>Appends ONE byte, the low byte of v.</summary>
         public void Append(int v)
         {
