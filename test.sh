@@ -31,7 +31,7 @@ trap 'kill $dbpid 2>/dev/null; wait $dbpid 2>/dev/null; rm -rf "$db"' EXIT
 for i in $(seq 60); do mariadb-admin --socket="$db/sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
 mariadb --socket="$db/sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password USING PASSWORD('admin')"
 set +e
-LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -parallel none | tee "$log"
+LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" timeout 1800 xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -noappdomain -parallel none | tee "$log"
 rc=$?
 set -e
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1)

@@ -24,7 +24,7 @@ namespace Zaldalor.Tests
 
         static string SamplePath
         {
-            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "messages.sfm"); }
+            get { return Path.Combine(Path.GetDirectoryName(typeof(SecsTests).Assembly.Location), "messages.sfm"); }
         }
 
         static string Hex(byte[] bs)

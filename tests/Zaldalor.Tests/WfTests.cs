@@ -30,7 +30,7 @@ namespace Zaldalor.Tests
 
         private static string SampleFolder()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Path.GetDirectoryName(typeof(WfTests).Assembly.Location);
             while (!Directory.Exists(Path.Combine(dir, "002_Zaldalor"))) dir = Path.GetDirectoryName(dir);
             return Path.Combine(dir, "002_Zaldalor", "samples", "wf");
         }
