@@ -8,6 +8,7 @@ using Xunit;
 using Assert = Xunit.Assert;
 using Zaldalor.MQ;
 using Zaldalor.MQ.IP;
+using Zaldalor.Tests.Support;
 using Zaldalor.Utils;
 
 namespace Zaldalor.Tests
@@ -54,8 +55,7 @@ namespace Zaldalor.Tests
 
         internal static void WaitUntil(Func<bool> done)
         {
-            for (int i = 0; i < 250 && !done(); i++) Thread.Sleep(20);
-            Assert.True(done());
+            PlcEvents.Until(done, "MQ condition");
         }
     }
 
