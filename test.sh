@@ -31,7 +31,14 @@ trap 'kill $dbpid 2>/dev/null; wait $dbpid 2>/dev/null; rm -rf "$db"' EXIT
 for i in $(seq 60); do mariadb-admin --socket="$db/sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
 mariadb --socket="$db/sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password USING PASSWORD('admin')"
 set +e
-LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" timeout 1800 xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -noappdomain -parallel none | tee "$log"
+LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" timeout 1800 xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -noappdomain -parallel none > "$log" 2>&1 &
+pid=$!
+# Mono can hang on exit after the summary (a leftover thread): give it 30 s, then end it.
+while kill -0 $pid 2>/dev/null && ! grep -q "Total: .*Errors:" "$log"; do sleep 2; done
+for i in $(seq 15); do kill -0 $pid 2>/dev/null && sleep 2; done
+pkill -f "xunit.console.exe $out/Zaldalor.Tests.dll" 2>/dev/null
+wait $pid
+cat "$log"
 rc=$?
 set -e
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1)

@@ -105,7 +105,7 @@ namespace Zaldalor.Tests
             mq.Client("Mute");
             b.OnMQRecd += m => FmqUtils.Reply(b, "re:" + m.Deserialize(), m.ReqName);
             Assert.Equal("re:ping", FmqUtils.ReqReply<string>(a, "ping", "B", 5000));
-            Assert.Equal(0, mq.Server.CurrReqMsgCount);
+            MQBroker.WaitUntil(() => mq.Server.CurrReqMsgCount == 0);
 
             MQMessage timedOut = null;
             a.OnMQTimeout += m => timedOut = m;

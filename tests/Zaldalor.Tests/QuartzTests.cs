@@ -24,6 +24,8 @@ namespace Zaldalor.Tests
             int after = fired;
             Thread.Sleep(1500);
             Assert.Equal(after, fired);
+            // The scheduler would outlive the test run: shut it down (QuartzUtils has no call for it).
+            foreach (var s in new global::Quartz.Impl.StdSchedulerFactory().GetAllSchedulers().Result) s.Shutdown(false).Wait();
         }
 
         [Fact]
