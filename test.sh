@@ -18,7 +18,7 @@ fi
 gcc -shared -fPIC -O2 -o stubs/serial/ptyshim.so stubs/serial/ptyshim.c -ldl
 dotnet build Zaldalor.sln -c Release -nologo -v q
 runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-out=tests/Zaldalor.Tests/bin/Release/net48
+out=$PWD/tests/Zaldalor.Tests/bin/Release/net48
 log=$(mktemp)
 # MariaDB for the SQL tests: a private server on a free loopback port (handed over in
 # ZALDALOR_MYSQL_PORT), root password 'admin' as MySqlComm expects; stopped on exit.
@@ -30,16 +30,18 @@ dbpid=$!
 trap 'kill $dbpid 2>/dev/null; wait $dbpid 2>/dev/null; rm -rf "$db"' EXIT
 for i in $(seq 60); do mariadb-admin --socket="$db/sock" ping >/dev/null 2>&1 && break; sleep 0.5; done
 mariadb --socket="$db/sock" -uroot -e "ALTER USER root@localhost IDENTIFIED VIA mysql_native_password USING PASSWORD('admin')"
+# The tests run in a folder of their own, so that what they write (VPF maps, logs, pty links) stays out of the checkout.
+mkdir "$db/run"
+shim=$PWD/stubs/serial/ptyshim.so
 set +e
-LD_PRELOAD="$PWD/stubs/serial/ptyshim.so" timeout 1800 xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -noappdomain -parallel none > "$log" 2>&1 &
+cd "$db/run"
+LD_PRELOAD="$shim" timeout 1800 xvfb-run -a mono "$runner" "$out/Zaldalor.Tests.dll" -noshadow -noappdomain -parallel none > "$log" 2>&1 &
 pid=$!
 # Mono can hang on exit after the summary (a leftover thread): give it 30 s, then end it.
 while kill -0 $pid 2>/dev/null && ! grep -q "Total: .*Errors:" "$log"; do sleep 2; done
 for i in $(seq 15); do kill -0 $pid 2>/dev/null && sleep 2; done
-pkill -f "xunit.console.exe $out/Zaldalor.Tests.dll" 2>/dev/null
-wait $pid
+if pkill -f "xunit.console.exe $out/Zaldalor.Tests.dll" 2>/dev/null; then wait $pid; rc=0; else wait $pid; rc=$?; fi
 cat "$log"
-rc=$?
 set -e
 total=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1)
 set -- $total

@@ -91,7 +91,8 @@ namespace ReaderStubs
 
         /// <summary>
         /// ReaderStubs.exe keyence|toray|ceyon|lsis [tcpPort] [ptyLink] [barcode]: runs one device
-        /// until Enter is pressed, e.g. "ceyon 1470" or "keyence 0 COM7 ABC123".
+        /// until Enter is pressed, e.g. "ceyon 1470" or "keyence 0 COM7 ABC123". A Ceyon reader with a
+        /// pty link answers the RS232 variant of the ASCII mode.
         /// </summary>
         static void Main(string[] args)
         {
@@ -101,7 +102,7 @@ namespace ReaderStubs
             {
                 case "keyence": dev = new KeyenceStub { Code = code }; break;
                 case "toray": dev = new TorayStub { Code = code }; break;
-                case "ceyon": dev = new CeyonRfStub(); break;
+                case "ceyon": dev = new CeyonRfStub { Rs232 = args.Length > 2 }; break;
                 case "lsis": dev = new LsisRfStub(); break;
                 default: Console.Error.WriteLine("ReaderStubs.exe keyence|toray|ceyon|lsis [tcpPort] [ptyLink] [barcode]"); return;
             }
