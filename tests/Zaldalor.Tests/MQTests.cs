@@ -40,9 +40,17 @@ namespace Zaldalor.Tests
         /// <summary>Runs init and waits until the server has learnt the new node.</summary>
         internal void Started(Action init)
         {
-            int nodes = Server.NodeCount;
+            int nodes = Nodes();
             init();
-            WaitUntil(() => Server.NodeCount > nodes);
+            WaitUntil(() => Nodes() > nodes);
+        }
+
+        /// <summary>NodeCount enumerates the table the server's thread changes; a count taken while it changes is taken again.</summary>
+        int Nodes()
+        {
+            while (true)
+                try { return Server.NodeCount; }
+                catch (InvalidOperationException) { }
         }
 
         internal MQClient Client(string name, Action<MQClient> beforeInit = null)
