@@ -146,6 +146,8 @@ namespace Zaldalor.Tests
             var bits = loader.GetGroup("HB").BlockList.Cast<BitBlock>().ToList();
             Assert.True(bits[0].IsBit && bits[0].IsAutoOff && bits[0].BitIndex == 15 && bits[0].Address == 10);
             Assert.True(bits[1].IsAutoHandshake && !bits[1].IsAutoOff && bits[1].BitIndex == 3);
+            Assert.Equal("Can not find bit Y's handshake ''",
+                Assert.Throws<AssertException>(() => new OmManager().AddGroup(loader.GetGroup("HB"))).Message);
 
             Action<string, string> bad = (map, message) =>
                 Assert.Equal(message, Assert.Throws<AssertException>(() => new OmronIniLoader().ReadFile(OmronTests.Map(map))).Message);

@@ -86,8 +86,26 @@ namespace Zaldalor.Tests
             Assert.True(NumUtils.RangeCheck("7", 1, 9));
             Assert.False(NumUtils.RangeCheck("10", 1, 9));
             Assert.Equal(2, NumUtils.Median(3, 1, 2));
+            Assert.Equal(2.5, NumUtils.Median(4, 1, 3, 2));
             int r = NumUtils.Random(5, 6);
             Assert.InRange(r, 5, 6);
+        }
+
+        [Fact]
+        public void DateUtils_WeekNumberByTheDatesOwnYear()
+        {
+            var thread = System.Threading.Thread.CurrentThread;
+            var culture = thread.CurrentCulture;
+            thread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            try
+            {
+                Assert.Equal(53, DateUtils.WeekNumber(new DateTime(2025, 12, 28)));
+                Assert.Equal(1, DateUtils.WeekNumber(new DateTime(2027, 1, 1)));
+            }
+            finally
+            {
+                thread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -188,11 +188,11 @@ namespace Zaldalor.Utils
         /// </summary>
         public static int WeekNumber(DateTime dt)
         {
-            // The week is judged by its Saturday unless that falls outside the current year, in
+            // The week is judged by its Saturday unless that falls outside the date's own year, in
             // which case its Sunday is used. Week rule and first day come from the current
             // culture.
             var tmp = EndOfWeek(dt);
-            if (tmp.Year != DateTime.Now.Year)
+            if (tmp.Year != dt.Year)
             {
                 tmp = BeginOfWeek(dt);
             }

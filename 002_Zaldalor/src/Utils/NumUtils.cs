@@ -216,7 +216,7 @@ namespace Zaldalor.Utils
             var n = vs.Length;
             var sorted = vs.OrderBy(x => x);
             int mid = n / 2;
-            return sorted.ElementAt(mid);
+            return n % 2 == 0 ? (sorted.ElementAt(mid - 1) + sorted.ElementAt(mid)) / 2 : sorted.ElementAt(mid);
         }
 
         public static double Min(params int[] ints)

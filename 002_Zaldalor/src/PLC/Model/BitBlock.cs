@@ -11,6 +11,7 @@ namespace Zaldalor.PLC.Model
         public BitBlock()
         {
             Point = 1;
+            HandshakeName = string.Empty;
         }
 
         public byte Byte { get; set; }
