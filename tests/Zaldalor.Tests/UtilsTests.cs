@@ -72,6 +72,23 @@ namespace Zaldalor.Tests
             Assert.Equal(new byte[] { 0x41, 32, 0x09, 0xC8 }, text);
             BitUtils.ReplaceNonAsciiToSpace(text);
             Assert.Equal(new byte[] { 0x41, 32, 32, 32 }, text);
+            // UTF-16 holds zero bytes inside its characters.
+            Assert.Equal("AB", CharsetUtils.Change(System.Text.Encoding.Unicode.GetBytes("AB"), CharsetUtils.CODE_PAGE_UTF16));
+        }
+
+        private class Tagged
+        {
+            public int No { get; set; }
+            internal string Name { get; set; }
+            public int this[int i] { get { return i; } }
+        }
+
+        [Fact]
+        public void AssemblyUtils_GetChgdPropReadsNonPublicAndSkipsIndexers()
+        {
+            var changed = AssemblyUtils.GetChgdProp(new Tagged { No = 1, Name = "a" }, new Tagged { No = 1, Name = "b" });
+            Assert.Equal(new[] { "Name" }, changed.Keys.ToArray());
+            Assert.Equal("b", changed["Name"]);
         }
 
         [Fact]
@@ -87,6 +104,15 @@ namespace Zaldalor.Tests
             Assert.False(NumUtils.RangeCheck("10", 1, 9));
             Assert.Equal(2, NumUtils.Median(3, 1, 2));
             Assert.Equal(2.5, NumUtils.Median(4, 1, 3, 2));
+            Assert.Equal(0, NumUtils.Median());
+            // Text that is no number is refused, not read as 0.
+            Assert.Throws<AssertException>(() => NumUtils.RangeCheck("x", 0, 9));
+            Assert.Throws<AssertException>(() => NumUtils.RangeCheck("x", 0.0, 9.0));
+            // Min and Max leave the caller's array in its order.
+            var ds = new double[] { 3, 1, 2 };
+            Assert.Equal(1, NumUtils.Min(ds));
+            Assert.Equal(3, NumUtils.Max(ds));
+            Assert.Equal(new double[] { 3, 1, 2 }, ds);
             int r = NumUtils.Random(5, 6);
             Assert.InRange(r, 5, 6);
         }

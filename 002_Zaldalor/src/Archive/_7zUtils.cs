@@ -166,9 +166,14 @@ namespace Zaldalor.Archive
             startInfo.WorkingDirectory = FileUtils.GetTempPath();
 
             var tempCabFile = FileUtils.GetTempPath() + "Disk1\\1.cab";
-            // The exit code is not checked. If no cabinet was produced, File.Copy throws.
-            Process.Start(startInfo).WaitForExit();
+            // A non-zero exit code fails the assertion, so a cabinet left by an earlier run is
+            // never taken as the result. The directive file and the cabinet are removed after.
+            Process process = Process.Start(startInfo);
+            process.WaitForExit();
+            File.Delete(mapFilename);
+            Assert.IsTrue(process.ExitCode.Equals(0), "makecab.exe {0} exit code {1}", startInfo.Arguments, process.ExitCode);
             File.Copy(tempCabFile, cabFileName, true);
+            File.Delete(tempCabFile);
         }
     }
 }

@@ -205,6 +205,11 @@ namespace Zaldalor.Utils
             PropertyInfo[] props = GetProps(tsrc);
             foreach (PropertyInfo prop in props)
             {
+                // Indexers are skipped, because GetValue without index arguments would throw for
+                // them.
+                if (prop.GetIndexParameters().Length > 0)
+                    continue;
+
                 object srcVal = prop.GetValue(src, null);
 
                 // Only nulls, primitives, strings and DateTime values are compared. Other types,
@@ -213,8 +218,8 @@ namespace Zaldalor.Utils
                 
                 if (isPrimitiveValue)
                 {
-                    // dest is read through PropValue, which resolves public properties only.
-                    object destVal = PropValue(dest, prop.Name);
+                    // dest has the same type, so the same property reads it, public or not.
+                    object destVal = prop.GetValue(dest, null);
 
                     if (srcVal == null)
                     {

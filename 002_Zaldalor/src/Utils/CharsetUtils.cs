@@ -35,8 +35,7 @@ namespace Zaldalor.Utils
         }
         public static string Change(byte[] bs, Encoding e)
         {
-            BitUtils.ReplaceNullToSpace(bs);
-            return e.GetString(bs);
+            return e.GetString(bs).Replace('\0', ' ');
         }
 
         public static string Change(byte[] bs, int codepage)

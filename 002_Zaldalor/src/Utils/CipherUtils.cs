@@ -61,7 +61,9 @@ namespace Zaldalor.Utils
                     using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                     {
                         byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-                        int decryptedByteCount = csDecrypt.Read(plainTextBytes, 0, plainTextBytes.Length);
+                        int decryptedByteCount = 0, n;
+                        while ((n = csDecrypt.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                            decryptedByteCount += n;
                         msDecrypt.Close();
                         csDecrypt.Close();
 

@@ -71,11 +71,10 @@ namespace Zaldalor.Utils
                 double d1;
                 if (double.TryParse(s, out d1))
                 {
-                    int i1 = (int)d1;
-                    return RangeCheck(i1, from, to);
+                    return RangeCheck(d1, from, to);
                 }
 
-                int v2 = IntV(v1);
+                int v2 = int.Parse(v1);
                 return RangeCheck(v2, from, to);
             }
             catch (Exception e)
@@ -93,7 +92,7 @@ namespace Zaldalor.Utils
 
             try
             {
-                double v2 = DoubleV(v1);
+                double v2 = double.Parse(v1);
                 return v2 >= from && v2 <= to;
             }
             catch (Exception e)
@@ -214,6 +213,10 @@ namespace Zaldalor.Utils
         public static double Median(params double[] vs)
         {
             var n = vs.Length;
+            if (n.Equals(0))
+            {
+                return default(double);
+            }
             var sorted = vs.OrderBy(x => x);
             int mid = n / 2;
             return n % 2 == 0 ? (sorted.ElementAt(mid - 1) + sorted.ElementAt(mid)) / 2 : sorted.ElementAt(mid);
@@ -230,7 +233,7 @@ namespace Zaldalor.Utils
             {
                 return v1;
             }
-            Array.Sort(ds);
+            ds = ds.OrderBy(x => x).ToArray();
             v1 = ds[0];
             v1 = ds.Min();
             return v1;
@@ -246,7 +249,7 @@ namespace Zaldalor.Utils
             {
                 return v1;
             }
-            Array.Sort(ds);
+            ds = ds.OrderBy(x => x).ToArray();
             v1 = ds[ds.Length - 1];
             v1 = ds.Max();
             return v1;

@@ -50,6 +50,7 @@ namespace Zaldalor.Utils
             string regStr = string.Format("CMD /C START \"\" /D \"{0}\" \"{1}\"{2}", execFolderName, appExecPath, argsStr);
             // SetValue overwrites any existing entry with the same name.
             registry.SetValue(processName, regStr);
+            registry.Close();
 
             logger.I("Register Auto Start Process [{0}]", regStr);
         }
@@ -76,6 +77,7 @@ namespace Zaldalor.Utils
             // throwOnMissingValue is false.
             RegistryKey registry = Registry.LocalMachine.OpenSubKey(REG_CURR_VER_RUN, true);
             registry.DeleteValue(processName, false);
+            registry.Close();
         }
 
         public static void AddMeStartUpProcess(params object[] args)
