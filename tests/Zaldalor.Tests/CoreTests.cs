@@ -97,12 +97,27 @@ namespace Zaldalor.Tests
                 Assert.Equal(new byte[] { 1, 2, 3 }, server.Receive(3));
                 server.Reply(new byte[] { 4, 5 });
                 Assert.Equal(new byte[] { 4, 5 }, client.Receive(2));
+
+                // The older client returns only the bytes of the datagram.
+                var old = new UdpClient();
+                old.Config.IpAddress = "127.0.0.1";
+                old.Config.Port = server.Port;
+                old.Open();
+                old.Socket.ReceiveTimeout = 3000;
+                old.Send(new byte[] { 6 });
+                server.Receive(1);
+                server.Reply(new byte[] { 7, 8 });
+                Assert.Equal(new byte[] { 7, 8 }, old.Receive(16));
+                old.Socket.Close();
             }
             finally
             {
                 client.QuietClose();
                 server.QuietClose();
             }
+            // Closed, not only shut down.
+            Assert.Throws<ObjectDisposedException>(() => client.Send(new byte[] { 1 }));
+            Assert.Throws<ObjectDisposedException>(() => server.ReceiveAll());
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Zaldalor.Tests
             string local = Path.Combine(dir, "local.bin");
             File.WriteAllBytes(local, data);
 
-            var server = new FileServer { Port = FreePort.Tcp(), BufferSize = 64 * 1024 };
+            var server = new FileServer { Port = FreePort.Tcp(), BufferSize = 64 * 1024, Folder = dir };
             server.Open();
             // The server listens on its own thread: wait until it accepts.
             for (int i = 0; i < 50 && !Accepts(server.Port); i++) Thread.Sleep(100);
@@ -57,7 +57,22 @@ namespace Zaldalor.Tests
             client.Download(Path.Combine(dir, "missing.bin"), none);
             Assert.False(done.Wait(1500));
             Assert.False(File.Exists(none));
+            // Nor on a path that leads out of its folder.
+            File.WriteAllBytes(dir + "x.bin", data);
+            client.Download(Path.Combine("..", Path.GetFileName(dir) + "x.bin"), none);
+            Assert.False(done.Wait(1500));
+            Assert.False(File.Exists(none));
+            File.Delete(dir + "x.bin");
+            // The transfer after a failed one runs on a new connection.
+            client.Download(remote, back);
+            Assert.True(done.Wait(10000));
             client.Close();
+
+            // The Sync variants throw a failed transfer to the caller.
+            var sync = new FileClient { Port = server.Port, BufferSize = 64 * 1024 };
+            Assert.ThrowsAny<IOException>(() => sync.DownloadSync(Path.Combine(dir, "missing.bin"), none));
+            Assert.ThrowsAny<IOException>(() => sync.UploadSync(Path.Combine("..", "up.bin"), local));
+            sync.Close();
 
             // An empty upload chunk ends the request instead of spinning.
             var raw = new Zaldalor.TCP.TcpConnector { IpAddress = "127.0.0.1", Port = server.Port };

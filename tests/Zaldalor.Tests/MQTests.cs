@@ -45,12 +45,9 @@ namespace Zaldalor.Tests
             WaitUntil(() => Nodes() > nodes);
         }
 
-        /// <summary>NodeCount enumerates the table the server's thread changes; a count taken while it changes is taken again.</summary>
         int Nodes()
         {
-            while (true)
-                try { return Server.NodeCount; }
-                catch (InvalidOperationException) { }
+            return Server.NodeCount;
         }
 
         internal MQClient Client(string name, Action<MQClient> beforeInit = null)
@@ -99,6 +96,7 @@ namespace Zaldalor.Tests
             var f = new MQMessage { ToName = "B" };
             f.Fields.Add(7);
             f.Fields.Add("x");
+            a.SendQueue(new MQMessage());           // no recipient: refused, the next still goes
             a.SendQueue(f);
             m = Take(inbox);
             Assert.True(m.CanAccessField);
@@ -186,8 +184,9 @@ namespace Zaldalor.Tests
                 Assert.Equal(1, head[3]);
                 RawWrite(s, "X", 21);                       // heartbeat
                 Assert.Equal(22, RawRead(s)[4]);
+                s.Write(new byte[] { 0, 0, 0, 4 }, 0, 4);   // a length shorter than a header drops the node
+                Assert.Equal("X:False", Take(comm));
             }
-            Assert.Equal("X:False", Take(comm));
         }
 
         static void RawWrite(NetworkStream s, string name, byte kind)

@@ -40,7 +40,7 @@ namespace Zaldalor.FFTP
             TryTcp();
             // The worker logs failures instead of throwing them, so the caller learns of success
             // only through OnCompleted.
-            ThreadUtils.Invoke(_download, remotepath, localpath);
+            ThreadUtils.Invoke(_download, remotepath, localpath, false);
         }
 
         public void DownloadSync(string remotepath, string localpath)
@@ -53,7 +53,7 @@ namespace Zaldalor.FFTP
             
             FileUtils.DeleteFileIfExist(localpath);
             TryTcp(); 
-            _download(remotepath, localpath); 
+            _download(remotepath, localpath, true); 
         }
 
         public void Upload(string remotepath, string localpath)
@@ -63,7 +63,7 @@ namespace Zaldalor.FFTP
             Assert.IsTrue(File.Exists(localpath), "Not exist localpath file [{0}]", localpath);
 
             TryTcp();
-            ThreadUtils.Invoke(_upload, remotepath, localpath);
+            ThreadUtils.Invoke(_upload, remotepath, localpath, false);
         }
 
         public void UploadSync(string remotepath, string localpath)
@@ -75,7 +75,7 @@ namespace Zaldalor.FFTP
             Assert.IsNull(OnProgressChanged, "UploadSync not support OnProgressChanged");
 
             TryTcp();
-            _upload(remotepath, localpath);        
+            _upload(remotepath, localpath, true);        
         }
 
         private void TryTcp()
@@ -95,7 +95,11 @@ namespace Zaldalor.FFTP
             tcp.ChangeRecvTimeout(Timeout);
         }
 
-        private void _upload(string remote, string local)
+        /// <summary>
+        /// A failure closes the connection, so the next transfer starts on a new one; the Sync
+        /// variants also throw it to the caller.
+        /// </summary>
+        private void _upload(string remote, string local, bool sync)
         {
             try
             {
@@ -143,15 +147,19 @@ namespace Zaldalor.FFTP
             catch (IOException ex)
             {
                 logger.W("FileClient upload IOException {0}", ex.Message); 
+                tcp.CloseSocket();
+                if (sync) throw;
             }
             catch (Exception ex)
             {
                 logger.E(ex);
+                tcp.CloseSocket();
+                if (sync) throw;
             }
         }
 
 
-        private void _download(string remote, string local)
+        private void _download(string remote, string local, bool sync)
         {
             try
             {
@@ -200,10 +208,14 @@ namespace Zaldalor.FFTP
             catch(IOException ex)
             {
                 logger.W("FileClient download IOException {0}", ex.Message);
+                tcp.CloseSocket();
+                if (sync) throw;
             }
             catch (Exception ex)
             {
                 logger.E(ex);
+                tcp.CloseSocket();
+                if (sync) throw;
             }
         }
 

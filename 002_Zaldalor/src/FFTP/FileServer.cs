@@ -15,6 +15,17 @@ namespace Zaldalor.FFTP
     {
         private static readonly Logger logger = Logger.GetLogger();
 
+        /// <summary>
+        /// The folder that client paths are taken under; "." is the working folder, where relative
+        /// paths went before.
+        /// </summary>
+        public string Folder { get; set; }
+
+        public FileServer()
+        {
+            Folder = ".";
+        }
+
         public void Open()
         {
             ThreadUtils.Invoke(ListenAccept);
@@ -97,7 +108,7 @@ namespace Zaldalor.FFTP
             var sw = SwUtils.T;
             // 2. 获取上传文件的路径
             var pathByts = conn.ReadBeInt();
-            var path = conn.ReadAscii(pathByts, PathEncoding);
+            var path = InFolder(conn.ReadAscii(pathByts, PathEncoding));
             // 3. 删除默认路径下相同同名的文件(使用新文件替换原始文件)，如果删除失败，
             // 就更改传输文件的名称，在后面加上一个GUID
             var success = path.DeleteFileIfExist();
@@ -144,7 +155,7 @@ namespace Zaldalor.FFTP
             var sw = SwUtils.T;
             // 2. 获取下载文件的路径
             var pathByts = conn.ReadBeInt();
-            var path = conn.ReadAscii(pathByts, PathEncoding);
+            var path = InFolder(conn.ReadAscii(pathByts, PathEncoding));
             // 3. 打开文件，获取文件长度，把文件长度发送给客户端
             using (var fs = path.OpenRead(BufferSize))
             {
@@ -169,6 +180,21 @@ namespace Zaldalor.FFTP
                 logger.I("{0} ({1}kb) FileServer push to client completely [{2}]", SwUtils.F(sw), size/1024, path);
             }
             conn.ReadBeInt(); //接收客户端确认 此时已经输出了全部文件
+        }
+
+        /// <summary>
+        /// The client's path under Folder. A path that leads outside it fails the request as a
+        /// missing file does.
+        /// </summary>
+        private string InFolder(string path)
+        {
+            var root = Path.GetFullPath(Folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var full = Path.GetFullPath(Path.Combine(root, path));
+            if (!full.StartsWith(root, StringComparison.Ordinal))
+            {
+                throw new IOException(string.Format("FileServer path outside its folder [{0}]", path));
+            }
+            return full;
         }
     }
 }

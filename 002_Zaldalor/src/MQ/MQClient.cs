@@ -186,7 +186,11 @@ namespace Zaldalor.MQ
             while (true)
             {
                 var mq = qW.Dequeue();
-                MakeMbAndWrite(mq);
+                try
+                {
+                    MakeMbAndWrite(mq);
+                }
+                catch (Exception e) { logger.E(e); }
             }
         }
         void MakeMbAndWrite(MQMessage mqmsg2)

@@ -422,7 +422,6 @@ namespace Zaldalor.TCP
                 TcpClient cl = listener.AcceptTcpClient();
                 LogOrEvent("TCP CONNECTED {0}<{1}", Port, cl.Client.RemoteEndPoint);
                 SetTcpClient(cl);
-                this.StopListen();
             }
             catch (SocketException ex)
             {
@@ -439,6 +438,10 @@ namespace Zaldalor.TCP
             {
                 logger.E(ex);
                 LogOrEvent("TCP LISTEN ERROR PASSIVE({0}) {1}", Port, ex.Message);
+            }
+            finally
+            {
+                this.StopListen();
             }
         }
 
@@ -476,6 +479,7 @@ namespace Zaldalor.TCP
                     {
                         LogOrEvent("TCP {0} CONNECT ERROR ERRCODE:{1} {2}", IPClient, ex.ErrorCode, ex.Message);
                         CloseSocket();
+                        cl.Close();
                         if (i >= retryCount - 1) { break; }
                         LockUtils.Wait(sleep_ms);
                     }

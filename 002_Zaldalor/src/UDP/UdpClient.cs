@@ -49,7 +49,8 @@ namespace Zaldalor.UDP
         public byte[] Receive(int size)
         {
             var reply = new byte[size];
-            socket.Receive(reply);
+            int count = socket.Receive(reply);
+            Array.Resize(ref reply, count);
             return reply;
         }
 

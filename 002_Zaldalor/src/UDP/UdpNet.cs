@@ -62,6 +62,11 @@ namespace Zaldalor.UDP
             {
                 logger.E(e);
             }
+            finally
+            {
+                // Closed even when the shutdown fails, as it does for a listener.
+                if (h != null) h.Close();
+            }
         }
 
         public void Send(string s)

@@ -12,7 +12,7 @@ namespace Zaldalor.MQ.IP
 {
     /// <summary>
     /// Single consumer of qq: ContDeque drains it in a loop. Other threads only enqueue, through
-    /// TossMsg and TcpErrCaught.
+    /// TossMsg and TcpErrCaught, and count the nodes under a lock on ddNL.
     /// </summary>
     class Mediator
     {
@@ -51,7 +51,10 @@ namespace Zaldalor.MQ.IP
         {
             get
             {
-                return ddNL.Values.SelectMany(x => x.AllNodeList).Sum(x => x.QueueSize);
+                lock (ddNL)
+                {
+                    return ddNL.Values.SelectMany(x => x.AllNodeList).Sum(x => x.QueueSize);
+                }
             }
         }
 
@@ -67,7 +70,10 @@ namespace Zaldalor.MQ.IP
         {
             get
             {
-                return ddNL.Values.Sum(x => x.NodeCnt);
+                lock (ddNL)
+                {
+                    return ddNL.Values.Sum(x => x.NodeCnt);
+                }
             }
         }
 
@@ -110,7 +116,11 @@ namespace Zaldalor.MQ.IP
                 var xx = ddNL[node.FromName];
                 // The node is removed before SendCommState, so it never gets notice of its own
                 // disconnect.
-                var isR = xx.RemoveNode(node);
+                bool isR;
+                lock (ddNL)
+                {
+                    isR = xx.RemoveNode(node);
+                }
                 if (isR)
                 {
                     logger.I("FMQS REMOVED [{0}] ALIVE({1})", node.FromName, xx.NodeCnt);
@@ -154,15 +164,18 @@ namespace Zaldalor.MQ.IP
                             // Code 1 asks to receive connect and disconnect notices for all nodes.
                             node.WatchCommState = msg.Code.Equals(1);
 
-                            var hascont = ddNL.ContainsKey(msg.FromName);
-                            if (!hascont)
+                            lock (ddNL)
                             {
-                                ddNL.Add(msg.FromName, new NodeList());
-                            }
+                                var hascont = ddNL.ContainsKey(msg.FromName);
+                                if (!hascont)
+                                {
+                                    ddNL.Add(msg.FromName, new NodeList());
+                                }
 
-                            // Added before SendCommState, so a watching node also gets notice of
-                            // its own connect.
-                            ddNL[msg.FromName].AddNode(node);
+                                // Added before SendCommState, so a watching node also gets notice
+                                // of its own connect.
+                                ddNL[msg.FromName].AddNode(node);
+                            }
 
                             logger.I("FMQS ADDED [{0}] ALIVE({1})", node.FromName, ddNL[msg.FromName].NodeCnt);
 

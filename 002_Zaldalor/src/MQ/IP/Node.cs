@@ -64,8 +64,11 @@ namespace Zaldalor.MQ.IP
                 try
                 {
                     int RCV_LENGTH = h.ReadBeInt();
-                    Utils.Assert.IsTrue(RCV_LENGTH >= 392, "Invalid socket length '{0}' {1}", RCV_LENGTH, this);
-                    Utils.Assert.IsTrue(RCV_LENGTH <= MAX_SIZE, "Invalid socket length '{0}' {1}", RCV_LENGTH, this);
+                    // A length out of range loses the framing, so the connection is dropped.
+                    if (RCV_LENGTH < 392 || RCV_LENGTH > MAX_SIZE)
+                    {
+                        throw new IOException(string.Format("Invalid socket length '{0}' {1}", RCV_LENGTH, this));
+                    }
 
                     byte[] bs = h.ReadBytes(RCV_LENGTH);
 
