@@ -2,8 +2,9 @@
 // frames as the drivers in 002_Zaldalor/src/PLC/Mitsubishi and SLMP send them: binary or ASCII
 // framing over TCP (told apart by the first byte of each frame), binary framing over a serial line.
 // Memory per device code reads back what was written. Commands: batch read/write in words or bits,
-// CPU model name, loopback, remote RUN/STOP/RESET and LED clear; anything else, or an address past
-// the memory, gets an error end code with the error information a PLC sends.
+// CPU model name, loopback, remote RUN/STOP/RESET and LED clear; anything else, a batch of zero
+// points, or an address past the memory, gets an error end code with the error information a PLC
+// sends.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -91,6 +92,7 @@ namespace Zaldalor.Stubs
                 case 0x0401:
                 case 0x1401:
                     if (q.Dev == null) return 0xC05B;
+                    if (q.Points < 1) return 0xC051;
                     bool bits = q.Sub == 1;
                     if (q.Sub > 1) return 0xC059;
                     if (bits && !q.Dev.IsBit) return 0xC05C;

@@ -46,6 +46,14 @@ namespace Zaldalor.Tests
             plc.Files[7, N, 700] = 9;
             // 700 lies past the split gap from 10: the group reads in two runs.
             var m = Eip(plc, "E1/10/1", "E2/700/2");
+            // Words 999 and 1000 of N9: the file ends at 999, so the controller answers STS 50.
+            var past = new EipGroup { Name = "9", Device = EipDevice.N };
+            past.AddWordBlock("E3", 999, 2, "N", true);
+            past.AddWordBlock(new EipWordBlock { Name = "OUT", Address = 999, Point = 2, Format = "N", IsWriteOnly = true });
+            m.AddGroup(past);
+            var seen = new List<string>();
+            m.OnWriteComplete += b => { lock (seen) seen.Add(b.Name); };
+            m.OnWordChanged += w => { lock (seen) seen.Add(w.Name); };
             var ev = new PlcEvents(m);
             m.Connect();
             try
@@ -54,8 +62,11 @@ namespace Zaldalor.Tests
                 ev.Expect("E2=9");
                 plc.Files[7, N, 10] = 300;
                 ev.Expect("E1=300");
+                m.WriteWord("OUT", 5);
                 m.WriteWord("E2", 70000);
                 ev.Expect("E2=70000");
+                // Neither the refused write nor the refused read is taken as done.
+                lock (seen) Assert.DoesNotContain(seen, n => n == "OUT" || n == "E3");
                 Assert.Equal(new[] { 70000 & 0xFFFF, 1 }, new int[] { plc.Files[7, N, 700], plc.Files[7, N, 701] });
                 Assert.Equal(0, plc.Refused);
             }

@@ -160,6 +160,9 @@ namespace Zaldalor.Tests
                     Assert.Equal(0, m.WriteArray(MizDevice.M, 20, new byte[] { 0x01, 0x10 }));
                     Assert.Equal(new[] { false, true, true, false }, Enumerable.Range(20, 4).Select(a => plc.GetBit("M", a)));
                     Assert.Equal(new byte[] { 0x02, 0x01 }, m.ReadArray(MizDevice.D, 50, 2));
+                    // Exactly one full 960-word request, with no zero-point request after it.
+                    Assert.Equal(0, m.WriteArray(MizDevice.D, 1000, Enumerable.Repeat((byte)7, 1920).ToArray()));
+                    Assert.Equal(0x0707, plc.GetWord("D", 1959));
                     m.Timeset(MizDevice.D, 200);
                     Assert.Equal(DateTime.Now.Year, plc.GetWord("D", 200));
                     Assert.Equal((int)DateTime.Now.DayOfWeek, plc.GetWord("D", 206));

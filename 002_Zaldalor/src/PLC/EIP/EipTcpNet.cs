@@ -166,10 +166,14 @@ namespace Zaldalor.PLC.EIP
             h.ReadLeInt();
             h.ReadBytes( 0x08 );
             h.ReadBytes( 4 ); //0x00000000 interface handle
-            // The word data is the last point * 2 bytes of the reply.
+            // The word data is the last point * 2 bytes of the reply, after the PCCC status (STS) at
+            // 34. The whole reply is read first, so a refused read leaves nothing on the socket.
             int point = pek.Point;
-            h.ReadBytes( pktSize - point * 2 );
-            return h.ReadBytes( point * 2 );
+            byte[] reply = h.ReadBytes( pktSize );
+            Assert.IsTrue( reply[34] == 0, "EIP read error STS:{0:X2}", reply[34] );
+            byte[] words = new byte[point * 2];
+            Array.Copy( reply, pktSize - words.Length, words, 0, words.Length );
+            return words;
         }
 
         void WriteOneBlock( Block block )
@@ -194,13 +198,14 @@ namespace Zaldalor.PLC.EIP
 
             //Recving, Response Header
             byte[] cmd = h.ReadBytes( 2 );
-            // This is the reply's data length and must be above zero. The rest of the 24-byte
-            // header and all of the data are then discarded.
+            // This is the reply's data length. The rest of the 24-byte header and all of the data are
+            // read first; then the length must be above zero and the PCCC status (STS, at 34) zero.
             int errCode = h.ReadLeShort();
-            Assert.IsTrue( errCode > 0, "EIP invalid length may be write error" );
             h.ReadBytes( 0x08 );
             h.ReadBytes( 0x0c );
-            h.ReadBytes( errCode );
+            byte[] reply = h.ReadBytes( errCode );
+            Assert.IsTrue( errCode > 0, "EIP invalid length may be write error" );
+            Assert.IsTrue( reply[34] == 0, "EIP write error STS:{0:X2}", reply[34] );
             // The block is reported as written only after its whole reply has been consumed.
             mgr._OnWrited( block );
         }

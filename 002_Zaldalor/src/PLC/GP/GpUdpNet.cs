@@ -30,7 +30,7 @@ namespace Zaldalor.PLC.GP {
 
 		int seq_no = 10;
 		//====
-		static byte[] MEM_SIO_B_READ = new byte[] { 0x6f, 0x6f, 0x6f, 0x6f }; //MEM_SIO-RB111
+		static byte[] MEM_SIO_B_READ = new byte[] { 0x6f, 0x0a, 0xa8, 0xc0 }; //MEM_SIO-RB111
 		static byte[] MEM_SIO_B_WRITE = new byte[] { 0x6f, 0x0a, 0xa8, 0xc0 }; //MEM_SIO-RB111
 		static byte[] MEM_SIO_W = new byte[] { 0x17, 0x8B, 7, 0x0a }; //MEM_SIO-RW1A
 

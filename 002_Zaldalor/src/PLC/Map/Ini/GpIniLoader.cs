@@ -88,11 +88,11 @@ namespace Zaldalor.PLC.Map.Ini
 			Device dev = grp.Device;
 			v = v.Trim();
 
-			// The /R and /H suffixes are checked before a trailing "/" is removed, so "100.F/R/"
-			// keeps neither flag.
+			// A trailing "/" is removed before the /R and /H suffixes are checked, so "100.F/R/"
+			// keeps the auto-off flag.
+			if (v.EndsWith("/")) v = v.Substring(0, v.Length - 1);
 			bool autoOff = v.ToUpper().EndsWith("/R");
 			bool autoHandshake = v.ToUpper().EndsWith("/H");
-			if (v.EndsWith("/")) v = v.Substring(0, v.Length - 1);
 			if (autoOff || autoHandshake) v = v.Substring(0, v.Length - 2);
 
 			string[] sArr = v.Split('.');

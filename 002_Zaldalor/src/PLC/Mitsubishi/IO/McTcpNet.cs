@@ -528,6 +528,8 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                     if (rc != 0) return rc;
                 }
 
+                // Nothing left after the full chunks (or nothing at all): no zero-point request.
+                if (mbOut.Pos == mbOut.Length) return 0;
                 int rc2 = WriteArrW(device, address + WORDSIZE_PER_ONCE * remainderCnt, mbOut.ReadBytesRest());
                 return rc2;
             }

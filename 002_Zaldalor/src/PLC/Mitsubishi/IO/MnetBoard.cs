@@ -90,7 +90,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             {
                 Assert.IsTrue(connPath > 0, "Not opened MnetBoard");
                 int code = mdClose(connPath);
-                CheckError(code);
+                CheckError(code, false);
                 Mgr._OnDiscontd();
             }
             catch (Exception e) { logger.E(e); }
@@ -271,7 +271,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 int typ = GetDeviceType(device);
                 int size = bs.Length;
                 int code = mdSendEx(connPath, net, st, typ, address, ref size, ref bs[0]);
-                CheckError(code);
+                CheckError(code, false);
                 return code;
             }
         }
@@ -353,9 +353,10 @@ namespace Zaldalor.PLC.Mitsubishi.IO
         }
 
         /// <summary>
-        /// Nonzero codes are only logged as warnings. Callers go on after any error reported here.
+        /// A nonzero code fails with its text, so a failed open, poll or write is not taken as done;
+        /// with raise false it is only logged as a warning and the caller goes on.
         /// </summary>
-        void CheckError(int code) {
+        void CheckError(int code, bool raise = true) {
             if (code.Equals(0)) return;
 			
             string msg = string.Empty;
@@ -382,6 +383,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 case 131: msg = string.Format("Code:'{0}' Check the size.", code); break;
                 default: msg = string.Format("Code:'{0}' unknown error", code); break;
             }
+            Assert.IsFalse(raise, "{0}", msg);
             logger.W(msg);
         }
 
