@@ -85,6 +85,15 @@ namespace Zaldalor.Tests
             Assert.Equal("42 01 2C", Hex(big.Body.Take(3).ToArray()));
             Assert.Equal(300, Received(big).Children[0].Length);
             Assert.Empty(Received(new SFMessage(1, 1)).Children);
+
+            // A value changed after an encode is sent by the next one.
+            var i1 = new SFMessage(1, 1);
+            i1.Add(new Int1Format("I1", 5));
+            i1.Encoding();
+            i1.Children[0].Value = "-2";
+            i1.Encoding();
+            Assert.Equal("65 01 FE", Hex(i1.Body));
+            Assert.Equal("-2", i1.Children[0].Value);
         }
 
         [Fact]
@@ -148,6 +157,20 @@ namespace Zaldalor.Tests
             Assert.Equal(1, otherDevice.UnkCode);
 
             var lib = new HsmsMsgLib();
+            // Messages added on one thread while another compares against the same SxFy.
+            lib.ReadMsgLib(SamplePath);
+            var adder = new Thread(() => { for (int i = 0; i < 2000; i++) lib.AddNew(new SFMessage(6, 11) { Name = "X" + i }); });
+            adder.Start();
+            for (int n = 0; n < 2000 && adder.IsAlive; n++)
+            {
+                var org = new SFMessage(6, 11);
+                org.Add(new Uint1Format("U1", 1));
+                org.Add(new Uint1Format("U1", 2));
+                List<SFMessage> compared;
+                lib.FindWellKnownMsg(org, out compared);
+            }
+            adder.Join();
+            Assert.True(lib.HasMsg("X1999"));
             Assert.Throws<AssertException>(() => lib.ReadMsgLib(SamplePath + ".missing"));
             Assert.Throws<XmlException>(() => lib.ReadMsgContent("<SFM><S1F1 stream=\"1\"</SFM>"));
             Assert.Throws<AssertException>(() => lib.ReadMsgContent(

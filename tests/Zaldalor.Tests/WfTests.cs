@@ -75,6 +75,27 @@ namespace Zaldalor.Tests
         }
 
         [Fact]
+        public void FailedSubWorkflow_LeavesConditionsOnParent()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wf" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Main.WF"), "<process><variables><variable name='lot'/><variable name='route'/></variables>"
+                + "<sequence name='s'><invoke name='count' partnerLink='mes' operation='Count'><!-- lot --><input variable='lot'/></invoke>"
+                + "<invokeWF name='w' partnerLink='Sub.WF'><!-- fails --><input variable='lot'/></invokeWF>"
+                + "<switch name='sw'><case name='c' condition=\"setVariable('route', 'DONE')\"/></switch></sequence></process>");
+            File.WriteAllText(Path.Combine(dir, "Sub.WF"), "<process><variables><variable name='lot'/></variables>"
+                + "<sequence name='s'><invoke name='bad' partnerLink='mes' operation='Missing'/></sequence></process>");
+            var mgr = new WFManager { WFRootFolder = dir, ApplicationContext = ctx };
+            mgr.Init();
+            var p = mgr.NewProcess("Main.WF");
+            var listener = new Listener();
+            p.ActivityListner = listener;
+            p.Execute(ctx, "L1");
+            Assert.Contains(listener.Started, s => s.Contains("Missing"));
+            Assert.Equal("DONE", p.Variables["route"].Value);
+        }
+
+        [Fact]
         public void BadWorkflowFile_GivesLoaderError()
         {
             string dir = Path.Combine(Path.GetTempPath(), "wf" + Guid.NewGuid().ToString("N"));

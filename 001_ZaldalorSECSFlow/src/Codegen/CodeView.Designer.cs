@@ -44,7 +44,7 @@ namespace Zaldalor.SECSFlow.Codegen
             this.AcceptButton = this.btnOK;
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.CancelButton = this.btnOK;
-            this.ClientSize = new System.Drawing.Size(534, 422);
+            this.ClientSize = new System.Drawing.Size(622, 422);
             this.Controls.Add(this.btnOK);
             this.Controls.Add(this.txtCode);
             this.MaximizeBox = false;

@@ -16,10 +16,12 @@ namespace Zaldalor.HSMS {
 		static Logger logger = Logger.GetLogger();
 		
 		internal void Clear() {
-			streams.Clear();
-			loadedMsgs.Clear();
-			autoRepMsgs.Clear();
-			sxFyMsgs.Clear();
+			lock (lock0) {
+				streams.Clear();
+				loadedMsgs.Clear();
+				autoRepMsgs.Clear();
+				sxFyMsgs.Clear();
+			}
 		}
 		
 		/// <param name="content">string of messages to read</param>
@@ -49,22 +51,24 @@ namespace Zaldalor.HSMS {
 		
 		/// Add at runtime. Not NAKed message
 		public void AddNew(SFMessage msg) {
-			// The name is checked before any map changes, so a duplicate leaves the library as it
-			// was.
-			bool has = HasMsg(msg.Name);
-			Assert.IsFalse(has, "{0} duplicate name", msg.Name);
-			loadedMsgs.Add(msg.Name, msg);
-			streams.Add(msg.Stream);
-			if (!sxFyMsgs.ContainsKey(msg.SxFx))
-				sxFyMsgs.Add(msg.SxFx, new List<SFMessage>());
-			sxFyMsgs[msg.SxFx].Add(msg);
-			
-			// Only non-primary auto-reply messages are kept, and only the first one per SxFx.
-			// ClassifyMsgs applies the same rule.
-			if (!msg.IsAutoReply) return;
-			if(msg.IsPrimary) return;
-			if(autoRepMsgs.ContainsKey(msg.SxFx)) return;
-			autoRepMsgs.Add(msg.SxFx, msg);
+			lock (lock0) {
+				// The name is checked before any map changes, so a duplicate leaves the library as it
+				// was.
+				bool has = HasMsg(msg.Name);
+				Assert.IsFalse(has, "{0} duplicate name", msg.Name);
+				loadedMsgs.Add(msg.Name, msg);
+				streams.Add(msg.Stream);
+				if (!sxFyMsgs.ContainsKey(msg.SxFx))
+					sxFyMsgs.Add(msg.SxFx, new List<SFMessage>());
+				sxFyMsgs[msg.SxFx].Add(msg);
+				
+				// Only non-primary auto-reply messages are kept, and only the first one per SxFx.
+				// ClassifyMsgs applies the same rule.
+				if (!msg.IsAutoReply) return;
+				if(msg.IsPrimary) return;
+				if(autoRepMsgs.ContainsKey(msg.SxFx)) return;
+				autoRepMsgs.Add(msg.SxFx, msg);
+			}
 		}
 		
 		void ClassifyMsgs(List<SFMessage> msgList) {

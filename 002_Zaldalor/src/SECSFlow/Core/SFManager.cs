@@ -391,7 +391,7 @@ namespace Zaldalor.SECSFlow.Core
                 return null;
             }
 
-            SFMessage ret = mapSo[ id ].Expect as SFMessage;
+            SFMessage ret = so.Expect as SFMessage;
             
             mapSo.Remove( id );
 

@@ -33,9 +33,11 @@ namespace Zaldalor.WF.Core
             MethodName = XmlNode.Attributes[TAG_OPERATION].Value;
 
             // Input children set the argument order, and with several outputs the last one wins.
-            // Every child needs the variable attribute, because it is read before the name check.
+            // Every child element needs the variable attribute, because it is read before the name
+            // check.
             foreach (XmlNode c in XmlNode.ChildNodes)
             {
+                if (c.NodeType != XmlNodeType.Element) continue;
                 var name = c.Name;
                 var vname = c.Attributes[TAG_VARIABLE].Value;
 

@@ -19,7 +19,7 @@ namespace Zaldalor.WF.Core
      public List<String> ArgVariableNames {get;set;}
 
      /// <summary>
-     /// Every child node must carry the variable attribute. Input children add arguments in
+     /// Every child element must carry the variable attribute. Input children add arguments in
      /// document order; for output, the last one wins.
      /// </summary>
      internal override void ReadXmlNode()
@@ -29,6 +29,7 @@ namespace Zaldalor.WF.Core
 
        foreach (XmlNode subNode in XmlNode.ChildNodes)
        {
+         if (subNode.NodeType != XmlNodeType.Element) continue;
          String nodeName = subNode.Name;
          String value = subNode.Attributes[TAG_VARIABLE].Value;
          if (nodeName.Equals(TAG_INPUT))
@@ -81,7 +82,9 @@ namespace Zaldalor.WF.Core
       }
       catch (Exception e)
       {
-        // Errors are logged and passed to OnError, not rethrown.
+        // Errors are logged and passed to OnError, not rethrown; the shared condition context
+        // points back at this process here too.
+        Process.ConditionContext.Process = Process;
         logger.E("{0} {1}", this, e);
         OnError(this, e);
       }

@@ -44,6 +44,16 @@ namespace Zaldalor.SECSFlow.Core.Object
       }
     }
 
+    public override string Value
+    {
+      // A new value drops the bytes of an earlier encode, so the next encode sends it.
+      set
+      {
+        OriginValue = value;
+        Arrays = new byte[0];
+      }
+    }
+
     internal override int Decoding(byte[] bs_all, int pos)
     {
 
@@ -72,8 +82,8 @@ namespace Zaldalor.SECSFlow.Core.Object
 
     internal override void Encode(MemoryBuffer mb)
     {
-      // Text is encoded only while Arrays is empty. After that, Arrays is kept, so later changes
-      // to OriginValue are not re-encoded. Preset Arrays override Length.
+      // Text is encoded only while Arrays is empty; setting Value empties it again. Preset Arrays
+      // override Length.
       if (Arrays.Length.Equals(0))
       {
         // Missing values stay 0, since a new byte array is zero-filled.
