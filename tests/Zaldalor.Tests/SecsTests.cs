@@ -94,6 +94,12 @@ namespace Zaldalor.Tests
             i1.Encoding();
             Assert.Equal("65 01 FE", Hex(i1.Body));
             Assert.Equal("-2", i1.Children[0].Value);
+            var b = new SFMessage(1, 1);
+            b.Add(new BinaryFormat("B", 5));
+            b.Encoding();
+            b.Children[0].Value = "7";
+            b.Encoding();
+            Assert.Equal("21 01 07", Hex(b.Body));
         }
 
         [Fact]

@@ -58,9 +58,19 @@ namespace Zaldalor.SECSFlow.Core.Object
             get { return "B"; }
         }
 
+        public override string Value
+        {
+            // A new value drops the bytes of an earlier encode, so the next encode sends it.
+            set
+            {
+                OriginValue = value;
+                base.Arrays = new byte[0];
+            }
+        }
+
         internal override void Encode(MemoryBuffer mb)
         {
-            // Bytes are built from Value only when no array is set yet. Tokens beyond Length are
+            // Bytes are built from Value only when no array is set yet (setting Value empties it). Tokens beyond Length are
             // dropped and missing ones stay 0: with Length 1, "7 9" encodes the single byte 7.
             if (Arrays.Length.Equals(0))
             {
