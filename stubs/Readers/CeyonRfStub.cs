@@ -24,7 +24,7 @@ namespace ReaderStubs
 
         /// <summary>
         /// The RS232 variant of the ASCII mode: writes come as STX frames whose size counts words
-        /// and whose data is plain text, and a read answers its data after the ETX.
+        /// and whose data is plain text, and a read answers its data as plain text.
         /// </summary>
         public bool Rs232 { get; set; }
 
@@ -73,7 +73,8 @@ namespace ReaderStubs
             byte rid = f[1], ch = f[2], addr = f[3], size = f[4];
             if (ch == MODE)
             {
-                Next(s, 2); // two fixed bytes close the mode frame
+                f.Add(Next(s)); // the mode value, then the byte sum closes the mode frame
+                if (Sum(f) != Next(s)) return new byte[] { NAK, rid, ch, 0x0C, ETX };
                 Ascii = true;
                 return new byte[] { ACK, rid, ch, ETX };
             }
@@ -100,7 +101,7 @@ namespace ReaderStubs
                 {
                     hex(); hex(); take(4); // LA, value, four fixed characters
                     Ascii = false;
-                    return Frame(ACK, rid, ch, "", "");
+                    return Frame(ACK, rid, ch, "");
                 }
                 int addr = hex(), size = hex();
                 byte[] data = null;
@@ -109,20 +110,20 @@ namespace ReaderStubs
                 int sum = Sum(f);
                 byte[] read = null;
                 int err = sum != Convert.ToByte(Encoding.ASCII.GetString(Next(s, 2)), 16) ? 0x0C : Run(ch, addr, size, data, out read);
-                if (err != 0) return Frame(NAK, rid, ch, err.ToString("X2"), "");
-                if (data != null) return Frame(ACK, rid, ch, "", "");
-                return Rs232 ? Frame(STX, rid, ch, "", Encoding.ASCII.GetString(read)) : Frame(STX, rid, ch, ToHex(read), "");
+                if (err != 0) return Frame(NAK, rid, ch, err.ToString("X2"));
+                if (data != null) return Frame(ACK, rid, ch, "");
+                return Frame(STX, rid, ch, Rs232 ? Encoding.ASCII.GetString(read) : ToHex(read));
             }
             catch (FormatException)
             {
-                return Frame(NAK, rid, ch, "01", "");
+                return Frame(NAK, rid, ch, "01");
             }
         }
 
-        static byte[] Frame(byte status, int rid, int ch, string body, string afterEtx)
+        static byte[] Frame(byte status, int rid, int ch, string body)
         {
             return new[] { status }.Concat(Encoding.ASCII.GetBytes(rid.ToString("X2") + ch.ToString("X2") + body))
-                .Concat(new[] { ETX }).Concat(Encoding.ASCII.GetBytes(afterEtx)).ToArray();
+                .Concat(new[] { ETX }).ToArray();
         }
 
         internal static byte Sum(IEnumerable<byte> bs)

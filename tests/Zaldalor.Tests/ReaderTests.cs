@@ -128,6 +128,9 @@ namespace Zaldalor.Tests
                 asc.ChgBinaryMode();
                 Assert.True(SpinWait.SpinUntil(() => !stub.Ascii, 3000));
                 Assert.Equal("Az09", bin.Read(0, 4));
+                // The mode frame ends in its byte sum, which counts the reader id.
+                new BinTcpReader { IpAddr = "127.0.0.1", PortNo = stub.Port, ReaderID = 2 }.ChgAsciiMode();
+                Assert.True(SpinWait.SpinUntil(() => stub.Ascii, 3000));
             }
         }
 
@@ -172,6 +175,10 @@ namespace Zaldalor.Tests
                 bin.Read(b);
                 Assert.True(b.NoError);
                 Assert.Equal("CARRIER7", b.ReadV);
+                var past = new IffObject { Addr = 128, Size = 1 };
+                bin.Read(past);
+                Assert.Equal(0x0E, past.ErrCode);
+                Assert.Empty(past.ReadV);
 
                 stub.Ascii = true;
                 var asc = new AscCommReader { PortNo = 93 };
@@ -184,6 +191,9 @@ namespace Zaldalor.Tests
                 asc.Read(r);
                 Assert.True(r.NoError);
                 Assert.Equal("SER-ASC1", r.ReadV);
+                var wPast = new IffObject { Addr = 124, Size = 8, WriteV = "SER-ASC2" };
+                asc.Write(wPast);
+                Assert.Equal(0x0D, wPast.ErrCode);
 
                 var old = new CeyonCommReader();
                 old.ChangeBinaryMode(93);
@@ -191,20 +201,30 @@ namespace Zaldalor.Tests
                 Assert.Equal("CARRIER7", old.Read(93, 500, 0x80, 16, 8, 1));
                 Assert.Equal(string.Empty, old.Read(93, 500, 0x80, 120, 16, 1));
             }
+            // The reader is gone: the failed reads say why.
+            var noBin = new IffObject { Addr = 16, Size = 8 };
+            new BinCommReader { PortNo = 93 }.Read(noBin);
+            Assert.NotEmpty(noBin.ErrText);
+            var noAsc = new IffObject { Addr = 0, Size = 8 };
+            new AscCommReader { PortNo = 93 }.Read(noAsc);
+            Assert.NotEmpty(noAsc.ErrText);
         }
 
         [Fact]
         public void LsisRf_ReadsWordsAsHex_SizeRule()
         {
+            var rf = new Zaldalor.IFF.LSIS.AscCommReader { PortNo = 94 };
+            var iff = new IffObject { Addr = 4, Size = 8 };
             using (var stub = OnPty(new LsisRfStub(), 94))
             {
                 stub.Words[4] = 0x1234;
                 stub.Words[5] = 0xABCD;
-                var rf = new Zaldalor.IFF.LSIS.AscCommReader { PortNo = 94 };
-                var iff = new IffObject { Addr = 4, Size = 8 };
                 rf.Read(iff);
                 Assert.True(iff.NoError, iff.ErrText);
                 Assert.Equal("1234ABCD", iff.ReadV);
+                stub.Words[4] = 0x5678;
+                rf.Read(iff);
+                Assert.Equal("5678ABCD", iff.ReadV);
                 // Count = Size / 4 - 1; the last packet byte is the byte sum F0+09+03+03+23+04+01 = 0x127.
                 Assert.Equal("\x05" + "F0000903032304" + "01" + "27\r\n", Ascii(iff));
 
@@ -213,6 +233,9 @@ namespace Zaldalor.Tests
                 Assert.False(odd.NoError);
                 Assert.Contains("4 multiple", odd.ErrText);
             }
+            // The same object, once read, fails when the reader is gone.
+            rf.Read(iff);
+            Assert.False(iff.NoError);
         }
     }
 }

@@ -238,6 +238,7 @@ namespace Zaldalor.Tests
             Assert.Null(rows[1].MaybeQty);
             Assert.Null(rows[1].MaybeState);
             Assert.True(rows.All(x => x.Mapped));
+            Assert.Equal(new List<LotState> { LotState.Run }, nss.ListT<LotState>("SELECT State FROM TB_LOT"));
 
             // Duplicate column names get "_" + index; a NULL reads as default(T).
             var kv = nss.QueryForNestedKvList<object>("SELECT LotId, Memo, LotId FROM TB_LOT");

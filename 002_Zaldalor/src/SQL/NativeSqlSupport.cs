@@ -276,7 +276,8 @@ namespace Zaldalor.SQL
             catch (Exception e)
             {
                 logger.E(e);
-                this.Rollback(nt);
+                // A failed commit has already completed the transaction.
+                if (!nt.ITS.Completed) this.Rollback(nt);
                 return false;
             }
         }
@@ -745,7 +746,7 @@ namespace Zaldalor.SQL
             }
             catch (Exception)
             {
-                this.Rollback(nt);
+                if (!nt.ITS.Completed) this.Rollback(nt);
                 rows = 0;
             }
             return rows;
@@ -778,6 +779,8 @@ namespace Zaldalor.SQL
                 {
                     return (T)Convert.ChangeType(o, NativeSqlSupport.T_INT);
                 }
+                // Enums are stored as their member name.
+                if (CT.IsEnum) return (T)EnumUtils.ObjV(CT, o.ToString());
                 // Other types are cast directly; if the cast throws, Convert.ChangeType is tried
                 // instead.
                 return (T)o;

@@ -266,6 +266,8 @@ PARTITION BY LIST ({0})
             else if (pi.PropertyType.Equals(T_DATE)) sb.AppendFormat("{0} DATETIME {1},", pi.Name, NullOrNot(pi, string.Format("DEFAULT '{0}'", DateTime.Now.ToString("yyyy-MM-dd"))));
             else if (pi.PropertyType.Equals(T_BYTEARR)) sb.AppendFormat("{0} BLOB {1},", pi.Name, NullOrNot(pi, "DEFAULT 0"));
 
+            // A type with no mapping gets no column, as on create.
+            if (sb[sb.Length - 1] != ',') return;
             try
             {
                 // Only one column is added, so its trailing comma must go.
@@ -287,6 +289,7 @@ PARTITION BY LIST ({0})
             else if (pi.PropertyType.Equals(T_FLOAT)) sb.AppendFormat("{0} float {1},", pi.Name, NullOrNot(pi, "DEFAULT 0"));
             else if (pi.PropertyType.Equals(T_DOUBLE)) sb.AppendFormat("{0} double {1},", pi.Name, NullOrNot(pi, "DEFAULT 0"));
 
+            if (sb[sb.Length - 1] != ',') return;
             try
             {
                 sb.Remove(sb.Length - 1, 1);
@@ -307,6 +310,7 @@ PARTITION BY LIST ({0})
             else if (pi.PropertyType.Equals(T_DATE)) sb.AppendFormat("{0} datetime {1},", pi.Name, NullOrNot(pi, string.Format("DEFAULT '{0}'", DateTime.Now.ToString("yyyyMMdd"))));
             else if (pi.PropertyType.Equals(T_FLOAT) || pi.PropertyType.Equals(T_DOUBLE)) sb.AppendFormat("{0} float {1},", pi.Name, NullOrNot(pi, "DEFAULT 0"));
 
+            if (sb[sb.Length - 1] != ',') return;
             try
             {
                 sb.Remove(sb.Length - 1, 1);

@@ -38,10 +38,11 @@ namespace Zaldalor.SQL
             try
             {
                 long T = SwUtils.T;
-                DbCommand dcmd = dc.CreateCommand(); 
-                dcmd.CommandText = sql;
-                updatedcount = dcmd.ExecuteNonQuery(); 
-                dcmd.Dispose();
+                using (DbCommand dcmd = dc.CreateCommand())
+                {
+                    dcmd.CommandText = sql;
+                    updatedcount = dcmd.ExecuteNonQuery(); 
+                }
 
                 // A warning is logged only for statements that exceed the 1000 limit checked by
                 // SwUtils.Gt.

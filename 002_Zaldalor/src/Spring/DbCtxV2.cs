@@ -35,6 +35,7 @@ namespace Zaldalor.Spring
 		{
 			SpringUtils.AddDbProviderResource ();
 			ctx = new XmlApplicationContext (cfg);
+			ContextRegistry.Clear ();
 			ContextRegistry.RegisterContext (ctx);
 		}
 
@@ -50,6 +51,7 @@ namespace Zaldalor.Spring
 			// comm.ObjName before the XML context, which takes it as parent, resolves that name.
 			RegSingleton (comm.ObjName, nss.Nss);
 			ctx = new XmlApplicationContext (ctx, cfg);
+			ContextRegistry.Clear ();
 			ContextRegistry.RegisterContext (ctx);
 		}
 
@@ -61,6 +63,7 @@ namespace Zaldalor.Spring
 			nss.InitMySql (comm);
 			RegSingleton (comm.ObjName, nss.Nss);
 			ctx = new XmlApplicationContext (ctx, cfg);
+			ContextRegistry.Clear ();
 			ContextRegistry.RegisterContext (ctx);
 		}
 

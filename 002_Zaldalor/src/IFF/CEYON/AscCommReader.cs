@@ -33,12 +33,19 @@ namespace Zaldalor.IFF.CEYON
                     Zaldalor.Utils.SwUtils.F(T), h.PortName, mb.ToHex); 
 
                 // 수신 
-                iff.Rsp.Append(h.ReadBytes(6)); 
+                iff.Rsp.Append(h.ReadUntil(0x03)); 
                 IffComm.logger.I("<-RF Read {0} {1} {2}",
                     Zaldalor.Utils.SwUtils.F(T), h.PortName, iff.Rsp.ToHex); 
 
-                // 성공 
-                iff.ErrCode = 0;
+                // 성공: ACK; a NAK carries its error code as two hex chars after the reader id and channel
+                iff.Rsp.ResetSeek();
+                if (iff.Rsp.ReadByte() == ACK) iff.ErrCode = 0;
+                else
+                {
+                    iff.Rsp.ReadAscii(4);
+                    iff.ErrCode = System.Convert.ToInt32(iff.Rsp.ReadAscii(2), 16);
+                    iff.ErrText = string.Format("Nak Write Fail, {0}", iff.ErrCode);
+                }
             }
             catch (System.Exception ex)
             {
@@ -83,15 +90,14 @@ namespace Zaldalor.IFF.CEYON
                 mr.Read1Byte();                         // STX
                 mr.ReadAscii(2);       // Reader ID
                 mr.ReadAscii(2);       // Channel 
-                // The header is consumed up to 0x03; the Size ASCII characters of data are then
-                // read from the port itself.
-                iff.ReadV = h.ReadAscii(iff.Size);     // 8H ~ 31H              
+                // The Size ASCII characters of data follow the channel, before 0x03.
+                iff.ReadV = mr.ReadAscii(iff.Size);     // 8H ~ 31H              
                 iff.ErrCode = 0;
             }
             catch (System.Exception ex)
             {
-                // Unlike Write, a failure leaves ErrText unset.
                 IffComm.logger.E(ex);
+                iff.ErrText = ex.Message;
             }
             finally
             {

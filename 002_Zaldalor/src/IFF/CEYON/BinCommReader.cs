@@ -51,12 +51,14 @@ namespace Zaldalor.IFF.CEYON
                 // Status 0x15 means the next byte is the tag error code. Otherwise the data
                 // follows ChNo directly.
                 if (state == 0x15) iff.ErrCode = rsp.ReadByte(); // 读取标签错误代码
-                else iff.ErrCode = 0;
-
-                // Exactly iff.Size bytes are read as ASCII.
-                iff.ReadV = rsp.ReadAscii(iff.Size);
+                else
+                {
+                    // Exactly iff.Size bytes are read as ASCII.
+                    iff.ReadV = rsp.ReadAscii(iff.Size);
+                    iff.ErrCode = 0;
+                }
             }
-            catch (Exception ex) { IffComm.logger.E(ex); }
+            catch (Exception ex) { IffComm.logger.E(ex); iff.ErrText = ex.Message; }
             finally { h.QuietClose(); }
         }
 

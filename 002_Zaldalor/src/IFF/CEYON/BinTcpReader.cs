@@ -26,8 +26,8 @@ namespace Zaldalor.IFF.CEYON
         }
 
         /// <summary>
-        /// Sends a fixed binary frame with ReaderID as its second byte. No reply is read, and the
-        /// socket is always closed afterwards, even if the send fails.
+        /// Sends a fixed binary frame with ReaderID as its second byte and the byte sum last. No reply
+        /// is read, and the socket is always closed afterwards, even if the send fails.
         /// </summary>
         public void ChgAsciiMode()
         {
@@ -38,7 +38,8 @@ namespace Zaldalor.IFF.CEYON
                 IffComm.logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Try Change");
 
                 MemoryBuffer mb = new MemoryBuffer(8);
-                mb.Append(new byte[] { 0x05, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86, 0xB0 });
+                mb.Append(new byte[] { 0x05, (byte)ReaderID, 0x18, 0x0B, 0x01, 0x86 });
+                ChksumBin(mb);
                 h.WriteFlush(mb.ToBytes);
 
                 IffComm.logger.I("CEYON RFID Binary(CAP1.3S) -> Ascii(CAP1.3) Change, {0}",

@@ -34,7 +34,7 @@ namespace Zaldalor.IFF.LSIS
 				iff.Req = mb;
 				IffComm.logger.I ("->RF {0} [{1}]", SwUtils.F(_t), mb.ToHex);
 				base.Write (mb.ToBytes );
-				MemoryBuffer rsp = iff.Rsp;
+				MemoryBuffer rsp = iff.Rsp = new MemoryBuffer (32);
 				// The reply is an 11-byte prefix, Size data bytes and 4 trailing bytes. Only the
 				// data is kept as ReadV.
 				rsp.Append (this.ReadBytes (11));
@@ -48,6 +48,7 @@ namespace Zaldalor.IFF.LSIS
 			catch (Exception e)
 			{
 				iff.ErrText = e.Message;
+				iff.ErrCode = -1;
 				IffComm.logger.E (e);
 			}
 			finally

@@ -79,33 +79,37 @@ namespace Zaldalor.OPC.Common
 
 			int nmblocks = 300; //최대300개의 서버만 찾음
 			IntPtr iptrSrvData = Marshal.AllocCoTaskMem(nmblocks * 16);
-			int resfetch = 0;
-			ifEnum.Next(nmblocks, iptrSrvData, out resfetch);
+			try
+			{
+				int resfetch = 0;
+				ifEnum.Next(nmblocks, iptrSrvData, out resfetch);
 
-			if (resfetch < 1)
+				if (resfetch < 1)
+				{
+					return;
+				}
+
+				serverslist = new OpcServers[resfetch];
+				byte[] eachsrvdata = new byte[16];
+				long bptr = iptrSrvData.ToInt64();
+				for (int z = 0; z < resfetch; z++)
+				{
+					serverslist[z] = new OpcServers();
+
+					Marshal.Copy(new IntPtr(bptr), eachsrvdata, 0, 16);
+					serverslist[z].ClsID = new Guid(eachsrvdata);
+
+					ifList.GetClassDetails(ref serverslist[z].ClsID, out serverslist[z].ProgID, out serverslist[z].ServerName);
+					// Each entry is one 16-byte GUID, so the pointer advances by 16.
+					bptr = bptr + 16;
+				}
+			}
+			finally
 			{
 				Marshal.FreeCoTaskMem(iptrSrvData);
-				return;
+				// Releases the COM objects, so a second call rebuilds them from scratch.
+				Dispose();
 			}
-
-			serverslist = new OpcServers[resfetch];
-			byte[] eachsrvdata = new byte[16];
-			long bptr = iptrSrvData.ToInt64();
-			for (int z = 0; z < resfetch; z++)
-			{
-				serverslist[z] = new OpcServers();
-
-				Marshal.Copy(new IntPtr(bptr), eachsrvdata, 0, 16);
-				serverslist[z].ClsID = new Guid(eachsrvdata);
-
-				ifList.GetClassDetails(ref serverslist[z].ClsID, out serverslist[z].ProgID, out serverslist[z].ServerName);
-				// Each entry is one 16-byte GUID, so the pointer advances by 16.
-				bptr = bptr + 16;
-			}
-
-			Marshal.FreeCoTaskMem(iptrSrvData);
-			// Releases the COM objects, so a second call rebuilds them from scratch.
-			Dispose();
 		}
 
 		/// <summary>
