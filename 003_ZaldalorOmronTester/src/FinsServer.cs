@@ -138,7 +138,7 @@ namespace Zaldalor.OmronTester
             int end = 0;
             if (mrc == 1 && src == 1)
             {
-                data = MapUtils.ReadMemory(area, address, count);
+                data = MapUtils.ReadMemory(area, address, count, bit);
             }
             else if (mrc == 1 && src == 2)
             {

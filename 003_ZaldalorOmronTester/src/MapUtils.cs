@@ -79,17 +79,27 @@ namespace Zaldalor.OmronTester
 			Array.Copy(bs, 0, map, n, bs.Length);
 		}
 
-		public static byte[] ReadMemory(int dcode, int address, int point)
+		public static byte[] ReadMemory(int dcode, int address, int point, int bitIndex = 0)
 		{
 			bool isBit = IsBitDevice(dcode);
-			// A bit code reads one byte per point at byte offset address; a word code reads two
-			// bytes per point at address*2. Word address 100 with 3 points returns bytes 200 to
-			// 205.
+			// A bit code reads one byte per point, 1 or 0, for the bits from address.bitIndex on,
+			// in the words WriteBitMemory writes; a word code reads two bytes per point at
+			// address*2. Word address 100 with 3 points returns bytes 200 to 205.
 			int bytes = isBit ? point : point * 2;
-			int n = isBit ? address : address * 2;
+			int n = address * 2;
 
 			var ys = new byte[bytes];
 			var map = WhichMemory(dcode);
+			if (isBit)
+			{
+				for (int i = 0; i < point; i++)
+				{
+					int b = bitIndex + i;
+					int w = n + b / 16 * 2;
+					ys[i] = (byte)((map[w] << 8 | map[w + 1]) >> b % 16 & 1);
+				}
+				return ys;
+			}
 			Array.Copy(map, n, ys, 0, bytes);
 			return ys;
 		}

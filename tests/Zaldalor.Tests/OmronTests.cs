@@ -103,6 +103,8 @@ namespace Zaldalor.Tests
                 // A bit code (word code - 0x80) writes one bit of the word.
                 Fins(s1, 2, Cmd(n1[11], 1, 2, 0x30, 300, 9, 1, 1));
                 Assert.Equal(new byte[] { 0x02, 0x00 }, MapUtils.ReadMemory(0xB0, 300, 1));
+                // Read back through the bit code, one byte per bit from 300.09.
+                Assert.Equal(new byte[] { 1, 0 }, Fins(s2, 2, Cmd(12, 1, 1, 0x30, 300, 9, 2)).Skip(22));
                 Fins(s1, 2, Cmd(n1[11], 1, 2, 0x30, 300, 9, 1, 0));
                 Assert.False(BitOf(0xB0, 300, 9));
 

@@ -69,6 +69,18 @@ namespace Zaldalor.Tests
 
                 Task.Run(() => { Thread.Sleep(300); MapUtils.WriteBitMemory(0xB0, 320, 1, true); });
                 Assert.True(m.WaitChgBit("EB", true, 5000));
+
+                // A bit-type word added by ReloadGroup while polling reports its bits, and
+                // reloading it again and again does not stop the polling.
+                MapUtils.WriteWordMemory(0x82, 2310, new byte[] { 0, 1 });
+                var nw = new OmGroup { Name = "NW", Device = OmDevice.D };
+                nw.AddWordBlock(new OmWordBlock { Name = "BT", Address = 2310, IsWatch = true, BitType = true });
+                m.ReloadGroup(nw);
+                ev.Expect("BT.0=ON");
+                ev.Expect("BT.1=OFF");
+                for (var until = DateTime.Now.AddSeconds(3); DateTime.Now < until;) m.ReloadGroup(nw);
+                int n = scans.Count;
+                PlcEvents.Until(() => scans.Count > n + 2, "collections after reloads");
             }
             finally
             {
@@ -128,6 +140,12 @@ namespace Zaldalor.Tests
             var c2 = g.Clone();
             c2.ArrangeBlock();
             Assert.Equal("100+1 700+1", Runs(c2));
+
+            // Word groups sort before bit groups; a group equals itself.
+            var gs = new System.Collections.Generic.List<Group> { b, g, b, c1, b, c2 };
+            gs.Sort(new PLC.Support.GroupCompare());
+            Assert.Equal("False False False True True True", string.Join(" ", gs.Select(x => x.IsBit)));
+            Assert.Equal(0, new PLC.Support.GroupCompare().Compare(b, b));
         }
 
         [Fact]
@@ -181,6 +199,12 @@ namespace Zaldalor.Tests
             w.Decode(new byte[] { 0, 25 });
             Assert.Equal("2.5", w.Value);
             Assert.Equal("T:5:True:2:s:3:Door", string.Join(":", w.Name, w.Address, w.IsWatch, w.SubNo, w.SubText, w.CallbackOrder, w.KindE));
+            // A block's own SwapChar false wins over the group's swapping.
+            g.SwapChar = true;
+            var a = g.AddWordBlock(new XlsWordBlock { TagName = "A", Addr = 6, Point = 1, Format = "A" });
+            a.SwapChar = false;
+            a.Decode(new byte[] { 0x41, 0x42 });
+            Assert.Equal("AB", a.Value);
             var b = new FinsGroup { Name = "Y", Device = FinsDevice.CIO, IsBit = true }
                 .AddBitBlock(new XlsBitBlock { TagName = "B", Addr = 7, BitIndex = 4, AutoOff = true }, Kind.Door);
             Assert.Equal("B:7:4:True:1:Door", string.Join(":", b.Name, b.Address, b.BitIndex, b.IsAutoOff, b.Point, b.KindE));

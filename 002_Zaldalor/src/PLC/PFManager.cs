@@ -493,10 +493,13 @@ namespace Zaldalor.PLC {
         /// </summary>
         public void RemoveAllBlocks()
         {
-            mapBit.Clear();
-            mapWord.Clear();
-            AddedGroups.Clear();
-            mapGrp.Clear();
+            lock (lock1)
+            {
+                mapBit.Clear();
+                mapWord.Clear();
+                AddedGroups.Clear();
+                mapGrp.Clear();
+            }
 
             logger.I("All registered groups, blocks remove completed.");
         }
@@ -690,15 +693,19 @@ namespace Zaldalor.PLC {
             DlgUtils.Invoke(OnCollected, ms);
 
             // Word groups fire before bit groups, so bits derived from bit-type words are queued
-            // ahead of plain bit changes of the same scan.
-            foreach (Group grp in AddedGroups)
+            // ahead of plain bit changes of the same scan. Held so ReloadGroup cannot change the
+            // group list mid-iteration.
+            lock (lock1)
             {
-                if (grp.IsWord) _FireWordGroup(grp);
-            }
+                foreach (Group grp in AddedGroups)
+                {
+                    if (grp.IsWord) _FireWordGroup(grp);
+                }
 
-            foreach (Group grp in AddedGroups)
-            {
-                if (grp.IsBit) _FireBitGroup(grp);
+                foreach (Group grp in AddedGroups)
+                {
+                    if (grp.IsBit) _FireBitGroup(grp);
+                }
             }
 
 
@@ -765,8 +772,10 @@ namespace Zaldalor.PLC {
                                 {
                                     // Keys for every bit of a bit-type word are pre-filled in
                                     // Connect, so an OFF seen before any ON still finds an entry
-                                    // and reports the time of connection as its ON time.
-                                    bb.BitOnTime = ddBitTypeWOnTime[bb.Name];
+                                    // and reports the time of connection as its ON time. A word
+                                    // added after Connect has no entry yet and reports now.
+                                    DateTime onTime;
+                                    bb.BitOnTime = ddBitTypeWOnTime.TryGetValue(bb.Name, out onTime) ? onTime : DateTime.Now;
                                 }
 
                                 // 비트 Blk 의 값을 출력

@@ -264,6 +264,7 @@ namespace Zaldalor.PLC.FINS
                 }
                 else
                 {
+                    Interlocked.Exchange(ref seqNo, 1);
                     return 1;
                 }
             }

@@ -190,7 +190,7 @@ namespace Zaldalor.PLC.Model
 
         private void CheckWordChgdPropAndSetValue(string v)
         {
-            PreValue = Value;
+            PreValue = OrgValue ?? Value;
             IsChanged = !v.Equals(OrgValue);
             OrgValue = v;
         }
@@ -221,7 +221,7 @@ namespace Zaldalor.PLC.Model
         protected void AsciiSwapChar(byte[] bs)
         {
             if (Group == null) return;
-            if (Group.SwapChar || (SwapChar != null && (bool)SwapChar))
+            if (SwapChar ?? Group.SwapChar)
             {
                 for (int i = 0; i < bs.Length; i += 2) Array.Reverse(bs, i, 2);
             }

@@ -101,7 +101,7 @@ namespace Zaldalor.PLC.Omron {
         }
         /// <summary>
         /// A non-zero end code moves SrcNodeNo to the next number, wrapping from 255 to 10. The
-        /// change is kept in Config and used by the next request and session.
+        /// change is kept in Config and used by the next session.
         /// </summary>
         private void FinsSessionInit() {
             MemoryBuffer c = new MemoryBuffer(32);
@@ -126,6 +126,8 @@ namespace Zaldalor.PLC.Omron {
                 if (ommgr.Config.SrcNodeNo > 255) {
                     ommgr.Config.SrcNodeNo = 10;
                 }
+                // The next pass reconnects and asks again with the new node number.
+                h.CloseSocket();
             }
         }
         /// <summary>
@@ -182,8 +184,8 @@ namespace Zaldalor.PLC.Omron {
         }
         /// <summary>
         /// Waits 500 ms before each attempt and drops all queued reads and writes. The connect
-        /// timeout is 5 s and the receive timeout 10 s. The session request is queued right after
-        /// connecting, so it comes ahead of later requests.
+        /// timeout is 5 s and the receive timeout 10 s. The session is set up right after
+        /// connecting, before anything queued is sent.
         /// </summary>
         private void TryToConnect() {
             LockUtils.Wait(500);
@@ -192,7 +194,7 @@ namespace Zaldalor.PLC.Omron {
             qqW.Clear();
             h.TryToConnect(5 * 1000);
             h.ChangeRecvTimeout(10 * 1000);
-            qqW.Enqueue(new EthSession());
+            FinsSessionInit();
             ommgr._OnContd();
         }
         TcpConnector h = new TcpConnector();

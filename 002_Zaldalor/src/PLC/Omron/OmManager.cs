@@ -26,7 +26,7 @@ namespace Zaldalor.PLC.Omron {
         }
 
         /// <summary>
-        /// Node numbers are checked only in TCP mode, while Hostlink swaps in the serial transport.
+        /// Node numbers are checked only in TCP mode; each mode takes its own transport.
         /// ommgr is set before the polling thread starts because that thread reads Config through
         /// it.
         /// </summary>
@@ -36,6 +36,7 @@ namespace Zaldalor.PLC.Omron {
                     "Source node no 1~255");
                 Assert.IsTrue(NumUtils.RangeCheck(Config.DestNodeNo, 0, 255),
                     "Dest node no 0~255");
+                cxnet = new CxTcpNet();
             } else {//Hostlink
                 cxnet = new CxCommNet();
             }

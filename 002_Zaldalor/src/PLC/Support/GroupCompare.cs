@@ -7,10 +7,8 @@ namespace Zaldalor.PLC.Support
     {
         public int Compare(Group x, Group y)
         {
-            if (!x.IsBit)
-                return 0;
-            else
-                return 1;
+            // Word groups before bit groups.
+            return x.IsBit.CompareTo(y.IsBit);
         }
 
     }

@@ -129,11 +129,14 @@ namespace Zaldalor.PLC.VPF
 
 		private byte[] ReadGroup(int device, int addr, int size)
 		{
-			byte[] all = WhatDevice(device);
-			CheckRange(all, addr, size);
-			byte[] tg = new byte[size];
-			Array.Copy(all, addr, tg, 0, tg.Length);
-			return tg;
+			lock(lock1)
+			{
+				byte[] all = WhatDevice(device);
+				CheckRange(all, addr, size);
+				byte[] tg = new byte[size];
+				Array.Copy(all, addr, tg, 0, tg.Length);
+				return tg;
+			}
 		}
 
 		public VPFServer()
