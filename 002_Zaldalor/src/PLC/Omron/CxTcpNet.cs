@@ -195,7 +195,8 @@ namespace Zaldalor.PLC.Omron {
             h.TryToConnect(5 * 1000);
             h.ChangeRecvTimeout(10 * 1000);
             FinsSessionInit();
-            ommgr._OnContd();
+            // A refused node number has closed the socket: not connected until the next pass.
+            if (h.Connected) ommgr._OnContd();
         }
         TcpConnector h = new TcpConnector();
     }
