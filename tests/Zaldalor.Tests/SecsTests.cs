@@ -77,6 +77,12 @@ namespace Zaldalor.Tests
             Assert.Equal("True", items[2].Value);
             Assert.Equal("1 65535", items[8].Value);
             Assert.Equal("-2.5", items[12].Value);
+            // Values changed after an encode are sent by the next one.
+            l.Children[1].Value = "7";
+            l.Children[3].Value = "-2";
+            msg.Encoding();
+            Assert.StartsWith("01 0F 41 02 41 42 21 01 07 25 01 01 65 01 FE ", Hex(msg.Body));
+            Assert.Equal("-2", l.Children[3].Value);
 
             // 300 bytes take two length bytes; an empty body (a header-only message) has no items.
             var big = new SFMessage(1, 1);
@@ -85,21 +91,6 @@ namespace Zaldalor.Tests
             Assert.Equal("42 01 2C", Hex(big.Body.Take(3).ToArray()));
             Assert.Equal(300, Received(big).Children[0].Length);
             Assert.Empty(Received(new SFMessage(1, 1)).Children);
-
-            // A value changed after an encode is sent by the next one.
-            var i1 = new SFMessage(1, 1);
-            i1.Add(new Int1Format("I1", 5));
-            i1.Encoding();
-            i1.Children[0].Value = "-2";
-            i1.Encoding();
-            Assert.Equal("65 01 FE", Hex(i1.Body));
-            Assert.Equal("-2", i1.Children[0].Value);
-            var b = new SFMessage(1, 1);
-            b.Add(new BinaryFormat("B", 5));
-            b.Encoding();
-            b.Children[0].Value = "7";
-            b.Encoding();
-            Assert.Equal("21 01 07", Hex(b.Body));
         }
 
         [Fact]
