@@ -26,8 +26,7 @@ namespace Zaldalor.Collections {
     /// A value already present returns false without calling Add, which rejects duplicate keys.
     /// </summary>
     public bool Add(T o) {
-      bool isChgd = HasValue(o);
-      if(isChgd) return false;
+      if(HasValue(o)) return false;
 
       hash.Add(o, placeholderObject);
       return true;
