@@ -18,8 +18,7 @@ namespace Zaldalor.Collections
         {
             // Remove then Add, so a duplicate key replaces the old value instead of making
             // Dictionary.Add throw ArgumentException.
-            bool exist = base.ContainsKey(k);
-            if (exist)
+            if (base.ContainsKey(k))
             {
                 base.Remove(k);
             } // if 
