@@ -62,11 +62,11 @@ namespace Zaldalor.LINQ
             this IEnumerable<TSource> source, Func<TSource, TComp> selector, params TComp[] comp)
         {
             Assert.NotNull(source, "FwSort source null");
-            List<TComp> ll = comp.ToList();
+            List<TComp> order = comp.ToList();
             return source.OrderBy(x =>
             {
-                int nn = ll.IndexOf(selector(x));
-                if (nn >= 0) return nn;
+                int index = order.IndexOf(selector(x));
+                if (index >= 0) return index;
                 return int.MaxValue;
             });
         }
@@ -75,22 +75,22 @@ namespace Zaldalor.LINQ
             this IEnumerable<TSource> source, Func<TSource,T> selector, T from, T to)
         {
             Assert.IsTrue(source.Count() > 0, "FwTake source empty");
-            List<TSource> ll = source.ToList();
+            List<TSource> list = source.ToList();
 
-            int nf = ll.FindIndex(x => selector(x).Equals(from));
-            Assert.IsTrue(nf > -1, "FwTake from '{0}' not found", from);
+            int fromIndex = list.FindIndex(x => selector(x).Equals(from));
+            Assert.IsTrue(fromIndex > -1, "FwTake from '{0}' not found", from);
 
-            int nt = ll.FindIndex(nf, x => selector(x).Equals(to));
-            Assert.IsTrue(nt > -1, "FwTake to '{0}' not found Or after from", to);
+            int toIndex = list.FindIndex(fromIndex, x => selector(x).Equals(to));
+            Assert.IsTrue(toIndex > -1, "FwTake to '{0}' not found Or after from", to);
 
-            return source.Skip(nf).Take(nt-nf+1);
+            return source.Skip(fromIndex).Take(toIndex-fromIndex+1);
         }
 
         public static string FwFormat<TSource>(this IEnumerable<TSource> source, Func<TSource, object> selector)
         {
-            int nn = source.Count();
-            var sb = new System.Text.StringBuilder(nn * 10);
-            sb.AppendFormat("{0},", nn);
+            int count = source.Count();
+            var sb = new System.Text.StringBuilder(count * 10);
+            sb.AppendFormat("{0},", count);
             source.Select(selector).FwEach(x => sb.AppendFormat("{0},", x));
             return sb.ToString();
         }
