@@ -21,9 +21,9 @@ namespace Zaldalor.Utils
 		public static List<T> ReadFileList( string path )
 		{
 			XmlSerializer sz = new XmlSerializer( typeof(List<T>));
-			using ( StreamReader writer = new StreamReader(path) )
+			using ( StreamReader reader = new StreamReader(path) )
 			{
-				return sz.Deserialize( writer ) as List<T>;
+				return sz.Deserialize( reader ) as List<T>;
 			}
 		}
 
@@ -45,12 +45,9 @@ namespace Zaldalor.Utils
 		private static void MakeFile( bool indent, XmlSerializer sz, string path, Object o )
 		{
 			var set = GetXmlWriterSetting(indent);
-			using ( new StringWriter() )
+			using ( XmlWriter writer = XmlWriter.Create( path, set ) )
 			{
-				using ( XmlWriter writer = XmlWriter.Create( path, set ) )
-				{
-					sz.Serialize( writer, o, GetNs() );
-				}
+				sz.Serialize( writer, o, GetNs() );
 			}
 		}
 		
@@ -114,9 +111,9 @@ namespace Zaldalor.Utils
 			// XmlSerializer needs a public type with a public parameterless constructor, and
 			// writes only public fields and properties.
 			XmlSerializer xs = new XmlSerializer( typeof( T ) );
-			using ( StreamReader writer = new StreamReader( path ) )
+			using ( StreamReader reader = new StreamReader( path ) )
 			{
-				return (T)xs.Deserialize( writer );
+				return (T)xs.Deserialize( reader );
 			}
 		}
 	}
