@@ -52,7 +52,7 @@ namespace Zaldalor.Utils
         {
             // The table is built MSB first with poly given without its top bit. The cast to byte
             // drops bits shifted above bit 7.
-            byte[] temp = new byte[256];
+            byte[] table = new byte[256];
             for (int i = 0; i < 256; i++)
             {
                 int next = i;
@@ -67,9 +67,9 @@ namespace Zaldalor.Utils
                         next <<= 1;
                     }
                 }
-                temp[i] = (byte)next;
+                table[i] = (byte)next;
             }
-            return temp;
+            return table;
         }
 
         /// <remarks>자릿수 낮은 0x8001을 사용하거나, 0xA001을 사용함. MSB ~ LSB 순서 방향 바꿔가면서...</remarks>
@@ -78,12 +78,12 @@ namespace Zaldalor.Utils
         {
             // The table is built LSB first, so poly must be in reflected form, for example 0xA001
             // rather than 0x8005.
-            UInt16[] temp = new UInt16[256];
-            const int POLY_CNT = 8; // (2^8)
-            for (UInt16 i = 0; i < temp.Length; i++)
+            UInt16[] table = new UInt16[256];
+            const int BITS_PER_BYTE = 8;
+            for (UInt16 i = 0; i < table.Length; i++)
             {
                 UInt16 next = 0, cur = i;
-                for (byte j = 0; j < POLY_CNT; j++)
+                for (byte j = 0; j < BITS_PER_BYTE; j++)
                 {
                     // The lowest bit of next XOR cur decides whether poly is applied, consuming
                     // one input bit per step.
@@ -94,9 +94,9 @@ namespace Zaldalor.Utils
 
                     cur >>= 1;
                 }
-                temp[i] = next;
+                table[i] = next;
             }
-            return temp;
+            return table;
         }
     }
 }
