@@ -31,8 +31,7 @@ namespace Zaldalor.Utils
 
         public static int Quarter(DateTime dt)
         {
-            int m = dt.Month;
-            switch (m)
+            switch (dt.Month)
             {
                 case 1:
                 case 2:
@@ -170,7 +169,7 @@ namespace Zaldalor.Utils
             // 621355968000000000 is the tick count of the Unix epoch, and dividing by 10000 turns
             // 100 ns ticks into ms. The date's Kind is ignored, so local times count from a local
             // epoch.
-            return ((date).Ticks - 621355968000000000) / 10000;
+            return (date.Ticks - 621355968000000000) / TimeSpan.TicksPerMillisecond;
         }
 
         public static string ToString(DateTime date)
@@ -191,14 +190,14 @@ namespace Zaldalor.Utils
             // The week is judged by its Saturday unless that falls outside the date's own year, in
             // which case its Sunday is used. Week rule and first day come from the current
             // culture.
-            var tmp = EndOfWeek(dt);
-            if (tmp.Year != dt.Year)
+            var day = EndOfWeek(dt);
+            if (day.Year != dt.Year)
             {
-                tmp = BeginOfWeek(dt);
+                day = BeginOfWeek(dt);
             }
             DateTimeFormatInfo d = DateTimeFormatInfo.CurrentInfo;
             Calendar cal = d.Calendar;
-            return cal.GetWeekOfYear(tmp, d.CalendarWeekRule, d.FirstDayOfWeek);
+            return cal.GetWeekOfYear(day, d.CalendarWeekRule, d.FirstDayOfWeek);
         }
 
         /// <summary>
