@@ -36,12 +36,12 @@ namespace Zaldalor.Utils
 
         public static string ChgString(int i, int len)
         {
-            string v1 = ChgString(i).PadLeft(len, '0');
-            if (v1.Length <= len)
+            string bits = ChgString(i).PadLeft(len, '0');
+            if (bits.Length <= len)
             {
-                return v1;
+                return bits;
             }
-            return v1.Substring(v1.Length - len);
+            return bits.Substring(bits.Length - len);
         }
 
         public static string ChgString(int i)
