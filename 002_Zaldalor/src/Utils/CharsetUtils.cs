@@ -25,8 +25,7 @@ namespace Zaldalor.Utils
         ///<summary>ENCODE STRING TO BYTE[] USING CODE PAGE</summary>
         public static byte[] Change(string s, int codepage)
         {
-            Encoding e = System.Text.Encoding.GetEncoding(codepage);
-            return Change(s, e);
+            return Change(s, Encoding.GetEncoding(codepage));
         }
 
         public static string Change(byte[] bs)
@@ -40,8 +39,7 @@ namespace Zaldalor.Utils
 
         public static string Change(byte[] bs, int codepage)
         {
-            Encoding e = System.Text.Encoding.GetEncoding(codepage);
-            return Change(bs, e);
+            return Change(bs, Encoding.GetEncoding(codepage));
         }
     }
 

@@ -122,8 +122,7 @@ namespace Zaldalor.Utils
             {
                 // Only delegates whose target is a Control are marshalled. Static methods and
                 // other targets run directly on the caller's thread.
-                bool control = IsControlInstance(dlg);
-                if (!control)
+                if (!IsControlInstance(dlg))
                 {
                     dlg.DynamicInvoke(args);
                     return;

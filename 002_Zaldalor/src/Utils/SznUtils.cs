@@ -14,8 +14,7 @@ namespace Zaldalor.Utils
 
         public static byte[] Serialize(object objSz)
         {
-            bool isSz = IsSerializable(objSz);
-            Assert.IsTrue(isSz, "{0} is not Serializable object, add attribute [Serializable]", objSz);
+            Assert.IsTrue(IsSerializable(objSz), "{0} is not Serializable object, add attribute [Serializable]", objSz);
                 
             BinaryFormatter bf = new BinaryFormatter();
             MemoryStream ms = new MemoryStream();
