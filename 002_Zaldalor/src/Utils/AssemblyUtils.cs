@@ -283,8 +283,7 @@ namespace Zaldalor.Utils
                 else if (pvalue is System.Collections.ICollection)
                 {
                     // Collections print only their Count.
-                    int size = (pvalue as System.Collections.ICollection).Count;
-                    pvalue = size;
+                    pvalue = (pvalue as System.Collections.ICollection).Count;
                 }
                 else if (pvalue is System.String)
                 {

@@ -30,8 +30,7 @@ namespace Zaldalor.Utils
         {
             string strHostName = System.Net.Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
-            IPAddress[] addr = ipEntry.AddressList;
-            return addr;
+            return ipEntry.AddressList;
         }
 
         public static Version GetDotnetVersion()

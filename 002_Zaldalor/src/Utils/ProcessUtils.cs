@@ -82,7 +82,7 @@ namespace Zaldalor.Utils
 
         public static void AddMeStartUpProcess(params object[] args)
         {
-            string appPath = System.Windows.Forms.Application.ExecutablePath.ToString();
+            string appPath = System.Windows.Forms.Application.ExecutablePath;
             // The entry is named after the current process, which is how RemoveMeStartUpProcess
             // finds the same value.
             AddStartUpProcess(CurrentProcessName, appPath, args);
@@ -127,8 +127,7 @@ namespace Zaldalor.Utils
             // stripped. For example, "Tool.EXE" becomes "Tool".
             if (name.ToLower().EndsWith(".exe"))
                 name = name.Substring(0, name.Length - 4);
-            Process[] process = Process.GetProcessesByName(name);
-            return process.Length;
+            return Process.GetProcessesByName(name).Length;
         }
 
         /// <summary>
