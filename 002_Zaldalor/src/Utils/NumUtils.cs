@@ -112,14 +112,14 @@ namespace Zaldalor.Utils
             return d >= from && d <= to;
         }
 
-        public static float Percent(object min, object max)
+        public static float Percent(object value, object total)
         {
-            if (min.Equals(max))
+            if (value.Equals(total))
             {
                 return 100;
             }
-            double v1 = Convert.ToDouble(min);
-            double v2 = Convert.ToDouble(max);
+            double v1 = Convert.ToDouble(value);
+            double v2 = Convert.ToDouble(total);
             if (v2 == 0)
             {
                 return 0;
@@ -190,9 +190,8 @@ namespace Zaldalor.Utils
             double mean = 0;
             double M2 = 0;
 
-            foreach (double xx in ds)
+            foreach (double x in ds)
             {
-                var x = (double)xx;
                 n++;
                 double delta = x - mean;
                 mean += delta / n;
