@@ -169,14 +169,7 @@ namespace Zaldalor.Utils
             {
                 return v1;
             }
-            double v = 0;
-            for (int i = 0; i < ds.Length; i++)
-            {
-                v += ds[i];
-            }
-            v1 = v / ds.Length;
-            v1 = ds.Average();
-            return v1;
+            return ds.Average();
         }
 
         public static double Variance(params double[] ds)
@@ -232,10 +225,7 @@ namespace Zaldalor.Utils
             {
                 return v1;
             }
-            ds = ds.OrderBy(x => x).ToArray();
-            v1 = ds[0];
-            v1 = ds.Min();
-            return v1;
+            return ds.Min();
         }
         public static double Max(params int[] ints)
         {
@@ -248,10 +238,7 @@ namespace Zaldalor.Utils
             {
                 return v1;
             }
-            ds = ds.OrderBy(x => x).ToArray();
-            v1 = ds[ds.Length - 1];
-            v1 = ds.Max();
-            return v1;
+            return ds.Max();
         }
         #endregion
 
