@@ -43,7 +43,7 @@ namespace Zaldalor.Quartz
 
             // The timer is created disabled and only started once TO is set. A callback that fires
             // at once can then always dispose it.
-            Timer timer = new Timer(timerCallback, state0, -1, -1);
+            Timer timer = new Timer(timerCallback, state0, Timeout.Infinite, Timeout.Infinite);
             state0.TO = timer;
             // The first tick comes after one period, not at once.
             timer.Change(ms, ms);
@@ -54,10 +54,10 @@ namespace Zaldalor.Quartz
             State0 state0 = new State0();
             state0.Method = method;
 
-            Timer timer = new Timer(timerCallback, state0, -1, -1);
+            Timer timer = new Timer(timerCallback, state0, Timeout.Infinite, Timeout.Infinite);
             state0.TO = timer;
             // A period of -1 makes the timer fire once, and OnTime0 then disposes it.
-            timer.Change(ms, -1);
+            timer.Change(ms, Timeout.Infinite);
         }
         public static void Once<T>(int ms, TAction<T> method, T arg)
         {
@@ -66,9 +66,9 @@ namespace Zaldalor.Quartz
             state1.Method = method;
             state1.Arg = arg;
 
-            Timer timer = new Timer(timerCallback, state1, -1, -1);
+            Timer timer = new Timer(timerCallback, state1, Timeout.Infinite, Timeout.Infinite);
             state1.TO = timer;
-            timer.Change(ms, -1);
+            timer.Change(ms, Timeout.Infinite);
         }
         public static void Once<T1, T2>(int ms, TAction<T1, T2> method, T1 arg1, T2 arg2)
         {
@@ -78,9 +78,9 @@ namespace Zaldalor.Quartz
             state2.Arg1 = arg1;
             state2.Arg2 = arg2;
 
-            Timer timer = new Timer(timerCallback, state2, -1, -1);
+            Timer timer = new Timer(timerCallback, state2, Timeout.Infinite, Timeout.Infinite);
             state2.TO = timer;
-            timer.Change(ms, -1);
+            timer.Change(ms, Timeout.Infinite);
         }
 
         private static void OnTime0(object obj)
