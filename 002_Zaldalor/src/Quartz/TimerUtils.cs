@@ -17,21 +17,21 @@ namespace Zaldalor.Quartz
         private class State0
         {
             public TAction Method { get; set; }
-            public Timer TO { get; set; }
+            public Timer Timer { get; set; }
             public bool Repeat { get; set; } // default false
         }
         private class State1<T>
         {
             public TAction<T> Method { get; set; }
             public T Arg { get; set; }
-            public Timer TO { get; set; }
+            public Timer Timer { get; set; }
         }
         private class State2<T1, T2>
         {
             public TAction<T1, T2> Method { get; set; }
             public T1 Arg1 { get; set; }
             public T2 Arg2 { get; set; }
-            public Timer TO { get; set; }
+            public Timer Timer { get; set; }
         }
 
         public static void Repeat(int ms, TAction method)
@@ -41,10 +41,10 @@ namespace Zaldalor.Quartz
             state0.Method = method;
             state0.Repeat = true;
 
-            // The timer is created disabled and only started once TO is set. A callback that fires
+            // The timer is created disabled and only started once Timer is set. A callback that fires
             // at once can then always dispose it.
             Timer timer = new Timer(timerCallback, state0, Timeout.Infinite, Timeout.Infinite);
-            state0.TO = timer;
+            state0.Timer = timer;
             // The first tick comes after one period, not at once.
             timer.Change(ms, ms);
         }
@@ -55,7 +55,7 @@ namespace Zaldalor.Quartz
             state0.Method = method;
 
             Timer timer = new Timer(timerCallback, state0, Timeout.Infinite, Timeout.Infinite);
-            state0.TO = timer;
+            state0.Timer = timer;
             // A period of -1 makes the timer fire once, and OnTime0 then disposes it.
             timer.Change(ms, Timeout.Infinite);
         }
@@ -67,7 +67,7 @@ namespace Zaldalor.Quartz
             state1.Arg = arg;
 
             Timer timer = new Timer(timerCallback, state1, Timeout.Infinite, Timeout.Infinite);
-            state1.TO = timer;
+            state1.Timer = timer;
             timer.Change(ms, Timeout.Infinite);
         }
         public static void Once<T1, T2>(int ms, TAction<T1, T2> method, T1 arg1, T2 arg2)
@@ -79,7 +79,7 @@ namespace Zaldalor.Quartz
             state2.Arg2 = arg2;
 
             Timer timer = new Timer(timerCallback, state2, Timeout.Infinite, Timeout.Infinite);
-            state2.TO = timer;
+            state2.Timer = timer;
             timer.Change(ms, Timeout.Infinite);
         }
 
@@ -93,7 +93,7 @@ namespace Zaldalor.Quartz
                 // Repeating timers are never disposed here, and Repeat returns no handle, so a
                 // repeat runs until the process ends.
                 if (!state.Repeat)
-                    state.TO.Dispose();
+                    state.Timer.Dispose();
             }
         }
 
@@ -104,7 +104,7 @@ namespace Zaldalor.Quartz
                 State1<T> state = obj as State1<T>;
                 DlgUtils.Invoke<T>(state.Method, state.Arg);
                 // One-shot timer: disposed right after its callback, inside the shared lock.
-                state.TO.Dispose();
+                state.Timer.Dispose();
             }
         }
 
@@ -114,7 +114,7 @@ namespace Zaldalor.Quartz
             {
                 State2<T1, T2> state = obj as State2<T1, T2>;
                 DlgUtils.Invoke<T1, T2>(state.Method, state.Arg1, state.Arg2);
-                state.TO.Dispose();
+                state.Timer.Dispose();
             }
         }
     }
