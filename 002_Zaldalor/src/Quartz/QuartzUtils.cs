@@ -103,12 +103,12 @@ namespace Zaldalor.Quartz
     /// </summary>
     public static bool StopSchedule(String jobName)
     {
-      Boolean b = sched.UnscheduleJob(new TriggerKey(jobName)).Result;
-      if (b)
+      Boolean unscheduled = sched.UnscheduleJob(new TriggerKey(jobName)).Result;
+      if (unscheduled)
       {
         logger.I("QuartzUtils Schedule Stopped [{0}]", jobName);
       }
-      return b;
+      return unscheduled;
     }
 
     private class QuartzJobDetail : JobDetailImpl
