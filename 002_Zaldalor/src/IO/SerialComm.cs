@@ -208,8 +208,7 @@ namespace Zaldalor.IO
             Array.Reverse(bs);
             // ToInt16 sign-extends, so the bytes FF FE read as -2 here but as 65534 from
             // ReadBeUshort.
-            int n = BitConverter.ToInt16(bs, 0);
-            return n;
+            return BitConverter.ToInt16(bs, 0);
         }
 
         /// <summary>BigEndian 2</summary>
@@ -218,8 +217,7 @@ namespace Zaldalor.IO
             byte[] bs = this.ReadBytes(2);
             Array.Reverse(bs);
             // Unsigned result, 0..65535, still fits in the int return.
-            int n = BitConverter.ToUInt16(bs, 0);
-            return n;
+            return BitConverter.ToUInt16(bs, 0);
         }
 
         /// <summary>BigEndian 4</summary>
@@ -227,8 +225,7 @@ namespace Zaldalor.IO
         {
             byte[] bs = this.ReadBytes(4);
             Array.Reverse(bs);
-            int n = BitConverter.ToInt32(bs, 0);
-            return n;
+            return BitConverter.ToInt32(bs, 0);
         }
 
 
@@ -236,16 +233,14 @@ namespace Zaldalor.IO
         public int ReadLeShort()
         {
             byte[] bs = this.ReadBytes(2);
-            int n = BitConverter.ToInt16(bs, 0);
-            return n;
+            return BitConverter.ToInt16(bs, 0);
         }
 
         /// <summary>LittleEndian 4</summary>
         public int ReadLeInt()
         {
             byte[] bs = this.ReadBytes(4);
-            int n = BitConverter.ToInt32(bs, 0);
-            return n;
+            return BitConverter.ToInt32(bs, 0);
         }
 
         /// <summary>read ascii</summary>
