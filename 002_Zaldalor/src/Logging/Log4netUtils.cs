@@ -84,8 +84,7 @@ namespace Zaldalor.Logging
         {
             var rep = GetRepository();
             // Null if the repository returns a logger of another type.
-            var l = rep.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
-            return l;
+            return rep.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
         }
 
         public static log4net.Repository.Hierarchy.Logger GetRootLogger()
@@ -161,8 +160,7 @@ namespace Zaldalor.Logging
             {
                 if (a is FileAppender)
                 {
-                    var fa = (a as FileAppender);
-                    return (fa);
+                    return a as FileAppender;
                 }
             }
             Assert.Fail("Not Found FileAppender");

@@ -29,8 +29,7 @@ namespace Zaldalor.Logging
         public static log4net.Repository.Hierarchy.Logger GetLogger(String loggerName)
         {
             ILoggerRepository repo = Repository;
-            var logger = repo.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
-            return logger;
+            return repo.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
         }
 
         /// <summary>
