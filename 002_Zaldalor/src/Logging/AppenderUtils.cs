@@ -15,8 +15,7 @@ namespace Zaldalor.Logging {
 		}
 
 		public static IAppender GetAppender(HLogger logger,string name) {
-			IAppender ia = logger.GetAppender(name);
-			return ia;
+			return logger.GetAppender(name);
 		}
 		private static bool HasAppender(HLogger logger,string name) {
 			return (null != GetAppender(logger,name));
@@ -28,16 +27,16 @@ namespace Zaldalor.Logging {
 			// are ignored.
 			if (ia is AppenderSkeleton) {
 				//============
-				AppenderSkeleton conAppender = ia as AppenderSkeleton;
-				conAppender.Threshold = level;
+				AppenderSkeleton skeleton = ia as AppenderSkeleton;
+				skeleton.Threshold = level;
 			}
 		}
 
 		public static void ChangeLayout(HLogger logger, string appenderName, string pattern) {
 			IAppender ia = GetAppender(logger,appenderName);
 			if (ia is AppenderSkeleton) {
-				AppenderSkeleton conAppender = ia as AppenderSkeleton;
-				conAppender.Layout = new log4net.Layout.PatternLayout(pattern);
+				AppenderSkeleton skeleton = ia as AppenderSkeleton;
+				skeleton.Layout = new log4net.Layout.PatternLayout(pattern);
 			}
 		}
 
