@@ -171,11 +171,11 @@ namespace Zaldalor.Logging
 
             object loggerFactoryInstance = Activator.CreateInstance(loggerFactoryType, constructorArgs);
             
-            Type t2 = engine.GetType("Common.Logging.LogManager");
-            PropertyInfo p1 = t2.GetProperty("Adapter");
+            Type logManagerType = engine.GetType("Common.Logging.LogManager");
+            PropertyInfo adapterProperty = logManagerType.GetProperty("Adapter");
             // Adapter is a static property, so the first argument is ignored and the adapter
             // applies process-wide.
-            p1.SetValue(p1, loggerFactoryInstance, null);                      
+            adapterProperty.SetValue(adapterProperty, loggerFactoryInstance, null);                      
         }
 
         /// <summary>
