@@ -89,7 +89,7 @@ namespace Zaldalor.Logging
 
             DlgUtils.Invoke(OnFileOpened, fileNew);
 
-            ThreadUtils.Invoke(_DeleteNonBackupFiles);
+            ThreadUtils.Invoke(DeleteNonBackupFiles);
         }
 
         protected override void AdjustFileBeforeAppend()
@@ -102,7 +102,7 @@ namespace Zaldalor.Logging
             base.OnClose();
         }
 
-        private void _DeleteNonBackupFiles()
+        private void DeleteNonBackupFiles()
         {
             try
             {
@@ -133,9 +133,9 @@ namespace Zaldalor.Logging
 
                     if (dt <= dtLimit)
                     {
-                        int n2 = FileUtils.GetFiles(folderName, "*", false).Length;
+                        int fileCount = FileUtils.GetFiles(folderName, "*", false).Length;
 
-                        if (n2 <= 0) Directory.Delete(folderName);
+                        if (fileCount <= 0) Directory.Delete(folderName);
                     }
                 }
             }
