@@ -30,39 +30,39 @@ namespace Zaldalor.TCP
             set;
         }
 
-        TAction<string> hp;
+        TAction<string> tcpStateChanged;
 
         TcpListener listener;
 
         /// <summary>
-        /// Lock-free subscribe: retry the compare-exchange until no other thread changed hp in
+        /// Lock-free subscribe: retry the compare-exchange until no other thread changed tcpStateChanged in
         /// between.
         /// </summary>
         public event TAction<string> OnTcpStateChanged
         {
             add
             {
-                TAction<string> trick = this.hp;
+                TAction<string> current = this.tcpStateChanged;
                 TAction<string> prev;
                 do
                 {
-                    prev = trick;
+                    prev = current;
                     TAction<string> next = (TAction<string>)Delegate.Combine(prev, value);
-                    trick = Interlocked.CompareExchange(ref this.hp, next, prev);
+                    current = Interlocked.CompareExchange(ref this.tcpStateChanged, next, prev);
                 }
-                while (trick != prev);
+                while (current != prev);
             }
             remove
             {
-                TAction<string> trick = this.hp;
+                TAction<string> current = this.tcpStateChanged;
                 TAction<string> prev;
                 do
                 {
-                    prev = trick;
+                    prev = current;
                     TAction<string> next = (TAction<string>)Delegate.Remove(prev, value);
-                    trick = Interlocked.CompareExchange(ref this.hp, next, prev);
+                    current = Interlocked.CompareExchange(ref this.tcpStateChanged, next, prev);
                 }
-                while (trick != prev);
+                while (current != prev);
             }
         }
 
@@ -591,13 +591,13 @@ namespace Zaldalor.TCP
             string message = string.Format(format, args);
             // With no subscriber, messages go to the log. Otherwise they go only to the handlers,
             // marshalled as in DlgUtils.Invoke.
-            if (this.hp == null)
+            if (this.tcpStateChanged == null)
             {
                 logger.I(message);
             }
             else
             {
-                DlgUtils.Invoke(this.hp, message);
+                DlgUtils.Invoke(this.tcpStateChanged, message);
             }        
         }
 
