@@ -28,7 +28,7 @@ namespace Zaldalor.IO
             this.H.WriteTimeout = 5000;
             // ReadTimeout applies to each ReadByte call, so ReadBytes(4) can wait up to 4 s in
             // total before the last byte times out.
-            this.H.ReadTimeout = 1000;
+            this.H.ReadTimeout = ConstUtils.ONE_SECOND;
         }
 
         public bool IsOpen

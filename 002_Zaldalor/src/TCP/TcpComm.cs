@@ -1,3 +1,5 @@
+using Zaldalor.Utils;
+
 namespace Zaldalor.TCP
 {
     public class TcpComm : Foco
@@ -20,7 +22,7 @@ namespace Zaldalor.TCP
             {
                 if (T5 <= 50)
                 {
-                    return T5 * 1000;
+                    return T5 * ConstUtils.ONE_SECOND;
                 }
                 return T5;
             }
@@ -32,7 +34,7 @@ namespace Zaldalor.TCP
             {
                 if (T6 <= 50)
                 {
-                    return T6 * 1000;
+                    return T6 * ConstUtils.ONE_SECOND;
                 }
                 return T6;
             }
@@ -43,7 +45,7 @@ namespace Zaldalor.TCP
             T5 = 5;
             T6 = 10;
             RollCnt = 1;
-            Ip = "127.0.0.1";
+            Ip = ConstUtils.IP_LOCAL_HOST;
             // Retries are effectively unbounded by default.
             RetryCnt = int.MaxValue;
             Active = true;

@@ -72,7 +72,7 @@ namespace Zaldalor.TCP
             set;
         }
 
-        string ipAddress = "127.0.0.1";
+        string ipAddress = ConstUtils.IP_LOCAL_HOST;
 
         public string IpAddress
         {
@@ -83,7 +83,7 @@ namespace Zaldalor.TCP
                 string temp = value.Trim();
                 if (temp.ToLower().Equals("localhost"))
                 {
-                    temp = "127.0.0.1";
+                    temp = ConstUtils.IP_LOCAL_HOST;
                 }
                 this.ipAddress = temp;
             }
@@ -198,7 +198,7 @@ namespace Zaldalor.TCP
                 Writer.Flush();
             }
 
-            if (SwUtils.Gt(swt, 1000))
+            if (SwUtils.Gt(swt, ConstUtils.ONE_SECOND))
             {
                 logger.W("TcpWrite Delay {0} {1}byte offset:{2} total:{3}", SwUtils.F(swt), size, offset, bs.Length);
             }
@@ -427,7 +427,7 @@ namespace Zaldalor.TCP
             {
                 LogOrEvent("TCP LISTEN ERROR PASSIVE({0}) ERRCODE:{1} {2}", Port, ex.ErrorCode, ex.Message);
                 // Pausing 1 s keeps retry loops from spinning on a busy or unavailable port.
-                LockUtils.Wait(1000);
+                LockUtils.Wait(ConstUtils.ONE_SECOND);
             }
             catch (ThreadAbortException te)
             {
@@ -569,7 +569,7 @@ namespace Zaldalor.TCP
                     CloseSocket();
                     client.Close();
                     // A failed attempt costs an extra 1 s, on top of the timeout.
-                    LockUtils.Wait(1000);
+                    LockUtils.Wait(ConstUtils.ONE_SECOND);
                 }
             }
             catch (ThreadAbortException te)
