@@ -9,7 +9,7 @@ namespace Zaldalor.UDP
 {
     public class UdpNet
     {
-        private System.Net.Sockets.UdpClient h = null;
+        private System.Net.Sockets.UdpClient client = null;
         private IPEndPoint ep = null;
 
         public string IpAddress { get; set; }
@@ -21,19 +21,19 @@ namespace Zaldalor.UDP
 
         public UdpNet()
         {
-            IpAddress = "127.0.0.1";
+            IpAddress = ConstUtils.IP_LOCAL_HOST;
         }
 
         public void Connect(int recd_timeout)
         {
             // Port must be set first. ReceiveTimeout is in ms, and 0 waits forever.
             Assert.IsFalse(Port.Equals(0), "Port not set");
-            h = new System.Net.Sockets.UdpClient();
-            h.DontFragment = true;
+            client = new System.Net.Sockets.UdpClient();
+            client.DontFragment = true;
             ep = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
-            h.Client.ReceiveTimeout = recd_timeout;
+            client.Client.ReceiveTimeout = recd_timeout;
             // Connected, so Send needs no endpoint and only datagrams from ep are received.
-            h.Connect(ep);
+            client.Connect(ep);
         }
 
         public void Listen(int recd_timeout)
@@ -47,8 +47,8 @@ namespace Zaldalor.UDP
         {
             Assert.IsFalse(Port.Equals(0), "Port not set");
             ep = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
-            h = new System.Net.Sockets.UdpClient(ep);
-            h.Client.ReceiveTimeout = recd_timeout;
+            client = new System.Net.Sockets.UdpClient(ep);
+            client.Client.ReceiveTimeout = recd_timeout;
         }
 
         public void QuietClose()
@@ -56,7 +56,7 @@ namespace Zaldalor.UDP
             try
             {
                 // Errors, including a socket that was never opened, are only logged.
-                h.Client.Shutdown(SocketShutdown.Both);
+                client.Client.Shutdown(SocketShutdown.Both);
             }
             catch (Exception e)
             {
@@ -65,7 +65,7 @@ namespace Zaldalor.UDP
             finally
             {
                 // Closed even when the shutdown fails, as it does for a listener.
-                if (h != null) h.Close();
+                if (client != null) client.Close();
             }
         }
 
@@ -82,7 +82,7 @@ namespace Zaldalor.UDP
             // count reaches its length.
             do
             {
-                i += h.Send(bs, bs.Length);
+                i += client.Send(bs, bs.Length);
             } while (i < bs.Length);
         }
 
@@ -92,7 +92,7 @@ namespace Zaldalor.UDP
             do
             {
                 // ep is the sender of the last received datagram, because Receive updates it.
-                i += h.Send(bs, bs.Length, ep);
+                i += client.Send(bs, bs.Length, ep);
             } while (i < bs.Length);
         }
 
@@ -113,7 +113,7 @@ namespace Zaldalor.UDP
         public byte[] ReceiveAll()
         { //support all
             // ref ep is overwritten with the sender's endpoint.
-            return h.Receive(ref ep);
+            return client.Receive(ref ep);
         }
 
         override public string ToString()
