@@ -79,11 +79,11 @@ namespace Zaldalor.UDP
 
       // The text ends at the first zero byte, and anything after it is dropped. With no zero byte,
       // the whole buffer is used.
-      byte[] ack = new byte[length];
-      Array.Copy(bs, ack, ack.Length);
+      byte[] packet = new byte[length];
+      Array.Copy(bs, packet, packet.Length);
 
       // Decoded with the system default code page.
-      String rcvString = CharsetUtils.Change(ack, System.Text.Encoding.Default);
+      String rcvString = CharsetUtils.Change(packet, System.Text.Encoding.Default);
       DlgUtils.Invoke(received, rcvString);
 
       // A fresh zeroed buffer is needed because the length is found by scanning for zero; reused
