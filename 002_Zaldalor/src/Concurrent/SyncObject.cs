@@ -3,24 +3,24 @@ using System;
 namespace Zaldalor.Concurrent
 {
 	/// <summary>
-	/// Lock, Await and Signal all act on the one private object WN.
+	/// Lock, Await and Signal all act on the one private object monitor.
 	/// </summary>
 	class SyncObject
 	{
 		public object Expect { get;set;}
 
-		private readonly object WN = new object();
+		private readonly object monitor = new object();
 		public void Lock()
 		{
-			LockUtils.Lock(WN);
+			LockUtils.Lock(monitor);
 		}
 		public Boolean Await(int ms)
 		{
-			return LockUtils.Wait(ms, WN);
+			return LockUtils.Wait(ms, monitor);
 		}
 		public void Signal()
 		{
-			LockUtils.NotifyAll(WN);
+			LockUtils.NotifyAll(monitor);
 		}
 	}
 }
