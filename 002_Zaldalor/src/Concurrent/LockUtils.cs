@@ -193,7 +193,7 @@ namespace Zaldalor.Concurrent
 				"Invalid wait ms:{0}", ms);
 
 			bool lockTaken = false;
-			bool importantLock = false;
+			bool signaled = false;
 			
 			try {
 				// lockTaken becomes true only once the lock is actually held, so the finally block
@@ -202,14 +202,14 @@ namespace Zaldalor.Concurrent
 				// Wait releases obj, including any outer holds by this thread, so a NotifyAll on
 				// obj can run. It returns false when ms elapses before a pulse, and it always
 				// reacquires obj before returning.
-				importantLock = Monitor.Wait(obj, ms);
+				signaled = Monitor.Wait(obj, ms);
 			} finally {
 				// Exiting an unowned lock throws SynchronizationLockException, which would hide
 				// the exception that reached this finally block.
 				if (lockTaken) Monitor.Exit(obj);
 			}
 
-			return importantLock;
+			return signaled;
 		}
 
 		/// <summary>
