@@ -29,7 +29,7 @@ namespace Zaldalor.Logging
             // An empty <log4net/> element configures no appenders, so output needs AddAppender
             // afterwards.
             doc.LoadXml("<log4net/>");
-            log4net.Config.XmlConfigurator.Configure((XmlElement)doc.DocumentElement); 
+            log4net.Config.XmlConfigurator.Configure(doc.DocumentElement); 
 
             // The threshold applies to the whole repository, so events below level are dropped for
             // every logger.
