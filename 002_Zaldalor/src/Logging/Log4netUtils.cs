@@ -29,7 +29,7 @@ namespace Zaldalor.Logging
             // An empty <log4net/> element configures no appenders, so output needs AddAppender
             // afterwards.
             doc.LoadXml("<log4net/>");
-            log4net.Config.XmlConfigurator.Configure((XmlElement)doc.DocumentElement); 
+            log4net.Config.XmlConfigurator.Configure(doc.DocumentElement); 
 
             // The threshold applies to the whole repository, so events below level are dropped for
             // every logger.
@@ -84,8 +84,7 @@ namespace Zaldalor.Logging
         {
             var rep = GetRepository();
             // Null if the repository returns a logger of another type.
-            var l = rep.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
-            return l;
+            return rep.GetLogger(loggerName) as log4net.Repository.Hierarchy.Logger;
         }
 
         public static log4net.Repository.Hierarchy.Logger GetRootLogger()
@@ -161,8 +160,7 @@ namespace Zaldalor.Logging
             {
                 if (a is FileAppender)
                 {
-                    var fa = (a as FileAppender);
-                    return (fa);
+                    return a as FileAppender;
                 }
             }
             Assert.Fail("Not Found FileAppender");
