@@ -61,7 +61,7 @@ namespace Zaldalor.PLC {
         readonly object lock1 = new object();
 
         protected TsQueue<QueueObject> qq = new TsQueue<QueueObject>(512);
-        CbTimer t0 = new CbTimer();
+        CbTimer pollTimer = new CbTimer();
         HashMap<string, SyncObject> waitChgTable = new HashMap<string, SyncObject>(64);
 
         public PFManager()
@@ -375,11 +375,10 @@ namespace Zaldalor.PLC {
                 return;
             }
 
-            string sv = value;
             // The write goes out as a clone carrying OrgValue. The registered block keeps its
             // polled value until a poll reads it back.
             WordBlock _WBSet = _WB.Clone<WordBlock>();
-            _WBSet.OrgValue = sv;
+            _WBSet.OrgValue = value;
 
             Enqueue(_WBSet);
         }
@@ -446,8 +445,7 @@ namespace Zaldalor.PLC {
         {
             // Precondition: not already connected through this instance.
             Assert.IsFalse(Alive, "{0} Already Connecting", PFConfig);
-            bool add = 0 == AddedGroups.Count;
-            if (add)
+            if (0 == AddedGroups.Count)
             {
                 logger.W("'{0}' added group is 0 check it", PFConfig.Id);
             }            
@@ -653,7 +651,7 @@ namespace Zaldalor.PLC {
                 Monitor.Enter(lock1, ref lockTaken);
 
                 // 워드 블록, 비트 블록
-                collectElasped = SwUtils.T;
+                collectStart = SwUtils.T;
 
                 // 블럭 그룹 통신을 수행
                 foreach(var e in AddedGroups){
@@ -688,7 +686,7 @@ namespace Zaldalor.PLC {
             MapScan ms = new MapScan
             {
                 CollectNo = ++collectNo,
-                CollectTime = (int)SwUtils.Elapsed(collectElasped)
+                CollectTime = (int)SwUtils.Elapsed(collectStart)
             };
             DlgUtils.Invoke(OnCollected, ms);
 
@@ -714,7 +712,7 @@ namespace Zaldalor.PLC {
             Assert.IsTrue(0 <= t_interval, "FPC monitor interval is < 0 ({0})", t_interval);
 
             // 캡쳐 후 시간 측정
-            bool r = t0.Once(_OnTimePoll, t_interval);
+            bool r = pollTimer.Once(_OnTimePoll, t_interval);
             Assert.IsTrue(r, "FPC interval change fail");
         }
 
@@ -738,13 +736,13 @@ namespace Zaldalor.PLC {
                     // Device.Codes, DeviceMap 에 D, B 등으로 정의 되어
                     if (w.BitType)
                     {
-                        System.Collections.BitArray b_idx = BitUtils.ChgBitArray(w.IntValue);
-                        System.Collections.BitArray b_pre_idx = BitUtils.ChgBitArray(w.PreIntValue);
+                        System.Collections.BitArray bits = BitUtils.ChgBitArray(w.IntValue);
+                        System.Collections.BitArray preBits = BitUtils.ChgBitArray(w.PreIntValue);
 
                         for (int i = 0x0; i < 0x10; i++)
                         {
-                            bool b = b_idx[i];
-                            bool b_pre = b_pre_idx[i];
+                            bool b = bits[i];
+                            bool b_pre = preBits[i];
 
                             // On the group's first collection all 16 bits are reported whatever
                             // their previous state; after that only bits that differ from the
@@ -1028,10 +1026,10 @@ namespace Zaldalor.PLC {
         public void HeartBeat(string bitName, int interval)
         {
             hbName = bitName;
-            ThreadUtils.InvokeEx(THB, bitName, interval);
+            ThreadUtils.InvokeEx(_ThHeartBeatBit, bitName, interval);
         }
 
-        private void THB(string bitName, int ms)
+        private void _ThHeartBeatBit(string bitName, int ms)
         {
             // Alternates starting with true, and writes only while connected. The loop never exits
             // on its own, and Disconnect does not stop it.
@@ -1054,10 +1052,10 @@ namespace Zaldalor.PLC {
         public void HeartBeat(string wordName, int interval, int min, int max)
         {
             hbName = wordName;
-            ThreadUtils.InvokeEx(THW, wordName, interval, min, max);
+            ThreadUtils.InvokeEx(_ThHeartBeatWord, wordName, interval, min, max);
         }
 
-        private void THW(string wordName, int ms, int min, int max)
+        private void _ThHeartBeatWord(string wordName, int ms, int min, int max)
         {
             int v = min;
             while (true)
@@ -1084,7 +1082,7 @@ namespace Zaldalor.PLC {
         /// Count of finished collections; 0 means none has completed yet.
         /// </summary>
         long collectNo;
-        long collectElasped;
+        long collectStart;
 
         #endregion
 
