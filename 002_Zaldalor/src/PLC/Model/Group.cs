@@ -210,7 +210,7 @@ namespace Zaldalor.PLC.Model
 
         private void MakePekenList()
         {
-            List<Block> BlockList2 = new List<Block>();
+            List<Block> sortedBlocks = new List<Block>();
             int shareStartAddress = 0;
             for (int i = 0 ; i < BlockList.Count; i++)
             {
@@ -220,11 +220,11 @@ namespace Zaldalor.PLC.Model
                 cur.Pre  = i.Equals(0) ? cur : BlockList[i-1];
                 cur.Next = i.Equals(BlockList.Count - 1) ? (cur) : BlockList[i + 1];
                 if (i.Equals(0)) shareStartAddress = cur.Address;
-                BlockList2.Add(cur);
+                sortedBlocks.Add(cur);
             }
-            BlockList2.Sort(new AddressCompare());
+            sortedBlocks.Sort(new AddressCompare());
             List<Peken> temp = new List<Peken>();
-            foreach (Block cur in BlockList2)
+            foreach (Block cur in sortedBlocks)
             {
                 bool isNeedNewPeken = cur.IsNeedNewPeken(SplitGapPointSize);
                 if (isNeedNewPeken)
@@ -325,7 +325,7 @@ namespace Zaldalor.PLC.Model
 				iniV = ReadAutoOffOption(bit, iniV);
 
 				//20035C.1 OR 200AF.01 ... 
-				string asdd = iniV.Split('.')[0];
+				string address = iniV.Split('.')[0];
 				// A value without '.' throws IndexOutOfRangeException here.
 				string bitIndex = iniV.Split('.')[1];
 
@@ -333,7 +333,7 @@ namespace Zaldalor.PLC.Model
 				Assert.IsTrue(1 == bitIndex.Length,
 					"BitIndex fail, Hexa value 0-9, A-F");
 				
-				bit.Address = NumUtils.IntV(asdd);
+				bit.Address = NumUtils.IntV(address);
 				bit.BitIndex = int.Parse(bitIndex, System.Globalization.NumberStyles.HexNumber);
 				bit.Name = name;
 				bit.Device = this.Device;
@@ -381,14 +381,13 @@ namespace Zaldalor.PLC.Model
 				// key later fails the format assert in AddWordBlock.
 				string iniV = iniUtils.GetString("W", name, "/0/");
 				
-				string asdd = iniV.Split('/')[0].Trim(); //CM130, D4000, D5001			
-				word.Address = ReadAddress(asdd); //130, 4000, 5001
+				string address = iniV.Split('/')[0].Trim(); //CM130, D4000, D5001			
+				word.Address = ReadAddress(address); //130, 4000, 5001
 				
 				// The fields are address/point/format/option. Fewer than three fields throw at [2]
 				// below.
 				word.Point = NumUtils.IntV(iniV.Split('/')[1]);
-				string fmt = iniV.Split('/')[2].Trim();
-				word.Format = fmt; //"A", "SI", "N", "F"
+				word.Format = iniV.Split('/')[2].Trim(); //"A", "SI", "N", "F"
 				
 				// "*" and "-" share the fourth field, so a block is either watched or write-only,
 				// never both.
