@@ -142,8 +142,7 @@ namespace Zaldalor.PLC.Model
         {
             get
             {
-                var dv = NumUtils.DoubleV(OrgTrimValue)*Multiple;
-                return Convert.ToInt32(dv);
+                return Convert.ToInt32(NumUtils.DoubleV(OrgTrimValue)*Multiple);
             }
         }
 
@@ -231,11 +230,9 @@ namespace Zaldalor.PLC.Model
 
         protected virtual string DecodeAscii(byte[] bs)
         {
-            string v = string.Empty;
             bs.ReplaceNullToSpace();
             AsciiSwapChar(bs);
-            v = CharsetUtils.Change(bs); //工作时编码为Ascii(I)
-            return v;
+            return CharsetUtils.Change(bs); //工作时编码为Ascii(I)
         }
 
         protected virtual string Decode2Float(byte[] bs)
