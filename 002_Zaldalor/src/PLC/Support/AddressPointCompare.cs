@@ -24,9 +24,9 @@ namespace Zaldalor.PLC.Support
                 }
             }
             else {
-                int _x = x.Address + x.Point;
-                int _y = y.Address + y.Point;
-                return _x.CompareTo( _y );
+                int xEnd = x.Address + x.Point;
+                int yEnd = y.Address + y.Point;
+                return xEnd.CompareTo( yEnd );
             }
         }
     }
