@@ -26,22 +26,21 @@ namespace Zaldalor.PLC.Map.Ini
 		public override IList<Group> ReadFile(string path)
 		{
 			this.MapFile = path;
-			List<Group> toDo = new List<Group>();
+			List<Group> groups = new List<Group>();
 			string[] sectionNames = ini.GetSectionNames();
 			foreach (string section in sectionNames)
 			{
 				// A section must be "Device/W-or-B/GroupName". Only "B" in the middle part makes a
 				// bit group; any other text gives a word group.
-				string[] sta = section.Split('/');
-				Assert.IsTrue(sta.Length.Equals(3), "Invalid Device --> [Device/W/GroupName] ({0})", section);
-				string device = sta[0].Trim();
-				bool bitDevice = sta[1].Trim().Equals("B");
-				string groupName = sta[2].Trim();
+				string[] parts = section.Split('/');
+				Assert.IsTrue(parts.Length.Equals(3), "Invalid Device --> [Device/W/GroupName] ({0})", section);
+				string device = parts[0].Trim();
+				bool bitDevice = parts[1].Trim().Equals("B");
+				string groupName = parts[2].Trim();
 				GpGroup grp = NewGroup() as GpGroup;
 				grp.Name = groupName;
 				grp.Device = WhatDevice(device);
 				grp.IsBit = bitDevice;
-				Device dev = grp.Device;
 				string[] keys = ini.GetKeyNames(section);
 				foreach (string key in keys)
 				{
@@ -53,9 +52,9 @@ namespace Zaldalor.PLC.Map.Ini
 						AddWordBlock(grp, key, value);
 				}
 				AddGroupName(groupName, grp);
-				toDo.Add(grp);
+				groups.Add(grp);
 			}
-			return toDo;
+			return groups;
 		}
 
 		/// <summary>
@@ -65,7 +64,6 @@ namespace Zaldalor.PLC.Map.Ini
 		/// </summary>
 		void AddWordBlock(Group grp, string name, string v)
 		{
-			Device dev = grp.Device;
 			string sAddr = v.Split('/')[0].Trim();
 			string sPoints = v.Split('/')[1].Trim();
 			string sFormat = v.Split('/')[2].Trim();
@@ -85,7 +83,6 @@ namespace Zaldalor.PLC.Map.Ini
 
 		void AddBitBlock(Group grp, string name, string v)
 		{
-			Device dev = grp.Device;
 			v = v.Trim();
 
 			// A trailing "/" is removed before the /R and /H suffixes are checked, so "100.F/R/"

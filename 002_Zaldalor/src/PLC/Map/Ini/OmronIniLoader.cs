@@ -61,8 +61,6 @@ namespace Zaldalor.PLC.Map.Ini
                     grp.SplitGapPointSize = parts [3].Trim ().IntV ();
                 }
 
-                var dev = grp.Device;
-
                 var keys = ini.GetKeyNames( grpName );
 
                 foreach (var key in keys) {

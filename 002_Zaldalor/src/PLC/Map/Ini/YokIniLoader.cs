@@ -39,15 +39,15 @@ namespace Zaldalor.PLC.Map.Ini
 		public override IList<Group> ReadFile(string path)
 		{
 			this.MapFile = path;
-			List<Group> toDo = new List<Group>();
+			List<Group> groups = new List<Group>();
 			string[] sectionNames = ini.GetSectionNames();
 			foreach (string section in sectionNames)
 			{
 				// A section must be "Device/GroupName". Parts after the second are ignored.
-				string[] sta = section.Split('/');
-				Assert.IsTrue(sta.Length >= 2, "Invalid Device --> [Device/GroupName] ({0})", section);
-				string device = sta[0].Trim();
-				string groupName = sta[1].Trim();
+				string[] parts = section.Split('/');
+				Assert.IsTrue(parts.Length >= 2, "Invalid Device --> [Device/GroupName] ({0})", section);
+				string device = parts[0].Trim();
+				string groupName = parts[1].Trim();
 				YokGroup grp = new YokGroup();
 				grp.Name = groupName;
 				grp.Device = WhatDevice(device);
@@ -66,9 +66,9 @@ namespace Zaldalor.PLC.Map.Ini
 						AddWordBlock(grp, key, value);
 				}
 				AddGroupName(groupName, grp);
-				toDo.Add(grp);
+				groups.Add(grp);
 			}
-			return toDo;
+			return groups;
 		}
 
 		void AddWordBlock(YokGroup grp, string name, string s)
