@@ -19,7 +19,7 @@ namespace Zaldalor.PLC.Map.Ini
 
             #region X8Device N
             string[] bitNames = ini.GetKeyNames("B");
-            X8Group gn = new X8Group
+            X8Group bitGroup = new X8Group
             {
                 Device = X8Device.N,
                 IsBit = true,
@@ -42,14 +42,14 @@ namespace Zaldalor.PLC.Map.Ini
                 b.Device = X8Device.N;
 
                 b.IsAutoOff = bitAddress.EndsWith("/R");
-                b.Group = gn;
+                b.Group = bitGroup;
 
-                gn.AddBitBlock(b);
+                bitGroup.AddBitBlock(b);
             }
-            gList.Add(gn);
+            gList.Add(bitGroup);
 
             string[] wordNames = ini.GetKeyNames("W");
-            X8Group g = new X8Group
+            X8Group wordGroup = new X8Group
             {
                 Device = X8Device.N,
                 IsBit = false,
@@ -73,13 +73,13 @@ namespace Zaldalor.PLC.Map.Ini
 
                 w.Device = X8Device.N;
 
-                w.Group = g;
+                w.Group = wordGroup;
 
                 WordWatchOption(w, word);
 
-                g.AddWordBlock(w);
+                wordGroup.AddWordBlock(w);
             }
-            gList.Add(g);
+            gList.Add(wordGroup);
 
             #endregion
             return gList;
