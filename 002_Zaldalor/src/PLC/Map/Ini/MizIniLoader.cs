@@ -84,8 +84,7 @@ namespace Zaldalor.PLC.Map.Ini {
                     int.Parse(addr, System.Globalization.NumberStyles.HexNumber) :
                     NumUtils.IntV(addr);
                 block.Point = NumUtils.IntV(v.Split('/')[1]);
-                string fmt = v.Split('/')[2].Trim();
-                block.Format = fmt;
+                block.Format = v.Split('/')[2].Trim();
                 DecideFormat(block);
                 WordWatchOption(block, v);
                 WordWriteOnlyOption(block, v);
