@@ -226,7 +226,7 @@ namespace Zaldalor.PLC.VPF
 		private void WriteReq(TcpConnector h)
 		{
 			h.ReadBytes(10);
-			int device = (int)h.ReadByte() & 0xff;
+			int device = h.ReadByte() & 0xff;
 			bool isBitType = h.ReadByte().Equals((byte)'X');
 			int addr = NumUtils.IntV(h.ReadAscii(7));
 			int size = h.ReadLeUshort();
