@@ -8,11 +8,11 @@ namespace Zaldalor.BIO {
   /// when the pointer leaves.
   /// </summary>
   public class JogButton {
-    private CbTimer t0 = new CbTimer();
-    private TAction m0;
+    private CbTimer timer = new CbTimer();
+    private TAction action;
     int ms=100;
     public void Link(Button b, TAction method, int millis) {
-      m0 = method;
+      action = method;
       // Zero or negative keeps the 100 ms default.
       if (millis > 0) { ms = millis; }
       b.MouseDown += b_MouseDown;
@@ -21,15 +21,15 @@ namespace Zaldalor.BIO {
     }
 
     void b_MouseLeave(object sender, EventArgs e) {
-      t0.Stop();
+      timer.Stop();
     }
 
     void b_MouseUp(object sender, MouseEventArgs e) {
-      t0.Stop();
+      timer.Stop();
     }
 
     void b_MouseDown(object sender, MouseEventArgs e) {
-      t0.Repeat(m0, ms);
+      timer.Repeat(action, ms);
     }
   }
 }
