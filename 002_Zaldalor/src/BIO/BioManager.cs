@@ -25,13 +25,13 @@ namespace Zaldalor.BIO
 		public event TAction<BioBit> OnBitChgd;	public event TAction<BioWord> OnWordChgd;
 
 
-		private Dictionary<string, BioBit> bb = new Dictionary<string, BioBit>();
-		private Dictionary<string, BioWord> bw = new Dictionary<string, BioWord>();
+		private Dictionary<string, BioBit> bits = new Dictionary<string, BioBit>();
+		private Dictionary<string, BioWord> words = new Dictionary<string, BioWord>();
 
 
 		public void Init()
 		{
-			ThreadUtils.Invoke(new TAction(TPQ));
+			ThreadUtils.Invoke(new TAction(_ThPullQueue));
 			logger.I("BioManager Inited");
 		}
 
@@ -41,9 +41,9 @@ namespace Zaldalor.BIO
 		/// </summary>
 		public void NewValue(BioBit bit)
 		{
-			if (bb.ContainsKey(bit.Name))
+			if (bits.ContainsKey(bit.Name))
 			{
-				BioBit b = bb[bit.Name];
+				BioBit b = bits[bit.Name];
 
 				bool eq = b.IsBitOn.Equals(bit.IsBitOn);
 				if (eq) return;
@@ -52,7 +52,7 @@ namespace Zaldalor.BIO
 			}
 			else
 			{
-				bb.Add(bit.Name, bit);
+				bits.Add(bit.Name, bit);
 			}
 			// The event carries the incoming object, not the cached one.
 			FakeBitChgd(bit);
@@ -70,16 +70,16 @@ namespace Zaldalor.BIO
 		{
 			// Value must be non-null because Equals is called on the cached Value.
 			Assert.NotNull(word.Value, "BioWord Value Is Null");
-			if (bw.ContainsKey(word.Name))
+			if (words.ContainsKey(word.Name))
 			{
-				BioWord b = bw[word.Name];
+				BioWord b = words[word.Name];
 				bool eq = b.Value.Equals(word.Value);
 				if (eq) return;
 				b.Value = word.Value;
 			}
 			else
 			{
-				bw.Add(word.Name, word);
+				words.Add(word.Name, word);
 			}
 			FakeWordChgd(word);
 		}
@@ -95,23 +95,23 @@ namespace Zaldalor.BIO
 		public BioBit GetBit(string name)
 		{
 			// Unknown names get a new object that is not cached and reads as off.
-			if (!bb.ContainsKey(name)) return new BioBit { Name = name, IsBitOn = false };
+			if (!bits.ContainsKey(name)) return new BioBit { Name = name, IsBitOn = false };
 
-			return bb[name];
+			return bits[name];
 		}
 
 		public BioWord GetWord(string name)
 		{
-			if (!bw.ContainsKey(name)) return new BioWord { Name = name, Value = string.Empty };
+			if (!words.ContainsKey(name)) return new BioWord { Name = name, Value = string.Empty };
 
-			return bw[name];
+			return words[name];
 		}
 
 		/// <summary>
 		/// Never returns; handler exceptions and unknown queue objects are logged and the loop
 		/// keeps going.
 		/// </summary>
-		private void TPQ()
+		private void _ThPullQueue()
 		{
 			while (true)
 			{
