@@ -28,10 +28,10 @@ namespace Zaldalor.PLC.Omron {
         protected void _WordReadComp(Group grp, byte[] all) {
             foreach (WordBlock item in grp.BlockList) {
                 int start = (item.Address - grp.FromAddress) * 2;
-                byte[] w1arr = new byte[item.Point * 2];
-                Array.Copy(all, start, w1arr, 0, w1arr.Length);
-                item.SetRawBytes(w1arr);
-                item.Decode(w1arr);
+                byte[] bs = new byte[item.Point * 2];
+                Array.Copy(all, start, bs, 0, bs.Length);
+                item.SetRawBytes(bs);
+                item.Decode(bs);
             }
         }
         /// <summary>
@@ -48,11 +48,11 @@ namespace Zaldalor.PLC.Omron {
             foreach (BitBlock bit in grp.BlockList) {
                 int word = bit.Address - grp.FromAddress;
                 word *= 16;//Num Of Words in one Device Code.
-                int posA8 = word + bit.BitIndex;
-                Assert.IsTrue(posA8 < enlarged.Length,
+                int idx = word + bit.BitIndex;
+                Assert.IsTrue(idx < enlarged.Length,
                     "{0}'s index[{1}] IndexOutOfRangeException",
-                    bit, posA8);
-                byte prev = enlarged[posA8];
+                    bit, idx);
+                byte prev = enlarged[idx];
                 bool same = bit.Byte.Equals(prev);
                 if (!same) {
                     bit.IsChanged = true;

@@ -154,8 +154,7 @@ namespace Zaldalor.PLC.Omron {
                     if (o is Group) {
                         ReadGroup(o as Group);
                     } else if (o is Block) {
-                        Block b = (o as Block);
-                        WriteOneBlock(b);
+                        WriteOneBlock(o as Block);
                     } else if (o is EthSession) {
                         FinsSessionInit();
                     } else if (o is DoInvokeChgdBlockNow) {

@@ -71,7 +71,7 @@ namespace Zaldalor.PLC.Omron
                 case 0xA9:
                 case 0xAA:
                     cmd = read ? "RE" : "WE"; //测试显示: 目前并不支持E2-E10,而且E1需要配置选择.PLC未模拟8002应该返回错误 但并没有(原Wireshark记录也不能查出)
-                    return cmd += (Code & 0xF).ToString("X2");
+                    return cmd + (Code & 0xF).ToString("X2");
                 default:
                     Assert.Fail("OmDevice HostLink Not Support Comm Code,{0}", this);
                     return string.Empty;

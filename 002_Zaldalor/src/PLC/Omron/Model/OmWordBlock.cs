@@ -21,7 +21,7 @@ namespace Zaldalor.PLC.Omron.Model
 				{
 					Assert.IsTrue(Point > 0 && Point < 3, "{0} Point Size Error", Point);
 
-					byte[] bs = new byte[0];
+					byte[] bs;
 					if (Point.Equals(1))
 					{
 						bs = Encode1Point();
