@@ -243,14 +243,14 @@ namespace Zaldalor.PLC.FINS
             MemoryBuffer mb = new MemoryBuffer(point * 2);
             // Reads are split into requests of at most MAX_W words. Example: 2000 points gives two
             // 990-word reads and a final read of 2000 - 1980 = 20.
-            int sps = point / MAX_W;
-            for (int i = 0; i < sps; i++)
+            int steps = point / MAX_W;
+            for (int i = 0; i < steps; i++)
             {
                 mb.Append(ReadArrStep(d, addr + i * MAX_W, MAX_W));
             }
             // mb.Length / 2 is the number of words already read; when point is a multiple of MAX_W
             // this is 0 and no request is sent.
-            mb.Append(ReadArrStep(d, addr + sps * MAX_W, point - mb.Length/2));
+            mb.Append(ReadArrStep(d, addr + steps * MAX_W, point - mb.Length/2));
             return mb;
         }
 

@@ -10,7 +10,7 @@ namespace Zaldalor.PLC.FINS {
 				Assert.IsTrue(Point>0, "{0} Point Size Error", Point);
 				if (IsNumeric) {
 					Assert.IsTrue(Point>0 && Point<3, "{0} Point Size Error", Point);
-					var bs = new byte[]{};
+					byte[] bs;
 					if (Point.Equals(1)) {
 						bs = Encode1Point();
 						Array.Reverse(bs);
