@@ -60,8 +60,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 mb.Append(Address6Byte(pk.Address, device));
                 mb.AppendAscii(pk.Point.ToString("X4"));
 
-                byte[] tm = mb.ToBytes;
-                h.WriteFlush(tm);
+                h.WriteFlush(mb.ToBytes);
                 h.ReadBytes(14);
 
                 string resp_len = h.ReadAscii(4);
@@ -133,8 +132,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             mb.AppendAscii("0001");
             mb.Append(block.IsBitOn ? BIT_0x31 : BIT_0x30);
 
-            byte[] tm = mb.ToBytes;
-            h.WriteFlush(tm);
+            h.WriteFlush(mb.ToBytes);
             h.ReadBytes(14);
 
             string resp_len = h.ReadAscii(4);
@@ -143,7 +141,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             int ec = Int32.Parse(end_code, System.Globalization.NumberStyles.HexNumber);
 
             // The body is read and dropped so the connection holds no leftover bytes.
-            byte[] recvd = h.ReadBytes(lenbytes - 4);
+            h.ReadBytes(lenbytes - 4);
             Assert.IsTrue(ec.Equals(0), "{0} Read error:{1:X4}->{2}", block, ec, MizErrorCode.GetErrorText(ec));
 
         }
@@ -155,7 +153,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             var device = grp.Device as MizDevice;
             var bufferGroup = new MemoryBuffer(2048);
 
-            foreach (var pekan in grp.PekenList)
+            foreach (var pk in grp.PekenList)
             {
                 MemoryBuffer mb = new MemoryBuffer(256);
 
@@ -170,8 +168,8 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 mb.Append(MizCommand.READ.AsciiCodes);
                 mb.Append(MizSubCommand.WORD.AsciiCodes);
                 mb.Append(device.AsciiCode);
-                mb.Append(Address6Byte(pekan.Address, device));
-                mb.AppendAscii(pekan.Point.ToString("X4"));
+                mb.Append(Address6Byte(pk.Address, device));
+                mb.AppendAscii(pk.Point.ToString("X4"));
 
                 h.WriteFlush(mb.ToBytes);
                 h.ReadBytes(14);
@@ -186,7 +184,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 byte[] decoded = DecodeAsciiModeWord(recvd);
                 // Words take two bytes each, so the offset doubles: with FromAddress 0, a block at
                 // 10 starts at byte 20.
-                int gap = (pekan.Address - grp.FromAddress) * 2 - bufferGroup.Length;
+                int gap = (pk.Address - grp.FromAddress) * 2 - bufferGroup.Length;
                 bufferGroup.Append(new byte[gap]);
                 bufferGroup.Append(decoded);
             }
@@ -208,8 +206,6 @@ namespace Zaldalor.PLC.Mitsubishi.IO
             // Size is in bytes and point is in words: size 20 reads 10 words, sent as "000A".
             Assert.IsTrue(size.IsMultiple(2), "Ascii ReadArray must even, but arg:{0}", size);
             int point = size / 2;
-
-            MemoryBuffer requestBuffer = new MemoryBuffer(size);
 
             MemoryBuffer mb = new MemoryBuffer(64);
 

@@ -6,7 +6,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 	using Zaldalor.Utils;
 	using Zaldalor.PLC.Mitsubishi.Enums;
 
-	using Op = Support.DoInvokeChgdBlockNow;
+	using Zaldalor.PLC.Support;
 	using System;
 	using System.Threading;
 	using System.IO;
@@ -57,10 +57,9 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 					}
 					else if(o is Block)  // Write Block
 					{
-						Block block = o as Block;
-						WriteOneBlock(block);
+						WriteOneBlock(o as Block);
 					}
-					else if(o is Op)
+					else if(o is DoInvokeChgdBlockNow)
 					{
 						mgr._InvokeChgdWordsAndBits();
 					}
@@ -110,8 +109,8 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 		{
 			MemoryBuffer mb = new MemoryBuffer(128);
 			mb.Append(Config.Header); // HD
-			int alfa = 12 + block.Point*2;
-			mb.AppendLeShort(alfa); // SIZE
+			int len = 12 + block.Point*2;
+			mb.AppendLeShort(len); // SIZE
 			mb.Append(new Byte[2]); // COMMAND....
 			mb.Append(MizCommand.WRITE.Codes); // Command W
 			mb.Append(MizSubCommand.WORD.Codes); // Sub Command
@@ -217,8 +216,8 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 				byte[] bs = h.ReadBytes(size-2);
 				Assert.IsTrue(errCode.Equals(0), "{0} Read error:{1:X4}->{2}", grp, errCode, MizErrorCode.GetErrorText(errCode));
 
-				byte[] bs4 = EnlargeInReadBinaryBits(bs); // bits 입장에서 2 bits for 1 byte.
-				ioGather.Append(bs4);
+				byte[] bits = EnlargeInReadBinaryBits(bs); // bits 입장에서 2 bits for 1 byte.
+				ioGather.Append(bits);
 			}
 			_BitReadComp(grp, ioGather.ToBytes);
 		}

@@ -87,8 +87,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                     }
                     else if (obj is Block)
                     {
-                        var block = obj as Block;
-                        WriteOneBlock(block);
+                        WriteOneBlock(obj as Block);
                     }
                     else if (obj is DoInvokeChgdBlockNow)
                     {
@@ -519,8 +518,8 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 
                 // This is the number of full 960-word chunks, e.g. 2000 bytes gives one 1920-byte
                 // chunk at address, then 80 bytes at address + 960.
-                int remainderCnt = bs.Length / BYTESIZE_PER_ONCE;
-                for (int i = 0; i < remainderCnt; i++)
+                int chunkCnt = bs.Length / BYTESIZE_PER_ONCE;
+                for (int i = 0; i < chunkCnt; i++)
                 {
                     int rc = WriteArrW(device, address + WORDSIZE_PER_ONCE * i, mbOut.ReadBytes(BYTESIZE_PER_ONCE));
                     // Writing stops at the first non-zero end code, and chunks already sent stay
@@ -530,8 +529,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 
                 // Nothing left after the full chunks (or nothing at all): no zero-point request.
                 if (mbOut.Pos == mbOut.Length) return 0;
-                int rc2 = WriteArrW(device, address + WORDSIZE_PER_ONCE * remainderCnt, mbOut.ReadBytesRest());
-                return rc2;
+                return WriteArrW(device, address + WORDSIZE_PER_ONCE * chunkCnt, mbOut.ReadBytesRest());
             }
         }
 
@@ -580,7 +578,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 int subsize = bsize - mbOut.Length;
                 // Each request asks for at most 960 words, e.g. 2400 bytes are read as 960 words,
                 // then 240 words at addr + 960.
-                int woord = subsize > BYTESIZE_PER_ONCE ? WORDSIZE_PER_ONCE : subsize / 2;
+                int words = subsize > BYTESIZE_PER_ONCE ? WORDSIZE_PER_ONCE : subsize / 2;
 
                 var mb = new MemoryBuffer(32);
                 mb.Append(Config.Header);
@@ -590,7 +588,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
                 mb.Append(MizSubCommand.WORD.Codes); 	// PC Monitoring command Subcommand
                 Append3ByteAddr(mb, subaddr);
                 mb.Append(new byte[] { d.Code });       // 장치코드
-                mb.AppendLeUshort(woord);       // 읽을 포인트 수
+                mb.AppendLeUshort(words);       // 읽을 포인트 수
 
                 h.WriteFlush(mb.ToBytes);
                 h.ReadBytes(7);

@@ -170,10 +170,7 @@ namespace Zaldalor.PLC.Mitsubishi.IO
 					if (data is Group)
 						ReadGroup(data as Group);
 					else if (data is Block)
-					{
-						Block bl = data as Block;
-						WriteOneBlock(bl);
-					}
+						WriteOneBlock(data as Block);
 					else if (data is DoInvokeChgdBlockNow)
 						Mgr._InvokeChgdWordsAndBits();
 					else

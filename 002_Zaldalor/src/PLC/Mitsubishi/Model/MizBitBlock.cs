@@ -9,7 +9,7 @@ namespace Zaldalor.PLC.Mitsubishi.Model
 	[Serializable]
 	public class MizBitBlock : BitBlock
 	{
-		private static readonly byte[] subCommandCodes = new byte[] { (byte)1, (byte)0 };
+		private static readonly byte[] subCommandCodes = new byte[] { 1, 0 };
 
 		public int Channel { get; set; }
 

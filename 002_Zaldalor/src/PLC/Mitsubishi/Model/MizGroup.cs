@@ -91,19 +91,19 @@ namespace Zaldalor.PLC.Mitsubishi.Model
         {
             get
             {
-                int @int = 0;
+                int max = 0;
                 if (IsBit)
                 {
-                    @int = MAX_BIT_POINT;
-                    if (IsQnA) { @int = @int / 2; }
+                    max = MAX_BIT_POINT;
+                    if (IsQnA) { max = max / 2; }
                 }
                 else
                 {
-                    @int = MAX_WORD_POINT;
-                    if (IsQnA) { @int = @int / 2; }
+                    max = MAX_WORD_POINT;
+                    if (IsQnA) { max = max / 2; }
                 }
-                Assert.IsTrue(@int > 0, "MaxPointSize is 0");
-                return @int;
+                Assert.IsTrue(max > 0, "MaxPointSize is 0");
+                return max;
             }
         }
 

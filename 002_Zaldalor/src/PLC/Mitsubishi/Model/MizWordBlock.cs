@@ -25,12 +25,12 @@ namespace Zaldalor.PLC.Mitsubishi.Model
             int preInt = NumUtils.IntV(PreValue);
             var oldBitArray = new BitArray(new[] { preInt });
             var curBitArray = BitArray;
-            var diffLdx = new List<int>();
+            var diffIdx = new List<int>();
             for (int i = 0; i < oldBitArray.Length; i++)
             {
-                if (!oldBitArray[i].Equals(curBitArray[i])) diffLdx.Add(i);
+                if (!oldBitArray[i].Equals(curBitArray[i])) diffIdx.Add(i);
             }
-            return diffLdx.ToArray();
+            return diffIdx.ToArray();
         }
 
         public bool GetBitValue(int bitIndex)
