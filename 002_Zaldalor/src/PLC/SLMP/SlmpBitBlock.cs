@@ -19,7 +19,6 @@ namespace Zaldalor.PLC.SLMP {
 		}
 		
 		public override string ToString() {
-			bool hex = ((SlmpDevice)Device).HexAddrType;
 		    return string.Format("[{0}] [1] {1,-20} [{2}]{3} {4}",
 				DspAddr, Name, IsBitOn ? "ON" : "OFF",
 				IsAutoOff && !IsBitOn ? " /R":string.Empty, LogKind());

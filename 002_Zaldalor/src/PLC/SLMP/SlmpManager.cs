@@ -87,9 +87,8 @@ namespace Zaldalor.PLC.SLMP
 
         public MemoryBuffer ReadArrW(Device d, int addr, int bsize)
         {
-            var res = net.ReadArrW(d, addr, bsize);
             // Position is reset to 0 so callers read from the start of the returned data.
-            MemoryBuffer mb = res;
+            MemoryBuffer mb = net.ReadArrW(d, addr, bsize);
             mb.PosChange(0);
             return mb;
         }

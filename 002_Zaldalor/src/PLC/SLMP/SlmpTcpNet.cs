@@ -101,31 +101,31 @@ namespace Zaldalor.PLC.SLMP
         {
           if (false == h.Connected) { TryToConnect(); continue; }
 
-          var owq = qqW.Dequeue();
+          var o = qqW.Dequeue();
           
-          if (owq is Group)
+          if (o is Group)
           {
             // Taken before the read, so CatchSlowIO measures the whole group read, including every
             // split request.
             long t                              = SwUtils.T;
-            SlmpGroup grp                       = owq as SlmpGroup;
+            SlmpGroup grp                       = o as SlmpGroup;
             ReadGroup(grp);
             CatchSlowIO(t, grp, 1000);
           }
-          else if (owq is BitBlock)                                      //비트블록을 쓰기
+          else if (o is BitBlock)                                        //비트블록을 쓰기
           {
-            BitBlock blk                        = owq as BitBlock;
+            BitBlock blk                        = o as BitBlock;
             WriteOneBit(blk);
             // Reached only after the controller's response to the write was read and checked.
             Mgr._OnWrited(blk);
           }
-          else if (owq is WordBlock)                                     //워드블록을 쓰기
+          else if (o is WordBlock)                                       //워드블록을 쓰기
           {
-            WordBlock blk                       = owq as WordBlock;
+            WordBlock blk                       = o as WordBlock;
             WriteArr1W(blk.Group.Device, blk.Address, blk.Encode);
             Mgr._OnWrited(blk);
           }
-          else if (owq is DoInvokeChgdBlockNow)
+          else if (o is DoInvokeChgdBlockNow)
           {
             Mgr._InvokeChgdWordsAndBits();
           }
@@ -219,20 +219,20 @@ namespace Zaldalor.PLC.SLMP
     /// </summary>
     private void GrpReadBit(Group grp)
     {
-      MemoryBuffer nbbs = new MemoryBuffer(0x4000);
+      MemoryBuffer buff = new MemoryBuffer(0x4000);
 
       foreach (var p in grp.PekenList)
       {       
         //blank fill : 이조각과 지난조각이 띄엄띄엄 떨어져있으면, 공백을 0으로 채운다
-        int shift                   = p.Address - grp.FromAddress - nbbs.Length;
+        int shift                   = p.Address - grp.FromAddress - buff.Length;
         // Example: FromAddress 100 and a first piece of 16 points leave Length 16, so a piece at
         // 120 fills 4 zero bytes. A piece with an odd Point count decompresses to Point + 1 bytes.
-        nbbs.Fill(shift, 0);
+        buff.Fill(shift, 0);
         MemoryBuffer bits           = ReadArrB(grp.Device, p.Address, p.Point);
-        nbbs.Append( DeComp(bits) );
+        buff.Append( DeComp(bits) );
       }
 
-      _BitReadComp(grp, nbbs.ToBytes);
+      _BitReadComp(grp, buff.ToBytes);
     }
 
     /// <summary>
@@ -268,17 +268,17 @@ namespace Zaldalor.PLC.SLMP
     /// </summary>
     private void GrpReadWord(Group grp)
     {
-      MemoryBuffer nbbs = new MemoryBuffer(0x4000);
+      MemoryBuffer buff = new MemoryBuffer(0x4000);
 
       foreach (var p in grp.PekenList)
       {       
-        int shift                   = ((p.Address - grp.FromAddress) * 2) - nbbs.Length;
-        nbbs.Fill(shift, 0);
+        int shift                   = ((p.Address - grp.FromAddress) * 2) - buff.Length;
+        buff.Fill(shift, 0);
         // ReadArrW takes a byte count, hence Point * 2.
-        nbbs.Append(ReadArrW(grp.Device, p.Address, p.Point*2));
+        buff.Append(ReadArrW(grp.Device, p.Address, p.Point*2));
       }
 
-      _WordReadComp(grp, nbbs.ToBytes);
+      _WordReadComp(grp, buff.ToBytes);
     }
 
     private void _WordReadComp(Group grp, byte[] bb_all)
@@ -391,7 +391,7 @@ namespace Zaldalor.PLC.SLMP
         mb.AppendLeUshort(0);
         h.Flush(mb);
 
-        MemoryBuffer mba              = h.ReadBuf(7);
+        h.ReadBuf(7);
         int dataLeng                  = h.ReadLeShort();
         int errCodes                  = h.ReadLeShort();
         Assert.IsTrue(dataLeng >= 2, "ModelName invalid response data length {0}", dataLeng);
@@ -411,7 +411,7 @@ namespace Zaldalor.PLC.SLMP
         mb.AppendLeUshort(0);
         h.Flush(mb);
 
-        MemoryBuffer mba              = h.ReadBuf(7);
+        h.ReadBuf(7);
         int dataLeng                  = h.ReadLeShort();
         int errCodes                  = h.ReadLeShort();
         // An error end code is only logged. The remaining body is still read so the stream stays
