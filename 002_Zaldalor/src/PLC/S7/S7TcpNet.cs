@@ -53,9 +53,9 @@ namespace Zaldalor.PLC.S7
 					}
 					else if ( o is BitBlock )
 					{
-						var bbb = o as BitBlock;
-						WriteBit( bbb as S7BitBlock );
-						Mgr._OnWrited( bbb );
+						var bb = o as BitBlock;
+						WriteBit( bb as S7BitBlock );
+						Mgr._OnWrited( bb );
 					}
 					else if ( o is WordBlock )
 					{
@@ -106,8 +106,7 @@ namespace Zaldalor.PLC.S7
 			{
 				var lenBefore = pkn.Address-grp.FromAddress-mb.Length;
 				mb.Fill( lenBefore, 0 );
-				var mbPekenPart = ReadArr( grp.DbNo, pkn.Address, pkn.Point );
-				mb.Append(mbPekenPart);
+				mb.Append(ReadArr( grp.DbNo, pkn.Address, pkn.Point ));
 			}
 
 			// 读取后按Block解包
@@ -261,8 +260,8 @@ namespace Zaldalor.PLC.S7
 				// Bit address = byte*8 + bit, so byte 10 bit 3 gives 83. Reversed on a
 				// little-endian host the bytes are big-endian, and appending from index 1 keeps
 				// the low three.
-				int len = block.Address*8+block.BitIndex;
-				byte[] bs = BitConverter.GetBytes( len );
+				int bitAddr = block.Address*8+block.BitIndex;
+				byte[] bs = BitConverter.GetBytes( bitAddr );
 				Array.Reverse(bs);
 				mb.Append(bs, 1);
 				mb.Append( 0x00 );
@@ -279,16 +278,16 @@ namespace Zaldalor.PLC.S7
 				h.Flush(payload);
 
 
-				// The second short is the total frame length, so LEN1-4 bytes remain. The byte
+				// The second short is the total frame length, so frameLen - 4 bytes remain. The byte
 				// after the first 17 is the return code.
 				h.ReadBeShort();
-				var LEN1 = h.ReadBeShort();
-				var LEN2 = h.ReadBuf( LEN1- 4);
-				LEN2.PosShift( 3 );
-				LEN2.PosShift( 14 );
-				var bx = LEN2.Read1Byte();
-				LEN2.PosShift( 1 );
-				ErrCheck(bx);
+				var frameLen = h.ReadBeShort();
+				var reply = h.ReadBuf( frameLen- 4);
+				reply.PosShift( 3 );
+				reply.PosShift( 14 );
+				var retCode = reply.Read1Byte();
+				reply.PosShift( 1 );
+				ErrCheck(retCode);
 			}
 		}
 
@@ -324,13 +323,13 @@ namespace Zaldalor.PLC.S7
 
 				h.ReadBeShort();
 
-				var LEN1 = h.ReadBeShort();
-				var LEN2 = h.ReadBuf( LEN1 - 4 );
-				LEN2.PosShift( 3 );
-				LEN2.PosShift( 14 );
-				var bx = LEN2.Read1Byte();
-				LEN2.PosShift( 1 );
-				ErrCheck(bx);
+				var frameLen = h.ReadBeShort();
+				var reply = h.ReadBuf( frameLen - 4 );
+				reply.PosShift( 3 );
+				reply.PosShift( 14 );
+				var retCode = reply.Read1Byte();
+				reply.PosShift( 1 );
+				ErrCheck(retCode);
 			}
 		}
 
@@ -339,7 +338,7 @@ namespace Zaldalor.PLC.S7
 		{
 			get
 			{
-				if (seqNo > 32767)
+				if (seqNo > short.MaxValue)
 					return 1;
 				return Interlocked.Increment(ref seqNo);
 			}
@@ -396,25 +395,23 @@ namespace Zaldalor.PLC.S7
 
 				// Recv Frame
 				h.ReadBeShort();
-				var LEN1 = h.ReadBeShort();
+				var frameLen = h.ReadBeShort();
 
-				var LEN2 = h.ReadBuf( LEN1-4 );
-				LEN2.PosShift( 3 );		//  included ROSCTR，RED_ID，AbvCodeRef
-				LEN2.PosShift( 10 );	//  included  LEN(Param)，LEN(Data)
-				int errClass = LEN2.Read1Byte();
+				var reply = h.ReadBuf( frameLen-4 );
+				reply.PosShift( 3 );		//  included ROSCTR，RED_ID，AbvCodeRef
+				reply.PosShift( 10 );	//  included  LEN(Param)，LEN(Data)
+				int errClass = reply.Read1Byte();
 				Assert.AreEqual(0, errClass, "Err class not 0, code{0:X}", errClass);
 
-				LEN2.Read1Byte();
-				LEN2.PosShift( 2 );
-				var bx = LEN2.Read1Byte();
+				reply.Read1Byte();
+				reply.PosShift( 2 );
+				var retCode = reply.Read1Byte();
 				
-				LEN2.PosShift( 1 );
-				ErrCheck(bx);
+				reply.PosShift( 1 );
+				ErrCheck(retCode);
 
-				var testLEN5 = LEN2.ReadBeUshort();
-				var mbResult = new MemoryBuffer(LEN2.ReadBytesRest());
-
-				return mbResult;
+				reply.ReadBeUshort();
+				return new MemoryBuffer(reply.ReadBytesRest());
 			}
 		}
 		/// <summary>
