@@ -53,8 +53,7 @@ namespace Zaldalor.PLC.Modbus {
             ReadGroup(o as MbGroup);
           }
           else if(o is Block) {
-            Block b = o as Block;
-            WriteOneBlock(b);
+            WriteOneBlock(o as Block);
           }
           else if(o is DoInvokeChgdBlockNow) {
             mgr._InvokeChgdWordsAndBits();
@@ -162,11 +161,11 @@ namespace Zaldalor.PLC.Modbus {
       // Timing starts before the first request, so the whole group is measured.
       long t = SwUtils.T;
 
-      MemoryBuffer readPeken = new MemoryBuffer(1024);
+      MemoryBuffer all = new MemoryBuffer(1024);
       foreach(Peken peken in grp.PekenList) {
         // The buffer must hold one byte per bit address from grp.FromAddress, since
         // _BitReadComplete indexes it by Address - FromAddress.
-        FillSpace1Byte(readPeken, grp, peken);
+        FillSpace1Byte(all, grp, peken);
         MemoryBuffer mem = new MemoryBuffer(128);
         mem.AppendBeUshort(TrxID);
         mem.AppendBeShort(0);
@@ -194,10 +193,10 @@ namespace Zaldalor.PLC.Modbus {
         Assert.IsTrue(recvBytes == (peken.Point + 7) / 8
           , "Modbus read length error: expected {0} bytes, received {1}", (peken.Point + 7) / 8, recvBytes);
         byte[] enlarge = BitUtils.Enlarge8(batches); //每个bit都单独变成一个byte
-        readPeken.Append(enlarge);
+        all.Append(enlarge);
       }
       CatchSlowIO(t, grp, 1000);
-      _BitReadComplete(grp, readPeken.ToBytes);
+      _BitReadComplete(grp, all.ToBytes);
     }
 
     /// PC2PLC 3ED70000000005B4010300A20001
@@ -205,10 +204,10 @@ namespace Zaldalor.PLC.Modbus {
     void ReadWordGroup(MbGroup grp, MbDevice device) {
       long t = SwUtils.T;
 
-      MemoryBuffer readGroup = new MemoryBuffer(2048);
+      MemoryBuffer all = new MemoryBuffer(2048);
       foreach(Peken peken in grp.PekenList) {
         // Two bytes per word address from grp.FromAddress; _WordReadComp relies on that layout.
-        FillSpace1Word(readGroup, grp, peken);
+        FillSpace1Word(all, grp, peken);
         MemoryBuffer mem = new MemoryBuffer(128);
         mem.AppendBeShort(TrxID);
         mem.AppendBeShort(0);
@@ -231,10 +230,10 @@ namespace Zaldalor.PLC.Modbus {
         byte[] batches = h.ReadBytes(recvBytes);
         Assert.IsTrue(recvBytes == peken.Point * 2
           , "Modbus read length error: expected {0} bytes, received {1}", peken.Point * 2, recvBytes);
-        readGroup.Append(batches);
+        all.Append(batches);
       }
       CatchSlowIO(t, grp, 1000);
-      _WordReadComp(grp, readGroup.ToBytes);
+      _WordReadComp(grp, all.ToBytes);
     }
 
     void _Disconnect(Exception e) {
