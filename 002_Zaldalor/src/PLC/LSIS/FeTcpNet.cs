@@ -178,9 +178,9 @@ namespace Zaldalor.PLC.LSIS
 			int len = h.ReadLeUshort();
 			h.ReadBytes(2);
 			h.ReadBytes(len - 4);
-			int notuse = h.ReadLeUshort();
+			int errState = h.ReadLeUshort();
 			int err = h.ReadLeUshort();
-			if (notuse != 0)
+			if (errState != 0)
 			{
 				logger.E("FEnet Write Error {0} '{1}'", req, LsErrorCode.GetErrorText(err));
 			}
@@ -203,7 +203,7 @@ namespace Zaldalor.PLC.LSIS
 			// Variable-name length is 10: '%', the device code, 'B', and 7 digits.
 			buff.Append(new byte[2] { 0X0a, 0 });
 			buff.Append((byte)'%');
-			buff.Append(new byte[] { (byte)block.Device.Code });
+			buff.Append(new byte[] { block.Device.Code });
 			buff.Append((byte)'B');
 			// With 'B' the address counts bytes, so a word address is doubled. Address 100 is sent
 			// as "0000200".
@@ -231,7 +231,7 @@ namespace Zaldalor.PLC.LSIS
 			buff.Append(new byte[2] { 1, 0 });
 			buff.Append(new byte[2] { 0X0a, 0 });
 			buff.Append((byte)'%');
-			buff.Append(new byte[] { (byte)block.Device.Code });
+			buff.Append(new byte[] { block.Device.Code });
 			buff.Append((byte)'X');
 
 			// Bit names must also take 7 characters to match the length of 10. For GLOFA and XEC
@@ -308,7 +308,7 @@ namespace Zaldalor.PLC.LSIS
 				buff.Append(new byte[2] { 1, 0 });
 				buff.Append(new byte[2] { 0X0a, 0 });
 				buff.Append((byte)'%');
-				buff.Append(new byte[] { (byte)grp.Device.Code });
+				buff.Append(new byte[] { grp.Device.Code });
 				buff.Append((byte)'B');
 
 				int offset = p.Address * 2;

@@ -15,8 +15,8 @@ namespace Zaldalor.PLC.LSIS.Model
 			get
 			{
 				byte[] bs = new byte[3];
-				bs[0] = (byte)1;
-				bs[2] = (byte)Byte; // need exact one byte raw value
+				bs[0] = 1;
+				bs[2] = Byte; // need exact one byte raw value
 				return bs;
 			}
 		}
