@@ -53,8 +53,7 @@ namespace Zaldalor.PLC.Aromat
 
         internal string GetAsciiCode()
         {
-            byte c = Code;
-            switch (c)
+            switch (Code)
             {
                 case 0: return "L";
                 case 1: return "R";

@@ -208,8 +208,8 @@ namespace Zaldalor.PLC.FP2
                 // Data starts after a 6-character header, with 4 ASCII characters per point, so 10
                 // points read 40 characters.
                 recvBuf.ReadBytes(6);
-                byte[] rarw = recvBuf.ReadBytes(pk.Point * 4);
-                byte[] btVals = Fp2AsciiUtils.DecodeAsciiModeWord(rarw);
+                byte[] raw = recvBuf.ReadBytes(pk.Point * 4);
+                byte[] btVals = Fp2AsciiUtils.DecodeAsciiModeWord(raw);
                 totalBuf.Append(btVals);
             }
 
