@@ -61,8 +61,7 @@ namespace Zaldalor.PLC.PCLINK {
     /// code shown.
     /// </summary>
     private string GetErrText(string code) {
-      string txt = code;
-      switch (txt) {
+      switch (code) {
         case "01":
           return "NOT EXIST CMD";
         case "02":
@@ -233,8 +232,7 @@ namespace Zaldalor.PLC.PCLINK {
       for (int i = 1; i < bs.Length; i++) {
         s += bs[i] & 0xFF;
       }
-      string z = BitConverter.GetBytes(s)[0].ToString("X2");
-      return z;
+      return BitConverter.GetBytes(s)[0].ToString("X2");
     }
     /// <summary>
     /// One RSD request per Peken. Replies are appended to mb in list order, and the whole group is
