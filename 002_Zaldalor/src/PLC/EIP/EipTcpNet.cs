@@ -148,8 +148,7 @@ namespace Zaldalor.PLC.EIP
 			} );
 
             byte[] csd = CommandSpecificDataRead( grp, pek );
-            int lenPkt = csd.Length;
-            buf.AppendLeShort( lenPkt );
+            buf.AppendLeShort( csd.Length );
 
             buf.AppendLeInt( cipSession );
             buf.AppendLeInt( 0 ); 				//!> Status : 0
@@ -168,10 +167,9 @@ namespace Zaldalor.PLC.EIP
             h.ReadBytes( 4 ); //0x00000000 interface handle
             // The word data is the last point * 2 bytes of the reply, after the PCCC status (STS) at
             // 34. The whole reply is read first, so a refused read leaves nothing on the socket.
-            int point = pek.Point;
             byte[] reply = h.ReadBytes( pktSize );
             Assert.IsTrue( reply[34] == 0, "EIP read error STS:{0:X2}", reply[34] );
-            byte[] words = new byte[point * 2];
+            byte[] words = new byte[pek.Point * 2];
             Array.Copy( reply, pktSize - words.Length, words, 0, words.Length );
             return words;
         }
@@ -184,15 +182,14 @@ namespace Zaldalor.PLC.EIP
 				0x00,			//!> offset 01 : Path Size
 			} );
 
-            byte[] csc = CommandSpecificDataWrite( block );
-            int lenPkt = csc.Length;
-            buf.AppendLeShort( lenPkt );
+            byte[] csd = CommandSpecificDataWrite( block );
+            buf.AppendLeShort( csd.Length );
 
             buf.AppendLeInt( cipSession );
             buf.AppendLeInt( 0 ); 					//!> Status : 0
             buf.Append( new Byte[] { 0, 0, 0, 0, 0, 0, 0, 0 } ); 		//!> Sender Context
             buf.AppendLeInt( 0 ); 					//!> Options: 0
-            buf.Append( csc );
+            buf.Append( csd );
 
             h.WriteFlush( buf.ToBytes );
 
@@ -200,11 +197,11 @@ namespace Zaldalor.PLC.EIP
             byte[] cmd = h.ReadBytes( 2 );
             // This is the reply's data length. The rest of the 24-byte header and all of the data are
             // read first; then the length must be above zero and the PCCC status (STS, at 34) zero.
-            int errCode = h.ReadLeShort();
+            int dataLen = h.ReadLeShort();
             h.ReadBytes( 0x08 );
             h.ReadBytes( 0x0c );
-            byte[] reply = h.ReadBytes( errCode );
-            Assert.IsTrue( errCode > 0, "EIP invalid length may be write error" );
+            byte[] reply = h.ReadBytes( dataLen );
+            Assert.IsTrue( dataLen > 0, "EIP invalid length may be write error" );
             Assert.IsTrue( reply[34] == 0, "EIP write error STS:{0:X2}", reply[34] );
             // The block is reported as written only after its whole reply has been consumed.
             mgr._OnWrited( block );
