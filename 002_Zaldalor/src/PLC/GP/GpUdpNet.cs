@@ -138,10 +138,10 @@ namespace Zaldalor.PLC.GP {
 			tx.Append(proper.ToBytes);
 			h.Send(tx.ToBytes); SeqNo++;
 			//=== receive
-			byte[] arc = h.Receive(48 + pek.Point * 2); //TRNCTL(4) + GP_RECV_HDR(42) + WHO(2)
-			byte[] arc2 = new byte[pek.Point * 2];
-			Array.Copy(arc, 48, arc2, 0, arc2.Length);
-			return arc2;
+			byte[] reply = h.Receive(48 + pek.Point * 2); //TRNCTL(4) + GP_RECV_HDR(42) + WHO(2)
+			byte[] data = new byte[pek.Point * 2];
+			Array.Copy(reply, 48, data, 0, data.Length);
+			return data;
 		}
 
 		private void WriteOneBlock(Block block) {
@@ -163,9 +163,7 @@ namespace Zaldalor.PLC.GP {
 				return seq_no;
 			}
 			set {
-				int v = value;
-				bool resetToHi = v >= short.MaxValue;
-				seq_no = (resetToHi) ? 0x0A : v;
+				seq_no = value >= short.MaxValue ? 0x0A : value;
 			}
 		}
 
@@ -270,8 +268,7 @@ namespace Zaldalor.PLC.GP {
 			// starts at FromAddress.
 			foreach (Peken pek in grp.PekenList) {
 				FillSpace1Word(mb, grp, pek);
-				byte[] arc2 = ReadPeken(grp, pek);
-				mb.Append(arc2);
+				mb.Append(ReadPeken(grp, pek));
 			}
 
 			if (grp.IsBit) {
@@ -286,10 +283,10 @@ namespace Zaldalor.PLC.GP {
 				// 2 bytes per word from FromAddress. For example, Address 105 with From 100 gives
 				// byte 10.
 				int idx = (wb.Address - grp.FromAddress) * 2;
-				byte[] arc = new byte[wb.Point * 2];
-				Array.Copy(all, idx, arc, 0, arc.Length);
-				wb.SetRawBytes(arc);
-				wb.Decode(arc);
+				byte[] bytes = new byte[wb.Point * 2];
+				Array.Copy(all, idx, bytes, 0, bytes.Length);
+				wb.SetRawBytes(bytes);
+				wb.Decode(bytes);
 			}
 		}
 

@@ -47,11 +47,9 @@ namespace Zaldalor.PLC.GP.Model
 
     protected override string DecodeAscii(byte[] bs)
     {
-      String txt = String.Empty;
       BitUtils.ReplaceNullToSpace(bs);
       AsciiSwapChar(bs);
-      txt = CharsetUtils.Change(bs);
-      return txt;
+      return CharsetUtils.Change(bs);
     }
 
     /// <summary>
