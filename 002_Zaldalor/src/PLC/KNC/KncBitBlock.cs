@@ -27,9 +27,9 @@ namespace Zaldalor.PLC.KNC {
     public override String DspAddr {
       get {
         int row = Address / 16;
-        int d = NumUtils.Remainder(Address, 16);
+        int bit = NumUtils.Remainder(Address, 16);
         bool hex = ((KncDevice)Device).HexAddrType;
-        return String.Format("{0}{1}{2}.{3}", Device, hex ? "x" : String.Empty, hex ? row.ToString("X3") : row.ToString("d2"), hex ? d.ToString("X") : d.ToString("d2"));
+        return String.Format("{0}{1}{2}.{3}", Device, hex ? "x" : String.Empty, hex ? row.ToString("X3") : row.ToString("d2"), hex ? bit.ToString("X") : bit.ToString("d2"));
       }
     }
 

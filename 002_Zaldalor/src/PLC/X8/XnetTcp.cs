@@ -328,8 +328,7 @@ namespace Zaldalor.PLC.X8
                                 strErrText);
                 }
                 // 위 read한 결과를 mbResult에 append
-                byte[] bResTmp = mbRspHdr.ReadBytes(pek.Point * 2);
-                mbResult.Append(bResTmp);
+                mbResult.Append(mbRspHdr.ReadBytes(pek.Point * 2));
             }
             CatchSlowIO(t, grp, 1000);
 
@@ -380,21 +379,21 @@ namespace Zaldalor.PLC.X8
         }
         void _BitReadComp(X8Group grp, byte[] org)
         {
-            byte[] org2 = BitUtils.Enlarge8(org);
+            byte[] bits = BitUtils.Enlarge8(org);
 
             foreach (BitBlock block in grp.BlockList)
             {
                 // 다시 가전개
                 int bidx = block.Address - grp.FromAddress;
-                // Each address is one 16-bit word and org2 is indexed one entry per bit. For
+                // Each address is one 16-bit word and bits is indexed one entry per bit. For
                 // example, 2 words past FromAddress with BitIndex 5 gives index 37.
                 bidx *= 16;
 
                 // Only bits whose value differs are flagged. IsChanged is never cleared here.
-                if (block.Byte != org2[bidx + block.BitIndex])
+                if (block.Byte != bits[bidx + block.BitIndex])
                 {
                     block.IsChanged = true;
-                    block.Byte = org2[bidx + block.BitIndex];
+                    block.Byte = bits[bidx + block.BitIndex];
                 }
             }
             // On the first scan every block is flagged, so initial states get reported even when
