@@ -56,7 +56,7 @@ namespace Zaldalor.Spring
         <property name='SessionFactory' ref='sf0' />
     </object>
 
-    <object id='nss0' type='Zaldalor.Hibernate.Support.NativeSqlSupport, Zaldalor.Dalravik'>
+    <object id='nss0' type='Zaldalor.Hibernate.Support.NativeSqlSupport, Zaldalor'>
         <property name='DbProvider' ref='dp0'/>
         <property name='TM' ref='tm0'/>
     </object>
@@ -69,7 +69,7 @@ namespace Zaldalor.Spring
         public static void AddDbProviderResource()
         {
             // Must be set before GetDbProvider so the extra provider definitions are found.
-            DbProviderFactory.DBPROVIDER_ADDITIONAL_RESOURCE_NAME = "assembly://Zaldalor.Dalravik/Zaldalor/db-provider.xml";
+            DbProviderFactory.DBPROVIDER_ADDITIONAL_RESOURCE_NAME = "assembly://Zaldalor/Zaldalor/db-provider.xml";
         }
 
         public static IDbProvider MakeDp(string provider, string connstring)
