@@ -25,8 +25,7 @@ namespace Zaldalor.Spring
 		private T GetObject<T>(string name)
 		{
 			Assert.NotNull (ctx, "Not Init, Ctx Null");
-			T t = (T) ctx[name];
-			return t;
+			return (T) ctx[name];
 		}
 		#endregion object
 
@@ -69,7 +68,7 @@ namespace Zaldalor.Spring
 
 		void RegSingleton(string name, object o)
 		{
-			ISingletonObjectRegistry reg = ctx.ObjectFactory as ISingletonObjectRegistry;
+			ISingletonObjectRegistry reg = ctx.ObjectFactory;
 			reg.RegisterSingleton (name, o);
 		}
 	}

@@ -98,7 +98,7 @@ namespace Zaldalor.Spring
             MakeXmlAppendConfig(ctx, "NHibernate.Dialect.SQLiteDialect", "NHibernate.Driver.SQLite20Driver", assemNames);
         }
 
-        private static void MakeXmlAppendConfig(AppContextXmlFile ctx, string direct, string drv, string[] assemblies)
+        private static void MakeXmlAppendConfig(AppContextXmlFile ctx, string dialectClass, string driverClass, string[] assemblies)
         {
             // At least one annotation assembly is required.
             Assert.AreNotEqual(0, assemblies.Length, "SpringUtils.HibXXX assembly count is 0");
@@ -109,8 +109,8 @@ namespace Zaldalor.Spring
             // objects/object[0]/property[1]/dictionary/entry[1], entry[2]
             dialect = XmlUtils.GetNode(doc.DocumentElement, new int[] { 0, 1, 0, 1 });
             driver = XmlUtils.GetNode(doc.DocumentElement, new int[] { 0, 1, 0, 2 });
-            dialect.Attributes["value"].Value = direct;
-            driver.Attributes["value"].Value = drv;
+            dialect.Attributes["value"].Value = dialectClass;
+            driver.Attributes["value"].Value = driverClass;
 
             // RebuildDB is static and is read only here, so it must be set before any Hib* call.
             if (RebuildDB)
