@@ -175,7 +175,7 @@ namespace Zaldalor.SQL
         public bool DoTrx(TAction method)
         {
             // All overloads pack their arguments into an object array and share the private DoTrx.
-            return this.DoTrx((Delegate)method, new object[0]);
+            return this.DoTrx(method, new object[0]);
         }
 
         /// <summary>
@@ -425,9 +425,7 @@ namespace Zaldalor.SQL
 
         public IList<T> QueryForList<T>(string cmd, params object[] args)
         {
-            var rs = this.QueryForList<T>(cmd, new ObjPropRowMapper<T>(), args);
-
-            return rs;
+            return this.QueryForList<T>(cmd, new ObjPropRowMapper<T>(), args);
         }
 
         /// <summary>
@@ -439,8 +437,7 @@ namespace Zaldalor.SQL
         /// <returns>List(T)</returns>
         public List<T> ListT<T>(string cmd, params object[] args)
         {
-            var obj = this.QueryForList<T>(cmd, args) as List<T>;
-            return obj;
+            return this.QueryForList<T>(cmd, args) as List<T>;
         }
 
         /// <summary>
@@ -555,9 +552,7 @@ namespace Zaldalor.SQL
         private IList<T> QueryFor1Column<T>(string cmd, params object[] args)
         {
             this.ChkConnection();
-            var rows = base.AdoTemplate.QueryWithRowMapperDelegate(CommandType.Text, cmd, new RowMapperDelegate<T>(this.Mapping1Field<T>), MakeDbParams(args));
-
-            return rows;
+            return base.AdoTemplate.QueryWithRowMapperDelegate(CommandType.Text, cmd, new RowMapperDelegate<T>(this.Mapping1Field<T>), MakeDbParams(args));
         }
 
         /// <summary>

@@ -69,11 +69,11 @@ PARTITION BY LIST ({0})
 
             // The list is never empty, so removing the trailing comma below is always valid.
             var ll = new List<int>(16);
-            ll.Add((int)from.Month);
+            ll.Add(from.Month);
             // to.Month is added on its own because the monthly step can pass it. From Nov 15 the
             // loop stops at Jan 15, since Feb 15 > Feb 10.
-            ll.Add((int)to.Month);
-            for (var x = from; x <= to; x = x.AddMonths(1)) ll.Add((int)x.Month);
+            ll.Add(to.Month);
+            for (var x = from; x <= to; x = x.AddMonths(1)) ll.Add(x.Month);
             // Months are sorted numerically and grouped by value, because from.Month is added
             // twice.
             ll = ll.FwSort().FwGroupKey(x => x);
