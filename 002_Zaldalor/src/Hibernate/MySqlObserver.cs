@@ -48,12 +48,11 @@ namespace Zaldalor.Hibernate
             try
             {
                 var pList = Process.GetProcessesByName("mysqld");
-                var rid = Guid.NewGuid().ToString();
 
                 // Any process named mysqld counts as alive; only when none exists is a launch
                 // tried.
                 bool down = pList.Length < 1;
-                if (down) MySQLProcessState();
+                if (down) LaunchMySQL();
             }
             catch (Exception ee)
             {
@@ -61,7 +60,7 @@ namespace Zaldalor.Hibernate
             }
         }
 
-        private static void MySQLProcessState()
+        private static void LaunchMySQL()
         {
             logger.E("MySQL down critical error --> Try Launch");
 
