@@ -22,12 +22,12 @@ namespace Zaldalor.MQ
         private const byte KIND_HEARTBIT_RECD = 22;
         private const byte KIND_COMM_CHGD = 23;
         private const byte KIND_ACTIVE_CHGD = 31;
-        private const int HEAD_SIZE = 392;
+        private const int HEAD_SIZE = MQMessage.HEAD_SIZE;
 
         public MQConfig Config { get; set; }
         private readonly object lock1 = new object();
-        private TsQueue<object> qQ = new TsQueue<object>();
-        private TsQueue<MQMessage> qW = new TsQueue<MQMessage>(512);
+        private TsQueue<object> pumpQueue = new TsQueue<object>();
+        private TsQueue<MQMessage> writeQueue = new TsQueue<MQMessage>(512);
         private HashMap<string, SyncObject> mapReqer = new HashMap<string, SyncObject>(128);
         private TcpConnector tcp = new TcpConnector();
         private bool inited;
@@ -51,7 +51,7 @@ namespace Zaldalor.MQ
         {
             logger.W(e.Message);
             tcp.CloseSocket();
-            qQ.Enqueue(new QoNotComm());
+            pumpQueue.Enqueue(new QoNotComm());
         }
         private void _InvokeTimeout(MQMessage reqd)
         {
@@ -61,7 +61,7 @@ namespace Zaldalor.MQ
                 SendSysMessage(KIND_UNREPLY, r);
 
                 //PUMPING
-                qQ.Enqueue(new QoTimeout { Arg1 = reqd });
+                pumpQueue.Enqueue(new QoTimeout { Arg1 = reqd });
 
             }
             catch (Exception e) { logger.E(e); }
@@ -80,17 +80,16 @@ namespace Zaldalor.MQ
             {
                 return;
             }
-            qQ.Enqueue(new QoWrote { Arg1 = sent });
+            pumpQueue.Enqueue(new QoWrote { Arg1 = sent });
         }
         ///<summary>SOCKET TRY TIMEOUT 1.5 SECOND</summary>
-        private bool TryTcp1()
+        private bool TryTcpOnce()
         {
             tcp.IpAddress = Config.GetNextIp();
             tcp.Port = Config.Port;
             tcp.TryOnceConnectUntilTimeout(1500);
 
-            bool ret = tcp.Connected;
-            if (!ret) return false;
+            if (!tcp.Connected) return false;
 
             //FOR NEXT ATTEMP
             Config.ResetNextIp();
@@ -100,7 +99,7 @@ namespace Zaldalor.MQ
             if (OnMQCommChgd != null) r.Code = 1;
             SendSysMessage(KIND_ACK_START, r);
             //
-            qQ.Enqueue(new QoComm());
+            pumpQueue.Enqueue(new QoComm());
             return true;
         }
         private void BlockingRead()
@@ -122,7 +121,7 @@ namespace Zaldalor.MQ
 
             if (recd.EqKind(KIND_COMM_CHGD) || recd.EqKind(KIND_ACTIVE_CHGD))
             {
-                qQ.Enqueue(recd);
+                pumpQueue.Enqueue(recd);
                 return;
             }
 
@@ -143,7 +142,7 @@ namespace Zaldalor.MQ
                 return;
             }
             //INSERT RECD QUEUE
-            qQ.Enqueue(recd);
+            pumpQueue.Enqueue(recd);
         }
 
         public MQClient()
@@ -160,7 +159,7 @@ namespace Zaldalor.MQ
             {
                 //SOCKET CONNECT
                 //RE-TRY MANY TIMES
-                if (TryTcp1())
+                if (TryTcpOnce())
                 {
                     break;
                 }
@@ -185,7 +184,7 @@ namespace Zaldalor.MQ
         {
             while (true)
             {
-                var mq = qW.Dequeue();
+                var mq = writeQueue.Dequeue();
                 try
                 {
                     MakeMbAndWrite(mq);
@@ -193,27 +192,27 @@ namespace Zaldalor.MQ
                 catch (Exception e) { logger.E(e); }
             }
         }
-        void MakeMbAndWrite(MQMessage mqmsg2)
+        void MakeMbAndWrite(MQMessage mqmsg)
         {
             lock (lock1)
             {
-                DefNameSetting(mqmsg2);
-                mqmsg2.HeaderEncoding();
-                if (mqmsg2.Fields.Count > 0) mqmsg2.ChgFieldToValue();
+                DefNameSetting(mqmsg);
+                mqmsg.HeaderEncoding();
+                if (mqmsg.Fields.Count > 0) mqmsg.ChgFieldToValue();
 
-                var mb = new MemoryBuffer(mqmsg2.Length + 4);
-                mb.AppendBeInt(mqmsg2.Length);
-                mb.Append(mqmsg2.Head);
-                mb.Append(mqmsg2.Body);
+                var mb = new MemoryBuffer(mqmsg.Length + 4);
+                mb.AppendBeInt(mqmsg.Length);
+                mb.Append(mqmsg.Head);
+                mb.Append(mqmsg.Body);
                 if (!tcp.Connected)
                 {
-                    logger.W("Not connected server in tcp write, {0}", mqmsg2);
+                    logger.W("Not connected server in tcp write, {0}", mqmsg);
                     return;
                 }
                 try
                 {
                     tcp.WriteFlush(mb.ToBytes);
-                    _InvokeSent(mqmsg2);
+                    _InvokeSent(mqmsg);
                 }
                 catch (Exception e)
                 {
@@ -232,7 +231,7 @@ namespace Zaldalor.MQ
         }
         public virtual void Init() { Init(int.MaxValue); }
         private static Logger logger = Logger.GetLogger();
-        public int AccumulatedSize { get { return qQ.Size; } }
+        public int AccumulatedSize { get { return pumpQueue.Size; } }
 
         #region SEND, RECD AND REPLY
         private void SendSysMessage(byte system, MQMessage mqmsg)
@@ -264,7 +263,7 @@ namespace Zaldalor.MQ
             {
                 logger.W("Not connected server {0}", mqmsg);
             }
-            qW.Enqueue(mqmsg);
+            writeQueue.Enqueue(mqmsg);
         }
         public MQMessage Request(MQMessage mqreq, int millis)
         {
@@ -291,7 +290,7 @@ namespace Zaldalor.MQ
             so.Lock();
 
             MakeMbAndWrite(mqreq);
-            bool issig = so.Await((int)millis);
+            bool issig = so.Await(millis);
             //NOT SIGNALED
             if (!issig)
             {
@@ -344,7 +343,7 @@ namespace Zaldalor.MQ
             {
                 while (true)
                 {
-                    var qo = qQ.Dequeue();
+                    var qo = pumpQueue.Dequeue();
                     if (qo is QoComm)
                     {
                         DlgUtils.Invoke(OnMQContd, Config);
@@ -391,7 +390,7 @@ namespace Zaldalor.MQ
                 {
                     if (!tcp.Connected)
                     {
-                        TryTcp1();
+                        TryTcpOnce();
                         continue;
                     }
                     BlockingRead();
