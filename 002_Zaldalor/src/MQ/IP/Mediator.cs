@@ -113,17 +113,17 @@ namespace Zaldalor.MQ.IP
                     return;
                 }
 
-                var xx = ddNL[node.FromName];
+                var nodeList = ddNL[node.FromName];
                 // The node is removed before SendCommState, so it never gets notice of its own
                 // disconnect.
-                bool isR;
+                bool removed;
                 lock (ddNL)
                 {
-                    isR = xx.RemoveNode(node);
+                    removed = nodeList.RemoveNode(node);
                 }
-                if (isR)
+                if (removed)
                 {
-                    logger.I("FMQS REMOVED [{0}] ALIVE({1})", node.FromName, xx.NodeCnt);
+                    logger.I("FMQS REMOVED [{0}] ALIVE({1})", node.FromName, nodeList.NodeCnt);
                 }
                 else
                 {
@@ -214,7 +214,7 @@ namespace Zaldalor.MQ.IP
                         continue;
                     }                    
                     
-                    var onl = ddNL[msg.ToName];
+                    var nodeList = ddNL[msg.ToName];
                     ++TotMsgCnt;
 
                     // Registered only after the target check, so a lost request leaves no pending
@@ -230,12 +230,12 @@ namespace Zaldalor.MQ.IP
                         case Message.SendMsg:
                         case Message.Request:
 
-                            var tnode = onl.GetQueueNode();
+                            var tnode = nodeList.GetQueueNode();
                             tnode.EnQForSend(msg);
                             break;
 
                         case Message.QBySerial:
-                            var sn = onl.GetRoundNode();
+                            var sn = nodeList.GetRoundNode();
                             sn.EnQForSend(msg);
                             break;
 
@@ -244,7 +244,7 @@ namespace Zaldalor.MQ.IP
                         // Any other kind is broadcast to every node of the target name.
                         default :
                             // 보냄 * 대기중인 * 모두.
-                            onl.AllNodeList.ForEach(x => x.EnQForSend(msg));
+                            nodeList.AllNodeList.ForEach(x => x.EnQForSend(msg));
                             break;
                     }
                 }
@@ -254,28 +254,28 @@ namespace Zaldalor.MQ.IP
                 }
             }
         }
-        void SendCommState(Node arg, bool comm)
+        void SendCommState(Node node, bool comm)
         {
             // Layout: big-endian int state, kind, three zero bytes, then three 128-byte text
             // fields.
-            var bb = new MemoryBuffer(392);
+            var bb = new MemoryBuffer(MQMessage.HEAD_SIZE);
             bb.AppendBeInt(comm ? 1 : 0);
             bb.Append(Message.CommState);
             bb.Append(new byte[3]); // code,sessID, re
-            bb.AppendAscii(128, arg.FromName, Encoding.UTF8);
-            bb.AppendAscii(128, arg.FromName, Encoding.UTF8);
-            bb.AppendAscii(128, arg.RemoteEp, Encoding.UTF8);
+            bb.AppendAscii(128, node.FromName, Encoding.UTF8);
+            bb.AppendAscii(128, node.FromName, Encoding.UTF8);
+            bb.AppendAscii(128, node.RemoteEp, Encoding.UTF8);
 
             var reqMsg = new Message { BB = bb.ToBytes};
 
             ddNL.Values.SelectMany(x=>x.AllNodeList).Where(x => x.WatchCommState).FwEach(x=> x.EnQForSend(reqMsg));
 
-            SendActiveState(arg.FromName);
+            SendActiveState(node.FromName);
         }
 
         void SendActiveState(string fromName)
         {
-            var bb = new MemoryBuffer(392);
+            var bb = new MemoryBuffer(MQMessage.HEAD_SIZE);
             bb.AppendBeInt(0);
             bb.Append(Message.ActiveBroadcast);
             bb.Append(new byte[3]); // code,sessID, re
@@ -298,9 +298,9 @@ namespace Zaldalor.MQ.IP
 
             // Byte 3 is the low byte of the leading big-endian int. Only the last node in the list
             // gets 1 there, the others 0.
-            var lastNode = new Message { BB = bb.ToBytes };
-            lastNode.BB[3] = 1;
-            nextNodes.Last().EnQForSend(lastNode);
+            var lastMsg = new Message { BB = bb.ToBytes };
+            lastMsg.BB[3] = 1;
+            nextNodes.Last().EnQForSend(lastMsg);
         }
     }
 }

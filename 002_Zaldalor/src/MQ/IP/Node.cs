@@ -17,7 +17,7 @@ namespace Zaldalor.MQ.IP
         public bool WatchCommState { get; set; }
         public string FromName { get; set; }
         public string RemoteEp { get; set; }
-        TcpConnector h = new TcpConnector();
+        TcpConnector tcp = new TcpConnector();
         TsQueue<Message> qW = new TsQueue<Message>(256);
 
         public Node()
@@ -29,10 +29,10 @@ namespace Zaldalor.MQ.IP
 
         public void Init(Mediator med, TcpClient c)
         {
-            h.SetTcpClient(c);
-            h.ChangeRecvTimeout(1000 * 60 * 1);
+            tcp.SetTcpClient(c);
+            tcp.ChangeRecvTimeout(1000 * 60 * 1);
 
-            RemoteEp = string.Format("/{0}", h.Socket.RemoteEndPoint);
+            RemoteEp = string.Format("/{0}", tcp.Socket.RemoteEndPoint);
 
             Thread thW = ThreadUtils.Invoke(DeQForWrite);
             ThreadUtils.Invoke(TcpReadLoop, thW, med);
@@ -40,7 +40,7 @@ namespace Zaldalor.MQ.IP
 
         void DeQForWrite()
         {
-            while (h.Connected)
+            while (tcp.Connected)
             {
                 try
                 {
@@ -63,14 +63,14 @@ namespace Zaldalor.MQ.IP
             {
                 try
                 {
-                    int RCV_LENGTH = h.ReadBeInt();
+                    int RCV_LENGTH = tcp.ReadBeInt();
                     // A length out of range loses the framing, so the connection is dropped.
-                    if (RCV_LENGTH < 392 || RCV_LENGTH > MAX_SIZE)
+                    if (RCV_LENGTH < MQMessage.HEAD_SIZE || RCV_LENGTH > MAX_SIZE)
                     {
                         throw new IOException(string.Format("Invalid socket length '{0}' {1}", RCV_LENGTH, this));
                     }
 
-                    byte[] bs = h.ReadBytes(RCV_LENGTH);
+                    byte[] bs = tcp.ReadBytes(RCV_LENGTH);
 
                     Message msg = new Message();
                     msg.DecodeNames(bs);
@@ -103,12 +103,12 @@ namespace Zaldalor.MQ.IP
             }
 
             ThreadUtils.Kill(thW);
-            h.CloseSocket();
+            tcp.CloseSocket();
         }
 
         string LogCatch(Exception e)
         {
-            return string.Format("FMQS [{0}] {1}", FromName, TcpUtils.GetTcpErrMsg(h.EpRemote, e));
+            return string.Format("FMQS [{0}] {1}", FromName, TcpUtils.GetTcpErrMsg(tcp.EpRemote, e));
         }
 
         public void EnQForSend(Message msg)
@@ -121,19 +121,19 @@ namespace Zaldalor.MQ.IP
             try
             {
                 int LEN = msg.BB.Length;
-                Utils.Assert.IsTrue(LEN >= 392, "Invalid Send Length ({0})", LEN);
-                h.WriteBeInt(LEN);
-                h.WriteFlush(msg.BB);
+                Utils.Assert.IsTrue(LEN >= MQMessage.HEAD_SIZE, "Invalid Send Length ({0})", LEN);
+                tcp.WriteBeInt(LEN);
+                tcp.WriteFlush(msg.BB);
             }
             catch (SocketException e)
             {
                 logger.W("Node write fail {0}/{1}", msg, e.Message);
-                h.CloseSocket();
+                tcp.CloseSocket();
             }
             catch (IOException e)
             {
                 logger.W("Node write fail {0}/{1}", msg, e.Message);
-                h.CloseSocket();
+                tcp.CloseSocket();
             }
         }
     }
