@@ -165,12 +165,12 @@ namespace Zaldalor.FFTP
             {
                 long T = SwUtils.T;
 
-                var qo = new MemoryBuffer(64);
-                qo.AppendBeInt(1);
+                var mb = new MemoryBuffer(64);
+                mb.AppendBeInt(1);
                 var remotebytes = CharsetUtils.Change(remote, PathEncoding); 
-                qo.AppendBeInt(remotebytes.Length);
-                qo.Append(remotebytes); 
-                tcp.WriteFlush(qo.ToBytes); 
+                mb.AppendBeInt(remotebytes.Length);
+                mb.Append(remotebytes); 
+                tcp.WriteFlush(mb.ToBytes); 
 
                 FileUtils.CreateFolder(local, true); 
 

@@ -47,7 +47,7 @@ namespace Zaldalor.FFTP
                         var conn = new TcpConnector();
                         conn.SetTcpClient(tcp);
                         conn.ChangeRecvTimeout(Timeout);
-                        ThreadUtils.InvokePool(PoolWhatAction, conn);
+                        ThreadUtils.InvokePool(ServeClient, conn);
                     }
                     catch (SocketException e)
                     {
@@ -66,7 +66,7 @@ namespace Zaldalor.FFTP
             }
         }
 
-        private void PoolWhatAction(TcpConnector conn)
+        private void ServeClient(TcpConnector conn)
         {
             try
             {
