@@ -76,12 +76,12 @@ namespace Zaldalor.WF.Core
 
         if (node.Name.Equals(TAG_SEQUENCE))
         {
-          Sequence swq          = new Sequence();
-          swq.Parent            = this;
-          swq.XmlNode           = node;
-          swq.Process           = this;
-          swq.ReadXmlNode();
-          swq.Accept(new Visitor());
+          Sequence seq          = new Sequence();
+          seq.Parent            = this;
+          seq.XmlNode           = node;
+          seq.Process           = this;
+          seq.ReadXmlNode();
+          seq.Accept(new Visitor());
         }
       }
 
