@@ -12,8 +12,8 @@ namespace Zaldalor.Hibernate {
         public static void Export(IApplicationContext ctx, String dir) {
             // Only export creates the folder; import expects it to exist.
             FileUtils.CreateFolder(dir, false);
-            var types = ctx.GetObjectsOfType(typeof(IHibernateDao));
-            foreach (System.Collections.DictionaryEntry en in types) {
+            var daos = ctx.GetObjectsOfType(typeof(IHibernateDao));
+            foreach (System.Collections.DictionaryEntry en in daos) {
                 // A failing DAO is logged and skipped, so the backup or restore can be partial.
                 try {
                     var dao = (IHibernateDao)en.Value;
@@ -23,8 +23,8 @@ namespace Zaldalor.Hibernate {
         }
 
         public static void Import(IApplicationContext ctx, String dir) {
-            var types = ctx.GetObjectsOfType(typeof(IHibernateDao));
-            foreach (System.Collections.DictionaryEntry en in types) {
+            var daos = ctx.GetObjectsOfType(typeof(IHibernateDao));
+            foreach (System.Collections.DictionaryEntry en in daos) {
                 try {
                     var dao = (IHibernateDao)en.Value;
                     dao._import(dir);

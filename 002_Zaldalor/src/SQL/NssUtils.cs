@@ -53,8 +53,8 @@ PARTITION BY LIST ({0})
         public static List<string> XlsSheetNames(NativeSqlSupport N)
         {
             var ll = new List<string>();
-            var N1 = (OleDbConnection)N.DCN;
-            DataTable sheets = N1.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
+            var conn = (OleDbConnection)N.DCN;
+            DataTable sheets = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null);
             foreach (DataRow drow in sheets.Rows) ll.Add(drow["TABLE_NAME"].ToString());
             return ll;
         }
