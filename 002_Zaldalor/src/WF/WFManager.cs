@@ -21,7 +21,7 @@ namespace Zaldalor.WF
 	public class WFManager : IApplicationContextAware
 	{
 		private IApplicationContext appctx;
-		private Dictionary<string, XmlDocument> wFDocs = new Dictionary<string, XmlDocument>();
+		private Dictionary<string, XmlDocument> wfDocs = new Dictionary<string, XmlDocument>();
 
 
 		public IApplicationContext ApplicationContext { set { appctx = value; } }
@@ -39,29 +39,29 @@ namespace Zaldalor.WF
 				// The key keeps the extension, e.g. "Load.wf" becomes "LOAD.WF". Same-named files
 				// in different subfolders collide and the assert throws.
 				string wName = fi.Name.ToUpper();
-				Assert.IsFalse(wFDocs.ContainsKey(wName), "Duplicate WFName:{0}", wName);
+				Assert.IsFalse(wfDocs.ContainsKey(wName), "Duplicate WFName:{0}", wName);
 
-				wFDocs.Add(wName, doc);
+				wfDocs.Add(wName, doc);
 			}
 		}
 
 		public void Refresh()
 		{
 			// Cleared first, so a load failure leaves only the files read before it.
-			wFDocs.Clear();
+			wfDocs.Clear();
 			Init();
 		}
 
 		public WFProcess NewProcess(string name)
 		{
 			string wfname = name.ToUpper();
-			Assert.IsTrue(wFDocs.ContainsKey(wfname), "Not exist WFName:{0}", wfname);
+			Assert.IsTrue(wfDocs.ContainsKey(wfname), "Not exist WFName:{0}", wfname);
 
 			WFProcess wfp = new WFProcess();
 			wfp.Name = wfname;
 			wfp.Manager = this;
 
-			XmlDocument doc = wFDocs[wfname];
+			XmlDocument doc = wfDocs[wfname];
 			// Every process made from one name shares this XmlDocument instance.
 			wfp.Document = doc;
 			wfp.ApplicationContext = appctx;
