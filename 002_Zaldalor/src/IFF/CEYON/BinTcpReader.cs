@@ -162,14 +162,14 @@ namespace Zaldalor.IFF.CEYON
                 mbr.ResetSeek();
                 // The first byte is the status and the next two are skipped. Only 0x06 counts as
                 // success. Any other status takes its error code from the byte after.
-                byte sts2p = mbr.ReadByte();
+                byte status = mbr.ReadByte();
                 mbr.ReadBytes(2);
 
-                if (sts2p == 0x06) iff.ErrCode = 0;
+                if (status == 0x06) iff.ErrCode = 0;
                 else
                 {
                     iff.ErrCode = mbr.Read1Byte();
-                    iff.ErrText = string.Format("Nak Write Fail, {0}", sts2p);
+                    iff.ErrText = string.Format("Nak Write Fail, {0}", status);
                 }
             }
             catch (Exception e)
@@ -215,12 +215,12 @@ namespace Zaldalor.IFF.CEYON
                 IffComm.logger.I("<-RF Read  {0} {1} [{2}]", SwUtils.F(t), h.IPClient, mbr.ToHex);
 
                 mbr.ResetSeek();
-                byte sts2p = mbr.ReadByte();
+                byte status = mbr.ReadByte();
                 mbr.ReadByte();
                 mbr.ReadByte();
                 // 0x02 means Size ASCII bytes of tag data follow. Any other status puts an error
                 // code in the next byte.
-                if (sts2p == 0x02)
+                if (status == 0x02)
                 {
                     iff.ReadV = mbr.ReadAscii(iff.Size);
                     iff.ErrCode = 0;
