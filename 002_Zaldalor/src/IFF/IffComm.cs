@@ -13,11 +13,11 @@ namespace Zaldalor.IFF
 
         public int PortNo { get; set; }
 
-        protected const byte ENQ = (byte)0x05;
-        protected const byte STX = (byte)0x02;
-        protected const byte ETX = (byte)0x03;
-        protected const byte ACK = (byte)0x06;
-        protected const byte NAK = (byte)0x15;
+        protected const byte ENQ = 0x05;
+        protected const byte STX = 0x02;
+        protected const byte ETX = 0x03;
+        protected const byte ACK = 0x06;
+        protected const byte NAK = 0x15;
 
         public IffComm()
         {
