@@ -16,7 +16,7 @@ namespace Zaldalor.IFF.CEYON
                 Open();
 
                 var mb = iff.Req;
-                mb.Append(0x02);
+                mb.Append(STX);
                 mb.AppendAscii(ReaderID.ToString("X2"));
                 int memoryControl = ChNo + 0x10;
                 mb.AppendAscii(memoryControl.ToString("X2"));
@@ -33,7 +33,7 @@ namespace Zaldalor.IFF.CEYON
                     Zaldalor.Utils.SwUtils.F(T), h.PortName, mb.ToHex); 
 
                 // 수신 
-                iff.Rsp.Append(h.ReadUntil(0x03)); 
+                iff.Rsp.Append(h.ReadUntil(ETX)); 
                 IffComm.logger.I("<-RF Read {0} {1} {2}",
                     Zaldalor.Utils.SwUtils.F(T), h.PortName, iff.Rsp.ToHex); 
 
@@ -69,7 +69,7 @@ namespace Zaldalor.IFF.CEYON
 
                 var mb = iff.Req; 
                 // Read uses 0x05 and sends ChNo without the 0x10 offset that Write adds.
-                mb.Append(0x05);
+                mb.Append(ENQ);
                 mb.AppendAscii(ReaderID.ToString("X2"));
                 mb.AppendAscii(ChNo.ToString("X2"));
                 mb.AppendAscii(iff.Addr.ToString("X2"));
@@ -82,7 +82,7 @@ namespace Zaldalor.IFF.CEYON
 
                 // 수신 
                 var mr = new Zaldalor.Utils.MemoryBuffer();
-                mr.Append(h.ReadUntil(0x03));
+                mr.Append(h.ReadUntil(ETX));
                 IffComm.logger.I("{0}", mr.ToHex);
 
                 // 수신 파싱 

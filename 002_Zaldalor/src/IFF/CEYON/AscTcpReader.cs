@@ -43,7 +43,7 @@ namespace Zaldalor.IFF.CEYON
 				// Appends to iff.Req, so any bytes already there become part of the frame and the
 				// checksum.
 				MemoryBuffer mb = iff.Req;
-				mb.Append (new byte[] { 0x05 });
+				mb.Append (ENQ);
 
 				// 고정값
 				mb.AppendAscii (ReaderID.ToString ("X2"));
@@ -65,14 +65,14 @@ namespace Zaldalor.IFF.CEYON
 				MemoryBuffer rsp = iff.Rsp;
 				// The reply is read up to a byte of 3. Its first byte is the status, and the next
 				// 4 are skipped.
-				rsp.Append (h.ReadUntil (3));
+				rsp.Append (h.ReadUntil (ETX));
 				IffComm.logger.I ("<-RF Write {0} {1} {2}", SwUtils.F(_t), h.IPClient, rsp.ToHex);
 				rsp.ResetSeek ();
 				byte ack = rsp.ReadByte ();
 				rsp.ReadBytes (4);
 
 				// 06, 02 pkt[0] = 06 means Anck
-				if (0x06 == ack)
+				if (ACK == ack)
 				{
 					iff.ErrCode = 0;
 				}
@@ -110,7 +110,7 @@ namespace Zaldalor.IFF.CEYON
 					return;
 				}
 				MemoryBuffer mb = iff.Req;
-				mb.Append (new byte[] { 0x05 });
+				mb.Append (ENQ);
 
 				// 고정값
 				mb.AppendAscii (ReaderID.ToString ("X2"));
@@ -121,14 +121,14 @@ namespace Zaldalor.IFF.CEYON
 				IffComm.logger.I ("->RF Read  {0} {1} {2}", SwUtils.F(_t), h.IPClient, mb.ToHex);
 				h.WriteFlush (mb.ToBytes);
 				MemoryBuffer rsp = iff.Rsp;
-				rsp.Append(h.ReadUntil (3));
+				rsp.Append(h.ReadUntil (ETX));
 				IffComm.logger.I ("<-RF Read  {0} {1} {2}", SwUtils.F(_t), h.IPClient, rsp.ToHex );
 				rsp.ResetSeek ();
 				byte ack = rsp.ReadByte ();
 				rsp.ReadBytes (4);
 
 				// 06, 02 pkt[0] = 06 means Anck
-				if (0x02 == ack)
+				if (STX == ack)
 				{
 					string s = rsp.ReadAscii (iff.Size * 2);
 					byte[] v = HexaUtils.FromFF (s);

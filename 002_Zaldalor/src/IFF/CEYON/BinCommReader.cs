@@ -32,7 +32,7 @@ namespace Zaldalor.IFF.CEYON
                  **********************************************************/
                 var rm = iff.Req;
                 // Request frame: 5, ReaderID, ChNo, Addr, Size, then the checksum.
-                rm.Append(new byte[] { 5 });
+                rm.Append(ENQ);
                 rm.Append(ReaderID);
                 rm.Append(ChNo);
                 rm.Append(iff.Addr);
@@ -50,7 +50,7 @@ namespace Zaldalor.IFF.CEYON
                 rsp.ReadByte(); // ChNo
                 // Status 0x15 means the next byte is the tag error code. Otherwise the data
                 // follows ChNo directly.
-                if (state == 0x15) iff.ErrCode = rsp.ReadByte(); // 读取标签错误代码
+                if (state == NAK) iff.ErrCode = rsp.ReadByte(); // 读取标签错误代码
                 else
                 {
                     // Exactly iff.Size bytes are read as ASCII.
@@ -73,7 +73,7 @@ namespace Zaldalor.IFF.CEYON
             {
                 Open();
                 var rm = iff.Req;
-                rm.Append(new byte[] { 5 });
+                rm.Append(ENQ);
                 rm.Append(ReaderID);
                 rm.Append(AdjustChNo(ChNo));
                 rm.Append(iff.Addr);
@@ -82,7 +82,7 @@ namespace Zaldalor.IFF.CEYON
                 var rsp = Exchange(iff, "Write");
                 var state = rsp.ReadByte();
                 rsp.ReadBytes(2); // ReaderID, ChNo
-                iff.ErrCode = state == 0x06 ? 0 : rsp.Read1Byte();
+                iff.ErrCode = state == ACK ? 0 : rsp.Read1Byte();
             }
             catch (Exception ex) { IffComm.logger.E(ex); iff.ErrText = ex.Message; }
             finally { h.QuietClose(); }
@@ -100,8 +100,8 @@ namespace Zaldalor.IFF.CEYON
             IffComm.logger.I("->RF {0} {1} {2} {3}", what, SwUtils.F(t0), h.PortName, iff.Req.ToHex);
             h.Write(iff.Req.ToBytes);
             var rsp = iff.Rsp;
-            rsp.Append(h.ReadUntil(3));
-            rsp.Append(new byte[] { 3 });
+            rsp.Append(h.ReadUntil(ETX));
+            rsp.Append(ETX);
             IffComm.logger.I("<-RF {0} {1} {2} {3}", what, SwUtils.F(t0), h.PortName, rsp.ToHex);
             rsp.ResetSeek();
             return rsp;

@@ -66,7 +66,7 @@ namespace Zaldalor.IFF.CEYON
                 // The reader is still in ASCII mode here, so the frame goes out as text. ReaderID
                 // becomes two uppercase hex characters, e.g. 10 -> "0A".
                 MemoryBuffer mb = new MemoryBuffer(32);
-                mb.Append((byte)0x05);
+                mb.Append(ENQ);
                 mb.AppendAscii(ReaderID.ToString("X2"));
                 mb.AppendAscii("18");
                 mb.AppendAscii("0B");
@@ -138,7 +138,7 @@ namespace Zaldalor.IFF.CEYON
                 if (!h.Connected) { iff.ErrText = string.Format("Connect fail {0}/{1}", h.IpAddress, h.Port); return; }
 
                 MemoryBuffer mb = iff.Req;
-                mb.Append((byte)0x05);
+                mb.Append(ENQ);
                 mb.Append(ReaderID);
                 // Write sends the channel through AdjustChNo.
                 mb.Append(AdjustChNo(ChNo));
@@ -154,8 +154,8 @@ namespace Zaldalor.IFF.CEYON
                 MemoryBuffer mbr = iff.Rsp;
                 // 0x03 is appended after what ReadUntil returns, so Rsp and the hex log end with
                 // the terminator.
-                mbr.Append(h.ReadUntil(0x03));
-                mbr.Append((byte)0x03);
+                mbr.Append(h.ReadUntil(ETX));
+                mbr.Append(ETX);
 
                 IffComm.logger.I("<-RF Write {0} {1} [{2}]", SwUtils.F(t), h.IPClient, mbr.ToHex);
 
@@ -165,7 +165,7 @@ namespace Zaldalor.IFF.CEYON
                 byte status = mbr.ReadByte();
                 mbr.ReadBytes(2);
 
-                if (status == 0x06) iff.ErrCode = 0;
+                if (status == ACK) iff.ErrCode = 0;
                 else
                 {
                     iff.ErrCode = mbr.Read1Byte();
@@ -198,7 +198,7 @@ namespace Zaldalor.IFF.CEYON
                 }
 
                 MemoryBuffer mb = iff.Req;
-                mb.Append((byte)0x05);
+                mb.Append(ENQ);
                 mb.Append(ReaderID);
                 mb.Append(ChNo); // READ는 ChNo
                 mb.Append(iff.Addr);
@@ -210,8 +210,8 @@ namespace Zaldalor.IFF.CEYON
                 h.WriteFlush(mb.ToBytes);
 
                 MemoryBuffer mbr = iff.Rsp;
-                mbr.Append(h.ReadUntil(0x03));
-                mbr.Append((byte)0x03);
+                mbr.Append(h.ReadUntil(ETX));
+                mbr.Append(ETX);
                 IffComm.logger.I("<-RF Read  {0} {1} [{2}]", SwUtils.F(t), h.IPClient, mbr.ToHex);
 
                 mbr.ResetSeek();
@@ -220,7 +220,7 @@ namespace Zaldalor.IFF.CEYON
                 mbr.ReadByte();
                 // 0x02 means Size ASCII bytes of tag data follow. Any other status puts an error
                 // code in the next byte.
-                if (status == 0x02)
+                if (status == STX)
                 {
                     iff.ReadV = mbr.ReadAscii(iff.Size);
                     iff.ErrCode = 0;
