@@ -51,7 +51,6 @@ namespace Zaldalor.IFF.CEYON
 				mb.AppendAscii (AdjustChNo (ChNo).ToString ("X2"));
 				mb.AppendAscii (iff.Addr.ToString ("X2"));
 
-				int ptr = iff.Size;
 				mb.AppendAscii (iff.Size.ToString ("X2"));
 				byte[] v = iff.WriteV.Change ();
 				string s = HexaUtils.ToFF (v);
