@@ -40,7 +40,7 @@ namespace Zaldalor.RFID.Ceyon
         MemoryBuffer mb = new MemoryBuffer(32);
         // The frame starts with a raw 0x05 byte; every field after it is sent as two ASCII hex
         // characters, BCC included.
-        mb.Append(new byte[] { 0x05 });
+        mb.Append(ENQ);
         mb.AppendAscii("01"); // ADR
         mb.AppendAscii("18"); // CMD
         mb.AppendAscii("0B"); // LA        
@@ -50,7 +50,7 @@ namespace Zaldalor.RFID.Ceyon
         serial.Write(mb.ToBytes);
         
         // The reply is read up to and including the 0x03 end byte.
-        byte[] rep = serial.ReadUntil((byte)0x03);
+        byte[] rep = serial.ReadUntil(ETX);
         logger.I("CEYON RFID Ascii(CAP1.3) -> Binary(CAP1.3S) Change, Rep:{0}", HexaUtils.ToString(rep));
       }
       catch (Exception e)
@@ -125,7 +125,7 @@ namespace Zaldalor.RFID.Ceyon
       logger.I("Read Req. Command:0x{0:x}, Pos[{1}] Size[{2}]", cmd, start, size);
         
       MemoryBuffer mb = new MemoryBuffer(32);
-      mb.Append(new byte[] { 0x05 });
+      mb.Append(ENQ);
       mb.Append( 0x01 );
       mb.Append( cmd);
       mb.Append( start);
@@ -156,7 +156,7 @@ namespace Zaldalor.RFID.Ceyon
     {
       MemoryBuffer mb = new MemoryBuffer(512);
 
-      mb.Append(serial.ReadUntil((byte)0x03));
+      mb.Append(serial.ReadUntil(ETX));
 
       logger.I("RR:{0}", mb.ToHex);
 
@@ -168,7 +168,7 @@ namespace Zaldalor.RFID.Ceyon
       mb.ReadByte(); // ADR
       mb.ReadByte(); // LEN
 
-      if (sch.Equals((byte)0x15))
+      if (sch.Equals(NAK))
       {
         byte err = mb.ReadByte();
         logger.E("Read Nak, {0}", GetErrorText(err));        
