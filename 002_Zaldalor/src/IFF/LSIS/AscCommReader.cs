@@ -28,7 +28,7 @@ namespace Zaldalor.IFF.LSIS
 				MakeChecksum (sensor_pkt);
 				MemoryBuffer mb = new MemoryBuffer (32);
 				// Frame: byte 5, then the checksummed packet as hex text, then CR LF.
-				mb.Append (5);
+				mb.Append (ENQ);
 				mb.AppendAscii (HexaUtils.ToFF(sensor_pkt.ToBytes));
 				mb.Append (new byte[] { 13, 10 });
 				iff.Req = mb;
