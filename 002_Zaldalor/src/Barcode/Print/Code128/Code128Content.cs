@@ -52,8 +52,7 @@ namespace Zaldalor.Barcode.Print.Code128
             }
             list.Add(checksum % 103); 
             list.Add(Code128Code.StopCode());
-            int[] output = list.ToArray(typeof(int)) as int[];
-            return output;
+            return list.ToArray(typeof(int)) as int[];
         }
 
 
