@@ -99,8 +99,7 @@ namespace Zaldalor.Archive
         /// </summary>
         private static string GetErrorDesc(int exitcode)
         {
-            var exitCode = exitcode;
-            switch (exitCode)
+            switch (exitcode)
             {
                 case 1: return "Warning (Non fatal error(s)). For example, one or more files were locked by some other application, so they were not compressed";
                 case 2: return "Fatal Error";
