@@ -130,14 +130,14 @@ namespace Zaldalor.WMF.Model {
                 bin.Y = i / ColCount + 1;
                 bin.OrgLocX = OrgLocUtils.OrgLocX(bin.X, this);
                 bin.OrgLocY = OrgLocUtils.OrgLocY(bin.Y, this);
-                ZoomPoistion(bin);
+                ZoomPosition(bin);
             }
         }
         /// <summary>
         /// Zoom1 : 1 | 3
         /// Zoom2 : 2 | 4
         /// </summary>
-        void ZoomPoistion(Bin bin) {
+        void ZoomPosition(Bin bin) {
             // With an odd count, the middle column and row go to the higher half. For example,
             // ColCount 5 halves to 2, so X 3 counts as right.
             if (bin.X > ColCount / 2) {
