@@ -40,7 +40,7 @@ namespace Zaldalor.HSMS {
         long ctrl_sysbyte = INIT_CTRL_SYSBYTE;
 
         TcpConnector tcp = new TcpConnector();
-        TimerTemplate<long, SFMessage> quzT3 = new TimerTemplate<long, SFMessage>();
+        TimerTemplate<long, SFMessage> t3Timer = new TimerTemplate<long, SFMessage>();
 
         public event TAction<String> OnHsmsContd;
         public event TAction<String, Exception> OnHsmsDiscontd;
@@ -63,7 +63,7 @@ namespace Zaldalor.HSMS {
 
         public HsmsManager() {
             ModeActive = true; HML = new HsmsMsgLib(); Config = new HsmsConfig();
-            quzT3.OnTimeout += _OnTimeout; tcp.OnTcpStateChanged += _OnLog;
+            t3Timer.OnTimeout += _OnTimeout; tcp.OnTcpStateChanged += _OnLog;
         }
 
         public void ReadMsgLibrary(string path) {
@@ -225,7 +225,7 @@ namespace Zaldalor.HSMS {
             if (inited != null && (bool)inited) {
                 _OnLog("HSMS DISPOSE REQ " + Config);
                 inited = false;
-                quzT3.StopAll();
+                t3Timer.StopAll();
                 // Aborting _TR makes the read loop run TcpError, which raises the disconnect event
                 // and resets the counters.
                 ThreadUtils.Kill(_TLINK);
@@ -264,7 +264,7 @@ namespace Zaldalor.HSMS {
             nm.Encoding();
             if (nm.IsPrimary && nm.IsWbit) {
                 // T3 starts before the write, so a reply racing the write still finds its timer.
-                quzT3.StartOnce(Config.T3 * 1000, nm.Systembyte, nm);
+                t3Timer.StartOnce(Config.T3 * 1000, nm.Systembyte, nm);
             }
             // +10 leaves room for the 4-byte length prefix. A 100-byte body needs 4 + 10 + 100 =
             // 114 bytes within a capacity of 120.
@@ -370,8 +370,8 @@ namespace Zaldalor.HSMS {
                 logger.W(recd.LogFormatAll()); return;
             }
             // A reply to a timed primary stops its T3 and inherits the request's Correlation.
-            if (recd.IsSecondary && quzT3.HasId(recd.Systembyte)) {
-                var req = quzT3.Stop(recd.Systembyte);
+            if (recd.IsSecondary && t3Timer.HasId(recd.Systembyte)) {
+                var req = t3Timer.Stop(recd.Systembyte);
                 recd.Correlation = req.Correlation;
             }
             List<SFMessage> taken;
@@ -435,7 +435,7 @@ namespace Zaldalor.HSMS {
             // The next session numbers system bytes from the start again.
             sysbyte = 0;
             ctrl_sysbyte = INIT_CTRL_SYSBYTE;
-            quzT3.StopAll();
+            t3Timer.StopAll();
             mapSyncObj.Clear();
 
             qQ.Enqueue(new QoNotComm { Arg1 = e });

@@ -31,7 +31,7 @@ namespace Zaldalor.SECSFlow.Core
             // T3.
             int time = mgr.Config.Timeout3 * 1000;
             if (time < 1) return;
-            mgr.quzT3.StartOnce(time, msg.Systembyte, msg);
+            mgr.t3Timer.StartOnce(time, msg.Systembyte, msg);
         }
 
     }

@@ -63,7 +63,7 @@ namespace Zaldalor.SECSFlow.Core
         /// One T3 reply timer per sent primary, keyed by system byte. The sent message rides along
         /// as the attachment.
         /// </summary>
-        internal TimerTemplate<Int64, SFMessage> quzT3 = new TimerTemplate<Int64, SFMessage>();
+        internal TimerTemplate<Int64, SFMessage> t3Timer = new TimerTemplate<Int64, SFMessage>();
         private TsQueue<QueueObject> qq = new TsQueue<QueueObject>( 512 );
         readonly object lock1 = new object();
 
@@ -84,7 +84,7 @@ namespace Zaldalor.SECSFlow.Core
         {
             HML = new HsmsMsgLib();
             Config = new SFConfig();
-            quzT3.OnTimeout += _OnTimeout;
+            t3Timer.OnTimeout += _OnTimeout;
             s1.mgr = this;
             h1.mgr = this;
             
@@ -467,7 +467,7 @@ namespace Zaldalor.SECSFlow.Core
             
             _OnLogEnqueue(Config.Id + " DISCONNECT REQUEST");
 
-            quzT3.StopAll();
+            t3Timer.StopAll();
             
             secs.Disconnect();
             
@@ -502,7 +502,7 @@ namespace Zaldalor.SECSFlow.Core
             
             qq.Enqueue( new QoNotComm() { Arg1 = e } );
             
-            quzT3.StopAll();
+            t3Timer.StopAll();
             
             // Restart numbering; replies to old system bytes are no longer tracked.
             sysbyte = 0;
@@ -735,12 +735,12 @@ namespace Zaldalor.SECSFlow.Core
                 return;
             }
 
-            if (!quzT3.HasId(recd.Systembyte))
+            if (!t3Timer.HasId(recd.Systembyte))
             {
                 return;
             }
 
-            SFMessage sm = quzT3.Stop(recd.Systembyte);
+            SFMessage sm = t3Timer.Stop(recd.Systembyte);
 
             if (sm == null)
             {
