@@ -77,7 +77,7 @@ namespace Zaldalor.HSMS {
 
         private readonly object lockLink = new object();
 
-        private void _ThLinkQuz() {
+        private void _ThLinkTest() {
             while (true) {
                 try {
                     // ReadSocket notifies lockLink on every received message, so a linktest goes
@@ -217,7 +217,7 @@ namespace Zaldalor.HSMS {
 
             _TW = ThreadUtils.Invoke(_ThWriteTcp);
             _TR = ThreadUtils.Invoke(_ThReadTcp);
-            _TLINK = ThreadUtils.Invoke(_ThLinkQuz);
+            _TLINK = ThreadUtils.Invoke(_ThLinkTest);
             _OnLog("HSMS CONNECT REQ " + Config);
         }
 

@@ -30,7 +30,7 @@ namespace Zaldalor.SECSFlow.Core {
 
           TsQueue<SFMessage> qqW = new TsQueue<SFMessage>(128);
 
-          Thread _TRT, _TWT, _TLQ;
+          Thread _TRT, _TWT, _TLINK;
 
           /* data structure with tcp
              byte size, byte content
@@ -193,7 +193,7 @@ namespace Zaldalor.SECSFlow.Core {
             Send(rsp);
           }
 
-          void _ThLinkQuz() {
+          void _ThLinkTest() {
             /* link test thread, waits on the link lock for the link interval,
              to send Controll-Link message both H-to-H or H-to-S */
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
@@ -237,7 +237,7 @@ namespace Zaldalor.SECSFlow.Core {
               h.StopListen();
             }
             h.CloseSocket();
-            ThreadUtils.Kill(_TLQ);
+            ThreadUtils.Kill(_TLINK);
             ThreadUtils.Kill(_TWT);
             ThreadUtils.Kill(_TRT);
           }
@@ -249,7 +249,7 @@ namespace Zaldalor.SECSFlow.Core {
             h.Port = config.Port;
             _TRT = ThreadUtils.Invoke(_ThReadTcp);
             _TWT = ThreadUtils.Invoke(_ThWriteTcp);
-            _TLQ = ThreadUtils.Invoke(_ThLinkQuz);
+            _TLINK = ThreadUtils.Invoke(_ThLinkTest);
           }
           void SendControlMsg(int type) {
             SFMessage msg = new SFMessage();
