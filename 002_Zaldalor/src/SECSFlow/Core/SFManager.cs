@@ -73,8 +73,8 @@ namespace Zaldalor.SECSFlow.Core
         /// </summary>
         private long sysbyte;
 
-        private SECS s1 = new _Secs1();
-        private SECS h1 = new _Hsms();
+        private SECS secs1 = new Secs1();
+        private SECS hsms = new Hsms();
 
         private System.Threading.Thread _TPQ;
 
@@ -85,8 +85,8 @@ namespace Zaldalor.SECSFlow.Core
             HML = new HsmsMsgLib();
             Config = new SFConfig();
             t3Timer.OnTimeout += _OnTimeout;
-            s1.mgr = this;
-            h1.mgr = this;
+            secs1.mgr = this;
+            hsms.mgr = this;
             
             ReadMessages = new Dictionary<string, SFMessage>( 512 );
             ComparedMessages = new List<SFMessage>();
@@ -320,10 +320,10 @@ namespace Zaldalor.SECSFlow.Core
             {
                 if ( !Config.IsHsms )
                 {
-                    return s1;
+                    return secs1;
                 }
 
-                return h1;
+                return hsms;
             }
         }
 

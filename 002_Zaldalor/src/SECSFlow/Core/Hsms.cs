@@ -12,7 +12,7 @@ namespace Zaldalor.SECSFlow.Core {
   /// HSMS link over one TCP connection, run by three threads started in Connect: socket reader,
   /// queue writer and link test.
   /// </summary>
-  class _Hsms : SECS {
+  class Hsms : SECS {
 
           const int MAX_SIZE = 20 * 1024 *1024; // max total length 20 MByte
 
@@ -49,7 +49,7 @@ namespace Zaldalor.SECSFlow.Core {
              
 
              */
-          public _Hsms() {
+          public Hsms() {
             h.OnTcpStateChanged += _OnLog;
           }
 

@@ -17,7 +17,7 @@ namespace Zaldalor.SECSFlow.Core
     /// the E-bit; the blocks of a received message must follow within T4. On contention the
     /// master (IsMaster) keeps sending and the other side yields.
     /// </summary>
-    class _Secs1 : SECS
+    class Secs1 : SECS
     {
         const byte ENQ = 0x05, EOT = 0x04, ACK = 0x06, NAK = 0x15;
         const int HEAD_SIZE = 10;
