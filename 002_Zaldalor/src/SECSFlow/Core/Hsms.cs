@@ -24,7 +24,7 @@ namespace Zaldalor.SECSFlow.Core {
 
           const int HEAD_SIZE = 10;
 
-          TcpConnector h = new TcpConnector();
+          TcpConnector tcp = new TcpConnector();
           long ctrl_sysbyte = INIT_CTRL_SYSBYTE;
           readonly object lockLink = new object();
 
@@ -50,7 +50,7 @@ namespace Zaldalor.SECSFlow.Core {
 
              */
           public Hsms() {
-            h.OnTcpStateChanged += _OnLog;
+            tcp.OnTcpStateChanged += _OnLog;
           }
 
           /// <summary>
@@ -61,7 +61,7 @@ namespace Zaldalor.SECSFlow.Core {
           void _ThReadTcp() {
             while (mgr.Alive) {
               try {
-                if (!h.Connected) {
+                if (!tcp.Connected) {
                   HsmsTryConnect();
                 } else {
                   _readSocket();
@@ -86,7 +86,7 @@ namespace Zaldalor.SECSFlow.Core {
           /// wait is skipped once the manager is shutting down.
           /// </summary>
           void TcpError(Exception e) {
-            h.CloseSocket();
+            tcp.CloseSocket();
             _OnDicontd(e);
             if (mgr.Alive) {
               T5WaitIgnoreInterrupt();
@@ -104,7 +104,7 @@ namespace Zaldalor.SECSFlow.Core {
           }
           void _readSocket() {
             // byte +0
-            int length = h.ReadBeInt();
+            int length = tcp.ReadBeInt();
             // The length word counts header plus body, not itself. It must lie within
             // HEAD_SIZE..MAX_SIZE (20,971,520); otherwise the IOException makes the reader loop
             // drop the link. For example, 110 gives a 10-byte header and a 100-byte body, and 10
@@ -116,10 +116,10 @@ namespace Zaldalor.SECSFlow.Core {
             }
 
             // byte +4
-            byte[] header = h.ReadBytes(HEAD_SIZE);
+            byte[] header = tcp.ReadBytes(HEAD_SIZE);
 
             // byte +14
-            byte[] body = h.ReadBytes(length-HEAD_SIZE);
+            byte[] body = tcp.ReadBytes(length-HEAD_SIZE);
 
             // Every received frame wakes the link-test thread waiting on lockLink, so it starts a
             // new wait instead of sending a link test.
@@ -166,12 +166,12 @@ namespace Zaldalor.SECSFlow.Core {
           void HsmsTryConnect() {
             bool isActive = config.IsActive;
             if (isActive) {
-              h.TryOneConnect();
+              tcp.TryOneConnect();
             } else {
-              h.TryToListen();
+              tcp.TryToListen();
             }
-            if (h.Connected) {
-              h.ChangeRecvTimeout(config.MaxTimeOutMillis);
+            if (tcp.Connected) {
+              tcp.ChangeRecvTimeout(config.MaxTimeOutMillis);
               if (isActive) { SendControlMsg(SFMessage.SELECT_REQ); }
             } else {
               LockUtils.Wait(config.Timeout5 * 1000);
@@ -234,19 +234,19 @@ namespace Zaldalor.SECSFlow.Core {
           /// </summary>
           public override void Disconnect() {
             if (!config.IsActive) {
-              h.StopListen();
+              tcp.StopListen();
             }
-            h.CloseSocket();
+            tcp.CloseSocket();
             ThreadUtils.Kill(_TLINK);
             ThreadUtils.Kill(_TWT);
             ThreadUtils.Kill(_TRT);
           }
           public override bool Connected {
-            get { return h.Connected; }
+            get { return tcp.Connected; }
           }
           public override void Connect() {
-            h.IpAddress = config.IpAddress;
-            h.Port = config.Port;
+            tcp.IpAddress = config.IpAddress;
+            tcp.Port = config.Port;
             _TRT = ThreadUtils.Invoke(_ThReadTcp);
             _TWT = ThreadUtils.Invoke(_ThWriteTcp);
             _TLINK = ThreadUtils.Invoke(_ThLinkTest);
@@ -265,7 +265,7 @@ namespace Zaldalor.SECSFlow.Core {
           void _OnDicontd(Exception e) {
             // Numbering restarts from the initial value after every disconnect.
             ctrl_sysbyte = INIT_CTRL_SYSBYTE;
-            mgr._OnLogEnqueue(TcpUtils.GetTcpErrMsg(h.IPClient, e));
+            mgr._OnLogEnqueue(TcpUtils.GetTcpErrMsg(tcp.IPClient, e));
             mgr._OnLogEnqueue("HSMS DISCONNECTED");
             mgr._OnDiscontd(e);
           }
@@ -315,7 +315,7 @@ namespace Zaldalor.SECSFlow.Core {
             // The T3 timer is started before the bytes go out, so a fast reply cannot arrive ahead
             // of its timer.
             T3On(mgr, req);
-            h.WriteFlush(mb.ToBytes);
+            tcp.WriteFlush(mb.ToBytes);
             mgr._OnSentEnqueue(req);
           }
 
@@ -330,7 +330,7 @@ namespace Zaldalor.SECSFlow.Core {
             bool isHide = config.IsHideLogLink && msg.IsLinkMessage;
             if (!isHide) { _OnLog(msg.LogFormat()); }
 
-            h.WriteFlush(mb.ToBytes);
+            tcp.WriteFlush(mb.ToBytes);
 
             /* avoid sending select-rsp before selected event occurs at write-socket complete */
             if (msg.IsSelectRsp) {
