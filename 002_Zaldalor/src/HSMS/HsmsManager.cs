@@ -86,7 +86,7 @@ namespace Zaldalor.HSMS {
                     bool isNotify = LockUtils.Wait(Config.TLink < 1 ? Timeout.Infinite : Config.TLink * 1000, lockLink); if (isNotify) continue;
                     if (!Connected) continue;
                     // SType 5 is the HSMS linktest.req.
-                    SendCtrlMsg(5);
+                    SendCtrlMsg(SFMessage.LINK_TEST_REQ);
                 } catch (ThreadAbortException) { break; } catch (Exception e) { logger.E(e); }
             }
         }
@@ -336,7 +336,7 @@ namespace Zaldalor.HSMS {
             // In active mode the link is selected by sending select.req (SType 1). In passive mode
             // the peer's select.req does it. The connected event waits for that exchange, not for
             // TCP.
-            if (ModeActive) SendCtrlMsg(1);
+            if (ModeActive) SendCtrlMsg(SFMessage.SELECT_REQ);
         }
 
         private void ReadSocket() {

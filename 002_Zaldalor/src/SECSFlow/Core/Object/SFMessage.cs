@@ -372,7 +372,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
 
         internal bool IsSelectReq {
             get {
-                return this.SType.Equals(1);
+                return this.SType.Equals(SELECT_REQ);
             }
         }
 
@@ -384,7 +384,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
 
         internal bool IsLinkReq {
             get {
-                return this.SType.Equals(5);
+                return this.SType.Equals(LINK_TEST_REQ);
             }
         }
 
