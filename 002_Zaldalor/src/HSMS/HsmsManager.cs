@@ -20,7 +20,7 @@ namespace Zaldalor.HSMS {
         /// Control system bytes count up from 2^30 and data system bytes from 0, so the two ranges
         /// stay apart. The first select.req gets 1,073,741,825 and the first data primary gets 1.
         /// </summary>
-        const long INIT_CTRL_SYSBYTE = unchecked((long)(1 << 30));
+        const long INIT_CTRL_SYSBYTE = 1L << 30;
         /// <summary>
         /// 20 MiB (20,971,520 bytes) is the largest length accepted. Anything outside 10..MAX_SIZE
         /// is treated as a broken stream.
