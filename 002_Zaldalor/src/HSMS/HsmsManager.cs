@@ -166,9 +166,9 @@ namespace Zaldalor.HSMS {
             ls.Lock();
             Send(req);
             // ReqTimeout overrides T3 only when positive; T3 is in seconds.
-            var tout1 = req.ReqTimeout > 0 ? req.ReqTimeout : Config.T3 * 1000;
-            var ok = ls.Await(tout1);
-            if (!ok) logger.W("{0} ReqReply Timeout ({1}ms)", req.LogHeader, tout1);
+            var timeout = req.ReqTimeout > 0 ? req.ReqTimeout : Config.T3 * 1000;
+            var ok = ls.Await(timeout);
+            if (!ok) logger.W("{0} ReqReply Timeout ({1}ms)", req.LogHeader, timeout);
             // _OnDicontd clears the map and nothing signals the waiter, so after a disconnect the
             // caller waits out the timeout and gets null. On a plain timeout the entry remains
             // with a null Expect, and is removed here.
@@ -344,10 +344,10 @@ namespace Zaldalor.HSMS {
             // A bad length means the frame boundary is lost; the IOException closes the socket and
             // forces a reconnect.
             if (!NumUtils.RangeCheck(len, 10, MAX_SIZE)) throw new System.IO.IOException("HSMS ABNORMAL LENGTH:" + len);
-            byte[] header2 = tcp.ReadBytes(10);
+            byte[] header = tcp.ReadBytes(10);
             byte[] body = tcp.ReadBytes(len - 10);
             LockUtils.NotifyAll(lockLink);
-            SFMessage nm = new SFMessage() { Header = header2, Body = body, IsRecd = true };
+            SFMessage nm = new SFMessage() { Header = header, Body = body, IsRecd = true };
             nm.Decoding();
             _OnRecd(nm);
         }
@@ -391,9 +391,9 @@ namespace Zaldalor.HSMS {
                 lo.Signal();
                 _OnLog(recd.LogFormat());
             } else if (1 == recd.UnkCode) {
-                string log1 = string.Format("DeviceID mismatch Config:{0} {1}", Config.DeviceID, recd.LogHeader);
-                _OnLog(log1);
-                logger.W(log1);
+                string log = string.Format("DeviceID mismatch Config:{0} {1}", Config.DeviceID, recd.LogHeader);
+                _OnLog(log);
+                logger.W(log);
                 qQ.Enqueue(new QoRecdUnk { Arg1 = recd, Arg2 = taken });
             } else if (bKnown || recd.IsAbortMessage) {
                 if (recd.SxFx.Equals(MSG_TIME_CHG_S2F31) || recd.SxFx.Equals(MSG_TIME_CHG_S2F18)) {
