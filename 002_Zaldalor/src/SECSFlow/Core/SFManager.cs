@@ -154,8 +154,6 @@ namespace Zaldalor.SECSFlow.Core
         /// </summary>
         private void _OnTimeout( Int64 id, SFMessage attachment )
         {
-            SFTimeout t = SFTimeout.T3;
-
             if (id < 1 || attachment == null)
             {
                 attachment = new SFMessage();
@@ -163,7 +161,7 @@ namespace Zaldalor.SECSFlow.Core
 
             S9F9( attachment );
 
-            qq.Enqueue( new QoTimeout() { Arg1 = t, Arg2 = attachment } );
+            qq.Enqueue( new QoTimeout() { Arg1 = SFTimeout.T3, Arg2 = attachment } );
         }
 
         /// <summary>
