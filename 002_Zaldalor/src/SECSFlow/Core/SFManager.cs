@@ -536,28 +536,28 @@ namespace Zaldalor.SECSFlow.Core
 
             if ( !HML.HasStream( recd.Stream ) )
             {
-                recd.UnkCode = 3;
+                recd.UnkCode = (int)ReasonCode.UnsupportedStream;
 
                 string m = string.Format( "Unknown Stream {0}", recd.LogHeader );
 
                 logger.W(m);
                 _OnLogEnqueue(m);
 
-                _OnErrorMessage( MessageSupport.MakeS9FX( 3, recd ) );
+                _OnErrorMessage( MessageSupport.MakeS9FX( (int)ReasonCode.UnsupportedStream, recd ) );
 
                 return;
             }
 
             if ( !HML.HasSxFy( recd.SxFx ) )
             {
-                recd.UnkCode = 5;
+                recd.UnkCode = (int)ReasonCode.UnsupportedFunction;
 
                 string m = string.Format( "Unknown Function {0}", recd.LogHeader );
 
                 logger.W(m);
                 _OnLogEnqueue(m);
                 
-                _OnErrorMessage( MessageSupport.MakeS9FX( 5, recd ) );
+                _OnErrorMessage( MessageSupport.MakeS9FX( (int)ReasonCode.UnsupportedFunction, recd ) );
             }
         }
 
