@@ -17,8 +17,7 @@ namespace Zaldalor.SECSFlow.Core.Utils {
         internal static int ByteToInt1(byte b1) {
             int num = b1 & 0xff;
             // Reads the byte as signed: 0x80..0xFF become -128..-1. For example, 0xFF gives -1.
-            int num2 = (num >= 0x80) ? ((num - 0xff) - 1) : num;
-            return num2;
+            return (num >= 0x80) ? ((num - 0xff) - 1) : num;
         }
 
         internal static ushort Byte2UShort(byte[] bs2) {
@@ -26,7 +25,7 @@ namespace Zaldalor.SECSFlow.Core.Utils {
         }
 
         internal static byte[] Swap(byte[] bs) {
-            Array.Reverse((Array) bs);
+            Array.Reverse(bs);
             return bs;
         }
 
