@@ -79,18 +79,18 @@ namespace Zaldalor.SECSFlow.Core.Object
                 // 2015.5.21 FormatLength 보다 길면 파일의 item 를 포멧 길이 만큼만 Array 에 추가한다.
                 var szLength = Length > ss.Length ? ss.Length : Length;
 
-                var mmbb = new MemoryBuffer(Arrays.Length);                
+                var buffer = new MemoryBuffer(Arrays.Length);                
                 for (var i = 0; i < szLength; ++i)
                 {
-                    mmbb.AppendBeShort(OneV(ss[i]));
+                    buffer.AppendBeShort(OneV(ss[i]));
                 }
 
                 //파일의 데이터를 포멧 보다 적게 놓았을경우 0으로채운다.
                 for (var i = szLength; i < Length; i++)
                 {
-                    mmbb.AppendBeShort(0);
+                    buffer.AppendBeShort(0);
                 }
-                Arrays = mmbb.ToBytes;
+                Arrays = buffer.ToBytes;
             }
 
             mb.Append(Arrays);

@@ -42,10 +42,10 @@ namespace Zaldalor.SECSFlow.Core.Object
         internal override int Decoding(byte[] bs_all, int pos)
         {
             int len = Length * 4;
-            byte[] bs_del = new byte[len];
+            byte[] bs = new byte[len];
 
-            Array.Copy(bs_all, pos, bs_del, 0, len);
-            OriginValue = ArrayToOrgValue(bs_del);
+            Array.Copy(bs_all, pos, bs, 0, len);
+            OriginValue = ArrayToOrgValue(bs);
 
             return pos += len;
         }

@@ -56,9 +56,9 @@ namespace Zaldalor.SECSFlow.Core.Object
                 return Children[indexes[0]];
             }
 
-            int[] Lidx = new int[indexes.Length - 1];
-            Array.Copy(indexes, 1, Lidx, 0, Lidx.Length);
-            return Children[indexes[0]].GetByIndex(Lidx);
+            int[] rest = new int[indexes.Length - 1];
+            Array.Copy(indexes, 1, rest, 0, rest.Length);
+            return Children[indexes[0]].GetByIndex(rest);
         }
 
         public override XmlNode MakeXml(XmlDocument doc, bool includeAlias)

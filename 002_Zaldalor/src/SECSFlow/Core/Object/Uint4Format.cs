@@ -29,8 +29,8 @@ namespace Zaldalor.SECSFlow.Core.Object
 
         internal override int Decoding(byte[] bs_all, int pos)
         {
-            int RECV_LEN = Length * 4;
-            var bs4 = new byte[RECV_LEN];
+            int size = Length * 4;
+            var bs4 = new byte[size];
             Array.Copy(bs_all, pos, bs4, 0, bs4.Length);
             OriginValue = ArrayToOrgValue(bs4);
             return pos += bs4.Length;
@@ -61,12 +61,12 @@ namespace Zaldalor.SECSFlow.Core.Object
             if (!bEmpty)
             {
                 string[] ss = Value.Split(' ');
-                int SHORTEST = Length > ss.Length ? ss.Length : Length;
+                int count = Length > ss.Length ? ss.Length : Length;
 
                 var mbw = new MemoryBuffer(Arrays.Length);
-                for (int i = 0; i < SHORTEST; i++)
+                for (int i = 0; i < count; i++)
                     mbw.AppendBeUint(OneV(ss[i]));
-                for (int i = SHORTEST; i < Length; i++)
+                for (int i = count; i < Length; i++)
                     mbw.AppendBeUint(0);
 
                 Arrays = mbw.ToBytes;
@@ -79,8 +79,8 @@ namespace Zaldalor.SECSFlow.Core.Object
         uint OneV(string s)
         {
             uint uiVal = 0;
-            bool bSS = uint.TryParse(s, out uiVal);
-            Assert.IsTrue(bSS, "{0} Overflow value:'{1}' not 0~{2}",
+            bool ok = uint.TryParse(s, out uiVal);
+            Assert.IsTrue(ok, "{0} Overflow value:'{1}' not 0~{2}",
                 TreeString(), s, uint.MaxValue);
 
             return Convert.ToUInt32(s);
