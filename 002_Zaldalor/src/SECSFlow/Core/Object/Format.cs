@@ -250,7 +250,7 @@ namespace Zaldalor.SECSFlow.Core.Object
         }
 
         /// <summary>A copy whose name gets the index attached ("V" and 2 give "V2", or "V_2" with long indexes).</summary>
-        internal virtual IFormat Clone2(int attach)
+        internal virtual IFormat CloneWithIndex(int attach)
         {
             Format copy = Copy();
             if (HasName)

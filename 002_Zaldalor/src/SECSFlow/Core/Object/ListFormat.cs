@@ -109,7 +109,7 @@ namespace Zaldalor.SECSFlow.Core.Object
         /// <returns></returns>
         public override IFormat Duplicate()
         {
-            // Each Duplicate call passes a new attach value to Clone2 for every child.
+            // Each Duplicate call passes a new attach value to CloneWithIndex for every child.
             dupLoop++;
             IFormat cloned = base.Duplicate();
             cloned.Children = new List<IFormat>();
@@ -117,21 +117,21 @@ namespace Zaldalor.SECSFlow.Core.Object
             foreach (IFormat child in Children)
             {
                 Format dupChild = child as Format;
-                IFormat dup = dupChild.Clone2(dupLoop);
+                IFormat dup = dupChild.CloneWithIndex(dupLoop);
                 ((ISF)cloned).Add(dup);
             }
             return cloned;
         }
 
-        internal override IFormat Clone2(int attach)
+        internal override IFormat CloneWithIndex(int attach)
         {
             // Deep copy: every descendant is cloned with the same attach value.
-            ListFormat cloned = (ListFormat)base.Clone2(attach);
+            ListFormat cloned = (ListFormat)base.CloneWithIndex(attach);
             cloned.Children = new List<IFormat>();
             foreach (IFormat child in Children)
             {
                 Format dupChild = child as Format;
-                IFormat dup = dupChild.Clone2(attach);
+                IFormat dup = dupChild.CloneWithIndex(attach);
                 cloned.Add(dup);
             }
             return cloned;
@@ -287,8 +287,8 @@ namespace Zaldalor.SECSFlow.Core.Object
 
         /// <summary>
         /// Works only on a variable list with exactly one template child, and leaves it fixed.
-        /// Count 0 empties it with Length 0. Count 3 gives clones made with Clone2(0), Clone2(1)
-        /// and Clone2(2).
+        /// Count 0 empties it with Length 0. Count 3 gives clones made with CloneWithIndex(0), CloneWithIndex(1)
+        /// and CloneWithIndex(2).
         /// </summary>
         public override void DuplicateChildren(int count)
         {
@@ -317,7 +317,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             int i;
             for (i = 0; i < count; i++)
             {
-                Add((only as Format).Clone2(i));
+                Add((only as Format).CloneWithIndex(i));
             }
         }
 
