@@ -174,11 +174,11 @@ namespace Zaldalor.SECSFlow.Core.Object {
             // Neither may contain a comma.
             att = doc.CreateAttribute(VALUES);
             if (includeAlias)
-                att.Value = ToString2(AliasNames.Keys);
+                att.Value = ToCommaList(AliasNames.Keys);
             node.Attributes.Append(att);
             att = doc.CreateAttribute(ALIAS_NAMES);
             if (includeAlias)
-                att.Value = ToString2(AliasNames.Values);
+                att.Value = ToCommaList(AliasNames.Values);
             node.Attributes.Append(att);
             att = doc.CreateAttribute(MSG_KIND);
             att.Value = this.MsgKind.ToString();
@@ -197,7 +197,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
             return node;
         }
 
-        private string ToString2(ICollection<string> col) {
+        private string ToCommaList(ICollection<string> col) {
             string str = string.Empty;
             foreach (string s in col) {
                 // Each item gets a trailing comma, so "a,b," splits into "a", "b", "".
