@@ -82,10 +82,10 @@ namespace Zaldalor.HSMS {
 			}
 			this.loadedMsgs = li;
 			
-			var strma = new Set<int>();
+			var streamSet = new Set<int>();
 			foreach (var msg in msgList)
-				strma.Add(msg.Stream);
-			this.streams = strma;
+				streamSet.Add(msg.Stream);
+			this.streams = streamSet;
 			
 			var ls = new Dictionary<string, List<SFMessage>>(128);
 			foreach (var msg in msgList) {
