@@ -173,7 +173,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             Array.Copy(bs_all, pos, temp, 0, temp.Length);
             OriginValue = CharsetUtils.Change(temp, CharSet);
             
-            return pos = pos + Length;
+            return pos + Length;
         }
         #endregion
     }

@@ -84,7 +84,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             Array.Copy(bs_all, pos, temp, 0, actLen);
             OriginValue = ArrayToOrgValue(temp);
 
-            return pos = pos + actLen;
+            return pos + actLen;
         }
 
         private string ArrayToOrgValue(byte[] bs4)

@@ -65,7 +65,7 @@ namespace Zaldalor.SECSFlow.Core.Object
 
       OriginValue = ArrayToOrgValue(res);
 
-      return pos = pos + totalSize;
+      return pos + totalSize;
     }
 
     private String ArrayToOrgValue(byte[] bs1)

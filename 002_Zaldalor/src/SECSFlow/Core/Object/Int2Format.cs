@@ -46,7 +46,7 @@ namespace Zaldalor.SECSFlow.Core.Object
 
             OriginValue = ArrayToOrgValue(bsv);
 
-            return pos += valueLen;
+            return pos + valueLen;
         }
 
         /// <summary>

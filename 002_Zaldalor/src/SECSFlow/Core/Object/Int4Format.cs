@@ -47,7 +47,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             Array.Copy(bs_all, pos, bs, 0, len);
             OriginValue = ArrayToOrgValue(bs);
 
-            return pos += len;
+            return pos + len;
         }
 
         private String ArrayToOrgValue(byte[] bs4)

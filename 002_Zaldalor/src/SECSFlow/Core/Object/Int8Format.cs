@@ -55,7 +55,7 @@ namespace Zaldalor.SECSFlow.Core.Object
 			Array.Copy(bs_all, pos, bs, 0, size);
 			OriginValue = ArrayToOrgValue(bs);
 
-			return pos = pos + size;
+			return pos + size;
 		}
 
 		/// <summary>

@@ -87,7 +87,7 @@ namespace Zaldalor.SECSFlow.Core.Object
       Array.Copy(bs_all, pos, res, 0, totalSize);
 
       OriginValue = ArrayToOrgValue(res);
-      return pos = pos + totalSize;
+      return pos + totalSize;
     }
 
     private String ArrayToOrgValue(byte[] bs2)

@@ -33,7 +33,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             var bs4 = new byte[size];
             Array.Copy(bs_all, pos, bs4, 0, bs4.Length);
             OriginValue = ArrayToOrgValue(bs4);
-            return pos += bs4.Length;
+            return pos + bs4.Length;
         }
 
         string ArrayToOrgValue(byte[] bs4)
