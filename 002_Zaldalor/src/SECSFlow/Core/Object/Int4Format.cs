@@ -6,7 +6,7 @@ namespace Zaldalor.SECSFlow.Core.Object
     [Serializable]
     public class Int4Format : Format
     {
-        public new const int TYPE = 0x70;
+        public const int TYPE = 0x70;
 
         internal override int Multiple { get { return 4; } }
 
