@@ -118,7 +118,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             {
                 Format dupChild = child as Format;
                 IFormat dup = dupChild.CloneWithIndex(dupLoop);
-                ((ISF)cloned).Add(dup);
+                cloned.Add(dup);
             }
             return cloned;
         }
@@ -144,7 +144,7 @@ namespace Zaldalor.SECSFlow.Core.Object
             cloned.Children = new List<IFormat>(Children.Count);
             foreach (IFormat child in Children)
             {
-                ((ISF)cloned).Add(child.Clone(msg));
+                cloned.Add(child.Clone(msg));
             }
             return cloned;
         }
