@@ -93,7 +93,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
             return MakeXml(doc, true);
         }
 
-        private IFormat GetIdxName(string defName, params int[] idxes) {
+        private IFormat GetByIndexedName(string defName, params int[] idxes) {
             string nm = defName;
             foreach (int i in idxes) {
                 if (UseLongIdx)
@@ -119,7 +119,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
         /// </summary>
         public IFormat this[string formatName, params int[] idxes] {
             get {
-                return GetIdxName(formatName, idxes);
+                return GetByIndexedName(formatName, idxes);
             }
         }
 
