@@ -169,7 +169,7 @@ namespace Zaldalor.HSMS {
             var timeout = req.ReqTimeout > 0 ? req.ReqTimeout : Config.T3 * 1000;
             var ok = ls.Await(timeout);
             if (!ok) logger.W("{0} ReqReply Timeout ({1}ms)", req.LogHeader, timeout);
-            // _OnDicontd clears the map and nothing signals the waiter, so after a disconnect the
+            // _OnDiscontd clears the map and nothing signals the waiter, so after a disconnect the
             // caller waits out the timeout and gets null. On a plain timeout the entry remains
             // with a null Expect, and is removed here.
             if (!mapSyncObj.ContainsKey(k)) return null;
@@ -318,7 +318,7 @@ namespace Zaldalor.HSMS {
         private void TcpError(Exception e) {
             _OnLog(TcpUtils.GetTcpErrMsg(tcp.IPClient, e));
             tcp.CloseSocket();
-            _OnDicontd(e);
+            _OnDiscontd(e);
             // The 1 s pause spaces out reconnect attempts.
             LockUtils.Wait(1000);
         }
@@ -429,7 +429,7 @@ namespace Zaldalor.HSMS {
             Send(rep);
         }
 
-        private void _OnDicontd(Exception e) {
+        private void _OnDiscontd(Exception e) {
             _OnLog("HSMS DISCONNECTED");
 
             // The next session numbers system bytes from the start again.

@@ -87,7 +87,7 @@ namespace Zaldalor.SECSFlow.Core {
           /// </summary>
           void TcpError(Exception e) {
             tcp.CloseSocket();
-            _OnDicontd(e);
+            _OnDiscontd(e);
             if (mgr.Alive) {
               T5WaitIgnoreInterrupt();
             }
@@ -262,7 +262,7 @@ namespace Zaldalor.SECSFlow.Core {
           void _OnLog(string log) {
             mgr._OnLogEnqueue(log);
           }
-          void _OnDicontd(Exception e) {
+          void _OnDiscontd(Exception e) {
             // Numbering restarts from the initial value after every disconnect.
             ctrl_sysbyte = INIT_CTRL_SYSBYTE;
             mgr._OnLogEnqueue(TcpUtils.GetTcpErrMsg(tcp.IPClient, e));
