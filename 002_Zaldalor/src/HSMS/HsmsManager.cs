@@ -20,7 +20,7 @@ namespace Zaldalor.HSMS {
         /// Control system bytes count up from 2^30 and data system bytes from 0, so the two ranges
         /// stay apart. The first select.req gets 1,073,741,825 and the first data primary gets 1.
         /// </summary>
-        const long INIT_CTRL_SYSBYTE = unchecked((long)(1 << 30));
+        const long INIT_CTRL_SYSBYTE = 1L << 30;
         /// <summary>
         /// 20 MiB (20,971,520 bytes) is the largest length accepted. Anything outside 10..MAX_SIZE
         /// is treated as a broken stream.
@@ -40,7 +40,7 @@ namespace Zaldalor.HSMS {
         long ctrl_sysbyte = INIT_CTRL_SYSBYTE;
 
         TcpConnector tcp = new TcpConnector();
-        TimerTemplate<long, SFMessage> quzT3 = new TimerTemplate<long, SFMessage>();
+        TimerTemplate<long, SFMessage> t3Timer = new TimerTemplate<long, SFMessage>();
 
         public event TAction<String> OnHsmsContd;
         public event TAction<String, Exception> OnHsmsDiscontd;
@@ -63,7 +63,7 @@ namespace Zaldalor.HSMS {
 
         public HsmsManager() {
             ModeActive = true; HML = new HsmsMsgLib(); Config = new HsmsConfig();
-            quzT3.OnTimeout += _OnTimeout; tcp.OnTcpStateChanged += _OnLog;
+            t3Timer.OnTimeout += _OnTimeout; tcp.OnTcpStateChanged += _OnLog;
         }
 
         public void ReadMsgLibrary(string path) {
@@ -77,7 +77,7 @@ namespace Zaldalor.HSMS {
 
         private readonly object lockLink = new object();
 
-        private void _ThLinkQuz() {
+        private void _ThLinkTest() {
             while (true) {
                 try {
                     // ReadSocket notifies lockLink on every received message, so a linktest goes
@@ -86,7 +86,7 @@ namespace Zaldalor.HSMS {
                     bool isNotify = LockUtils.Wait(Config.TLink < 1 ? Timeout.Infinite : Config.TLink * 1000, lockLink); if (isNotify) continue;
                     if (!Connected) continue;
                     // SType 5 is the HSMS linktest.req.
-                    SendCtrlMsg(5);
+                    SendCtrlMsg(SFMessage.LINK_TEST_REQ);
                 } catch (ThreadAbortException) { break; } catch (Exception e) { logger.E(e); }
             }
         }
@@ -166,10 +166,10 @@ namespace Zaldalor.HSMS {
             ls.Lock();
             Send(req);
             // ReqTimeout overrides T3 only when positive; T3 is in seconds.
-            var tout1 = req.ReqTimeout > 0 ? req.ReqTimeout : Config.T3 * 1000;
-            var ok = ls.Await(tout1);
-            if (!ok) logger.W("{0} ReqReply Timeout ({1}ms)", req.LogHeader, tout1);
-            // _OnDicontd clears the map and nothing signals the waiter, so after a disconnect the
+            var timeout = req.ReqTimeout > 0 ? req.ReqTimeout : Config.T3 * 1000;
+            var ok = ls.Await(timeout);
+            if (!ok) logger.W("{0} ReqReply Timeout ({1}ms)", req.LogHeader, timeout);
+            // _OnDiscontd clears the map and nothing signals the waiter, so after a disconnect the
             // caller waits out the timeout and gets null. On a plain timeout the entry remains
             // with a null Expect, and is removed here.
             if (!mapSyncObj.ContainsKey(k)) return null;
@@ -217,7 +217,7 @@ namespace Zaldalor.HSMS {
 
             _TW = ThreadUtils.Invoke(_ThWriteTcp);
             _TR = ThreadUtils.Invoke(_ThReadTcp);
-            _TLINK = ThreadUtils.Invoke(_ThLinkQuz);
+            _TLINK = ThreadUtils.Invoke(_ThLinkTest);
             _OnLog("HSMS CONNECT REQ " + Config);
         }
 
@@ -225,7 +225,7 @@ namespace Zaldalor.HSMS {
             if (inited != null && (bool)inited) {
                 _OnLog("HSMS DISPOSE REQ " + Config);
                 inited = false;
-                quzT3.StopAll();
+                t3Timer.StopAll();
                 // Aborting _TR makes the read loop run TcpError, which raises the disconnect event
                 // and resets the counters.
                 ThreadUtils.Kill(_TLINK);
@@ -264,7 +264,7 @@ namespace Zaldalor.HSMS {
             nm.Encoding();
             if (nm.IsPrimary && nm.IsWbit) {
                 // T3 starts before the write, so a reply racing the write still finds its timer.
-                quzT3.StartOnce(Config.T3 * 1000, nm.Systembyte, nm);
+                t3Timer.StartOnce(Config.T3 * 1000, nm.Systembyte, nm);
             }
             // +10 leaves room for the 4-byte length prefix. A 100-byte body needs 4 + 10 + 100 =
             // 114 bytes within a capacity of 120.
@@ -318,7 +318,7 @@ namespace Zaldalor.HSMS {
         private void TcpError(Exception e) {
             _OnLog(TcpUtils.GetTcpErrMsg(tcp.IPClient, e));
             tcp.CloseSocket();
-            _OnDicontd(e);
+            _OnDiscontd(e);
             // The 1 s pause spaces out reconnect attempts.
             LockUtils.Wait(1000);
         }
@@ -336,7 +336,7 @@ namespace Zaldalor.HSMS {
             // In active mode the link is selected by sending select.req (SType 1). In passive mode
             // the peer's select.req does it. The connected event waits for that exchange, not for
             // TCP.
-            if (ModeActive) SendCtrlMsg(1);
+            if (ModeActive) SendCtrlMsg(SFMessage.SELECT_REQ);
         }
 
         private void ReadSocket() {
@@ -344,10 +344,10 @@ namespace Zaldalor.HSMS {
             // A bad length means the frame boundary is lost; the IOException closes the socket and
             // forces a reconnect.
             if (!NumUtils.RangeCheck(len, 10, MAX_SIZE)) throw new System.IO.IOException("HSMS ABNORMAL LENGTH:" + len);
-            byte[] header2 = tcp.ReadBytes(10);
+            byte[] header = tcp.ReadBytes(10);
             byte[] body = tcp.ReadBytes(len - 10);
             LockUtils.NotifyAll(lockLink);
-            SFMessage nm = new SFMessage() { Header = header2, Body = body, IsRecd = true };
+            SFMessage nm = new SFMessage() { Header = header, Body = body, IsRecd = true };
             nm.Decoding();
             _OnRecd(nm);
         }
@@ -370,8 +370,8 @@ namespace Zaldalor.HSMS {
                 logger.W(recd.LogFormatAll()); return;
             }
             // A reply to a timed primary stops its T3 and inherits the request's Correlation.
-            if (recd.IsSecondary && quzT3.HasId(recd.Systembyte)) {
-                var req = quzT3.Stop(recd.Systembyte);
+            if (recd.IsSecondary && t3Timer.HasId(recd.Systembyte)) {
+                var req = t3Timer.Stop(recd.Systembyte);
                 recd.Correlation = req.Correlation;
             }
             List<SFMessage> taken;
@@ -391,9 +391,9 @@ namespace Zaldalor.HSMS {
                 lo.Signal();
                 _OnLog(recd.LogFormat());
             } else if (1 == recd.UnkCode) {
-                string log1 = string.Format("DeviceID mismatch Config:{0} {1}", Config.DeviceID, recd.LogHeader);
-                _OnLog(log1);
-                logger.W(log1);
+                string log = string.Format("DeviceID mismatch Config:{0} {1}", Config.DeviceID, recd.LogHeader);
+                _OnLog(log);
+                logger.W(log);
                 qQ.Enqueue(new QoRecdUnk { Arg1 = recd, Arg2 = taken });
             } else if (bKnown || recd.IsAbortMessage) {
                 if (recd.SxFx.Equals(MSG_TIME_CHG_S2F31) || recd.SxFx.Equals(MSG_TIME_CHG_S2F18)) {
@@ -429,13 +429,13 @@ namespace Zaldalor.HSMS {
             Send(rep);
         }
 
-        private void _OnDicontd(Exception e) {
+        private void _OnDiscontd(Exception e) {
             _OnLog("HSMS DISCONNECTED");
 
             // The next session numbers system bytes from the start again.
             sysbyte = 0;
             ctrl_sysbyte = INIT_CTRL_SYSBYTE;
-            quzT3.StopAll();
+            t3Timer.StopAll();
             mapSyncObj.Clear();
 
             qQ.Enqueue(new QoNotComm { Arg1 = e });

@@ -63,7 +63,7 @@ namespace Zaldalor.SECSFlow.Core
         /// One T3 reply timer per sent primary, keyed by system byte. The sent message rides along
         /// as the attachment.
         /// </summary>
-        internal TimerTemplate<Int64, SFMessage> quzT3 = new TimerTemplate<Int64, SFMessage>();
+        internal TimerTemplate<Int64, SFMessage> t3Timer = new TimerTemplate<Int64, SFMessage>();
         private TsQueue<QueueObject> qq = new TsQueue<QueueObject>( 512 );
         readonly object lock1 = new object();
 
@@ -73,8 +73,8 @@ namespace Zaldalor.SECSFlow.Core
         /// </summary>
         private long sysbyte;
 
-        private SECS s1 = new _Secs1();
-        private SECS h1 = new _Hsms();
+        private SECS secs1 = new Secs1();
+        private SECS hsms = new Hsms();
 
         private System.Threading.Thread _TPQ;
 
@@ -84,9 +84,9 @@ namespace Zaldalor.SECSFlow.Core
         {
             HML = new HsmsMsgLib();
             Config = new SFConfig();
-            quzT3.OnTimeout += _OnTimeout;
-            s1.mgr = this;
-            h1.mgr = this;
+            t3Timer.OnTimeout += _OnTimeout;
+            secs1.mgr = this;
+            hsms.mgr = this;
             
             ReadMessages = new Dictionary<string, SFMessage>( 512 );
             ComparedMessages = new List<SFMessage>();
@@ -154,8 +154,6 @@ namespace Zaldalor.SECSFlow.Core
         /// </summary>
         private void _OnTimeout( Int64 id, SFMessage attachment )
         {
-            SFTimeout t = SFTimeout.T3;
-
             if (id < 1 || attachment == null)
             {
                 attachment = new SFMessage();
@@ -163,7 +161,7 @@ namespace Zaldalor.SECSFlow.Core
 
             S9F9( attachment );
 
-            qq.Enqueue( new QoTimeout() { Arg1 = t, Arg2 = attachment } );
+            qq.Enqueue( new QoTimeout() { Arg1 = SFTimeout.T3, Arg2 = attachment } );
         }
 
         /// <summary>
@@ -320,10 +318,10 @@ namespace Zaldalor.SECSFlow.Core
             {
                 if ( !Config.IsHsms )
                 {
-                    return s1;
+                    return secs1;
                 }
 
-                return h1;
+                return hsms;
             }
         }
 
@@ -467,7 +465,7 @@ namespace Zaldalor.SECSFlow.Core
             
             _OnLogEnqueue(Config.Id + " DISCONNECT REQUEST");
 
-            quzT3.StopAll();
+            t3Timer.StopAll();
             
             secs.Disconnect();
             
@@ -502,7 +500,7 @@ namespace Zaldalor.SECSFlow.Core
             
             qq.Enqueue( new QoNotComm() { Arg1 = e } );
             
-            quzT3.StopAll();
+            t3Timer.StopAll();
             
             // Restart numbering; replies to old system bytes are no longer tracked.
             sysbyte = 0;
@@ -538,28 +536,28 @@ namespace Zaldalor.SECSFlow.Core
 
             if ( !HML.HasStream( recd.Stream ) )
             {
-                recd.UnkCode = 3;
+                recd.UnkCode = (int)ReasonCode.UnsupportedStream;
 
                 string m = string.Format( "Unknown Stream {0}", recd.LogHeader );
 
                 logger.W(m);
                 _OnLogEnqueue(m);
 
-                _OnErrorMessage( MessageSupport.MakeS9FX( 3, recd ) );
+                _OnErrorMessage( MessageSupport.MakeS9FX( (int)ReasonCode.UnsupportedStream, recd ) );
 
                 return;
             }
 
             if ( !HML.HasSxFy( recd.SxFx ) )
             {
-                recd.UnkCode = 5;
+                recd.UnkCode = (int)ReasonCode.UnsupportedFunction;
 
                 string m = string.Format( "Unknown Function {0}", recd.LogHeader );
 
                 logger.W(m);
                 _OnLogEnqueue(m);
                 
-                _OnErrorMessage( MessageSupport.MakeS9FX( 5, recd ) );
+                _OnErrorMessage( MessageSupport.MakeS9FX( (int)ReasonCode.UnsupportedFunction, recd ) );
             }
         }
 
@@ -735,12 +733,12 @@ namespace Zaldalor.SECSFlow.Core
                 return;
             }
 
-            if (!quzT3.HasId(recd.Systembyte))
+            if (!t3Timer.HasId(recd.Systembyte))
             {
                 return;
             }
 
-            SFMessage sm = quzT3.Stop(recd.Systembyte);
+            SFMessage sm = t3Timer.Stop(recd.Systembyte);
 
             if (sm == null)
             {

@@ -6,7 +6,7 @@ namespace Zaldalor.SECSFlow.Core.Object
     [Serializable]
     public class Int4Format : Format
     {
-        public new const int TYPE = 0x70;
+        public const int TYPE = 0x70;
 
         internal override int Multiple { get { return 4; } }
 
@@ -42,12 +42,12 @@ namespace Zaldalor.SECSFlow.Core.Object
         internal override int Decoding(byte[] bs_all, int pos)
         {
             int len = Length * 4;
-            byte[] bs_del = new byte[len];
+            byte[] bs = new byte[len];
 
-            Array.Copy(bs_all, pos, bs_del, 0, len);
-            OriginValue = ArrayToOrgValue(bs_del);
+            Array.Copy(bs_all, pos, bs, 0, len);
+            OriginValue = ArrayToOrgValue(bs);
 
-            return pos += len;
+            return pos + len;
         }
 
         private String ArrayToOrgValue(byte[] bs4)

@@ -93,7 +93,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
             return MakeXml(doc, true);
         }
 
-        private IFormat GetIdxName(string defName, params int[] idxes) {
+        private IFormat GetByIndexedName(string defName, params int[] idxes) {
             string nm = defName;
             foreach (int i in idxes) {
                 if (UseLongIdx)
@@ -119,7 +119,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
         /// </summary>
         public IFormat this[string formatName, params int[] idxes] {
             get {
-                return GetIdxName(formatName, idxes);
+                return GetByIndexedName(formatName, idxes);
             }
         }
 
@@ -174,11 +174,11 @@ namespace Zaldalor.SECSFlow.Core.Object {
             // Neither may contain a comma.
             att = doc.CreateAttribute(VALUES);
             if (includeAlias)
-                att.Value = ToString2(AliasNames.Keys);
+                att.Value = ToCommaList(AliasNames.Keys);
             node.Attributes.Append(att);
             att = doc.CreateAttribute(ALIAS_NAMES);
             if (includeAlias)
-                att.Value = ToString2(AliasNames.Values);
+                att.Value = ToCommaList(AliasNames.Values);
             node.Attributes.Append(att);
             att = doc.CreateAttribute(MSG_KIND);
             att.Value = this.MsgKind.ToString();
@@ -197,7 +197,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
             return node;
         }
 
-        private string ToString2(ICollection<string> col) {
+        private string ToCommaList(ICollection<string> col) {
             string str = string.Empty;
             foreach (string s in col) {
                 // Each item gets a trailing comma, so "a,b," splits into "a", "b", "".
@@ -372,7 +372,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
 
         internal bool IsSelectReq {
             get {
-                return this.SType.Equals(1);
+                return this.SType.Equals(SELECT_REQ);
             }
         }
 
@@ -384,7 +384,7 @@ namespace Zaldalor.SECSFlow.Core.Object {
 
         internal bool IsLinkReq {
             get {
-                return this.SType.Equals(5);
+                return this.SType.Equals(LINK_TEST_REQ);
             }
         }
 
