@@ -318,8 +318,6 @@ namespace Zaldalor.OmronTester
                     grp.SplitGapPointSize = parsed[3].intOf(0);
                 }
 
-				var device = grp.Device;
-
 				var keys = ini.GetKeyNames(sectionName);
 				foreach (var key in keys)
 				{
@@ -375,18 +373,18 @@ namespace Zaldalor.OmronTester
 			bool autoOff = v.ToUpper().EndsWith("/R");
 			if (v.EndsWith("/")) v = v.Substring(0, v.Length-1);
 			if (autoOff) v = v.Substring(0, v.Length-2);
-			var aa = v.Split('.');
+			var parts = v.Split('.');
 
 			// After trimming the value must split on '.' into exactly an address and a bit part.
-			Assert.IsTrue(aa.Length.Equals(2), "Bit map example, name_xxx=100.F");
-			var addr = aa[0];
-			var point = aa[1];
+			Assert.IsTrue(parts.Length.Equals(2), "Bit map example, name_xxx=100.F");
+			var addr = parts[0];
+			var bit = parts[1];
 
 			Assert.IsTrue(v.Length!=0, "Invalid Map");
             var blk = NewBitBlock();
 			blk.Name = name;
 			blk.Address = addr.intOf(0);
-			blk.BitIndex = point.intOf(true);
+			blk.BitIndex = bit.intOf(true);
 			blk.Device = grp.Device;
 			blk.IsAutoOff = autoOff;
 
