@@ -33,15 +33,12 @@ namespace Zaldalor.SECSFlow.Codegen
             // msg["b"].Value, each on its own line.
             log = base.Name.Length > 0 ? string.Format("msg[\"{0}\"]{1}", base.Name, Environment.NewLine) : string.Empty;
 
-            int length = base.Length;
-
             if (!IsFixedLength)
                 DuplicateChildren(base.Length);
 
             for (int idx = 0; idx < this.Children.Count; idx++)
             {
-                string line = Children[idx].LogFormat();
-                log += line + Environment.NewLine;
+                log += Children[idx].LogFormat() + Environment.NewLine;
             }
             return log;
         }

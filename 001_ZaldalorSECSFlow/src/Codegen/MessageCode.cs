@@ -32,7 +32,7 @@ namespace Zaldalor.SECSFlow.Codegen
 
             foreach(System.Xml.XmlNode child in node.ChildNodes)
             {
-                Zaldalor.SECSFlow.Core.Object.IFormat value = (Zaldalor.SECSFlow.Core.Object.Format)CodeFactory.NewInstance(child.Name);
+                Zaldalor.SECSFlow.Core.Object.IFormat value = CodeFactory.NewInstance(child.Name);
                 value.Message = this;
                 value.ReadNode(child);
                 Add(value);
